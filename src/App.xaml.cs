@@ -128,7 +128,7 @@ namespace IxdeLor
                 splash.SetProgress(0.15, "Initializing theme...");
                 await Dispatcher.Yield(DispatcherPriority.Background);
 
-                splash.SetProgress(0.3, "Loading connector library...", reportedProgress: 0.55, reportedPeriodMs: 6);
+                splash.SetProgress(0.3, "Loading connector library...", creepTo: 0.55, creepSeconds: 6);
                 await libraryPreload;
 
                 // Run the licence check while the splash is up and BEFORE any MainWindow is constructed

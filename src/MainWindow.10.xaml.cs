@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using IxdeLor.Views;
-using IxdeLor.Utils;
 using IxdeLor.ViewModels;
 using IxdeLor.Models;
 using IxdeLor.Services;

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Media;
 using Microsoft.Win32;
-using IxdeLor.Controls;
 using IxdeLor.ViewModels;
 using IxdeLor.Views;
 using IxdeLor.Models;

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using IxdeLor.Data;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;

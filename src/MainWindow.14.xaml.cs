@@ -88,41 +88,6 @@ namespace IxdeLor
                 _viewModel.SetToolCommand.Execute(tool);
         }
 
-
-        private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == nameof(MainViewModel.SchematicViewModel))
-            {
-                if (_viewModel.SchematicViewModel != null)
-                {
-                    SchematicCanvas.SetViewModel(_viewModel.SchematicViewModel);
-                    _viewModel.SchematicViewModel.PropertyChanged += SchematicViewModel_PropertyChanged;
-                }
-                UpdatePropertiesPanel();
-            }
-            else if (e.PropertyName == nameof(MainViewModel.FormboardViewModel))
-            {
-                if (_viewModel.FormboardViewModel != null)
-                {
-                    // The formboard reads its color-code standard straight off
-                    // the project, which just loaded.
-                    FormboardCanvas.ColorCodeStandard = _viewModel.CurrentProject.Settings.ColorCodeStandard;
-                    FormboardCanvas.SetViewModel(_viewModel.FormboardViewModel);
-                    _viewModel.FormboardViewModel.PropertyChanged += FormboardViewModel_PropertyChanged;
-                }
-                UpdatePropertiesPanel();
-            }
-            else if (e.PropertyName == nameof(MainViewModel.CurrentProject))
-            {
-                RefreshPinoutNav();
-            }
-            else if (e.PropertyName == nameof(MainViewModel.ActiveSheet))
-            {
-                UpdateViewMode();
-                UpdateReleaseLock();
-            }
-        }
-
         private void SchematicViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(IxdeLor.ViewModels.SchematicViewModel.SelectedSymbol) ||

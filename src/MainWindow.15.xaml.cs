@@ -8,9 +8,7 @@ using System.Windows.Media.Imaging;
 using IxdeLor.Services;
 using IxdeLor.Models;
 using IxdeLor.ViewModels;
-using IxdeLor.Utilities;
 using IxdeLor.Views;
-using IxdeLor.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 

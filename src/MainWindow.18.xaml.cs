@@ -18,7 +18,6 @@ using System.Windows.Threading;
 using IxdeLor.Models;
 using IxdeLor.ViewModels;
 using IxdeLor.Services;
-using IxdeLor.Services.Legend;
 using IxdeLor.Services.Licensing;
 using QRCoder;
 using IxdeLor.Views;
@@ -234,60 +233,30 @@ namespace IxdeLor
 
         private void ViewModel_PropertyChanged(object s, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(MainViewModel.CurrentTool))
-            {
-                string tool = _viewModel.CurrentTool;
-                if (_isFormboardView)
-                {
-                    FormboardCanvas.SetTool(tool);
-                }
-                else
-                {
-                    // Connector / Text are insert-modes: the persistent ribbon
-                    // selection goes back to Select and the canvas enters placement.
-                    if (tool == "Connector")
-                    {
-                        // Resetting to Select re-enters this handler, which applies Select to the
-                        // canvas and syncs the toolbar. The returns below then skip syncing the
-                        // toolbar to the insert tool.
-                        _viewModel.CurrentTool = "Select";
-                        if (_selectedConnectorForPlacement != null)
-                        {
-                            SchematicCanvas.EnterConnectorPlacementMode(_selectedConnectorForPlacement);
-                            _viewModel.StatusMessage = "Click to place " + _selectedConnectorForPlacement.PartNumber + ". Arrow keys to rotate. Esc to cancel.";
-                            return;
-                        }
-                        // No connector selected — show the library.
-                        ConnectorLibraryBtn_Click(this, new RoutedEventArgs());
-                        return;
-                    }
-                    if (tool == "Text")
-                    {
-                        _viewModel.CurrentTool = "Select";
-                        SchematicCanvas.EnterTextPlacementMode();
-                        return;
-                    }
-                    SchematicCanvas.SetTool(tool);
-                }
-                // Sync toolbar buttons
-                SyncToolbarButtons(tool);
-            }
-            if (e.PropertyName == nameof(MainViewModel.ZoomLevel))
-            {
-                // Zoom goes only to the canvas of the current view.
-                if (_isFormboardView)
-                    FormboardCanvas.SetZoom(_viewModel.ZoomLevel);
-                else
-                    SchematicCanvas.SetZoom(_viewModel.ZoomLevel);
-            }
+            // The tool and the zoom are handled by the constructor's own PropertyChanged handler;
+            // handling them here as well would run each tool change twice.
             if (e.PropertyName == nameof(MainViewModel.SchematicViewModel))
             {
                 ConnectSchematicCanvas();
+                UpdatePropertiesPanel();
             }
             if (e.PropertyName == nameof(MainViewModel.FormboardViewModel))
             {
                 ConnectFormboardCanvas();
+                UpdatePropertiesPanel();
+                AttachWireWorkstation();
             }
+            if (e.PropertyName == nameof(MainViewModel.CurrentProject))
+            {
+                RefreshPinoutNav();
+            }
+            if (e.PropertyName == nameof(MainViewModel.ActiveSheet))
+            {
+                UpdateViewMode();
+                UpdateReleaseLock();
+            }
+            if (e.PropertyName?.StartsWith("ElementsSelected", StringComparison.Ordinal) == true)
+                SelectElementsPanelItem(e.PropertyName);
         }
 
         #endregion

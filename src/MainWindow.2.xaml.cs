@@ -147,7 +147,7 @@ namespace IxdeLor
                 // finally still clears IsBusy.
                 if (choice == MessageBoxResult.Yes && !_viewModel.IsSaved)
                 {
-                    save_project();
+                    await save_project();
                     if (!_viewModel.IsSaved)
                         return;
                 }

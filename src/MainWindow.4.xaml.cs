@@ -10,7 +10,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using IxdeLor.Canvas;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.Services.Licensing;

@@ -791,7 +791,7 @@ namespace IxdeLor
                 // Only sheets with formboard data get the review. It runs after the lists,
                 // selection and status message are updated.
                 if (importedSheet.FormboardData != null)
-                    ReviewMultiWirePins(importedSheet, runNetlist: true);
+                    ReviewMultiWirePins(importedSheet, afterImport: true);
             }
         }
 

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.Services.Licensing;
 using IxdeLor.ViewModels;
 using IxdeLor.Views;

@@ -11,12 +11,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using IxdeLor.Data;
 using IxdeLor.Models;
 using IxdeLor.ViewModels;
 using IxdeLor.Views;
 using DrawingPoint = System.Windows.Point;
-using UserNotesViewModel = IxdeLor.ViewModels.NotesViewModel;
 
 namespace IxdeLor;
 
@@ -200,6 +198,15 @@ public partial class MainWindow : Window
         ElementsCategorySections.TryGetValue(_elementsCategory, out var keys) &&
         Array.IndexOf(keys, key) >= 0;
 
+    /// <summary>
+    /// Whether a section's rows are built: it belongs to the current category and is expanded, or
+    /// a search is running (a search opens every section that has matches).
+    /// </summary>
+    private bool ElementsSectionVisible(string key) =>
+        ElementsSectionShown(key) &&
+        ((_elementsSectionExpanded.TryGetValue(key, out var open) && open) ||
+         !string.IsNullOrEmpty(ElementsSearchBox?.Text?.Trim()));
+
     private void ElementsCategory_Click(object sender, RoutedEventArgs e)
     {
         // This handler never switches to a category that has no entry in ElementsCategorySections.
@@ -245,6 +252,8 @@ public partial class MainWindow : Window
     private void UpdateElementsSectionVisibility()
     {
         bool searching = !string.IsNullOrEmpty(ElementsSearchBox?.Text?.Trim());
+        void ApplySection(string key, TextBlock chevron, TextBlock count, Panel list) =>
+            UpdateElementsSectionHeader(key, chevron, count, list, searching);
         ApplySection("connectors", ElementsChevronConnectors, ElementsCountConnectors, ElementsConnectorsList);
         ApplySection("wires", ElementsChevronWires, ElementsCountWires, ElementsWiresList);
         ApplySection("functions", ElementsChevronFunctions, ElementsCountFunctions, ElementsFunctionsList);

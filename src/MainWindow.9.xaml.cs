@@ -7,14 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using IxdeLor.Controls;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;
 using QRCoder;
 using PdfSharpCore.Drawing;
 using System.Text.RegularExpressions;
-using static IxdeLor.Services.IRoutePlanner;
 
 namespace IxdeLor;
 
@@ -92,8 +90,8 @@ public partial class MainWindow : Window
             if (ElementsSectionVisible("wires"))
             foreach (FormboardWire wire in wiresOrdered)
             {
-                string fromDesignator = ElementsResolveEndpointDisplay(wire, true);
-                string toDesignator = ElementsResolveEndpointDisplay(wire, false);
+                string fromDesignator = FormatWireEnd(wire, true);
+                string toDesignator = FormatWireEnd(wire, false);
                 string detail = fromDesignator + " → " + toDesignator;
                 if (!string.IsNullOrEmpty(wire.Gauge)) detail += " · " + wire.Gauge;
                 if (!string.IsNullOrEmpty(wire.Color)) detail += " · " + wire.Color;

@@ -225,13 +225,13 @@ public partial class MainWindow
             _multiWireReview = dialog;
             // Signature of the list the dialog currently shows. The Activated handler updates it,
             // so each reload compares against the last list shown, not the first scan.
-            var shown = Signature(groups);
+            var shown = MultiWirePinSetKey(groups);
 
             dialog.Activated += (_, _) =>
             {
                 if (sheet.FormboardData == null) return;
                 var now = MultiWirePinService.Find(sheet.FormboardData);
-                var sig = Signature(now);
+                var sig = MultiWirePinSetKey(now);
                 // Rescan on every activation but reload only when the set of groups changed, so
                 // the list is not rebuilt each time the dialog gains focus.
                 if (sig == shown) return;

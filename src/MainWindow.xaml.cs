@@ -80,7 +80,6 @@ namespace IxdeLor
         private ImageLibraryWindow? _imageLibraryWindow;
         private CanvasWindow? _canvasWindow;
         private WireWorkstationPanel? _wireWorkstation;
-        private SchematicToolboxPanel? _schematicToolbox;
         /// <summary>
         /// The schematic and formboard layouts keep separate child indices because the canvas can
         /// sit at a different position in each parent grid.
@@ -143,5 +142,21 @@ namespace IxdeLor
         private string _componentCardsStamp;
         private bool _connectorPropsEnterWired;
         private bool _isLoadingSpliceProperties;
+
+        /// <summary>The sheet kinds the release handling tells apart: a device assembly is a formboard sheet.</summary>
+        private static class FormboardSheetType
+        {
+            public const SheetType DeviceAssembly = SheetType.Formboard;
+        }
+    }
+
+    /// <summary>Which schematic wires the wire list shows.</summary>
+    public enum SchWireListFilter { All, WithFunction, NoFunction }
+
+    /// <summary>The connector type names the library's type filter knows (Connector.Type holds them as text).</summary>
+    public static class ConnectorType
+    {
+        public const string Header = "Header", Socket = "Socket", Terminal = "Terminal", Test = "Test",
+            RF = "RF", USB = "USB", Ethernet = "Ethernet", Power = "Power";
     }
 }

@@ -110,6 +110,12 @@ namespace IxdeLor.ARExchange
             return m;
         }
         /// <summary>
+        /// The marker grid as the PDF export prints it and Markers reads it back: one marker per
+        /// grid line including both edges, IDs wrapping at 200. Sizes in points.
+        /// </summary>
+        public static string MarkerGrid(double width, double height, double spacing, double size) =>
+            new JObject { ["FormatVersion"] = 1, ["Dictionary"] = "DICT_6X6_250", ["SheetWidthPts"] = width, ["SheetHeightPts"] = height, ["GridSpacingPts"] = spacing, ["MarkerSizePts"] = size, ["Cols"] = (int)Math.Floor(width / spacing + .000001) + 1, ["Rows"] = (int)Math.Floor(height / spacing + .000001) + 1, ["IdModulo"] = 200 }.ToString(Formatting.Indented);
+        /// <summary>
         /// Hashes only the layout fields, so other project edits leave the hash unchanged.
         /// </summary>
         public static string Geometry(string json, string sheetId, string markerJson)

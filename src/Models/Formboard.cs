@@ -12,7 +12,12 @@ namespace IxdeLor.Models
         Center,
         NearestEdge,
         FarthestEdge,
-        CenterOfGravity // Center of all attached wires
+        CenterOfGravity, // Center of all attached wires
+        // Distances measured along the parent wire, from one of its ends or sides
+        FromLeft,
+        FromRight,
+        FromStart,
+        FromEnd
     }
 
     /// <summary>

@@ -71,6 +71,8 @@ namespace IxdeLor.Models
         public TitleBlockData TitleBlock { get; set; } = new TitleBlockData();
         public SheetTemplate Template { get; set; } = new SheetTemplate();
         public string ProjectName { get; set; } = string.Empty;
+        /// <summary>When the board was last edited (UTC); default until the first edit.</summary>
+        public System.DateTime LastModified { get; set; }
         /// <summary>
         /// A fresh Guid each time an instance is constructed, so two new FormboardData objects
         /// never share an id unless one is assigned.
@@ -164,7 +166,9 @@ namespace IxdeLor.Models
         public bool ShowDrawingZones { get; set; } = false;
         public DrawingZoneStyle ZoneStyle { get; set; }
         
-        // Wire types library
+        // Wire types library. Replaced, not appended to, on load, so a saved library does not come
+        // back with the default entries added again.
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<WireTypeDefinition> WireTypes { get; set; } = WireTypeDefinition.DefaultLibrary();
         /// <summary>
         /// Null means no preference. DefaultLibrary gives its entries new Guids on every call, so

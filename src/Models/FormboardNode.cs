@@ -102,8 +102,23 @@ namespace IxdeLor.Models
         // Gets the effective part number for display/broadcast
         public string EffectivePartNumber => PartNumberOverride ?? Connector?.PartNumber ?? string.Empty;
         
+        /// <summary>Another name for Designator, the label the node is known by.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public string Label => Designator;
+
         // Track which template this node was populated from (null = independent)
         public Guid? TemplateId { get; set; }
+
+        /// <summary>The connection table drawn as part of this node; set by whoever draws it, never saved.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public ConnectionTable? Table { get; set; }
+
+        /// <summary>Id of <see cref="Table"/>, or null while none is drawn.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public Guid? ConnectionTableId => Table?.Id;
 
         // Horizontal flip for the currently selected view, falling back to the node-wide flag.
         public bool GetFlippedH()

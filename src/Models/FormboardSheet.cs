@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace IxdeLor.Models
 {
-    public class FormboardSheet
+    public partial class FormboardSheet
     {
         // Drawing mode
         public bool IsActive { get; set; }
@@ -70,17 +70,6 @@ namespace IxdeLor.Models
         [System.Text.Json.Serialization.JsonIgnore]
         public IDictionary<string, Newtonsoft.Json.Linq.JToken>? ExtensionData { get; set; }
 
-        // Runtime-only values, computed live and kept out of serialization.
-        [Newtonsoft.Json.JsonIgnore]
-        [System.Text.Json.Serialization.JsonIgnore]
-        public string ReleaseBadge => IxdeLor.Services.DrawingRelease.Badge(this);
-        /// <summary>
-        /// Both badge properties call DrawingRelease on every read, so they reflect status edits
-        /// without any refresh.
-        /// </summary>
-        [Newtonsoft.Json.JsonIgnore]
-        [System.Text.Json.Serialization.JsonIgnore]
-        public string ReleaseBadgeColor => IxdeLor.Services.DrawingRelease.BadgeColor(this);
         /// <summary>
         /// Portrait width × height in points at 72 per inch. Letter is 8.5 × 72 = 612 by 11 × 72 =
         /// 792, and A3 is 297 mm / 25.4 × 72 ≈ 842 wide.

@@ -10,7 +10,7 @@ namespace IxdeLor.Models
     /// checked in that priority order. When ZukenSource is set, geometry and length come from the
     /// imported source instead of the authored endpoints.
     /// </summary>
-    public class FormboardWire : INamedHarnessWire
+    public partial class FormboardWire : INamedHarnessWire
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public ZukenWireSource? ZukenSource { get; set; }
@@ -64,6 +64,32 @@ namespace IxdeLor.Models
         
         // Custom fields for cut sheets (Wire Run ID, Signal Name, From Location, To Location, etc.)
         public Dictionary<string, string>? CustomFields { get; set; } = null;
+
+        /// <summary>Another name for CustomFields.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public Dictionary<string, string>? CustomAttributes { get => CustomFields; set => CustomFields = value; }
+
+        /// <summary>The splice the wire runs to: its start splice, else its end splice.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public FormboardSplice? Splice => StartSplice ?? EndSplice;
+
+        /// <summary>Id of the start node, or null when the wire starts elsewhere.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public Guid? SourceNodeId => StartNode?.Id;
+
+        /// <summary>Id of the end node, or null when the wire ends elsewhere.</summary>
+        [JsonIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public Guid? TargetNodeId => EndNode?.Id;
+
+        /// <summary>Drawn thickness of the wire in points (the canvas draws wires 2 wide).</summary>
+        public double WireDiameter { get; set; } = 2.0;
+
+        /// <summary>Draw the wire at double thickness, standing for its actual size.</summary>
+        public bool ShowActualSize { get; set; }
 
         // Reference to formalized WireType (if null, uses legacy WireFunction and Color fields)
         public Guid? WireTypeId { get; set; } = null;
@@ -250,80 +276,27 @@ namespace IxdeLor.Models
         }
 
         /// <summary>
-        /// Returns the path points with connector-attached endpoints offset to the wire termination point,
-        /// producing a visual stub from the connector body to the wire path.
-        /// Does NOT modify any underlying data.
+        /// Moves one end of segment <paramref name="segmentIndex"/> (the one at
+        /// <paramref name="from"/>) to <paramref name="to"/>. An inner point is a waypoint and
+        /// moves alone; the wire's first or last point moves the loose end, splice or node it sits
+        /// on. Nothing happens when neither end of the segment is at <paramref name="from"/>.
         /// </summary>
-        public List<Point2D> GetVisualPoints(double stubOutLength = 0)
+        public void MoveSegmentEndpoint(int segmentIndex, Point2D from, Point2D to)
         {
-            if (ZukenSource != null)
+            var points = GetAllPoints();
+            if (segmentIndex < 0 || segmentIndex + 1 >= points.Count) return;
+            int index = points[segmentIndex].DistanceTo(from) <= points[segmentIndex + 1].DistanceTo(from)
+                ? segmentIndex : segmentIndex + 1;
+            if (points[index].DistanceTo(from) > 0.01) return;
+            if (index > 0 && index < points.Count - 1)
             {
-                var sourcePoints = GetAllPoints();
-                // Fewer than two points (an unresolved route) is returned as-is. Imported wires
-                // ignore stubOutLength and only snap node-attached ends to a known pin position.
-                if (sourcePoints.Count < 2) return sourcePoints;
-                if (StartLooseEnd == null && StartSplice == null)
-                {
-                    var pin = HarnessNodeGeometry.PinPosition(StartNode, StartPin);
-                    if (pin.HasValue) sourcePoints[0] = pin.Value;
-                }
-                if (EndLooseEnd == null && EndSplice == null)
-                {
-                    var pin = HarnessNodeGeometry.PinPosition(EndNode, EndPin);
-                    if (pin.HasValue) sourcePoints[^1] = pin.Value;
-                }
-                return sourcePoints;
+                Waypoints[index - 1] = to;
+                return;
             }
-
-            var visual = new List<Point2D>();
-
-            // Start endpoint
-            Point2D start;
-            if (StartLooseEnd != null)
-            {
-                start = StartLooseEnd.Position;
-            }
-            else if (StartSplice != null)
-            {
-                start = StartSplice.Position;
-            }
-            else if (StartNode != null)
-            {
-                // The clip direction aims at the first waypoint or, with no waypoints, at the
-                // other end's centre. It never aims at the other end's clipped point.
-                var target = Waypoints.Count > 0 ? Waypoints[0] : (EndLooseEnd?.Position ?? EndSplice?.Position ?? EndNode?.Position ?? new Point2D(0, 0));
-                var pinPos = HarnessNodeGeometry.PinPosition(StartNode, StartPin);
-                // A known pin position wins. Otherwise route-junction nodes terminate at their
-                // centre and other connectors at the clipped image edge plus the stub.
-                start = pinPos ?? (StartNode.Connector?.PartNumber == "ROUTE JUNCTION" ? StartNode.Position : StartNode.CalculateWireTerminationPoint(target, stubOutLength));
-            }
-            else start = new Point2D(0, 0);
-            visual.Add(start);
-
-            // Middle waypoints (unchanged)
-            visual.AddRange(Waypoints);
-
-            // End endpoint
-            Point2D end;
-            if (EndLooseEnd != null)
-            {
-                end = EndLooseEnd.Position;
-            }
-            else if (EndSplice != null)
-            {
-                end = EndSplice.Position;
-            }
-            else if (EndNode != null)
-            {
-                // Mirrors the start case, aiming at the last waypoint or the start end's centre.
-                var target = Waypoints.Count > 0 ? Waypoints[^1] : (StartLooseEnd?.Position ?? StartSplice?.Position ?? StartNode?.Position ?? new Point2D(0, 0));
-                var pinPos = HarnessNodeGeometry.PinPosition(EndNode, EndPin);
-                end = pinPos ?? (EndNode.Connector?.PartNumber == "ROUTE JUNCTION" ? EndNode.Position : EndNode.CalculateWireTerminationPoint(target, stubOutLength));
-            }
-            else end = new Point2D(0, 0);
-            visual.Add(end);
-
-            return visual;
+            bool start = index == 0;
+            if ((start ? StartLooseEnd : EndLooseEnd) is { } loose) loose.Position = to;
+            else if ((start ? StartSplice : EndSplice) is { } splice) splice.Position = to;
+            else if ((start ? StartNode : EndNode) is { } node) node.Position = to;
         }
 
         /// <summary>

@@ -40,6 +40,11 @@ namespace IxdeLor.Models
 
         /// <summary>Number of attached wire IDs.</summary>
         public int WireCount => WireIds.Count;
+
+        /// <summary>The centerline's points: its source path when it has one, else Start and End.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public List<Point2D> Points => SourcePath ?? new List<Point2D> { Start, End };
     }
 
     /// <summary>

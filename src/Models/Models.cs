@@ -68,12 +68,17 @@ namespace IxdeLor.Models
         public string LabelFontFamily { get; set; } = "Ubuntu Mono";
         public double LabelFontSize { get; set; } = 12;
         public string LabelFontWeight { get; set; } = "Regular";
+
+        /// <summary>The connection table drawn as part of this splice; set by whoever draws it, never saved.</summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public ConnectionTable? Table { get; set; }
     }
 
     /// <summary>
     /// A wire joined at a splice
     /// </summary>
-    public class SpliceConnection
+    public partial class SpliceConnection
     {
         public Guid WireId
         {
@@ -224,6 +229,16 @@ namespace IxdeLor.Models
         public double HeadSize { get; set; } = 12;
         public ArrowStyle HeadStyle { get; set; } = ArrowStyle.Filled;
         public bool ShowTailHead { get; set; } = false;
+
+        /// <summary>The tail end: another name for Start.</summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public Point2D ArrowTail { get => Start; set => Start = value; }
+
+        /// <summary>The head end: another name for End.</summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public Point2D ArrowHead { get => End; set => End = value; }
     }
 
     #endregion
@@ -289,6 +304,30 @@ namespace IxdeLor.Models
         public string ConnectorFunction { get; set; } = string.Empty;
         public Guid? SpliceId { get; set; }
         public Guid? LooseEndId { get; set; }
+
+        /// <summary>
+        /// What the table belongs to: a splice, else a loose end, else the connector node, the
+        /// same precedence the layout code uses.
+        /// </summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public (string Kind, Guid Id) Owner =>
+            SpliceId is { } splice ? ("Splice", splice)
+            : LooseEndId is { } looseEnd ? ("LooseEnd", looseEnd)
+            : ("Connector", ConnectorId);
+
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public Guid OwnerId => Owner.Id;
+
+        /// <summary>"Splice", "LooseEnd" or "Connector".</summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public string OwnerKind => Owner.Kind;
+
+        /// <summary>Connectors placed in this table's rows, in row order.</summary>
+        public List<TablePlacedConnector> PlacedConnectors { get; set; } = new();
+
         public double Scale { get; set; } = 1.0;
         public bool UseCustomLayout { get; set; } = false;
         public bool ShowPinNumber { get; set; } = true;
@@ -419,6 +458,16 @@ namespace IxdeLor.Models
         {
             get; set;
         }
+
+        /// <summary>Left edge of the note: Position.X.</summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public double X => Position.X;
+
+        /// <summary>Top edge of the note: Position.Y.</summary>
+        [JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public double Y => Position.Y;
     }
 
     /// <summary>
@@ -440,7 +489,7 @@ namespace IxdeLor.Models
         /// <summary>
         /// Resolves the right embedded bytes for the current theme, falling back to ImageData.
         /// </summary>
-        public byte[] ResolvedImageData(bool isDark)
+        public byte[] ResolvedImageData(bool isDark = false)
         {
             byte[] preferred = isDark ? DarkImageData : LightImageData;
             // A null or zero-length theme variant falls back to ImageData, so an image with no
@@ -458,7 +507,7 @@ namespace IxdeLor.Models
     /// A BranchLabel placed in the drawing canvas, representing a piece of tape/sleeving
     /// wrapped around a harness branch.
     /// </summary>
-    public class BranchLabel
+    public partial class BranchLabel
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; } = string.Empty;
@@ -515,14 +564,6 @@ namespace IxdeLor.Models
         {
             get; set;
         }
-
-        /// <summary>
-        /// Both serializers are told to skip this property because it holds render output rebuilt
-        /// from the label, and the project uses Newtonsoft and System.Text.Json side by side.
-        /// </summary>
-        [JsonIgnore]
-        [System.Text.Json.Serialization.JsonIgnore]
-        public List<IxdeLor.Services.ResolvedLabelLine>? RenderedLines { get; set; }
 
         public double TextRotation { get; set; } = 0;
 

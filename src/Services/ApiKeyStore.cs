@@ -43,6 +43,17 @@ namespace IxdeLor.Services
             set { _data.OpenAIKey = string.IsNullOrWhiteSpace(value) ? null : value; Save(); }
         }
 
+        /// <summary>
+        /// Where AI requests go. The default is a provider stand-in on this machine; set the
+        /// provider's own address here to use it.
+        /// </summary>
+        public string AnthropicEndpoint
+        {
+            get => string.IsNullOrWhiteSpace(_data.AnthropicEndpoint)
+                ? AIConnectorExtractorService.DefaultAnthropicEndpoint : _data.AnthropicEndpoint!;
+            set { _data.AnthropicEndpoint = string.IsNullOrWhiteSpace(value) ? null : value.Trim(); Save(); }
+        }
+
         public string Provider
         {
             get => _data.Provider;
@@ -93,6 +104,7 @@ namespace IxdeLor.Services
             public string? AnthropicKey { get; set; }
             public string? OpenAIKey { get; set; }
             public string Provider { get; set; } = "Anthropic";
+            public string? AnthropicEndpoint { get; set; }
         }
     }
 }

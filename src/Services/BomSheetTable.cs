@@ -126,7 +126,7 @@ public static class BomSheetTable
     public static List<Line> Lines(FormboardData fb)
     {
         var lines = new List<Line>();
-        var wireUnit = HarnessTables.LengthUnitInfo(fb.LengthUnit).Abbreviation.ToUpperInvariant();
+        var wireUnit = HarnessTables.LengthUnitInfo(fb.LengthUnit).suffix.ToUpperInvariant();
         foreach (var section in HarnessTables.Bom(fb))
         {
             foreach (var row in section.Rows)

@@ -109,7 +109,10 @@ public class CloudConnector   // class (not record) → parameterless ctor for c
 
     // ------------------------------------------------------------------ map
 
-    public static CloudConnector From(Connector c, bool includeImages = true) => new()
+    /// <summary>
+    /// With writeMetadata false both timestamps stay unset, for hashing the content alone.
+    /// </summary>
+    public static CloudConnector From(Connector c, bool includeImages = true, bool writeMetadata = true) => new()
     {
         id = c.Id.ToString().ToUpperInvariant(),
         partNumber = c.PartNumber,
@@ -160,8 +163,8 @@ public class CloudConnector   // class (not record) → parameterless ctor for c
         tags = c.Tags,
         price = c.Price,
         stock = c.Stock,
-        createdAt = Timestamp.FromDateTime(DateTime.UtcNow),
-        updatedAt = Timestamp.FromDateTime(DateTime.UtcNow),
+        createdAt = writeMetadata ? Timestamp.FromDateTime(DateTime.UtcNow) : default,
+        updatedAt = writeMetadata ? Timestamp.FromDateTime(DateTime.UtcNow) : default,
         pinConfiguration = c.PinConfiguration?.Select(CloudPin.From).ToList()
     };
 

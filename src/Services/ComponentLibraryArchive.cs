@@ -100,7 +100,7 @@ public static class ComponentLibraryArchive
   /// </summary>
   internal static void WriteConnector(Utf8JsonWriter w, Connector c)
   {
-    var d = CloudConnector.From(c, inlineImages: true);
+    var d = CloudConnector.From(c, includeImages: true);
     w.WriteStartObject();
     w.WriteString("id", d.id);
     w.WriteString("partNumber", d.partNumber ?? "");

@@ -60,7 +60,8 @@ namespace IxdeLor.Services
                 (table.LooseEndId is { } le && (w.StartLooseEnd?.Id == le || w.EndLooseEnd?.Id == le))).ToList();
             // A custom size is floored at 1, and a board size of zero or less falls back to 9.
             double fontSize = table.UseCustomLayout ? Math.Max(1, table.FontSize) : (board.ConnectionTableFontSize > 0 ? board.ConnectionTableFontSize : 9);
-            var font = new Typeface(FontCache.Get(table.UseCustomLayout ? table.FontFamily : board.ConnectionTableFont));
+            var font = new Typeface(FontCache.Get(table.UseCustomLayout ? table.FontFamily : board.ConnectionTableFont),
+                System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal, System.Windows.FontStretches.Normal);
             double Meas(string text)
             {
                 // Pixels-per-dip of 1 and the invariant culture keep the measured widths

@@ -39,6 +39,9 @@ public class ConnectorLibraryService
     /// DefaultWireAttributeTemplateId, so it survives a project switch.
     /// </summary>
     public Guid? DefaultBranchLabelStyleId { get; set; }
+    /// <summary>Name of the style new branch labels start with (the default style).</summary>
+    public string? LastBranchLabelStyleName =>
+        BranchLabelStyles.FirstOrDefault(s => s.Id == DefaultBranchLabelStyleId)?.Name;
 
     /// <summary>
     /// True once the one-time leader-line reset has run.

@@ -5,6 +5,37 @@ using IxdeLor.Models;
 namespace IxdeLor.Services;
 
 /// <summary>
+/// How serious a finding is. Results sort ascending by this value, so Error comes first.
+/// </summary>
+public enum DRCSeverity
+{
+    Error,
+    Warning,
+    Info
+}
+
+/// <summary>
+/// The rule a finding breaks.
+/// </summary>
+public enum DRCViolationType
+{
+    UnconnectedPin,
+    DuplicateDesignator,
+    DuplicateWireId,
+    InvalidWireLength,
+    MissingPartNumber,
+    ConnectorOverlap,
+    SpliceMismatch,
+    GaugeInconsistency,
+    ColorInconsistency,
+    TablePlacementConflict,
+    CoveringGap,
+    CoveringOverlap,
+    MultiWirePin,
+    ShortCircuit
+}
+
+/// <summary>
 /// A single design-rule-check finding.
 /// </summary>
 public class DRCViolation

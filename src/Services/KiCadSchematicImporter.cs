@@ -237,8 +237,8 @@ public static class KiCadSchematicImporter
         ImportWires(root,data,warnings);
         foreach(var label in root.Items.Where(i=>i.Tag is "text" or "label" or "global_label" or "hierarchical_label"))
         {
-            var position=Scaled(label.RequiredPoint("at"));double fontSize=label.Child("effects")?.Child("font")?.Child("size")?.Number(1)??1.27;double label_font=fontSize*PointsPerMM;string text=label.Value(1);
-            var size=new Size2D(Math.Max(20,text.Length*label_font*.6+8),label_font*1.2);
+            var position=Scaled(label.RequiredPoint("at"));double fontSize=label.Child("effects")?.Child("font")?.Child("size")?.Number(1)??1.27;double label_font=fontSize*PointsPerMM;string labelText=label.Value(1);
+            var size=new Size2D(Math.Max(20,labelText.Length*label_font*.6+8),label_font*1.2);
             var horizontalAlignment=label.Child("effects")?.Child("justify")?.Atoms??[];
             // The KiCad anchor sits on the text edge named by justify. This offset moves it to the
             // box centre, and it is then rotated by the label angle. For left-justified text 40
@@ -246,7 +246,7 @@ public static class KiCadSchematicImporter
             var local=new Point2D(horizontalAlignment.Contains("left")?size.Width/2:horizontalAlignment.Contains("right")?-size.Width/2:0,horizontalAlignment.Contains("bottom")?-size.Height/2:horizontalAlignment.Contains("top")?size.Height/2:0);
             double degrees=label.Child("at")?.Number(3)??0;double r=-degrees*Math.PI/180;
             var anchor=new Point2D(position.X+local.X*Math.Cos(r)-local.Y*Math.Sin(r),position.Y+local.X*Math.Sin(r)+local.Y*Math.Cos(r));
-            var annotation=new TextAnnotation{Text=text,Position=anchor,Size=size,FontSize=label_font,TextAlignment=horizontalAlignment.Contains("left")?TextAlignmentOption.Left:horizontalAlignment.Contains("right")?TextAlignmentOption.Right:TextAlignmentOption.Center,Rotation=-degrees};
+            var annotation=new TextAnnotation{Text=labelText,Position=anchor,Size=size,FontSize=label_font,TextAlignment=horizontalAlignment.Contains("left")?TextAlignmentOption.Left:horizontalAlignment.Contains("right")?TextAlignmentOption.Right:TextAlignmentOption.Center,Rotation=-degrees};
             // Net labels are turned by 180 degrees into the range -90 to 90 so they stay upright.
             // Free text keeps its rotation.
             if(label.Tag!="text")

@@ -102,7 +102,8 @@ public static class NativeRouteEditing
         // Waypoints omit the start point, so visual index i is waypoint i−1.
         wire.Waypoints[index - 1] = new Point2D(before.X + (after.X - before.X) * t,
             before.Y + (after.Y - before.Y) * t);
-        foreach (var span in wire.ZukenSource.Segments.Where(s => s.FirstPointIndex == index || s.LastPointIndex == index))
+        // A drawn wire has no source spans to clear.
+        foreach (var span in (wire.ZukenSource?.Segments ?? []).Where(s => s.FirstPointIndex == index || s.LastPointIndex == index))
             span.CurveControlPoint = null;
         return true;
     }

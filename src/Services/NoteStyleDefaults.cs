@@ -89,4 +89,9 @@ public class NoteStyleDefaults
     public string TextColor { get; set; } = "#000000";
     public double FontSize { get; set; } = 14;
     public double CornerRadius { get; set; } = 4;
+
+    // The note dialog's names for the colours; the stored names above are what the file holds.
+    [JsonIgnore] public string BackgroundHex { get => BackgroundColor; set => BackgroundColor = value; }
+    [JsonIgnore] public string BorderHex { get => BorderColor; set => BorderColor = value; }
+    [JsonIgnore] public string TextHex { get => TextColor; set => TextColor = value; }
 }

@@ -635,7 +635,7 @@ namespace IxdeLor.Services
         /// <summary>
         /// Outlined revision/status stamp above the title block's right edge.
         /// </summary>
-        private void DrawReleaseStamp(XGraphics gfx, FormboardSheet sheet, double pw, double ph, bool centered)
+        private void DrawReleaseStamp(XGraphics gfx, FormboardSheet sheet, double pw, double ph, bool centered = false)
         {
             if (!DrawingRelease.IsReleased(sheet)) return;
             double blockX = centered ? ((pw - 400) / 2) : (pw - 400 - 20);

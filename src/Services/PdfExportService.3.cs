@@ -343,7 +343,7 @@ namespace IxdeLor.Services
         /// <summary>Draws a formboard image, centred on its position.</summary>
         void DrawFbImage(XGraphics gfx, FormboardImage img)
         {
-            var bytes = img.ResolvedImageData();
+            var bytes = img.ResolvedImageData(isDark: false);
             // Missing or empty image data draws nothing.
             if (bytes == null || bytes.Length == 0) return;
             try

@@ -244,6 +244,14 @@ namespace IxdeLor.Services
             }
         }
 
+        /// <summary>The node's QR code beside its connection table; a node without a table gets none.</summary>
+        private void DrawNodeQrCode(XGraphics gfx, FormboardNode node, FormboardData fb)
+        {
+            if (GetConnectionTableBounds(node, fb) is not { } table) return;
+            DrawConnectorQRCode(gfx, node.Designator, node.Position.X, node.Position.Y,
+                table.X, table.Y, table.Width, table.Height);
+        }
+
         /// <summary>
         /// Nail marks at branches, splices, wire starts/ends/bends, plus straight runs.
         /// </summary>

@@ -103,6 +103,13 @@ public partial class PdfExportService
             gfx.DrawString(shape.Label, font, new XSolidBrush(ParseColor(shape.StrokeColor)),
                 new XRect(tagOrigin.X, tagOrigin.Y - sz.Height, sz.Width + 2, sz.Height), XStringFormats.TopLeft);
         }
+
+        // A solid body: the fill first when the shape has one, then the outline over it.
+        void StyledSolid(Action<XPen> stroke, Action<XBrush> fillWith)
+        {
+            if (fill != null) fillWith(fill);
+            stroke(pen);
+        }
     }
 
     /// <summary>Draws a rich Formboard arrow: its path, the head at the

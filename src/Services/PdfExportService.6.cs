@@ -256,15 +256,15 @@ public partial class PdfExportService
             // Text rotation is applied on top of the sleeve rotation, about the same centre.
             if (Math.Abs(label.TextRotation) > 0.01)
                 gfx.RotateAtTransform(label.TextRotation, new XPoint(cx, cy));
-            double startY = cy - sLines.Length * sLineH / 2 + label.TextOffsetY;
+            double sStartY = cy - sLines.Length * sLineH / 2 + label.TextOffsetY;
             if (rl != null)
             {
-                LabelRowsPdf(gfx, label, rl, af, draw: true, cx + label.TextOffsetX, startY);
+                LabelRowsPdf(gfx, label, rl, af, draw: true, cx + label.TextOffsetX, sStartY);
             }
             else
             for (int li = 0; li < sLines.Length; li++)
                 gfx.DrawString(sLines[li], sLabelFont, sTextBrush,
-                    new XRect(cx - extW / 2 + label.TextOffsetX, startY + li * sLineH, extW, sLineH),
+                    new XRect(cx - extW / 2 + label.TextOffsetX, sStartY + li * sLineH, extW, sLineH),
                     XStringFormats.Center);
             // The badge is drawn after the restore, so it is placed in unrotated page coordinates.
             gfx.Restore();
@@ -622,19 +622,8 @@ public partial class PdfExportService
         {
             // Inches are converted to points at 72 per inch.
             double gridStep = options.ARGridSpacingInches * 72.0;
-            var markerData = new
-            {
-                version = 1,
-                dictionary = "DICT_6X6_250",
-                pageWidthPt = pw,
-                pageHeightPt = ph,
-                gridSpacingPt = gridStep,
-                markerSizePt = options.ARMarkerSizePts,
-                columns = (int)(pw / gridStep) + 1,
-                rows = (int)(ph / gridStep) + 1,
-                markerIdBase = 200
-            };
-            var json = Newtonsoft.Json.JsonConvert.SerializeObject(markerData, Newtonsoft.Json.Formatting.Indented);
+            // Written in the form the AR package reads back (ArBoardPackage.Markers).
+            var json = IxdeLor.ARExchange.ArBoardPackage.MarkerGrid(pw, ph, gridStep, options.ARMarkerSizePts);
             // The sidecar sits beside the PDF, with the PDF's extension replaced.
             File.WriteAllText(Path.ChangeExtension(pdfPath, ".armarkers.json"), json);
         }

@@ -312,6 +312,45 @@ public partial class PdfExportService
             gfx.DrawString(group.Designator, labelFont, XBrushes.Black,
                 new XPoint(labelX - labelSize.Width / 2, labelY + labelSize.Height / 2));
         }
+
+        // Chunks of one half-wave each, the point crossing a boundary closing the chunk before
+        // it, so consecutive chunks join up. The wires cross at every half-wave.
+        List<List<(XPoint Point, double ArcLen)>> FindStripeSegmentsForWire(List<(XPoint Point, double ArcLen)> points)
+        {
+            var result = new List<List<(XPoint Point, double ArcLen)>>();
+            int lastIdx = -1;
+            foreach (var pt in points)
+            {
+                int idx = (int)(pt.ArcLen / halfWave);
+                while (result.Count <= idx) result.Add(new List<(XPoint Point, double ArcLen)>());
+                if (lastIdx >= 0 && idx > lastIdx) result[lastIdx].Add(pt);
+                result[idx].Add(pt);
+                lastIdx = idx;
+            }
+            return result;
+        }
+
+        // The same chunks widened by margin at both ends, so each overlaps its neighbours.
+        List<List<(XPoint Point, double ArcLen)>> SplitForStripeRegions(List<(XPoint Point, double ArcLen)> points, double margin)
+        {
+            var result = new List<List<(XPoint Point, double ArcLen)>>();
+            if (points.Count == 0) return result;
+            double maxS = points[^1].ArcLen;
+            int numChunks = Math.Max(1, (int)Math.Ceiling(maxS / halfWave));
+            for (int chunkIdx = 0; chunkIdx < numChunks; chunkIdx++)
+            {
+                double startS = Math.Max(0, chunkIdx * halfWave - margin);
+                double endS = Math.Min(maxS, (chunkIdx + 1) * halfWave + margin);
+                result.Add(points.Where(p => p.ArcLen >= startS && p.ArcLen <= endS).ToList());
+            }
+            return result;
+        }
+    }
+
+    private static void DrawPolyline(XGraphics gfx, List<(XPoint Point, double ArcLen)> points, XPen pen)
+    {
+        pen.LineCap = XLineCap.Round;
+        gfx.DrawLines(pen, points.Select(p => p.Point).ToArray());
     }
 
     private void DrawWireLabel(XGraphics gfx, WireConnection wire, WireLabel label)

@@ -234,8 +234,8 @@ namespace IxdeLor.Services
                     {
                         if (options.IncludeTitleBlock)
                         {
-                            TryDraw(() => DrawTitleBlock(gfx, pw, ph, fb.TitleBlock, onFirstPage: false));
-                            TryDraw(() => DrawReleaseStamp(gfx, sheet, pw, ph, onFirstPage: false));
+                            TryDraw(() => DrawTitleBlock(gfx, pw, ph, fb.TitleBlock, centerHorizontally: false));
+                            TryDraw(() => DrawReleaseStamp(gfx, sheet, pw, ph, centered: false));
                         }
                         // The source drawing's own notice (proprietary / export) is part of the sheet it
                         // came from, so it ships too.
@@ -514,6 +514,21 @@ namespace IxdeLor.Services
                 // The offset can lie on either side, so its absolute value is used.
                 ExpandBounds(dimension.Start, dimension.End, Math.Abs(dimension.Offset) + 16);
             }
+        }
+
+        // One square of side 2·reach about a harness point joins the measured harness.
+        private void ExpandBounds(double x, double y, double reach)
+        {
+            if (double.IsFinite(x) && double.IsFinite(y))
+                _measuredHarness.Add(new XRect(x - reach, y - reach, 2 * reach, 2 * reach));
+        }
+
+        // A span from start to end, grown by reach on every side.
+        private void ExpandBounds(Point2D start, Point2D end, double reach)
+        {
+            var span = new XRect(new XPoint(start.X, start.Y), new XPoint(end.X, end.Y));
+            span.Inflate(reach, reach);
+            _measuredHarness.Add(span);
         }
 
         // Draws the sheet once on a scratch page with measuring on and returns the extent of every

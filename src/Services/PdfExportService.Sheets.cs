@@ -172,7 +172,7 @@ namespace IxdeLor.Services
 
             var pdfCols = BuildPdfTableColumns(gfx, storedTableFb, fb, cellFont, colPin, colDest, colWireId, colColor, colGauge, colWireFunc);
             // Width comes from the columns actually returned, not the sum of the six defaults.
-            tw = pdfCols.Sum(c => c.width);
+            tw = pdfCols.Sum(c => c.Width);
             double th = hdrH + rows.Count * rowH + ftrH;
             // The table is centered on (tableX, tableY), so its growth spreads equally to both
             // sides.
@@ -222,7 +222,7 @@ namespace IxdeLor.Services
             var colLinePen = new XPen(XColor.FromArgb(77, 0, 0, 0), 0.5);
             double dividerX = tx;
             for (int ci = 0; ci < pdfCols.Count - 1; ci++) {
-                dividerX += pdfCols[ci].width;
+                dividerX += pdfCols[ci].Width;
                 // Dividers span only the rows, leaving header and footer undivided.
                 gfx.DrawLine(colLinePen, dividerX, ty + hdrH, dividerX, ty + th - ftrH);
             }
@@ -275,7 +275,7 @@ namespace IxdeLor.Services
                 fb.ConnectionTableFontSize > 0 ? fb.ConnectionTableFontSize : 9.0, false, false);
             // Unlike the connector table, column widths here are not widened to fit the cell text.
             var spliceCols = BuildPdfTableColumns(gfx, storedTable, fb, cellFont, colPin, colDest, colWireId, colColor, colGauge, colWireFunc);
-            double tw = spliceCols.Sum(c => c.width);
+            double tw = spliceCols.Sum(c => c.Width);
 
             // Use SpliceConnection entries to find connected wires
             var rows = new List<(string pinLabel, string dest, FormboardWire wire)>();
@@ -345,7 +345,7 @@ namespace IxdeLor.Services
             var spliceColLinePen = new XPen(XColor.FromArgb(77, 0, 0, 0), 0.5);
             double spliceDividerX = tx;
             for (int ci = 0; ci < spliceCols.Count - 1; ci++) {
-                spliceDividerX += spliceCols[ci].width;
+                spliceDividerX += spliceCols[ci].Width;
                 gfx.DrawLine(spliceColLinePen, spliceDividerX, ty + hdrH, spliceDividerX, ty + th - ftrH);
             }
 
@@ -357,6 +357,43 @@ namespace IxdeLor.Services
             string spliceFooterLabel = new ConnectionTableFooter(splice.Designator, splice.PartNumber, splice.SpliceFunction).Text;
             gfx.DrawString(spliceFooterLabel, footerFont, XBrushes.Black,
                 new XRect(tx, fy, tw, ftrH), XStringFormats.Center);
+        }
+
+        // --- Formboard loose-end connection table ---
+        // A loose end's table is the splice table drawn for a splice view of the loose end: its
+        // stored table is found by LooseEndId and its rows are the wires ending on it.
+        private void DrawLooseEndConnectorTable(XGraphics gfx, FormboardLooseEnd looseEnd, FormboardData fb)
+        {
+            var view = new FormboardSplice
+            {
+                Id = looseEnd.Id,
+                Position = looseEnd.Position,
+                Designator = looseEnd.Designator,
+                PartNumber = looseEnd.PartNumber,
+                SpliceFunction = looseEnd.Function,
+                ShowConnectionTable = false,
+                Connections = fb.Wires
+                    .Where(w => w.StartLooseEnd?.Id == looseEnd.Id || w.EndLooseEnd?.Id == looseEnd.Id)
+                    .Select(w => new SpliceConnection { WireId = w.Id })
+                    .ToList()
+            };
+            DrawFbSpliceConnectionTable(gfx, view, fb);
+        }
+
+        /// <summary>Scales a connection table about its centre until disposed.</summary>
+        private sealed class TableScaleScope : IDisposable
+        {
+            private readonly XGraphics _gfx;
+            private readonly XGraphicsState _state;
+
+            public TableScaleScope(XGraphics gfx, double centerX, double centerY, double scale)
+            {
+                _gfx = gfx;
+                _state = gfx.Save();
+                gfx.ScaleAtTransform(scale, scale, new XPoint(centerX, centerY));
+            }
+
+            public void Dispose() => _gfx.Restore(_state);
         }
     }
 }

@@ -4,6 +4,7 @@ using PdfSharpCore.Drawing.Layout;
 using PdfSharpCore.Pdf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using PdfDocument = PdfSharpCore.Pdf.PdfDocument;
 using IxdeLor.Models;
 using IxdeLor.Services.Licensing;
 
@@ -37,6 +38,21 @@ public partial class PdfExportService
     /// Static, so one copy is shared by every instance.
     /// </summary>
     private static byte[]? _earthGroundLugBytes;
+
+    /// <summary>Options of the export in progress.</summary>
+    private PdfExportOptions _currentOptions = new();
+
+    /// <summary>Designator texts queued to draw over everything else on the page.</summary>
+    private readonly List<Action<XGraphics>> _designatorsOnTop = new();
+
+    /// <summary>Connector artwork encoded once per source bitmap for this export.</summary>
+    private readonly Dictionary<object, XImage> _fbNodeImages = new();
+
+    /// <summary>Branch-free path of each wire, null when it has none.</summary>
+    private readonly Dictionary<Guid, List<Point2D>?> _fbBranchFreeCache = new();
+
+    /// <summary>Painted extent of the harness, one rectangle per measured point.</summary>
+    private readonly List<XRect> _measuredHarness = new();
 
     /// <summary>Source snapshot for table resolution. When set, templates and project
     /// fields resolve from it rather than the in-memory catalog.</summary>
@@ -408,9 +424,9 @@ public partial class PdfExportService
             // Only segments carrying more than one wire get a merged stroke, but every segment
             // gets its caps.
             foreach (var seg in mergedSegs)
-                if (seg.WireCount > 1) TryDraw(() => DrawMergedStroke(gfx, fb, seg));
+                if (seg.WireCount > 1) TryDraw(() => DrawFbMergedSegmentOutline(gfx, seg, fb));
             foreach (var seg in mergedSegs)
-                TryDraw(() => DrawMergedWireCaps(gfx, fb, seg));
+                TryDraw(() => DrawFbMergedSegment(gfx, seg, fb));
         }
 
         // 0b. Wire gauge/color labels — BEFORE nodes
@@ -430,11 +446,11 @@ public partial class PdfExportService
                 if (wire.Labels.Count > 0)
                 {
                     foreach (var label in wire.Labels)
-                        TryDraw(() => DrawWireLabel(gfx, label, wireMidPts));
+                        TryDraw(() => DrawFbWireLabel(gfx, wire, label, wireMidPts));
                 }
                 else
                 {
-                    TryDraw(() => DrawWireLabel(gfx, wire, wireMidPts));
+                    TryDraw(() => DrawFbWireLabel(gfx, wire, new WireLabel { LabelType = WireLabelType.WireId, PositionT = 0.5, Offset = new Point2D(0, -15), FontSize = 9, IsVisible = true }, wireMidPts));
                 }
             }
         }
@@ -444,58 +460,58 @@ public partial class PdfExportService
         {
             var covSegs = mergedSegs ?? ComputePdfMergedSegments(fb);
             foreach (var wire in fb.Wires)
-                TryDraw(() => DrawWireCovering(gfx, wire, covSegs));
+                TryDraw(() => DrawFbWireCoverings(gfx, wire, fb, covSegs));
         }
 
         // 0d. Branch nodes (junction circles)
         if (options.ShowBranchNodes && !options.WireTableMode)
             foreach (var bn in fb.BranchNodes)
-                TryDraw(() => DrawBranchNode(gfx, bn));
+                TryDraw(() => DrawFbBranchNode(gfx, bn));
 
         // 0e. Nail marks
         if (options.IncludeNailMarks && !options.WireTableMode)
-            TryDraw(() => DrawNailMarks(gfx, fb));
+            TryDraw(() => DrawNailMarks(gfx, ComputeNailPoints(fb, options)));
 
         // 0f. Splice symbols — beneath nodes.
         if (options.ShowSplices)
             foreach (var splice in fb.Splices.Where(s => s.ShowSpliceSymbol))
-                DrawItem(() => DrawSpliceSymbol(gfx, splice));
+                DrawItem(() => DrawFbSplice(gfx, splice));
 
         // 0g. Loose ends (connector endpoints)
         foreach (var le in fb.LooseEnds.Where(le => le.ShowSymbol))
-            TryDraw(() => DrawLooseEndNode(gfx, le, fb));
+            TryDraw(() => DrawFbLooseEnd(gfx, le, fb, mergedSegs));
 
         // 1. Nodes — bottom to top.
         foreach (var node in fb.Nodes.OrderBy(n => n.ZIndex))
-            DrawItem(() => DrawNode(gfx, node));
+            DrawItem(() => DrawFbNode(gfx, node));
 
         // 1b. Connector tables — ABOVE nodes.
         if (options.ShowConnectorTables)
         {
             foreach (var node in fb.Nodes)
             {
-                DrawItem(() => DrawNodeConnectorTable(gfx, node));
+                DrawItem(() => DrawFbConnectionTable(gfx, node, fb));
                 // QR codes are drawn only for nodes with a connector, and only while connector
                 // tables are shown.
                 if (options.IncludeARQRCodes && node.Connector is not null)
-                    TryDraw(() => DrawNodeQrCode(gfx, node));
+                    TryDraw(() => DrawNodeQrCode(gfx, node, fb));
             }
             // A splice gets a table when its own flag is set or when a connection table names it
             // as owner. Loose ends get one only through an owning connection table. Owner kinds
             // are matched as exact strings.
             foreach (var splice in fb.Splices)
                 if (splice.ShowConnectionTable || fb.ConnectionTables.Any(t => t.OwnerKind == "Splice" && t.OwnerId == splice.Id))
-                    DrawItem(() => DrawSpliceConnectorTable(gfx, splice));
+                    DrawItem(() => DrawFbSpliceConnectionTable(gfx, splice, fb));
             foreach (var looseEnd in fb.LooseEnds)
                 if (fb.ConnectionTables.Any(t => t.OwnerKind == "LooseEnd" && t.OwnerId == looseEnd.Id))
-                    DrawItem(() => DrawLooseEndConnectorTable(gfx, looseEnd));
+                    DrawItem(() => DrawLooseEndConnectorTable(gfx, looseEnd, fb));
         }
 
         // 1c. Dimensions — between tables and images.
         if (options.ShowDimensions)
         {
             foreach (var dim in fb.Dimensions)
-                TryDraw(() => DrawDimension(gfx, dim));
+                TryDraw(() => DrawFbDimension(gfx, dim));
 
             if (!options.WireTableMode)
             {
@@ -503,17 +519,17 @@ public partial class PdfExportService
                 // another wire.
                 var drawnLabelPositions = new HashSet<string>();
                 foreach (var wire in fb.Wires)
-                    TryDraw(() => DrawDefaultWireDimension(gfx, fb, wire, drawnLabelPositions));
+                    TryDraw(() => DrawFbWireDimensionLabels(gfx, wire, fb, drawnLabelPositions, mergedSegs));
             }
         }
 
         // 2. Images.
         foreach (var img in fb.Images)
-            DrawItem(() => DrawImage(gfx, img));
+            DrawItem(() => DrawFbImage(gfx, img));
 
         // 3. Annotations.
         foreach (var ann in fb.Annotations)
-            DrawItem(() => DrawAnnotation(gfx, ann));
+            DrawItem(() => DrawFbAnnotation(gfx, ann));
 
         // 3b. Note tables.
         var tableFields = SheetTableFields.For(
@@ -525,7 +541,7 @@ public partial class PdfExportService
 
         // 2b. Arrows — above nodes like stickers.
         foreach (var arrow in fb.Arrows)
-            TryDraw(() => DrawArrowAnnotation(gfx, arrow));
+            TryDraw(() => DrawFbArrowAnnotation(gfx, arrow));
 
         // 3c. Shape annotations.
         foreach (var shape in fb.Shapes)
@@ -534,7 +550,7 @@ public partial class PdfExportService
         // 2c. Branch point assembly labels — after nodes.
         LabelContent.Refresh(fb, fb.ProjectName, _labelSheetName);
         foreach (var bl in fb.BranchLabels)
-            TryDraw(() => DrawBranchLabel(gfx, bl));
+            TryDraw(() => DrawFbBranchLabel(gfx, bl, fb.Wires, fb.StubOutLength));
 
         // 2d. Designators deferred to draw on top of everything else.
         foreach (var draw in _designatorsOnTop)

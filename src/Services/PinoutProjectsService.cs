@@ -153,16 +153,16 @@ public static class PinoutProjectsService
     /// caller's window and shows it. A file is loaded into the window unless it is
     /// already the project Pinout Manager has open.
     /// </summary>
-    public static MainWindow? Open(Window? owner, string? filePath = null)
+    public static ECUPinoutManager.Views.MainWindow? Open(Window? owner, string? filePath = null)
     {
         // Only the first open Pinout Manager window is used; this method never creates a second
         // while one exists.
-        MainWindow? w = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
+        ECUPinoutManager.Views.MainWindow? w = Application.Current.Windows.OfType<ECUPinoutManager.Views.MainWindow>().FirstOrDefault();
         if (w is null)
         {
             // Owner is set only when the window is created here; a window already open keeps its
             // original owner.
-            w = new MainWindow { Owner = owner };
+            w = new ECUPinoutManager.Views.MainWindow { Owner = owner };
             w.Show();
         }
         else
@@ -191,12 +191,12 @@ public static class PinoutProjectsService
     /// </summary>
     public static bool ConfirmPinoutWindowClose()
     {
-        MainWindow? w = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
+        ECUPinoutManager.Views.MainWindow? w = Application.Current.Windows.OfType<ECUPinoutManager.Views.MainWindow>().FirstOrDefault();
         return w is null || w.ApproveOwnerClose();
     }
 
     /// <summary>The approval ConfirmPinoutWindowClose obtained, taken back.</summary>
     public static void CancelPinoutWindowClose() =>
-        Application.Current.Windows.OfType<MainWindow>().FirstOrDefault()
+        Application.Current.Windows.OfType<ECUPinoutManager.Views.MainWindow>().FirstOrDefault()
             ?.CancelOwnerClose();
 }

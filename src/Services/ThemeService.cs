@@ -86,6 +86,15 @@ namespace IxdeLor.Services
             AppTheme.Dark => "Classic Dark",
             AppTheme.FieldManual => "Field Manual",
             AppTheme.NightShift => "Night Shift",
+            AppTheme.DayUI => "Day UI",
+            AppTheme.NightUI => "Night UI",
+            AppTheme.HighContrast => "High Contrast",
+            AppTheme.HighContrastDark => "High Contrast Dark",
+            AppTheme.Blueprint => "Blueprint",
+            AppTheme.Schematic => "Schematic",
+            AppTheme.Void => "Void",
+            AppTheme.EngineeringField => "Engineering Field",
+            AppTheme.WorkshopIndustrial => "Workshop Industrial",
             _ => throw new ArgumentOutOfRangeException(nameof(theme))
         };
 

@@ -138,7 +138,7 @@ public static class WireIdentityPolicy
     }
 
     /// <summary>A sheet's wires, whichever family holds them — never null, so callers need no null guard.</summary>
-    public static IEnumerable<INamedHarnessWire> Wires(FormboardSheet sheet)
+    public static IEnumerable<INamedHarnessWire> Wires(this FormboardSheet sheet)
         => sheet.SheetType == SheetType.Schematic
             ? sheet.SchematicData?.Wires.Cast<INamedHarnessWire>() ?? Array.Empty<INamedHarnessWire>()
             : sheet.FormboardData?.Wires.Cast<INamedHarnessWire>() ?? Array.Empty<INamedHarnessWire>();

@@ -9,6 +9,19 @@ using IxdeLor.Models;
 namespace IxdeLor.Services
 {
     /// <summary>
+    /// The order in which wires get their new numbers: by their present number, or by where
+    /// each wire starts along X or Y.
+    /// </summary>
+    public enum WireNumberOrder
+    {
+        CurrentNumber,
+        XAscending,
+        XDescending,
+        YAscending,
+        YDescending
+    }
+
+    /// <summary>
     /// One entry handed to the renumbering math — a name plus, when the wire end has
     /// one, its position. Both the formboard (<see cref="FormboardWire"/>) and the
     /// schematic (<see cref="WireConnection"/>) feed this, so the chip logic, the

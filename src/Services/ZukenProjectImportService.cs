@@ -1252,6 +1252,18 @@ public partial class ZukenProjectImportService
                     if (exported != 0 || files.Length != 1)
                         throw new InvalidDataException($"Curve export returned {exported}, {files.Length} files.");
                     ZukenSvgSegments.Resolve(segmentCache.Values.ToList(), ZukenSvgSegments.Read(files[0]));
+                    // The same export is kept as the sheet's original drawing, sized to the page
+                    // in points (the sheet bounds are already in millimetres).
+                    try
+                    {
+                        topSheet.Drawing = ZukenSvgDrawing.Create(File.ReadAllText(files[0]),
+                            (topSheet.Right - topSheet.Left) * ZukenUnitsToPoints,
+                            (topSheet.Top - topSheet.Bottom) * ZukenUnitsToPoints);
+                    }
+                    catch (Exception ex)
+                    {
+                        Issue("SourceDrawing", ex.GetBaseException().Message, topSheet.Id);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1329,6 +1341,27 @@ public partial class ZukenProjectImportService
         if (ids.Length != count)
             throw new InvalidDataException($"{method}: returned {ids.Length} IDs for count {count}.");
         return ids;
+    }
+
+    /// <summary>
+    /// Where a symbol, pin or node sits: its sheet id and x, y in source units, from
+    /// GetSchemaLocation (x, y, grid, column and row are its ByRef outputs; the return value is
+    /// the sheet id). Null when the object is not placed on any sheet or its position is not a
+    /// finite number.
+    /// </summary>
+    private static (int, double, double)? ReadSourceLocation(object obj)
+    {
+        var outputs = InvokeWithOutParams(obj, "GetSchemaLocation", 5, out int sheetId);
+        if (sheetId <= 0)
+            return null;
+        try
+        {
+            return (sheetId, RequiredDouble(outputs[0]), RequiredDouble(outputs[1]));
+        }
+        catch (Exception ex) when (ex is InvalidDataException or FormatException or InvalidCastException)
+        {
+            return null;
+        }
     }
 
     internal static int[] ReadCoreSegmentIds(object pin)

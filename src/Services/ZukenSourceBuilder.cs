@@ -73,6 +73,7 @@ internal static class ZukenSourceBuilder
 				FormboardData = formboard ? new FormboardData
 				{
 					ZukenImport = report,
+					ZukenDrawing = s.Drawing,
 					PrintSize = FormboardPrintSize.Custom,
 					LengthUnit = LengthUnit.Millimeters,
 					Units = "mm",
@@ -86,7 +87,7 @@ internal static class ZukenSourceBuilder
 					DefaultShowConnectionTables = false,
 					ShowTitleBlock = false
 				} : null,
-				SchematicData = formboard ? null : new SchematicData { ZukenImport = report }
+				SchematicData = formboard ? null : new SchematicData { ZukenImport = report, ZukenDrawing = s.Drawing }
 			};
 			var nodes = new Dictionary<int, FormboardNode>();
 			var splices = new Dictionary<int, FormboardSplice>();

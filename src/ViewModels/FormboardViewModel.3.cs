@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using IxdeLor.Controls;
 using IxdeLor.Models;
 using IxdeLor.Services;
 

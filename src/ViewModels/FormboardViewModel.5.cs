@@ -20,8 +20,9 @@ public partial class FormboardViewModel : ObservableObject
         // either list, nothing happens and no undo entry is recorded.
         var index = items.IndexOf(owner); var dataIndex = data.IndexOf(owner);
         if (index < 0 || dataIndex < 0) return;
-        // For each connected wire, endpoint is 0 when its From node has this id and 1 otherwise.
-        var wires = Wires.Where(connected).Select(w=>(w,endpoint:(w.FromNode?.Id==id?0:1),path:((w.FromNode?.Id==id)?0:(w.ToNode?.Id==id?1:2)))).ToList();
+        // The connected wires go with the owner; each keeps its position in the view list and in
+        // the data list so undo puts it back there.
+        var wires = Wires.Where(connected).Select(w=>(w,index:Wires.IndexOf(w),dataIndex:_formboardData.Wires.IndexOf(w))).ToList();
         var wireIds = wires.Select(w=>w.w.Id).ToHashSet();
         var tables = ConnectionTables.Where(t=>t.PlacedConnectors.Any(p=>p.ReferenceId==id)).Select((t,i)=>(t,i,r:t.PlacedConnectors.FindIndex(p=>p.ReferenceId==id))).ToList();
         var connections = Splices.SelectMany(s=>s.Connections.Select((c,i)=>(s,c,i))).Where(x=>x.c.Type==EndpointType.Connector && x.c.SourceId==id).ToList();
@@ -32,7 +33,7 @@ public partial class FormboardViewModel : ObservableObject
             // placed connector that references this id.
             foreach (var x in tables.OrderByDescending(x=>x.r)) x.t.PlacedConnectors.RemoveAt(x.r);
             foreach (var x in connections.OrderByDescending(x=>x.i)) x.s.Connections.RemoveAt(x.i);
-            foreach (var w in wires) { w.w.FromNode = Wires.Where(x=>x!=w.w).SelectMany(x=>x.WireNodes).FirstOrDefault(n=>n.Id==id); w.w.ToNode=w.w.FromNode; }
+            foreach (var w in wires) { Wires.Remove(w.w); _formboardData.Wires.Remove(w.w); }
             items.RemoveAt(index); data.RemoveAt(dataIndex);
         }
         void Undo()
@@ -42,7 +43,7 @@ public partial class FormboardViewModel : ObservableObject
             // position. The removal order is the reverse of this.
             foreach (var x in connections.OrderBy(x=>x.i)) x.s.Connections.Insert(x.i, x.c);
             foreach (var x in tables.OrderBy(x=>x.i)) x.t.PlacedConnectors.Insert(x.r, new TablePlacedConnector{ReferenceId=id});
-            foreach (var w in wires) { w.w.FromNode=w.endpoint==0?owner as BranchNode??w.w.FromNode:owner as BranchNode??w.w.ToNode; }
+            foreach (var w in wires.OrderBy(x=>x.index)) Wires.Insert(w.index, w.w); foreach (var w in wires.Where(x=>x.dataIndex>=0).OrderBy(x=>x.dataIndex)) _formboardData.Wires.Insert(w.dataIndex, w.w);
         }
         // Remove runs once now, and redo calls the same closure with the indexes captured here.
         // Redo therefore expects the lists to be in the state that undo left them.
@@ -53,7 +54,7 @@ public partial class FormboardViewModel : ObservableObject
         var dataIndex = _formboardData.BranchNodes.IndexOf(node);
         var index = BranchNodes.IndexOf(node);
         if (dataIndex < 0 || index < 0) return;
-        var wires = Wires.Where(wire => wire.FromNode?.Id == node.Id || wire.ToNode?.Id == node.Id).ToList();
+        var wires = Wires.Where(wire => wire.Id == node.ParentWireId || node.ConnectedBranches.Contains(wire.Id)).ToList();
         var before = wires.ToDictionary(w=>w.Id, w=>ProjectFileService.SerializeFragment(w));
         // The bend removal is computed only once. Remove and Undo replay its result from the
         // serialized fragments taken before and after this call.
@@ -91,8 +92,8 @@ public partial class FormboardViewModel : ObservableObject
                 // equal to the connection's. The break stops a connection from being removed
                 // twice.
                 if (c.Type==EndpointType.Wire && c.SourceId==wire.Id)
-                    foreach (var other in Wires.Where(w=>(w.FromNode?.Id==wire.FromNode?.Id && w.FromNode!=null)||(w.ToNode?.Id==wire.ToNode?.Id && w.ToNode!=null)))
-                        if((other.FromNode?.Designator==c.Designator&&other.FromNode!=null)||(other.ToNode?.Designator==c.Designator&&other.ToNode!=null)){retired.Add((owner,c,i));owner.Connections.RemoveAt(i);break;}
+                    foreach (var other in Wires.Where(w=>(w.StartNode?.Id==wire.StartNode?.Id && w.StartNode!=null)||(w.EndNode?.Id==wire.EndNode?.Id && w.EndNode!=null)))
+                        if((other.StartNode?.Designator==c.Designator&&other.StartNode!=null)||(other.EndNode?.Designator==c.Designator&&other.EndNode!=null)){retired.Add((owner,c,i));owner.Connections.RemoveAt(i);break;}
             }
         }
         void Undo()
@@ -107,11 +108,10 @@ public partial class FormboardViewModel : ObservableObject
         UndoManager.RegisterAction(new UndoAction { Type = UndoActionType.DeleteWire, Description = $"Delete wire {wire.WireId}", Snapshot = new UndoSnapshot { ElementId = wire.Id }, UndoCallback = Undo, RedoCallback = Remove });
     }
     /// <summary>
-    /// Wire nodes that pointed at the deleted segment become Flexible and get Guid.Empty as their
-    /// reference.
+    /// Branch nodes that held the deleted segment let go of it, and undo gives it back to them.
     /// </summary>
     public void DeleteSegment(FormboardWireSegment segment)
-    { int index=Segments.IndexOf(segment),dataIndex=_formboardData.Segments.IndexOf(segment); if(index<0||dataIndex<0)return; void Remove(){Segments.RemoveAt(index);_formboardData.Segments.RemoveAt(dataIndex);var refs=Wires.SelectMany(wire=>wire.WireNodes).Where(node=>node.ReferenceId==segment.Id).ToList();foreach(var node in refs){node.Type=RouteNodeType.Flexible;node.ReferenceId=Guid.Empty;}} void Undo(){Segments.Insert(index,segment);_formboardData.Segments.Insert(dataIndex,segment);var refs=Wires.SelectMany(wire=>wire.WireNodes).Where(node=>node.ReferenceId==segment.Id).ToList();foreach(var node in refs){node.Type=RouteNodeType.Fixed;node.ReferenceId=segment.Id;}} Remove(); UndoManager.RegisterAction(new UndoAction{Type=UndoActionType.WorkbenchEdit,Description="Delete segment",Snapshot=new UndoSnapshot{ElementId=segment.Id},UndoCallback=Undo,RedoCallback=Remove}); }
+    { int index=Segments.IndexOf(segment),dataIndex=_formboardData.Segments.IndexOf(segment); if(index<0||dataIndex<0)return; var refs=BranchNodes.Where(node=>node.ConnectedSegments.Contains(segment.Id)).ToList(); void Remove(){Segments.RemoveAt(index);_formboardData.Segments.RemoveAt(dataIndex);foreach(var node in refs)node.ConnectedSegments.Remove(segment.Id);} void Undo(){Segments.Insert(index,segment);_formboardData.Segments.Insert(dataIndex,segment);foreach(var node in refs)node.ConnectedSegments.Add(segment.Id);} Remove(); UndoManager.RegisterAction(new UndoAction{Type=UndoActionType.WorkbenchEdit,Description="Delete segment",Snapshot=new UndoSnapshot{ElementId=segment.Id},UndoCallback=Undo,RedoCallback=Remove}); }
     public void DeleteAnnotation(FormboardAnnotation annotation)
     { int index=Annotations.IndexOf(annotation),dataIndex=_formboardData.Annotations.IndexOf(annotation); if(index<0||dataIndex<0)return; void Remove(){Annotations.RemoveAt(index);_formboardData.Annotations.RemoveAt(dataIndex);} void Undo(){Annotations.Insert(index,annotation);_formboardData.Annotations.Insert(dataIndex,annotation);} Remove(); UndoManager.RegisterAction(new UndoAction{Type=UndoActionType.DeleteAnnotation,Description="Delete text annotation",Snapshot=new UndoSnapshot{ElementId=annotation.Id},UndoCallback=Undo,RedoCallback=Remove}); }
     public void DeleteImage(FormboardImage image)

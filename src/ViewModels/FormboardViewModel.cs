@@ -136,14 +136,14 @@ public partial class FormboardViewModel : ObservableObject
                     // Fresh collections on every undo and redo, so the live wire never shares a
                     // list with the captured snapshot and the edit can be repeated any number of
                     // times.
-                    wire.Waypoints = new System.Collections.ObjectModel.ObservableCollection<Point2D>(oldPoints);
+                    wire.Waypoints = new List<Point2D>(oldPoints);
                     wire.SegmentSplines = new Dictionary<int, bool>(oldFlags);
                     wire.IsSpline = oldSpline;
                     SyncWireToBranches(wire, oldMembership);
                 },
                 RedoCallback = () =>
                 {
-                    wire.Waypoints = new System.Collections.ObjectModel.ObservableCollection<Point2D>(newPoints);
+                    wire.Waypoints = new List<Point2D>(newPoints);
                     wire.SegmentSplines = new Dictionary<int, bool>(newFlags);
                     // Spline mode is on when at least one segment is curved.
                     wire.IsSpline = wire.SegmentSplines.Values.Contains(true);

@@ -104,6 +104,30 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string _windowTitle = "IxdeLor";
 
+    /// <summary>Set while a long job (an AR packet) runs for the window.</summary>
+    [ObservableProperty]
+    private bool _isBusy;
+
+    public string ProjectName => CurrentProject.Name;
+    public string CurrentFilePath => CurrentProject.FilePath;
+
+    /// <summary>The project is on disk with nothing changed since.</summary>
+    public bool IsSaved => !IsModified && !string.IsNullOrEmpty(CurrentProject.FilePath);
+
+    // The element last clicked in the Elements panel. Every set is announced, even of the same id,
+    // so clicking a row again brings its element back into view.
+    private Guid? _elementsSelectedNodeId, _elementsSelectedWireId, _elementsSelectedSpliceId, _elementsSelectedBranchId,
+        _elementsSelectedBranchLabelId, _elementsSelectedNodeLabelId, _elementsSelectedNoteId;
+    private string? _elementsSelectedCoveringSegmentKey;
+    public Guid? ElementsSelectedNodeId { get => _elementsSelectedNodeId; set { _elementsSelectedNodeId = value; OnPropertyChanged(); } }
+    public Guid? ElementsSelectedWireId { get => _elementsSelectedWireId; set { _elementsSelectedWireId = value; OnPropertyChanged(); } }
+    public Guid? ElementsSelectedSpliceId { get => _elementsSelectedSpliceId; set { _elementsSelectedSpliceId = value; OnPropertyChanged(); } }
+    public Guid? ElementsSelectedBranchId { get => _elementsSelectedBranchId; set { _elementsSelectedBranchId = value; OnPropertyChanged(); } }
+    public Guid? ElementsSelectedBranchLabelId { get => _elementsSelectedBranchLabelId; set { _elementsSelectedBranchLabelId = value; OnPropertyChanged(); } }
+    public Guid? ElementsSelectedNodeLabelId { get => _elementsSelectedNodeLabelId; set { _elementsSelectedNodeLabelId = value; OnPropertyChanged(); } }
+    public Guid? ElementsSelectedNoteId { get => _elementsSelectedNoteId; set { _elementsSelectedNoteId = value; OnPropertyChanged(); } }
+    public string? ElementsSelectedCoveringSegmentKey { get => _elementsSelectedCoveringSegmentKey; set { _elementsSelectedCoveringSegmentKey = value; OnPropertyChanged(); } }
+
     /// <summary>
     /// Holds the presence registration for the project open in this window.
     /// </summary>

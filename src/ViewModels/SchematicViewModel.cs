@@ -107,6 +107,9 @@ public partial class SchematicViewModel : ObservableObject
     }
 
     /// <summary>Returns true if more than one symbol, or any other item, is selected.</summary>
+    /// <summary>The selected splice, when the single selected symbol is one.</summary>
+    public Guid? SelectedSpliceId => SelectedSymbol?.Type == SymbolType.Splice ? SelectedSymbol.Id : null;
+
     public bool HasMultiSelection =>
         SelectedSymbolIds.Count > 1 || SelectedWireIds.Count > 0 ||
         SelectedAnnotationIds.Count > 0 || SelectedImageIds.Count > 0 ||
@@ -621,6 +624,29 @@ public partial class SchematicViewModel : ObservableObject
         // 270 + 90 gives 0, and 0 - 90 gives -90.
         SelectedSymbol.Rotation = (SelectedSymbol.Rotation + degrees) % 360;
         OnPropertyChanged(nameof(SelectedSymbol));
+    }
+
+    /// <summary>
+    /// Gives every symbol the same uniform scale. With scaleWires the wire ends on their pins
+    /// follow the pins to where the new scale puts them; otherwise the canvas snaps them on its
+    /// next draw. Callers save the undo state first.
+    /// </summary>
+    public void SetSymbolScale(IEnumerable<SymbolInstance> symbols, double scale, bool scaleWires)
+    {
+        foreach (var symbol in symbols.ToList())
+        {
+            symbol.SymbolScale = scale;
+            symbol.SizeMode = SymbolSizeMode.Single;
+            if (!scaleWires) continue;
+            foreach (var wire in _schematicData.Wires.Where(w => w.Waypoints.Count >= 2))
+            {
+                var from = symbol.Pins.FirstOrDefault(p => wire.FromSymbolId == symbol.Id && p.Id == wire.FromPinId);
+                if (from != null) wire.Waypoints[0] = symbol.AbsolutePinPosition(from);
+                var to = symbol.Pins.FirstOrDefault(p => wire.ToSymbolId == symbol.Id && p.Id == wire.ToPinId);
+                if (to != null) wire.Waypoints[^1] = symbol.AbsolutePinPosition(to);
+            }
+        }
+        OnModified?.Invoke();
     }
 
     #endregion

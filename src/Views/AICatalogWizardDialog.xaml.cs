@@ -278,6 +278,9 @@ namespace IxdeLor.Views
                         ProcessingStatus.Text = p.Message;
                     });
 
+                    // The AI settings point at this machine by default, where the provider stand-in serves.
+                    _extractor.AnthropicEndpoint = ApiKeyStore.Instance.AnthropicEndpoint;
+                    IxdeLor.Stubs.AIProviderStandIn.StartFor(_extractor.AnthropicEndpoint);
                     try
                     {
                         // Any exception from the AI call falls back to pattern matching. A failure

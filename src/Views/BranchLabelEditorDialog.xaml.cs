@@ -296,7 +296,7 @@ public partial class BranchLabelEditorDialog : Window
             var menu = new ContextMenu();
             foreach (var token in LabelContent.Tokens)
             {
-                var item = new MenuItem { Header = $"{token.Token}   {token.Doc}" };
+                var item = new MenuItem { Header = $"{token.Token}   {token.Description}" };
                 var capturedToken = token.Token;
                 item.Click += (_, __) => InsertToken(capturedToken);
                 menu.Items.Add(item);

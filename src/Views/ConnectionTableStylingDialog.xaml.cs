@@ -229,6 +229,13 @@ namespace IxdeLor.Views
             UpdatePreview();
         }
 
+        private void HeaderBgCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Like the sliders, the preview follows the choice at once.
+            if (!IsInitialized) return;
+            UpdatePreview();
+        }
+
         private void UpdateSliderLabels()
         {
             // Named fields can still be null if this is reached during XAML loading.

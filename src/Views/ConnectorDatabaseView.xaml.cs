@@ -250,7 +250,7 @@ namespace IxdeLor.Views
 
         private void AddConnector_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new ConnectorEditorDialog();
+            var dialog = new ConnectorEditorWindow();
             // Nothing is added unless the dialog was accepted and produced a connector.
             if (dialog.ShowDialog() == true && dialog.Connector != null)
             {
@@ -266,7 +266,7 @@ namespace IxdeLor.Views
 
             // Fields changed in the dialog can change whether the entry still passes the search
             // and filters, hence the refilter after the panel refresh.
-            var dialog = new ConnectorEditorDialog(_selectedConnector);
+            var dialog = new ConnectorEditorWindow(_selectedConnector);
             if (dialog.ShowDialog() == true)
             {
                 UpdateDetailsPanel();

@@ -14,12 +14,13 @@ namespace IxdeLor.Views
         private static readonly ConcurrentDictionary<string, FontFamily> Families = new();
         /// <summary>
         /// Built once when the type initialises. Every "Ubuntu Mono" request, in any case, returns
-        /// this instance.
+        /// this instance: the monospaced face that ships in Fonts/ (Liberation Mono), the same one
+        /// PDF export embeds.
         /// </summary>
         private static readonly FontFamily EmbeddedUbuntuMono = CreateEmbeddedFont();
 
         /// <summary>
-        /// Creates the embedded Ubuntu Mono FontFamily using pack:// URI scheme.
+        /// Creates the embedded monospaced FontFamily using pack:// URI scheme.
         /// </summary>
         private static FontFamily CreateEmbeddedFont()
         {
@@ -28,7 +29,7 @@ namespace IxdeLor.Views
             // The ./IxdeLor;component/Fonts/ portion is relative to the base URI.
             return new FontFamily(
                 new Uri("pack://application:,,,/"),
-                "./IxdeLor;component/Fonts/#Ubuntu Mono");
+                "./IxdeLor;component/Fonts/#Liberation Mono");
         }
 
         public static FontFamily Get(string name)

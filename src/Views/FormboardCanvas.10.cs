@@ -279,6 +279,9 @@ public partial class FormboardCanvas : UserControl
         public Func<bool> IsActive;
         public FontWeight? InactiveWeight;
         public bool Active;
+        // The text is both the selected and the base rendering of the label.
+        public TextBlock SelPart => Text;
+        public TextBlock BasePart => Text;
     }
 
     public sealed class WorkstationTableRow

@@ -9,6 +9,7 @@ using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views;

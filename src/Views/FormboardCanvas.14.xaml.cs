@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views
@@ -386,7 +387,7 @@ namespace IxdeLor.Views
                 SegmentDimensionTag tag => tag.Wire,
                 LegDimensionTag tag => tag.Wire,
                 SplineControlPointTag tag => tag.Wire,
-                CoveringLabelTag tag => _viewModel.Wires.FirstOrDefault(w => w.CoveringId == tag.Covering.Id),
+                CoveringLabelTag tag => _viewModel.Wires.FirstOrDefault(w => w.Id == tag.WireId),
                 WireCountLabelTag tag => PrimaryWireOf(tag.Segment),
                 DiameterLabelTag tag => PrimaryWireOf(tag.Segment),
                 _ => null

@@ -236,50 +236,50 @@ public partial class FormboardCanvas
         switch (model)
         {
             case FormboardNode changedNode:
-                RemoveVisuals(obj => obj is FormboardNodeTag t && t.Node == changedNode);
+                RemoveVisuals(obj => DragOwner(obj) == changedNode);
                 PrecomputeNodeDimensions(changedNode);
                 DrawFormboardNode(changedNode);
                 return;
             case FormboardSplice splice:
-                RemoveVisuals(obj => obj is FormboardSpliceTag t && t.Splice == splice);
+                RemoveVisuals(obj => DragOwner(obj) == splice);
                 DrawSplice(splice);
                 return;
             case BranchNode branch:
-                RemoveVisuals(o => o is BranchNodeTag t && t.Branch == branch);
+                RemoveVisuals(o => DragOwner(o) == branch);
                 DrawBranchNode(branch);
                 return;
             case FormboardLooseEnd looseEnd:
-                RemoveVisuals(o => o is LooseEndTag t && t.LooseEnd == looseEnd);
+                RemoveVisuals(o => DragOwner(o) == looseEnd);
                 DrawLooseEnd(looseEnd);
                 return;
             case FormboardAnnotation annotation:
-                RemoveVisuals(o => o is AnnotationTag t && t.Annotation == annotation);
+                RemoveVisuals(o => DragOwner(o) == annotation);
                 DrawAnnotation(annotation);
                 return;
             case FormboardNote note:
-                RemoveVisuals(o => o is FormboardNoteTag t && t.Note == note);
+                RemoveVisuals(o => DragOwner(o) == note);
                 DrawFormboardNote(note);
                 return;
             case FormboardImage image:
-                RemoveVisuals(o => o is FormboardImageTag t && t.Image == image);
+                RemoveVisuals(o => DragOwner(o) == image);
                 DrawFormboardImage(image);
                 return;
             case BranchLabel label:
-                RemoveVisuals(o => o is BranchLabelTag t && t.Label == label);
+                RemoveVisuals(o => DragOwner(o) == label);
                 DrawBranchLabel(label);
                 return;
             case DimensionAnnotation dimension:
-                RemoveVisuals(o => o is DimensionAnnotationTag t && t.Dimension == dimension);
+                RemoveVisuals(o => DragOwner(o) == dimension);
                 // With dimensions hidden, the old visual is still removed and nothing is drawn.
                 if (!_showDimensions) break;
                 DrawDimension(dimension);
                 return;
             case ArrowAnnotation arrow:
-                RemoveVisuals(o => o is ArrowAnnotationTag t && t.Arrow == arrow);
+                RemoveVisuals(o => DragOwner(o) == arrow);
                 DrawArrowAnnotation(arrow);
                 return;
             case ShapeAnnotation shape:
-                RemoveVisuals(o => o is ShapeAnnotationTag t && t.Shape == shape);
+                RemoveVisuals(o => DragOwner(o) == shape);
                 DrawShapeAnnotation(shape);
                 return;
             case ConnectionTable changedTable:
@@ -298,7 +298,7 @@ public partial class FormboardCanvas
                     return;
                 }
 
-                RemoveVisuals(o => o is ConnectionTableTag);
+                RemoveVisuals(o => DragOwner(o) == changedTable);
                 DrawConnectionTable(changedTable);
                 return;
             default:

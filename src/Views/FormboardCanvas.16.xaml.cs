@@ -8,6 +8,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 using Point = IxdeLor.Models.Point2D;
 
@@ -79,7 +80,7 @@ public partial class FormboardCanvas : UserControl
             else if (_hasDragMoved)
             {
                 if (_dragTargetData is BranchLabel snapLabel)
-                    SnapSleeveToBundle(snapLabel, fromDrag: false);
+                    SnapSleeveToBundle(snapLabel, quiet: false);
             }
             // SP9: a single-selection drag of a branch node offers to merge it onto a parent wire.
             // A multi-selection drag skips this.

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using ClosedXML.Excel;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views;
@@ -19,9 +20,9 @@ public partial class FormboardCanvas
     /// it by (dx, dy), and a factory for the matching undo entry. Point-like items get a zero-size
     /// rect at their position, so their left, right and center edges all coincide.
     /// </summary>
-    private List<(string Key, Rect Bounds, Action<double, double> Move, Func<double, double, UndoAction> Undo)> GetAlignableItemsKeyed()
+    private List<(string key, Rect bounds, Action<double, double> self, Func<double, double, UndoAction> undoFactory)> GetAlignableItemsKeyed()
     {
-        var items = new List<(string Key, Rect Bounds, Action<double, double> Move, Func<double, double, UndoAction> Undo)>();
+        var items = new List<(string key, Rect bounds, Action<double, double> self, Func<double, double, UndoAction> undoFactory)>();
         // Without a view model the result is an empty list, so callers see nothing to align.
         if (_viewModel == null) return items;
 

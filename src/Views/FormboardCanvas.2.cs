@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Shapes;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using System.Windows.Controls;
 using IxdeLor.Models;
 using IxdeLor.ViewModels;

@@ -393,7 +393,7 @@ namespace IxdeLor.Views;
             }
             setDefault.Click += (_, _) => NoteStyleAppearance.UpdateDefault(_viewModel.Data, look, status);
             useDefault.Click += (_, _) =>
-            { look = NoteStyleDefaults.From(note); ApplyCurrentLook(); status.Text = "Default look applied to this note"; };
+            { look = NoteStyleDefaults.Current.Clone(); ApplyCurrentLook(); status.Text = "Default look applied to this note"; };
             ok.Click += (_, _) => dialog.DialogResult = true;
             // Cancel or closing the window returns here with the note's text and style unchanged.
             if (dialog.ShowDialog() != true) return;
@@ -524,7 +524,7 @@ namespace IxdeLor.Views;
             _paintedLegs.Clear();
         }
 
-        private (FormboardWire wire, List<Point2D> path, int segIndex, Point2D snapPoint)? FindClosestBundlePoint(Point2D position, double tolerance)
+        private (FormboardWire Wire, List<Point2D> Path, int Segment, Point2D Point)? FindClosestBundlePoint(Point2D position, double tolerance)
         {
             if (_viewModel == null) return null;
 

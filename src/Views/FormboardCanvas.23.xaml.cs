@@ -401,7 +401,7 @@ namespace IxdeLor.Views
             node.DisplaySizeKey = null;   // forces re-measure for the new art
             // Every node using the same part number picks up the edited connector, not just this
             // node.
-            SyncConnectorPartAcrossProject(node.EffectivePartNumber, redraw: true);
+            SyncConnectorPartAcrossProject(node.EffectivePartNumber, preferLibrary: true);
             if (_viewModel != null) _viewModel.HasUnsavedChanges = true;
             RefreshCanvas();
         }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Microsoft.Win32;
-using IxdeLor.Common;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;
@@ -392,22 +391,22 @@ public partial class FormboardCanvas : UserControl
                 foreach (var w in _viewModel.Wires)
                     wireById.TryAdd(w.Id, w);
 
-                foreach (var merged in fastMerged)
+                foreach (var run in fastMerged)
                 {
                     FormboardWire? reference = null;
                     // The colour of a merged run comes from the first of its wire ids that still
                     // exists. Runs with no live wire are skipped.
-                    foreach (var id in merged.WireIds)
+                    foreach (var id in run.WireIds)
                         if (wireById.TryGetValue(id, out reference)) break;
                     if (reference == null) continue;
                     var waypointLocal = ColorFromHex(GetWireColorHex(reference.Color));
-                    var liveRenderPath = GetMergedSegmentRenderPath(merged, 24);
+                    var liveRenderPath = GetMergedSegmentRenderPath(run, 24);
                     var line = new Point[liveRenderPath.Count];
                     for (int i = 0; i < line.Length; i++) line[i] = new Point(liveRenderPath[i].X, liveRenderPath[i].Y);
                     // Stroke width grows 0.3 per extra wire and is capped at 5.5. One wire gives
                     // 2.0, six wires give 3.5, and thirteen or more give 5.5.
                     _wireDragOverlay.Segments.Add((line, waypointLocal,
-                        2.0 + Math.Min(3.5, (merged.WireCount - 1) * 0.3), merged.WireCount));
+                        2.0 + Math.Min(3.5, (run.WireCount - 1) * 0.3), run.WireCount));
                 }
             }
 

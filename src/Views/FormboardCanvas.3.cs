@@ -341,7 +341,7 @@ namespace IxdeLor.Views
                 };
                 // selectedBold reflects the selection at draw time. The predicate is what lets
                 // later selection changes restyle the label.
-                RegisterSelectionStyledText(designatorText, () => _selectedDesignators.Contains(node.Id), selectedBold: _selectedDesignators.Contains(node.Id));
+                RegisterSelectionStyledText(designatorText, () => _selectedDesignators.Contains(node.Id), null, active: _selectedDesignators.Contains(node.Id));
 
                 // The cache key must hold every input that changes the measured size: font family,
                 // size, weight and text.
@@ -366,7 +366,7 @@ namespace IxdeLor.Views
                     Cursor = Cursors.SizeAll,
                     Tag = new NodePartNumberTag { Node = node }
                 };
-                RegisterSelectionStyledText(pnText, () => _selectedPartNumbers.Contains(node.Id), selectedBold: _selectedPartNumbers.Contains(node.Id));
+                RegisterSelectionStyledText(pnText, () => _selectedPartNumbers.Contains(node.Id), null, active: _selectedPartNumbers.Contains(node.Id));
 
                 var pnSize = MeasureLabel(pnText, $"node|{node.LabelFontFamily}|{pnText.FontSize}|{node.LabelFontWeight}|{node.EffectivePartNumber}");
                 double pw = pnSize.Width;
@@ -390,7 +390,7 @@ namespace IxdeLor.Views
                     Cursor = Cursors.SizeAll,
                     Tag = new NodeManufacturerTag { Node = node }
                 };
-                RegisterSelectionStyledText(mfrText, () => _selectedManufacturers.Contains(node.Id), selectedBold: _selectedManufacturers.Contains(node.Id));
+                RegisterSelectionStyledText(mfrText, () => _selectedManufacturers.Contains(node.Id), null, active: _selectedManufacturers.Contains(node.Id));
 
                 var mfrSize = MeasureLabel(mfrText, $"node|{node.LabelFontFamily}|{mfrText.FontSize}|{node.LabelFontWeight}|{manufacturer}");
                 double mw = mfrSize.Width;
@@ -443,6 +443,7 @@ namespace IxdeLor.Views
                     baseTable.Position = tablePos;
                     baseTable.ShowPinTerminalSymbols = node.ShowPinTerminalSymbols;
                 }
+                node.Table = baseTable;
                 DrawConnectionTable(baseTable);
             }
         }

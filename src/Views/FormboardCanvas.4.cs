@@ -212,10 +212,10 @@ public partial class FormboardCanvas : UserControl
             case CoveringLabelTag covTag:
                 // A drag is a direct reposition: the dropped top-left written back
                 // as the covering's center offset.
-                var coveredWire = _viewModel?.Wires.FirstOrDefault(w => w.Id == covTag.Wire.Id);
+                var coveredWire = _viewModel?.Wires.FirstOrDefault(w => w.Id == covTag.WireId);
                 if (coveredWire is null) break;
                 var coverings = _viewModel?.GetCoveringsForSegment(coveredWire, covTag.SegmentIndex);
-                var covering = coverings?.FirstOrDefault(c => c.Id == covTag.Covering.Id);
+                var covering = coverings?.FirstOrDefault(c => c.Id == covTag.CoveringId);
                 if (covering is null) break;
                 var covMid = covTag.MidPoint;
                 var covBorder = _dragTarget as Border;

@@ -4,12 +4,8 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using IxdeLor.Models;
-using IxdeLor.Models.drawings.formboard;
-using IxdeLor.Models.Epc;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;
-using IxdeLor.Views.Dialogs;
-using IxdeLor.Views.formboard.canvas;
 using Path = System.Windows.Shapes.Path;
 using WinPoint = System.Windows.Point;
 

@@ -9,7 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using IxdeLor.Models;
 using IxdeLor.Services;
-using IxdeLor.Services.API;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views

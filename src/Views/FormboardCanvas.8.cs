@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.Models;
 using IxdeLor.ViewModels;
 
@@ -43,10 +44,10 @@ namespace IxdeLor.Views
         /// The source bytes are kept next to each decoded image. This cache survives SetViewModel
         /// calls with the same view model.
         /// </summary>
-        private readonly Dictionary<Guid, (byte[] Bytes, BitmapImage Image)> _fbImageCache =
+        private readonly Dictionary<Guid, (byte[] Data, BitmapImage Image)> _fbImageCache =
             new Dictionary<Guid, (byte[], BitmapImage)>();
 
-        private readonly Dictionary<Guid, (int Key, Border Panel, double W, double H)> _tableVisualCache =
+        private readonly Dictionary<Guid, (int Version, Border Visual, double W, double H)> _tableVisualCache =
             new Dictionary<Guid, (int, Border, double, double)>();
 
         private readonly HashSet<UIElement> _tablesDrawnThisPass = new HashSet<UIElement>();
@@ -90,7 +91,7 @@ namespace IxdeLor.Views
         private readonly HashSet<Guid> _workbenchTrace = new HashSet<Guid>();
 
         private double _zoom = 1.0;
-        private readonly System.Collections.Generic.Stack<(double ScrollLeft, double ScrollTop, double Zoom)> _zoomHistory = new System.Collections.Generic.Stack<(double, double, double)>();
+        private readonly System.Collections.Generic.Stack<(double zoom, double panX, double panY)> _zoomHistory = new System.Collections.Generic.Stack<(double, double, double)>();
         /// <summary>
         /// The starting spacing lies inside the 1..200 range that SetGridSpacing enforces.
         /// </summary>
@@ -121,7 +122,7 @@ namespace IxdeLor.Views
         private readonly HashSet<Guid> _selectedPartNumbers = new HashSet<Guid>();
         private readonly HashSet<Guid> _selectedManufacturers = new HashSet<Guid>();
         private readonly HashSet<Guid> _selectedMarqueeWires = new HashSet<Guid>();
-        private readonly List<(UIElement Element, double StartLeft, double StartTop)> _dragAssociated = new List<(UIElement, double, double)>();
+        private readonly List<(UIElement el, double StartLeft, double StartTop)> _dragAssociated = new List<(UIElement, double, double)>();
         private Point2D _resizingOriginalPosition = new Point2D(0, 0);
         private bool _showDimensions = true;
         private bool _showTitleBlock = true;

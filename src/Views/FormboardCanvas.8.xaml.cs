@@ -21,7 +21,7 @@ public partial class FormboardCanvas
 
         if (segment.SourcePath != null)
         {
-            ConvertNativeSegment(segment, isSpline: true);
+            ConvertNativeSegment(segment, curved: true);
             return;
         }
 
@@ -95,7 +95,7 @@ public partial class FormboardCanvas
 
         if (segment.SourcePath != null)
         {
-            ConvertNativeSegment(segment, isSpline: false);
+            ConvertNativeSegment(segment, curved: false);
             return;
         }
 

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views
@@ -46,7 +47,7 @@ namespace IxdeLor.Views
         private static readonly DependencyProperty LabelAngleAtTopLeftProperty =
             DependencyProperty.RegisterAttached("LabelAngleAtTopLeft", typeof(bool), typeof(FormboardCanvas), new PropertyMetadata(false));
 
-        private static readonly (NoteBorderStyle, string)[] NoteBorderChoices = new (NoteBorderStyle, string)[]
+        private static readonly (NoteBorderStyle Style, string Label)[] NoteBorderChoices = new (NoteBorderStyle, string)[]
         {
             (NoteBorderStyle.None, "None"),
             (NoteBorderStyle.Solid, "Solid"),
@@ -253,7 +254,7 @@ namespace IxdeLor.Views
         /// The old position is derived by undoing the delta. For example, posAfter (10, 5) with dx
         /// 3 and dy -2 gives OldPosition (7, 7).
         /// </summary>
-        internal static UndoAction CreateMoveUndo(UndoActionType type, Guid id, Point2D posAfter, double dx, double dy, string desc)
+        internal static UndoAction SingleMove(UndoActionType type, Guid id, Point2D posAfter, double dx, double dy, string desc)
         {
             return new UndoAction
             {
@@ -416,27 +417,9 @@ namespace IxdeLor.Views
             public ZukenRouteSegment? NativeSpan { get; set; }
         }
 
-        private class WireCountLabelTag
-        {
-            public MergedWireSegment? Segment { get; set; }
-
-            public Point2D MidPoint { get; set; }
-
-            public string OffsetKey { get; set; } = string.Empty;
-        }
-
         private class LabelBadgeTag
         {
             public BranchLabel? Label { get; set; }
-        }
-
-        private class DiameterLabelTag
-        {
-            public MergedWireSegment? Segment { get; set; }
-
-            public Point2D MidPoint { get; set; }
-
-            public string OffsetKey { get; set; } = string.Empty;
         }
 
         private class MergedWireSegmentTag

@@ -399,6 +399,7 @@ public partial class FormboardCanvas
                 view.Position = tableOffset;
             }
 
+            splice.Table = view;
             DrawConnectionTable(view);
         }
     }

@@ -250,7 +250,7 @@ public partial class FormboardCanvas
                 if (label != null)
                 {
                     elementDesc = $"label '{(!string.IsNullOrEmpty(label.Designator) ? label.Designator : label.Name)}'?";
-                    deleteAction = () => _viewModel.DeleteLabel(label);
+                    deleteAction = () => _viewModel.DeleteBranchLabel(label);
                 }
                 break;
             case "note":

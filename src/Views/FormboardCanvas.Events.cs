@@ -1,4 +1,3 @@
-using IxdeLor.Interfaces;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using Point = IxdeLor.Models.Point2D;
@@ -388,7 +387,7 @@ namespace IxdeLor.Views
 
                             case CoveringLabelTag cvrLblTag:
                                 ClearMultiSelection();
-                                var parentWire = _viewModel?.Wires.FirstOrDefault(w => w.WireId == cvrLblTag.ParentWireId);
+                                var parentWire = _viewModel?.Wires.FirstOrDefault(w => w.Id == cvrLblTag.WireId);
                                 // If no wire matches the parent id, the label is still dragged
                                 // with no wire selected.
                                 if (parentWire != null)
@@ -424,7 +423,7 @@ namespace IxdeLor.Views
                                 // skips ids with no match. With no view model every lookup is
                                 // null, and no wire is selected.
                                 var selectedWire = wireCountLblTag.Segment.WireIds
-                                    .Select(wid => _viewModel?.Wires.FirstOrDefault(w => w.WireId == wid))
+                                    .Select(wid => _viewModel?.Wires.FirstOrDefault(w => w.Id == wid))
                                     .FirstOrDefault(w => w != null);
                                 if (selectedWire != null)
                                     _viewModel?.SelectWire(selectedWire);
@@ -454,7 +453,7 @@ namespace IxdeLor.Views
 
                             case DiameterLabelTag diaLblTag:
                                 ClearMultiSelection();
-                                var dWire = System.Linq.Enumerable.Select(diaLblTag.Segment.WireIds, wid => _viewModel?.Wires.FirstOrDefault(w => w.WireId == wid))
+                                var dWire = System.Linq.Enumerable.Select(diaLblTag.Segment.WireIds, wid => _viewModel?.Wires.FirstOrDefault(w => w.Id == wid))
                                     .FirstOrDefault(w => w != null);
                                 if (dWire != null)
                                     _viewModel?.SelectWire(dWire);

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views;
@@ -436,7 +437,7 @@ public partial class FormboardCanvas
         }
 
         var extra = new ConnectorExtraView { ViewType = viewType, Scale = node.ImageScale };
-        HarnessNodeImage fresh = HarnessNodeGeometry.ResolveExtraView(node, extra);
+        HarnessNodeImage fresh = HarnessNodeGeometry.ResolveExtraView(node, extra, node.Position);
         // With no image for this view, nothing is added and no undo step is registered.
         if (fresh.Image == null) return;
 
@@ -444,7 +445,7 @@ public partial class FormboardCanvas
         double d = node.RenderedHalfWidth;
         foreach (ConnectorExtraView e in node.ExtraViews)
         {
-            HarnessNodeImage ei = HarnessNodeGeometry.ResolveExtraView(node, e);
+            HarnessNodeImage ei = HarnessNodeGeometry.ResolveExtraView(node, e, node.Position);
             // Existing views are measured with their rotation applied. A view turned 90° reaches
             // as far right as half its height, not half its width.
             Rect b = new RotateTransform(e.Rotation).TransformBounds(new Rect(-ei.Width / 2, -ei.Height / 2, ei.Width, ei.Height));

@@ -733,24 +733,24 @@ public partial class FormboardCanvas
         var submenu = new MenuItem { Header = "Appearance Images" };
 
         var chooseLight = new MenuItem { Header = "Choose Light Mode Image..." };
-        chooseLight.Click += (_, _) => ChooseImageAppearance(image, dark: false);
+        chooseLight.Click += (_, _) => ChooseImageAppearance(image, isDark: false);
         submenu.Items.Add(chooseLight);
 
         var chooseDark = new MenuItem { Header = "Choose Dark Mode Image..." };
-        chooseDark.Click += (_, _) => ChooseImageAppearance(image, dark: true);
+        chooseDark.Click += (_, _) => ChooseImageAppearance(image, isDark: true);
         submenu.Items.Add(chooseDark);
 
         // Remove items appear only for a variant that holds data; passing null clears it.
         if (image.LightImageData is { Length: > 0 })
         {
             var remove = new MenuItem { Header = "Remove Light Mode Image" };
-            remove.Click += (_, _) => UpdateImageAppearance(image, null, dark: false);
+            remove.Click += (_, _) => UpdateImageAppearance(image, null, isDark: false);
             submenu.Items.Add(remove);
         }
         if (image.DarkImageData is { Length: > 0 })
         {
             var remove = new MenuItem { Header = "Remove Dark Mode Image" };
-            remove.Click += (_, _) => UpdateImageAppearance(image, null, dark: true);
+            remove.Click += (_, _) => UpdateImageAppearance(image, null, isDark: true);
             submenu.Items.Add(remove);
         }
 

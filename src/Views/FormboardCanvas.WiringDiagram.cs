@@ -272,7 +272,7 @@ namespace IxdeLor.Views
             // measures wider.
             var labelSize = MeasureLabel(borderWrapper, $"count|{segment.WireCount}|{isActive}");
             AlignWireLabel(borderWrapper, GetMergedSegmentRenderPath(segment, 24),
-                midX + offsetX, midY + offsetY, midpointOwsLabel: false);
+                midX + offsetX, midY + offsetY, atTopLeft: false);
             // Centres the label on midpoint plus offset. E.g. a 20x14 label at (100,50) with
             // offset (0,-10) lands at left 90, top 33.
             Canvas.SetLeft(borderWrapper, midX + offsetX - labelSize.Width / 2);
@@ -357,7 +357,7 @@ namespace IxdeLor.Views
             // change the size.
             var labelSize = MeasureLabel(borderWrapper, $"dia|{displayText}|{isActive}");
             AlignWireLabel(borderWrapper, GetMergedSegmentRenderPath(segment, 24),
-                midX + offsetX, midY + offsetY, midpointOwsLabel: false);
+                midX + offsetX, midY + offsetY, atTopLeft: false);
             Canvas.SetLeft(borderWrapper, midX + offsetX - labelSize.Width / 2);
             Canvas.SetTop(borderWrapper, midY + offsetY - labelSize.Height / 2);
             SegmentsLayer.Children.Add(borderWrapper);

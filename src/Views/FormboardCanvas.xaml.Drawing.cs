@@ -771,7 +771,7 @@ public partial class FormboardCanvas
             // them.
             if (Math.Abs(multiStepX) > 0.001 || Math.Abs(multiStepY) > 0.001)
             {
-                MoveSelectedElementsByDelta(multiStepX, multiStepY, skipPointer: _dragTargetData);
+                MoveSelectedElementsByDelta(multiStepX, multiStepY, excludeData: _dragTargetData);
                 SyncWireConnectionsForSelectedNodes(_dragTargetData, multiStepX, multiStepY);
                 _multiDragPrevDeltaX = stepX;
                 _multiDragPrevDeltaY = stepY;

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 using WpfPoint = System.Windows.Point;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
@@ -38,6 +39,13 @@ namespace IxdeLor.Views
         private double _lastBuiltTableWidth;
         private double _lastBuiltTableHeight;
         private const double SingleWireLineWidth = 1.75;
+        /// <summary>The pen a single wire line is drawn with, under the name the exports use.</summary>
+        public const double WirePenWidth = SingleWireLineWidth;
+        /// <summary>
+        /// How far past a direction change a wire of the given drawn width paints: the canvas marks
+        /// the change only with the wire's round line join, which reaches half the width.
+        /// </summary>
+        public static double MissAlignedMarkerReach(double width) => width / 2;
         private WpfPoint? _pendingLibraryPlacePoint;
         private List<MergedWireSegment> _labelSeatMerged;
         private List<Geometry> _harnessLoomMasks;

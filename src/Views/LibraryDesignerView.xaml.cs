@@ -784,7 +784,7 @@ namespace IxdeLor.Views
             // The open project is searched synchronously, so its rows appear before the file scan
             // starts.
             if (project != null)
-                inProject.AddRange(ConnectorUsageService.InProject(project, c, includeSymbolTemplates: true));
+                inProject.AddRange(ConnectorUsageService.InProject(project, c, isOpenProject: true));
             ShowConnectorUsage(inProject, scanning: true);
 
             var paths = new List<string>();

@@ -9,7 +9,6 @@ using IxdeLor.Helpers;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;
-using IxdeLor.Assistant.Text;
 
 namespace IxdeLor.Views;
 

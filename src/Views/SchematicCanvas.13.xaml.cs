@@ -1,5 +1,4 @@
 using System;
-using IxdeLor.Controls;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -284,7 +283,7 @@ namespace IxdeLor.Views
             }
             foreach (var child in InteractionLayer.Children)
             {
-                if (child is FrameworkElement fe && fe.Tag is (string tag, SymbolInstance sym, ResizeHandle) rh
+                if (child is FrameworkElement fe && fe.Tag is (string tag, SymbolInstance sym, ResizeHandle)
                     && tag == "ConnectorImageResize" && sym.Id == symbol.Id)
                 {
                     _resizeConnectorImageHandles.Add(fe);

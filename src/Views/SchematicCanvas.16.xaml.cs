@@ -729,8 +729,8 @@ public partial class SchematicCanvas : UserControl
             var wpNewX = SnapToGrid(new Point(_waypointOriginalPosition.X + wpDelta.X, 0)).X;
             var wpNewY = SnapToGrid(new Point(0, _waypointOriginalPosition.Y + wpDelta.Y)).Y;
 
-            bool wpFromAttached = ResolveWireEndpoint(_dragWire, fromEnd: true).HasValue;
-            bool wpToAttached = ResolveWireEndpoint(_dragWire, fromEnd: false).HasValue;
+            bool wpFromAttached = ResolveWireEndpoint(_dragWire, start: true).HasValue;
+            bool wpToAttached = ResolveWireEndpoint(_dragWire, start: false).HasValue;
             // Splines, or bends that DragBend declines, get a plain single-point move with no
             // orthogonal fix-up.
             if (_dragWire.IsSpline ||
@@ -795,7 +795,7 @@ public partial class SchematicCanvas : UserControl
             // and last, so it skips stub handling and uses the plain drag below.
             if ((pinEndIsLead || pinEndIsTrail) && !(pinEndIsLead && pinEndIsTrail))
             {
-                var pinExitHorizontal = WireEndExitIsHorizontal(_dragWire, end: pinEndIsLead);
+                var pinExitHorizontal = WireEndExitIsHorizontal(_dragWire, start: pinEndIsLead);
                 // A null exit direction, or an exit across the segment, falls through to the
                 // ordinary perpendicular drag.
                 if (pinExitHorizontal.HasValue && pinExitHorizontal.Value == isHorizontalSegment)
@@ -807,7 +807,7 @@ public partial class SchematicCanvas : UserControl
                         pinSnapValue = SnapToGrid(new Point(p1.X + segDelta.X, 0)).X;
 
                     var adjusted = WireRouteEditing.ApplyPinStub(_dragWire.Waypoints,
-                        _dragSegmentIndex, endSegmentDragged: pinEndIsLead, isHorizontalSegment, pinSnapValue);
+                        _dragSegmentIndex, start: pinEndIsLead, isHorizontalSegment, pinSnapValue);
 
                     // A locked stub leaves the wire as it is.
                     if (adjusted.Locked)
@@ -839,7 +839,7 @@ public partial class SchematicCanvas : UserControl
             {
                 // Dragging horizontal segment - move it vertically, snapped to
                 // the grid and then to a pin line where SnapRunToPinLine applies.
-                var newY = SnapRunToPinLine(_dragWire, turnsHorizontal: true,
+                var newY = SnapRunToPinLine(_dragWire, horizontalRun: true,
                     SnapToGrid(new Point(0, p1.Y + segDelta.Y)).Y);
 
                 if (isFirstSegment)
@@ -908,7 +908,7 @@ public partial class SchematicCanvas : UserControl
             {
                 // Dragging vertical segment - move it horizontally, snapped to the
                 // grid and then to a pin line where SnapRunToPinLine applies.
-                var newX = SnapRunToPinLine(_dragWire, turnsHorizontal: false,
+                var newX = SnapRunToPinLine(_dragWire, horizontalRun: false,
                     SnapToGrid(new Point(p1.X + segDelta.X, 0)).X);
 
                 if (isFirstSegment)
@@ -1149,7 +1149,7 @@ public partial class SchematicCanvas : UserControl
                 var hoverMatch = _viewModel.FindPinAtPosition(pinMousePos, 20.0);
                 if (hoverMatch.HasValue)
                 {
-                    var sym = hoverMatch.Value.sym;
+                    var sym = hoverMatch.Value.symbol;
                     var pin = hoverMatch.Value.pin;
                     // Don't highlight if it's the start pin
                     if (sym.Id == _wireStartSymbolId && pin.Id == _wireStartPinId)
@@ -1210,7 +1210,7 @@ public partial class SchematicCanvas : UserControl
             var hoverMatch = _viewModel.FindPinAtPosition(hoverMousePos, 20.0);
             if (hoverMatch.HasValue)
             {
-                var sym = hoverMatch.Value.sym;
+                var sym = hoverMatch.Value.symbol;
                 var pin = hoverMatch.Value.pin;
                 var pinAbs = sym.AbsolutePinPosition(pin);
                 Canvas.SetLeft(PinHoverHighlight, pinAbs.X - 8);

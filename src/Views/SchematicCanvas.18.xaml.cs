@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using IxdeLor.Controls;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;

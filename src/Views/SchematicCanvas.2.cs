@@ -531,8 +531,8 @@ namespace IxdeLor.Views
             _viewModel.ClearAllSelections();
             _viewModel.SelectedWireIds.Add(wireId);
             _viewModel.SelectedWire = wire;
-            var from = ResolveWireEndpoint(wire, isFromEnd: true);
-            var to = ResolveWireEndpoint(wire, isFromEnd: false);
+            var from = ResolveWireEndpoint(wire, start: true);
+            var to = ResolveWireEndpoint(wire, start: false);
             // Prefers the From end when it is attached to a symbol, then the To end when it is
             // attached, then whichever end resolved. The first waypoint is the last resort.
             Point2D? target = wire.FromSymbolId.HasValue && from.HasValue

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using IxdeLor.Common;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using IxdeLor.ViewModels;

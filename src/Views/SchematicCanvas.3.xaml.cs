@@ -16,9 +16,6 @@ using Image = System.Windows.Controls.Image;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using Line = System.Windows.Shapes.Line;
 using Path = System.IO.Path;
-using IxdeLor.Utilities;
-using IxdeLor.ViewModels.Tools;
-using IxdeLor.Services.Commands;
 
 namespace IxdeLor.Views;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using IxdeLor.Core;
 using IxdeLor.Models;
 
 using MColors = System.Windows.Media.Colors;

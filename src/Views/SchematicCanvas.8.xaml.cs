@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using IxdeLor.Controls;
 using IxdeLor.Helpers;
 using IxdeLor.Models;
 using IxdeLor.Services;
@@ -340,6 +339,22 @@ public partial class SchematicCanvas : UserControl
                 wire.Waypoints, wire.WaypointRadii, mode, DefaultWireCornerRadius),
         };
 
+        // A sharp wire is a polyline through its waypoints; a filleted or spline wire is a path
+        // over the geometry built above.
+        Shape CreateWireShape(Brush stroke, double thickness, bool hitTestVisible, Geometry? geometry)
+        {
+            Shape shape = geometry != null
+                ? new System.Windows.Shapes.Path { Data = geometry }
+                : new Polyline { Points = new PointCollection(wire.Waypoints.Select(p => new Point(p.X, p.Y))) };
+            shape.Stroke = stroke;
+            shape.StrokeThickness = thickness;
+            shape.StrokeLineJoin = PenLineJoin.Round;
+            shape.StrokeStartLineCap = PenLineCap.Round;
+            shape.StrokeEndLineCap = PenLineCap.Round;
+            shape.IsHitTestVisible = hitTestVisible;
+            return shape;
+        }
+
         // Dark underlay so white/pink/violet/yellow wires don't vanish against the canvas.
         if (lightOutline && !selected)
         {
@@ -364,9 +379,18 @@ public partial class SchematicCanvas : UserControl
                 && _viewModel.SelectedWireIds.Contains(clickedWire.Id)
                 && (_viewModel.SelectedWireIds.Count > 1 || _viewModel.SelectedSpliceId != null))
             {
-                e.Handled = true;
+                // Left unhandled so the menu service opens the menu set here.
                 (shape as FrameworkElement)!.ContextMenu = CreateEditContextMenu();
+                return;
             }
+            // A single wire gets its own menu, built for the clicked segment or bend.
+            var pt = Mouse.GetPosition(DrawingCanvas);
+            var hitPt = new Point2D(pt.X, pt.Y);
+            var segHit = _viewModel?.HitTestWireWithSegment(hitPt, 24);
+            var wpHit = _viewModel?.FindWaypointAtPosition(hitPt, 12);
+            var menu = CreateWireContextMenu(wire, segHit?.Item2, wpHit?.Item2);
+            if (menu == null || menu.Items.Count == 0) { e.Handled = true; return; }
+            polyline.ContextMenu = menu;
         };
         polyline.ContextMenu = new ContextMenu();
         WiresLayer.Children.Add(polyline);

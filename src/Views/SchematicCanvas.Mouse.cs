@@ -318,6 +318,27 @@ public partial class SchematicCanvas
         imgMenu.Items.Add(hideItem);
         imgMenu.Items.Add(new Separator());
 
+        // One checkable entry per view the connector has a picture for; picking it shows that view.
+        void AddImageMenuItem(string name, ConnectorViewType viewType, byte[]? data)
+        {
+            var item = new MenuItem
+            {
+                Header = name,
+                IsCheckable = true,
+                IsChecked = symbol.ShowConnectorImage && symbol.ConnectorImageViewType == viewType,
+                IsEnabled = data is { Length: > 0 }
+            };
+            item.Click += (_, _) =>
+            {
+                _viewModel?.SaveUndoState();
+                symbol.ConnectorImageViewType = viewType;
+                symbol.ShowConnectorImage = true;
+                HitTestCache.GeometryCache.Clear();
+                RefreshCanvas();
+            };
+            imgMenu.Items.Add(item);
+        }
+
         foreach (var viewType in connector.GetAvailableImageViews())
         {
             string name = Connector.ViewDisplayName(viewType);

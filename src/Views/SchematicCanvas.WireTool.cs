@@ -200,7 +200,7 @@ namespace IxdeLor.Views
         /// <summary>
         /// Completes wire to a specific symbol (and optional pin), then switches back to the Select tool.
         /// </summary>
-        private void CompleteWireToPin(Guid toSymbolId, Guid? toPinId, Point endPoint, bool madeSplice = false)
+        private void CompleteWireToPin(Guid toSymbolId, Guid? toPinId, Point endPoint, bool madeSplice = false, bool open90Degree = true)
         {
             // The wire needs at least its start point before it can be completed.
             if (_viewModel == null || _wirePoints.Count < 1)
@@ -208,10 +208,11 @@ namespace IxdeLor.Views
 
             var lastPoint = _wirePoints[_wirePoints.Count - 1];
 
-            // Unless Shift is held, an end more than 2px off the last point gets an elbow on the
-            // current axis so the final segments stay orthogonal. Example: last point (100,50),
-            // end (160,80), horizontal → elbow (160,50), then (160,80).
-            if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0 &&
+            // Unless Shift is held or the caller asks for a straight end, an end more than 2px off
+            // the last point gets an elbow on the current axis so the final segments stay
+            // orthogonal. Example: last point (100,50), end (160,80), horizontal → elbow (160,50),
+            // then (160,80).
+            if (open90Degree && (Keyboard.Modifiers & ModifierKeys.Shift) == 0 &&
                 (Math.Abs(lastPoint.X - endPoint.X) > 2 || Math.Abs(lastPoint.Y - endPoint.Y) > 2))
             {
                 if (_lastWirePreviewIsHorizontal)

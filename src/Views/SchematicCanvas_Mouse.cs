@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using IxdeLor.Models;
+using IxdeLor.Services;
 namespace IxdeLor.Views
 {
     public partial class SchematicCanvas

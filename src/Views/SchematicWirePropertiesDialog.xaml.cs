@@ -47,7 +47,7 @@ public partial class SchematicWirePropertiesDialog : Window
         // palette's own abbreviation.
         var palette = WireColorAbbreviations.Palette
             .Select(p => (Name: p.Name, Hex: p.Hex,
-                          Abbr: libraryAbbr.TryGetValue(p.Name, out var abbr) ? abbr : p.Abbr))
+                          Abbr: libraryAbbr.TryGetValue(p.Name, out var abbr) ? abbr : p.Abbreviation))
             .ToArray();
 
         foreach (var (name, hex, abbr) in palette)

@@ -61,15 +61,15 @@ public static class SecondScreenCardChooser
                 // Order controls sit at the far right of the row, after the
                 // checkbox.
                 var down = Arrow("\uE70D", "Move down", layout.MoveInList(id, 1, false));
-                // With mutate false, MoveInList only reports whether the move is possible, which
+                // With apply false, MoveInList only reports whether the move is possible, which
                 // sets the arrow's enabled state. With true, it performs the move.
-                down.Click += (_, _) => { layout.MoveInList(id, 1, mutate: true);  Commit(); };
+                down.Click += (_, _) => { layout.MoveInList(id, 1, apply: true);  Commit(); };
                 // Right-docked children stack inward in the order they are added: Down is
                 // outermost, then Up, then the column combo.
                 DockPanel.SetDock(down, Dock.Right); row.Children.Add(down);
 
                 var up = Arrow("\uE70E", "Move up", layout.MoveInList(id, -1, false));
-                up.Click += (_, _) => { layout.MoveInList(id, -1, mutate: true); Commit(); };
+                up.Click += (_, _) => { layout.MoveInList(id, -1, apply: true); Commit(); };
                 DockPanel.SetDock(up, Dock.Right); row.Children.Add(up);
 
                 // Column choice (Left/Right) lives in the same row as the

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views;

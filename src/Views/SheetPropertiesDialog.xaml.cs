@@ -5,8 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using IxdeLor.Models;
 using IxdeLor.Services;
-using IxdeLor.Utils;
-using MessageBox = IxdeLor.Utils.ThemedMessageBox;
+using MessageBox = IxdeLor.Views.ThemedMessageBox;
 
 namespace IxdeLor.Views
 {

@@ -10,6 +10,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using IxdeLor.Models;
 using IxdeLor.Services;
+using UndoAction = IxdeLor.Services.UndoAction;
 using IxdeLor.ViewModels;
 
 namespace IxdeLor.Views

@@ -68,7 +68,7 @@ public partial class BranchNodePropertiesDialog : Window
         
         if (_wireLength > 0)
         {
-            var isImperial = _viewModel?.Data.LengthUnit == Core.LengthUnit.Imperial;
+            var isImperial = _viewModel?.Data.LengthUnit == LengthUnit.Imperial;
             if (isImperial)
             {
                 // Lengths are divided by 72 to give inches. For example, 144 units shows as 2.00

@@ -36,7 +36,9 @@ namespace ECUPinoutManager.Services
 
         public static bool IsDark(IxdeLor.Services.AppTheme theme) =>
             theme == IxdeLor.Services.AppTheme.NightUI
-         || theme == IxdeLor.Services.AppTheme.NightShift;
+         || theme == IxdeLor.Services.AppTheme.NightShift
+         || theme == IxdeLor.Services.AppTheme.Dark
+         || theme == IxdeLor.Services.AppTheme.HighContrastDark;
 
         private ThemeService()
         {
@@ -50,7 +52,7 @@ namespace ECUPinoutManager.Services
 
         /// Keeps this app's binary Light/Dark API — setting either maps
         /// to the equivalent host theme IN the current high-contrast
-        /// family (Light<->Day UI, Dark<->NightUI), so a user is not
+        /// family (Light<->Light, Dark<->Dark), so a user is not
         /// knocked out of the high-contrast theme they chose.
         public void SetTheme(AppTheme theme)
         {
@@ -58,8 +60,8 @@ namespace ECUPinoutManager.Services
             bool hc = host == IxdeLor.Services.AppTheme.HighContrast
                    || host == IxdeLor.Services.AppTheme.HighContrastDark;
             var mapped = theme == AppTheme.Dark
-                ? (hc ? IxdeLor.Services.AppTheme.HighContrastDark : IxdeLor.Services.AppTheme.NightUI)
-                : (hc ? IxdeLor.Services.AppTheme.HighContrast : IxdeLor.Services.AppTheme.DayUI);
+                ? (hc ? IxdeLor.Services.AppTheme.HighContrastDark : IxdeLor.Services.AppTheme.Dark)
+                : (hc ? IxdeLor.Services.AppTheme.HighContrast : IxdeLor.Services.AppTheme.Light);
             if (mapped != host)
                 IxdeLor.Services.ThemeService.Instance.SetTheme(mapped);
         }
@@ -157,6 +159,7 @@ namespace ECUPinoutManager.Services
             sheet[$"IconHoverBrush"]    = new SolidColorBrush(iconHover);
             sheet[$"IconPressedBrush"]  = new SolidColorBrush(iconPressed);
             sheet[$"AccentLightBrush"]  = new SolidColorBrush(accentLight);
+            sheet[$"SuccessBrush"]      = new SolidColorBrush(HostColor("SuccessBrush", "#3FB950"));
 
             // ---- The Pinout typography scale ------------------------
             // Larger headings under the high-contrast themes.

@@ -15,6 +15,7 @@ using IxdeLor.Services;
 using IxdeLor.Services.Licensing;
 using ECUPinoutManager.Models;
 using ECUPinoutManager.Services;
+using ThemeService = ECUPinoutManager.Services.ThemeService;
 
 namespace ECUPinoutManager.Views
 {
@@ -2883,7 +2884,7 @@ namespace ECUPinoutManager.Views
                 return true;
             if (key == Key.OemQuestion || key == Key.OemPipe || key == Key.OemSemicolon)
                 return true;
-            if (key == Key.OemQuotes || key == Key.OemBackQuotes || key == Key.OemOpenBrackets || key == Key.OemCloseBrackets)
+            if (key == Key.OemQuotes || key == Key.OemTilde || key == Key.OemOpenBrackets || key == Key.OemCloseBrackets)
                 return true;
             return false;
         }

@@ -110,7 +110,7 @@ public sealed class ProjectPresence : IDisposable
                     fileName = _fileName };
 
     async Task<IReadOnlyList<OpenElsewhere>> SendAsync(string action)
-        => OpenElsewhere.Parse(await LicenseService.Instance.CallAsync("https://presence-api.example/projectPresence", Request(action), RequestTimeoutMs));
+        => OpenElsewhere.Parse(await LicenseService.Instance.CallAsync(LicenseConfig.PresenceEndpoint, Request(action), RequestTimeoutMs));
 
     async Task RenewLoopAsync()
     {

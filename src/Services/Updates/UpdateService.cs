@@ -8,7 +8,14 @@ namespace IxdeLor.Services.Updates;
 
 public static class UpdateConfig
 {
-    public const string ManifestUrl = "https://updates.example/updates/releases-windows.json";
+    /// <summary>
+    /// The manifest's address is a setting: the IXDELOR_UPDATE_FEED environment variable. Unset,
+    /// it is the feed this machine serves (the stand-in in stubs/), from the UpdateFeed folder.
+    /// </summary>
+    public const string LocalFeed = "http://localhost:47615/";
+    public static string LocalFeedFolder => Path.Combine(AppStorage.Root, "UpdateFeed");
+    public static string ManifestUrl => Environment.GetEnvironmentVariable("IXDELOR_UPDATE_FEED") is { Length: > 0 } url
+        ? url : LocalFeed + "updates/" + IxdeLor.Stubs.UpdateFeedStandIn.ManifestName;
     public const string PurchaseUrl = "https://store.example/pricing.html";
     public const string RenewUrl = "https://store.example/pricing.html#renew";
     public const int StartupCheckIntervalHours = 0;
@@ -28,7 +35,7 @@ public sealed class ReleaseInfo
     public string? NotesUrl { get; set; }
     public bool Mandatory { get; set; }
 
-    public Version? SemVer => Version.TryParse(Version, out var v) ? v : null;
+    public Version? SemVer => System.Version.TryParse(Version, out var v) ? v : null;
     public string SizeDisplay => SizeBytes <= 0 ? "" : $"{SizeBytes / 1024.0 / 1024.0:F0} MB";
 }
 
@@ -48,7 +55,11 @@ public sealed class UpdateService
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private readonly string _statePath = Path.Combine(AppStorage.Root, "update_state.json");
 
-    private UpdateService() { }
+    private UpdateService()
+    {
+        if (UpdateConfig.ManifestUrl.StartsWith(UpdateConfig.LocalFeed, StringComparison.OrdinalIgnoreCase))
+            IxdeLor.Stubs.UpdateFeedStandIn.Start(UpdateConfig.LocalFeed, UpdateConfig.LocalFeedFolder);
+    }
 
     public static Version CurrentVersion =>
         typeof(UpdateService).Assembly.GetName().Version ?? new Version(1, 0, 0, 0);

@@ -1,0 +1,59 @@
+using IxdeLor.Services.Licensing;
+using Xunit;
+
+namespace IxdeLor.Tests.Licensing;
+
+public class LicenseGateTests
+{
+    // The tests run off Windows, where the program's own monotonic clock is not available.
+    private static LicenseService Start(string folder) => new(folder, () => Environment.TickCount64);
+
+    [Fact]
+    public async Task StartupStaysGatedAgainstTheRefusingLicenceServer()
+    {
+        _ = LocalStandIns.Functions;
+        var folder = LocalStandIns.TempFolder();
+
+        var first = Start(folder);
+        Assert.Equal(LicenseState.Unsigned, await first.EvaluateAtStartupAsync());
+        Assert.Null(await first.CreateAccountAsync($"{Guid.NewGuid():N}@example.com", "long enough"));
+        Assert.Equal(SeatState.SubscriptionRequired, first.Session.State);
+
+        // The next start signs in again by itself, asks for the seat and is refused.
+        var next = Start(folder);
+        Assert.Equal(LicenseState.Blocked, await next.EvaluateAtStartupAsync());
+        Assert.False(next.CanUseWorkspace);
+        Assert.Equal(first.Email, next.Email);
+        Assert.Equal("An active IxdeLor subscription is required for this account.", next.BlockedReason);
+
+        // A free trial, a transfer and a subscription are refused as well.
+        Assert.Equal(LicenseState.Blocked, await next.CheckSeatAsync(trial: true));
+        Assert.Equal(SeatState.EmailUnverified, next.Session.State);
+        Assert.NotNull(await next.SendVerificationEmailAsync());
+        Assert.Equal(LicenseState.Blocked, await next.CheckSeatAsync(transfer: true));
+        var (checkout, error) = await next.PrepareCheckoutAsync("monthly");
+        Assert.Null(checkout);
+        Assert.Contains("unpaid", error);
+        Assert.Equal(RuntimeCheck.StaleSeat, await next.RevalidateAsync());
+    }
+
+    [Fact]
+    public async Task SignOutForgetsTheSavedSignIn()
+    {
+        _ = LocalStandIns.Functions;
+        var folder = LocalStandIns.TempFolder();
+        var service = Start(folder);
+        var email = $"{Guid.NewGuid():N}@example.com";
+        Assert.Null(await service.CreateAccountAsync(email, "long enough"));
+
+        service.SignOut();
+
+        Assert.Null(service.UserId);
+        Assert.Equal("", service.Email);
+        Assert.Equal(LicenseState.Unsigned, await Start(folder).EvaluateAtStartupAsync());
+        // Signing in again needs the password.
+        Assert.NotNull(await service.SignInAsync(email, "wrong password"));
+        Assert.Null(await service.SignInAsync(email, "long enough"));
+        Assert.Equal(LicenseState.Blocked, service.State);
+    }
+}

@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Text.Json;
+using ClosedXML.Excel;
+using ECUPinoutManager.Models;
+using ECUPinoutManager.Services;
+using IxdeLor.Services.Licensing;
+using Xunit;
+
+namespace IxdeLor.Tests.Pinout;
+
+/// <summary>Saving, reopening and exporting go through the trial gate, so these run with it pinned.</summary>
+[Collection("pinned trial")]
+public class ProjectFileTests
+{
+    // A 1x1 PNG.
+    private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
+
+    private static string TempPath(string ext) => Path.Combine(Path.GetTempPath(), $"pinout-{Guid.NewGuid():N}{ext}");
+
+    private static Project SampleProject()
+    {
+        var service = ProjectService.Instance;
+        var project = service.NewProject();
+        project.Title = "SWAP";
+        project.Application = "2005 Silvia";
+        project.Author = "Sam";
+        project.ConversionEngine = "LS3";
+        var connector = service.AddConnector("ECU-A", "Main plug");
+        connector.Location = "Kick panel";
+        connector.ConnectorNotes = "Gray";
+        connector.FrontViewImage = Png;
+        service.AddPinRange(connector, 1, 2);
+        service.AddPin(connector, "10");
+        connector.Pins[0].WireColor = "BLK/WHT";
+        connector.Pins[0].Function = "GND";
+        connector.Pins[2].WireColor = "RED";
+        connector.Pins[2].Function = "IGN";
+        return project;
+    }
+
+    [Fact]
+    public void ASavedProjectReopensWithItsConnectorsAndPins()
+    {
+        var path = TempPath(".pm");
+        TrialLimits.Override = () => false;
+        try
+        {
+            var service = ProjectService.Instance;
+            var saved = SampleProject();
+            service.SaveProject(path);
+            Assert.Equal("PMGR", Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 4));
+
+            service.CloseProject();
+            var loaded = service.LoadProject(path);
+
+            Assert.NotSame(saved, loaded);
+            Assert.Equal(saved.Id, loaded.Id);
+            Assert.Equal(("SWAP", "2005 Silvia", "Sam", "LS3"), (loaded.Title, loaded.Application, loaded.Author, loaded.ConversionEngine));
+            Assert.Equal(path, loaded.FilePath);
+            var connector = Assert.Single(loaded.Connectors);
+            Assert.Equal(("ECU-A", "Main plug", "Kick panel", "Gray", Png),
+                (connector.Name, connector.Description, connector.Location, connector.ConnectorNotes, connector.FrontViewImage));
+            Assert.Equal(new[] { "1", "2", "10" }, connector.Pins.Select(p => p.PinNumber));
+            Assert.Equal(("BLK/WHT", "GND"), (connector.Pins[0].WireColor, connector.Pins[0].Function));
+            Assert.False(service.HasUnsavedChanges);
+            Assert.Equal(path, service.GetRecentProjects()[0].FilePath);
+        }
+        finally
+        {
+            TrialLimits.Override = null;
+            ProjectService.Instance.RemoveFromRecentProjects(path);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void APlainJsonProjectFileStillOpens()
+    {
+        var path = TempPath(".json");
+        try
+        {
+            var project = new Project { Title = "OLD" };
+            project.Connectors.Add(new Connector { Name = "C1" });
+            File.WriteAllText(path, JsonSerializer.Serialize(project));
+
+            var loaded = ProjectService.Instance.LoadProject(path);
+            Assert.Equal("OLD", loaded.Title);
+            Assert.Equal("C1", Assert.Single(loaded.Connectors).Name);
+        }
+        finally
+        {
+            ProjectService.Instance.RemoveFromRecentProjects(path);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void TheExportListsEachConnectorsPinsInNumberOrderWithTheirColours()
+    {
+        var path = TempPath(".xlsx");
+        TrialLimits.Override = () => false;
+        try
+        {
+            ExportService.ExportProjectToExcel(path, SampleProject());
+
+            using var wb = new XLWorkbook(path);
+            var ws = wb.Worksheet(1);
+            Assert.Equal("2005 Silvia ECU Pinout", ws.Cell(1, 1).GetString());
+            var header = ws.Column(1).CellsUsed().First(c => c.GetString() == "CONNECTOR: ECU-A").Address.RowNumber;
+            int table = ws.Column(1).CellsUsed().First(c => c.GetString() == "PIN #").Address.RowNumber;
+            Assert.True(table > header);
+            Assert.Equal(new[] { "1", "2", "10" }, new[] { 1, 2, 3 }.Select(i => ws.Cell(table + i, 1).GetString()));
+            Assert.Equal("BLK/WHT", ws.Cell(table + 1, 2).GetString());
+            Assert.Equal("GND", ws.Cell(table + 1, 4).GetString());
+            Assert.Equal(XLColor.FromHtml("#000000"), ws.Cell(table + 1, 3).Style.Fill.BackgroundColor);
+            Assert.Equal(XLColor.FromHtml("#FFFFFF"), ws.Cell(table + 1, 3).Style.Font.FontColor);
+            Assert.Equal(XLColor.FromHtml("#FF0000"), ws.Cell(table + 3, 3).Style.Fill.BackgroundColor);
+            Assert.Single(ws.Pictures);
+
+            // The workbook reads back through the Excel import.
+            var imported = Assert.Single(ExcelImportService.Import(path).Connectors);
+            Assert.Equal(("ECU-A", "Main plug", "Kick panel", "Gray"), (imported.Name, imported.Description, imported.Location, imported.Notes));
+            Assert.Equal(new[] { "1", "2", "10" }, imported.Pins.Select(p => p.PinNumber));
+            Assert.Single(imported.Images);
+        }
+        finally
+        {
+            TrialLimits.Override = null;
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void InATrialNeitherSaveNorExportWritesAFile()
+    {
+        var pm = TempPath(".pm");
+        var xlsx = TempPath(".xlsx");
+        TrialLimits.Override = () => true;
+        try
+        {
+            var project = SampleProject();
+            Assert.Throws<TrialRestrictedException>(() => ProjectService.Instance.SaveProject(pm));
+            Assert.Throws<TrialRestrictedException>(() => ExportService.ExportProjectToExcel(xlsx, project));
+            Assert.False(File.Exists(pm));
+            Assert.False(File.Exists(xlsx));
+        }
+        finally
+        {
+            TrialLimits.Override = null;
+        }
+    }
+}
