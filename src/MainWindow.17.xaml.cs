@@ -1292,6 +1292,7 @@ public partial class MainWindow : Window
             nav.GroupName = "Navigation";
             nav.Content = GlyphRow(Glyph(glyph), label);
         }
+        NavDashboard.IsChecked = true;
         ThemeToggleIcon.FontFamily = IconFont;
         NavCollapseIcon.FontFamily = IconFont;
         ThemeToggleBtn.Content = GlyphRow(ThemeToggleIcon, NavThemeLabel);

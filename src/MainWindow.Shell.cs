@@ -175,7 +175,7 @@ namespace IxdeLor
             originalParent = container.Parent as Grid;
             originalIndex = originalParent?.Children.IndexOf(container) ?? -1;
             // A container held by the detached canvas window cannot float as well.
-            if (originalParent == null) return null;
+            if (originalParent == null || originalParent == _canvasWindow?.CanvasHost) return null;
 
             originalParent.Children.Remove(container);
             var window = new FloatingViewWindow(title, true) { Owner = this };

@@ -11,8 +11,10 @@ public static class BranchMergeService
 {
     /// <summary>
     /// Returns false, changing nothing, when the target wire already runs through the branch or
-    /// the point is not finite. Coverings of the target's segments after the new waypoint move up
-    /// one segment index, so they stay on the same stretch of wire.
+    /// the point is not finite. Coverings and per-segment settings of the target's segments after
+    /// the new waypoint move up one segment index, so they stay on the same stretch of wire.
+    /// segmentIndex is the caller's hit in the drawn path, which counts spline samples, so the
+    /// split is found again in the wire's own point list.
     /// </summary>
     public static bool MergeOntoWire(IEnumerable<FormboardWire> wires, IEnumerable<BranchNode> branches,
         Dictionary<string, List<WireCovering>>? segmentCoverings, BranchNode branch, FormboardWire target,
@@ -39,6 +41,12 @@ public static class BranchMergeService
             if (d < best) { best = d; split = i; }
         }
         target.Waypoints.Insert(Math.Min(split, target.Waypoints.Count), point);
+        // Both halves keep the split segment's curve and angle; its locked length no longer fits
+        // either half and is dropped.
+        Renumber(target.SegmentSplines, split, true);
+        Renumber(target.SegmentAngleConstraints, split, true);
+        Renumber(target.SegmentLengthConstraints, split, false);
+        Renumber(target.SegmentLabelOffsets, split, null);
 
         if (segmentCoverings != null)
         {
@@ -56,6 +64,22 @@ public static class BranchMergeService
         if (!branch.ConnectedBranches.Contains(target.Id)) branch.ConnectedBranches.Add(target.Id);
         branch.ParentWireId ??= target.Id;
         return true;
+    }
+
+    /// <summary>
+    /// Moves the entries after <paramref name="split"/> up one index. The split segment's own
+    /// entry goes to both halves (true), is dropped (false) or stays on the first half (null).
+    /// </summary>
+    private static void Renumber<T>(Dictionary<int, T> values, int split, bool? bothHalves)
+    {
+        var entries = values.ToList();
+        values.Clear();
+        foreach (var (key, value) in entries)
+        {
+            if (key == split && bothHalves == false) continue;
+            values[key > split ? key + 1 : key] = value;
+            if (key == split && bothHalves == true) values[key + 1] = value;
+        }
     }
 
     private static double Distance(Point2D p, Point2D a, Point2D b)
