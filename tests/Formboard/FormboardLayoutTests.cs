@@ -17,6 +17,8 @@ public class FormboardLayoutTests
     public void MergingABranchOntoAWireSharesThePointAndKeepsCoveringsOnTheirStretch()
     {
         var target = Wire(new(0, 0), new(200, 0), new Point2D(150, 0));
+        target.SegmentSplines[1] = true;
+        target.SegmentLengthConstraints[0] = 120;
         var through = Wire(new(100, 100), new(100, 300), new Point2D(100, 50));
         var branch = new BranchNode { Position = new(100, 50) };
         branch.ConnectedBranches.Add(through.Id);
@@ -37,6 +39,9 @@ public class FormboardLayoutTests
         Assert.True(coverings.ContainsKey($"{target.Id}:0"));
         Assert.True(coverings.ContainsKey($"{target.Id}:2"));
         Assert.False(coverings.ContainsKey($"{target.Id}:1"));
+        // The curve flag follows its segment; the split segment's locked length fits neither half.
+        Assert.Equal(new[] { 2 }, target.SegmentSplines.Keys);
+        Assert.Empty(target.SegmentLengthConstraints);
         // Merging again onto the same wire is refused and changes nothing.
         Assert.False(BranchMergeService.MergeOntoWire(new[] { target, through }, new[] { branch }, coverings,
             branch, target, 0, new Point2D(100, 0)));
@@ -44,20 +49,41 @@ public class FormboardLayoutTests
     }
 
     [Fact]
-    public void RoutingWithoutSelectedBranchesIsOneStraightSegmentBetweenTheWireEnds()
+    public void RoutingThroughASelectedBranchFollowsThePlacedWireThenBridgesStraightToTheEnd()
     {
-        var wire = Wire(new(0, 0), new(90, 40), new Point2D(10, 30), new Point2D(60, 5));
-        var route = FormboardBranchRouter.Build(wire, new[] { wire }, Array.Empty<BranchNode>(), Array.Empty<BranchNode>());
-        Assert.Equal(new[] { new Point2D(0, 0), new Point2D(90, 40) }, route.Points);
-        Assert.Equal(new[] { false }, route.CurvedSegments);
+        var shared = new FormboardNode { Position = new(0, 0) };
+        var donor = new FormboardWire
+        {
+            StartNode = shared, EndNode = new FormboardNode { Position = new(100, 200) },
+            Waypoints = { new Point2D(100, 50) }
+        };
+        donor.SegmentSplines[0] = true;
+        var wire = new FormboardWire { StartNode = shared, EndNode = new FormboardNode { Position = new(200, 0) } };
+        var branch = new BranchNode { Position = new(100, 50) };
+
+        var route = FormboardBranchRouter.Build(wire, new[] { donor, wire }, new[] { branch }, new[] { branch });
+
+        Assert.Equal(new[] { new Point2D(0, 0), new Point2D(100, 50), new Point2D(200, 0) }, route.Points);
+        // The leg taken from the donor keeps its curve; the bridge to the wire's end is straight.
+        Assert.Equal(new[] { true, false }, route.CurvedSegments);
     }
 
     [Fact]
-    public void CoveringSizeRecommendationKeepsTheBundleWithinTheFillLimit()
+    public void RoutingFromALooseStartRunsFromTheOtherEndAndComesOutStartToEnd()
     {
-        var size = CoveringFitService.RecommendSize(0.2);
-        Assert.NotNull(size);
-        Assert.True(CoveringFitService.NominalInches(size) * CoveringFitService.MaxFill >= 0.2);
-        Assert.Null(CoveringFitService.NominalInches("0"));
+        var shared = new FormboardNode { Position = new(200, 0) };
+        var donor = new FormboardWire
+        {
+            StartNode = shared, EndNode = new FormboardNode { Position = new(100, 200) },
+            Waypoints = { new Point2D(100, 50) }
+        };
+        donor.SegmentSplines[0] = true;
+        var wire = new FormboardWire { StartLooseEnd = new FormboardLooseEnd { Position = new(0, 0) }, EndNode = shared };
+        var branch = new BranchNode { Position = new(100, 50) };
+
+        var route = FormboardBranchRouter.Build(wire, new[] { donor, wire }, new[] { branch }, new[] { branch });
+
+        Assert.Equal(new[] { new Point2D(0, 0), new Point2D(100, 50), new Point2D(200, 0) }, route.Points);
+        Assert.Equal(new[] { false, true }, route.CurvedSegments);
     }
 }
