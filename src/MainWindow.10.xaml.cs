@@ -372,6 +372,45 @@ namespace IxdeLor
             return SheetSize.A0;
         }
 
+        // ─── RapidHarness import ────────────────────────────────────
+
+        private async void ImportRapidHarness_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Import RapidHarness Design",
+                Filter = "RapidHarness design (*.json)|*.json|All Files (*.*)|*.*",
+                DefaultExt = ".json"
+            };
+            if (dialog.ShowDialog() != true) return;
+
+            var result = await new RapidHarnessImportService().ImportAsync(dialog.FileName,
+                new Progress<string>(m => _viewModel.StatusMessage = m));
+            if (!result.Success)
+            {
+                ThemedMessageBox.Show(result.Message, "RapidHarness Import Failed", MessageBoxButton.OK, this);
+                _viewModel.StatusMessage = "RapidHarness import failed";
+                return;
+            }
+
+            // The design becomes one new formboard sheet, sized to its page when the file gives one.
+            var sheet = _viewModel.CurrentProject.CreateSheet(SheetType.Formboard,
+                System.IO.Path.GetFileNameWithoutExtension(dialog.FileName));
+            sheet.FormboardData = result.Formboard;
+            if (result.FormboardSheetWidthPts is double width && result.FormboardSheetHeightPts is double height)
+                sheet.Size = new Size2D(width, height);
+            _viewModel.Sheets.Add(sheet);
+            _viewModel.ActiveSheet = sheet;
+            _viewModel.IsModified = true;
+            RefreshSheetLists();
+            NavigateToSelectedSheetType(sheet, sender, e);
+            UpdateViewMode();
+            _viewModel.StatusMessage = $"Imported {sheet.Name}: {result.Message}";
+            if (result.Warnings.Count > 0)
+                ThemedMessageBox.Show("Import notes:\n" + string.Join("\n", result.Warnings.Select(w => "• " + w)),
+                    "RapidHarness Import", MessageBoxButton.OK, this);
+        }
+
         // ─── Pinout Manager integration ─────────────────────────────
 
         private void OpenPinoutManager_Click(object sender, RoutedEventArgs e)

@@ -235,6 +235,50 @@ namespace IxdeLor
 
         #region Zuken import review
 
+        private async void ImportZukenProject_Click(object sender, RoutedEventArgs e)
+        {
+            // The project is read through E3.series over COM, so nothing is asked before it is
+            // known to be installed.
+            if (!ZukenProjectImportService.IsAvailable())
+            {
+                ThemedMessageBox.Show("Zuken E3.series is not installed on this computer. The project import reads the .e3s project through E3.series.",
+                    "Import Zuken Project", MessageBoxButton.OK, this);
+                return;
+            }
+            var dialog = new OpenFileDialog
+            {
+                Title = "Import Zuken E3 Project",
+                Filter = "Zuken E3.series project (*.e3s)|*.e3s|All Files (*.*)|*.*",
+                DefaultExt = ".e3s"
+            };
+            if (dialog.ShowDialog() != true) return;
+
+            var result = await new ZukenProjectImportService().ImportAsync(dialog.FileName,
+                new Progress<string>(m => _viewModel.StatusMessage = m));
+            if (!result.Success)
+            {
+                ThemedMessageBox.Show(result.Message, "Zuken Import Failed", MessageBoxButton.OK, this);
+                _viewModel.StatusMessage = "Zuken import failed";
+                return;
+            }
+
+            // Each source sheet arrives as a finished sheet carrying the shared import report.
+            foreach (var sheet in result.Sheets)
+            {
+                _viewModel.CurrentProject.Sheets.Add(sheet);
+                _viewModel.Sheets.Add(sheet);
+            }
+            var first = result.Sheets[0];
+            _viewModel.CurrentProject.ActiveSheetId = first.Id;
+            _viewModel.ActiveSheet = first;
+            _viewModel.IsModified = true;
+            RefreshSheetLists();
+            NavigateToSelectedSheetType(first, sender, e);
+            UpdateViewMode();
+            _viewModel.StatusMessage = result.Message;
+            ZukenImportReport_Click(sender, e);
+        }
+
         private void ToggleZukenDrawing_Click(object sender, RoutedEventArgs e)
         {
             // Formboard data is preferred; the schematic drawing is used only when the sheet has

@@ -1197,9 +1197,14 @@ public partial class MainWindow : Window
         newProjectItem.InputGestureText = "Ctrl+N";
         var exportArRevisionItem = CreateMenuItem(ExportAr_Click);
         exportArRevisionItem.Header = "Export AR _Revision…";
+        var importZukenItem = CreateMenuItem(ImportZukenProject_Click);
+        importZukenItem.Header = "Import _Zuken E3 Project…";
+        var importRapidHarnessItem = CreateMenuItem(ImportRapidHarness_Click);
+        importRapidHarnessItem.Header = "Import _RapidHarness Design…";
         ShellMenu.Items.Add(Group("_File", newProjectItem, Command("_Open…", "OpenCommand", "Ctrl+O"),
             Command("_Save", "SaveCommand", "Ctrl+S"), Command("Save _As…", "SaveAsCommand", "Ctrl+Shift+S"),
-            Command("_Close Project", "CloseProjectCommand"), new Separator(), flat[0], flat[1], flat[33], new Separator(),
+            Command("_Close Project", "CloseProjectCommand"), new Separator(), flat[0], flat[1], flat[33], importZukenItem,
+            importRapidHarnessItem, new Separator(),
             Group("_Export", Command("_PDF…", "ExportPdfCommand"), Command("_DXF…", "ExportDxfCommand"),
                 Command("_Connection List…", "ExportConnectionListCommand"), Command("_Bill of Materials…", "ExportBomCommand"),
                 Command("_Label Print Sheets…", "ExportBradyLabelsCommand"), new Separator(), flat[6], flat[7], new Separator(),

@@ -948,6 +948,50 @@ namespace IxdeLor.Views
             }
         }
 
+        private async void ZukenImportConnectors_Click(object sender, RoutedEventArgs e)
+        {
+            var owner = Window.GetWindow(this);
+            var dialog = new OpenFileDialog
+            {
+                Title = "Import Connectors from Zuken Database",
+                Filter = "Zuken database (*.mdb)|*.mdb|All files (*.*)|*.*"
+            };
+            if (dialog.ShowDialog(owner) != true) return;
+            // Nothing is read from the database until the user confirms the data is theirs.
+            if (!ImportOwnershipDialog.Confirm(owner, Path.GetFileName(dialog.FileName))) return;
+
+            var zuken = new ZukenImportService { DatabasePath = dialog.FileName };
+            List<Connector> found;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                var (ok, message) = await zuken.TestConnectionAsync();
+                if (!ok)
+                {
+                    Mouse.OverrideCursor = null;
+                    ThemedMessageBox.Show(message, "Zuken Import", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                found = await zuken.ImportConnectorsAsync();
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+            if (found.Count == 0)
+            {
+                ThemedMessageBox.Show("No connectors were found in this database.", "Zuken Import", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var picker = new ImportSelectionDialog(found) { Owner = owner };
+            if (picker.ShowDialog() != true || picker.SelectedConnectors.Count == 0) return;
+            // Part numbers already in the library are kept as they are.
+            _library.AddConnectors(picker.SelectedConnectors);
+            LoadConnectors();
+            UpdateLibraryStats();
+        }
+
         private void ExportConnectors_Click(object sender, RoutedEventArgs e)
         {
             // The returned task is discarded. ExportComponentLibraryAsync shows its own archive,

@@ -140,6 +140,7 @@ public partial class RevisionManagerWindow : Window
         SupersedeButton.IsEnabled = released && !DrawingRelease.IsSuperseded(sheet);
         ClearSupersededButton.IsEnabled = DrawingRelease.IsSuperseded(sheet);
         NewRevisionButton.IsEnabled = sheet != null;
+        RevisionEntryButton.IsEnabled = sheet != null && !released && DrawingRelease.TitleBlockOf(sheet) != null;
         OpenSheetButton.IsEnabled = sheet != null;
     }
 
@@ -254,6 +255,37 @@ public partial class RevisionManagerWindow : Window
         // get it before the reload and save run.
         SheetAdded?.Invoke(revision, _project.Sheets.IndexOf(revision));
         Changed(revision, "Created " + revision.Name + " as a draft");
+    }
+
+    /// <summary>
+    /// Adds or edits the title block's revision table row for the sheet's revision. Release keeps a
+    /// description entered here and fills in the date and approver.
+    /// </summary>
+    private void RevisionEntry_Click(object sender, RoutedEventArgs e)
+    {
+        var sheet = Selected?.Sheet;
+        var tb = sheet is null ? null : DrawingRelease.TitleBlockOf(sheet);
+        if (sheet is null || tb is null || DrawingRelease.IsReleased(sheet))
+        {
+            return;
+        }
+        var revision = DrawingRelease.RevisionOf(sheet);
+        var existing = tb.Revisions.FirstOrDefault(
+            r => string.Equals(r.Number?.Trim(), revision, StringComparison.OrdinalIgnoreCase));
+        var dialog = new RevisionEntryDialog(existing ?? new RevisionEntry
+        {
+            Number = revision,
+            Date = DateTime.Now.ToString("d", System.Globalization.CultureInfo.CurrentCulture)
+        }) { Owner = this };
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+        // The dialog edits a copy with the same Id, which replaces the row it came from.
+        var index = tb.Revisions.FindIndex(r => r.Id == dialog.Entry.Id);
+        if (index >= 0) tb.Revisions[index] = dialog.Entry;
+        else tb.Revisions.Add(dialog.Entry);
+        Changed(sheet, $"Revision {dialog.Entry.Number} entry saved on {sheet.Name}");
     }
 
     private void OpenSheet_Click(object sender, RoutedEventArgs e) => OpenSelected();
