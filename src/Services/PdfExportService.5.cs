@@ -540,9 +540,19 @@ public partial class PdfExportService
     private static XColor LightenColor(XColor c, double f) =>
         XColor.FromArgb((byte)(c.R + (255 - c.R) * f), (byte)(c.G + (255 - c.G) * f), (byte)(c.B + (255 - c.B) * f));
 
-    /// <summary>Draws nothing; designator badges are not shown in the PDF.</summary>
+    /// <summary>Draws a label's designator badge as the canvas shows it: a small box centred on
+    /// cx just above topY, moved by the label's badge offset, in the library's label-badge style.</summary>
     private void DrawLabelDesignatorBadgePdf(XGraphics gfx, BranchLabel label, double cx, double topY)
     {
+        var style = ConnectorLibraryService.Instance.LabelBadge;
+        if (!label.ShowDesignatorBadge || !style.Show || string.IsNullOrEmpty(label.Designator)) return;
+        var font = CreateFont("Arial", style.FontSize);
+        var size = gfx.MeasureString(label.Designator, font);
+        double w = size.Width + 8, h = size.Height + 2;
+        var offset = label.BadgeOffset ?? new Size2D(0, 0);
+        double x = cx - w / 2 + offset.Width, y = topY - h - 2 + offset.Height;
+        gfx.DrawRoundedRectangle(new XPen(ParseColor(style.BorderColor), 1), new XSolidBrush(ParseColor(style.BackgroundColor)), x, y, w, h, 2, 2);
+        gfx.DrawString(label.Designator, font, new XSolidBrush(ParseColor(style.TextColor)), new XRect(x, y, w, h), XStringFormats.Center);
     }
 
     /// <summary>Sets a pen's dash pattern from a border-style name (Solid/Dashed/Dotted).</summary>

@@ -33,6 +33,7 @@ namespace IxdeLor.Services
 
         private void Log(string message)
         {
+            LogService.Info("ZukenImport", message);
         }
 
         /// <summary>

@@ -161,10 +161,43 @@ namespace IxdeLor.Views
 
         private void BuildPinFilterButtons()
         {
+            // One chip per range; the Tag holds the option that PinFilter_Click makes current.
+            foreach (var option in PinFilterOptions)
+            {
+                var chip = new Border
+                {
+                    Tag = option,
+                    CornerRadius = new CornerRadius(10),
+                    BorderThickness = new Thickness(1),
+                    Padding = new Thickness(8, 2, 8, 2),
+                    Margin = new Thickness(0, 0, 4, 0),
+                    Cursor = Cursors.Hand,
+                    Child = new TextBlock { Text = option, FontSize = 11, Foreground = (Brush)FindResource("TextPrimary") }
+                };
+                chip.MouseLeftButtonDown += PinFilter_Click;
+                PinFilterPanel.Children.Add(chip);
+            }
+            UpdatePinFilterVisuals();
         }
 
-        private void PinFilter_Click(object sender, MouseButtonEventArgs e) { }
-        private void UpdatePinFilterVisuals() { }
+        private void PinFilter_Click(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is not Border { Tag: string option }) return;
+            _currentPinFilter = option;
+            UpdatePinFilterVisuals();
+            ApplyFilters();
+        }
+
+        private void UpdatePinFilterVisuals()
+        {
+            // Only recolours the chips; the current one is filled with the accent.
+            foreach (var chip in PinFilterPanel.Children.OfType<Border>())
+            {
+                bool active = (string)chip.Tag == _currentPinFilter;
+                chip.Background = active ? (Brush)FindResource("AccentLightBrush") : Brushes.Transparent;
+                chip.BorderBrush = (Brush)FindResource(active ? "AccentBrush" : "ControlBorderBrush");
+            }
+        }
 
         #endregion
 
@@ -318,6 +351,15 @@ namespace IxdeLor.Views
 
                 if (HasImageToggle?.IsChecked == true)
                     query = query.Where(c => c.HasAnyImage);
+
+                // Pin range chips: "5-12" keeps 5 to 12 positions, "50+" keeps 50 and more.
+                if (_currentPinFilter != "All")
+                {
+                    var bounds = _currentPinFilter.TrimEnd('+').Split('-');
+                    int minPins = int.Parse(bounds[0]);
+                    int maxPins = bounds.Length > 1 ? int.Parse(bounds[1]) : int.MaxValue;
+                    query = query.Where(c => c.PositionCount >= minPins && c.PositionCount <= maxPins);
+                }
 
                 // Sort
                 var sortMode = FilterSort?.SelectedItem as string ?? "";

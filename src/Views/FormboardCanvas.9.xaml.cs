@@ -713,11 +713,32 @@ namespace IxdeLor.Views
             AnnotationsLayer.Children.Add(container);
         }
 
-        /// <summary>Builds the designator chip shown above a flag label; flag labels
-        /// currently carry none.</summary>
+        /// <summary>Builds the designator chip shown above a label, in the library's label-badge
+        /// style; null when the label has no designator or its badge is hidden.</summary>
         private Border BuildLabelDesignatorChip(BranchLabel label)
         {
-            return null;
+            var style = Services.ConnectorLibraryService.Instance.LabelBadge;
+            if (!label.ShowDesignatorBadge || !style.Show || string.IsNullOrEmpty(label.Designator)) return null;
+            var chip = new Border
+            {
+                Background = new SolidColorBrush(ColorFromHex(style.BackgroundColor)),
+                BorderBrush = new SolidColorBrush(ColorFromHex(style.BorderColor)),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(2),
+                Padding = new Thickness(3, 0, 3, 0),
+                Cursor = System.Windows.Input.Cursors.SizeAll,
+                // The tag makes the chip a drag target of its own, moving BadgeOffset.
+                Tag = new LabelBadgeTag { Label = label },
+                Child = new TextBlock
+                {
+                    Text = label.Designator,
+                    FontSize = style.FontSize,
+                    Foreground = new SolidColorBrush(ColorFromHex(style.TextColor))
+                }
+            };
+            // Callers seat the chip from its DesiredSize, so it is measured here.
+            chip.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            return chip;
         }
     }
 }
