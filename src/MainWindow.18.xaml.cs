@@ -233,8 +233,7 @@ namespace IxdeLor
 
         private void ViewModel_PropertyChanged(object s, PropertyChangedEventArgs e)
         {
-            // The tool and the zoom are handled by the constructor's own PropertyChanged handler;
-            // handling them here as well would run each tool change twice.
+            // The tool and the zoom are handled by the constructor's own PropertyChanged handler.
             if (e.PropertyName == nameof(MainViewModel.SchematicViewModel))
             {
                 ConnectSchematicCanvas();

@@ -91,25 +91,9 @@ public static partial class BranchLabelAttachment
     private static (Point2D Point, double ArcLength) Project(List<Point2D> path, Point2D point)
     {
         if (path.Count == 0) return (point, 0);
-        double walked = 0, bestArc = 0, best = double.MaxValue;
-        Point2D bestPoint = path[0];
-        for (int i = 0; i < path.Count - 1; i++)
-        {
-            var a = path[i];
-            var b = path[i + 1];
-            double dx = b.X - a.X, dy = b.Y - a.Y;
-            double lengthSq = dx * dx + dy * dy;
-            double t = lengthSq > 0 ? Math.Clamp(((point.X - a.X) * dx + (point.Y - a.Y) * dy) / lengthSq, 0, 1) : 0;
-            var p = new Point2D(a.X + dx * t, a.Y + dy * t);
-            double d = p.DistanceTo(point);
-            if (d < best)
-            {
-                best = d;
-                bestPoint = p;
-                bestArc = walked + Math.Sqrt(lengthSq) * t;
-            }
-            walked += Math.Sqrt(lengthSq);
-        }
-        return (bestPoint, bestArc);
+        var (segment, projected, _) = MergedSegmentService.ProjectOntoPolyline(path, point);
+        double walked = path[segment].DistanceTo(projected);
+        for (int i = 0; i < segment; i++) walked += path[i].DistanceTo(path[i + 1]);
+        return (projected, walked);
     }
 }

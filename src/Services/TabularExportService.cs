@@ -26,17 +26,16 @@ public static class TabularExportService
     /// <summary>The format follows the file's extension: .xlsx, .csv, anything else PDF.</summary>
     public static void Export(string filePath, string title, List<TabularSection> sections)
     {
-        var report = ExportBrandingSettings.Load().Report;
-        var visible = Visible(sections, report);
         switch (Path.GetExtension(filePath).ToLowerInvariant())
         {
             case ".xlsx":
-                WriteWorkbook(filePath, title, visible);
+                WriteWorkbook(filePath, title, Visible(sections, ExportBrandingSettings.Load().Report));
                 break;
             case ".csv":
-                File.WriteAllText(filePath, ToCsv(visible), new UTF8Encoding(true));
+                File.WriteAllText(filePath, ToCsv(Visible(sections, ExportBrandingSettings.Load().Report)), new UTF8Encoding(true));
                 break;
             default:
+                // The report pages read the settings and leave out the hidden parts themselves.
                 using (var document = new PdfDocument())
                 {
                     document.Info.Title = title;

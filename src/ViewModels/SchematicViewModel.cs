@@ -106,10 +106,10 @@ public partial class SchematicViewModel : ObservableObject
         SelectedIds = new List<Guid>();
     }
 
-    /// <summary>Returns true if more than one symbol, or any other item, is selected.</summary>
     /// <summary>The selected splice, when the single selected symbol is one.</summary>
     public Guid? SelectedSpliceId => SelectedSymbol?.Type == SymbolType.Splice ? SelectedSymbol.Id : null;
 
+    /// <summary>Returns true if more than one symbol, or any other item, is selected.</summary>
     public bool HasMultiSelection =>
         SelectedSymbolIds.Count > 1 || SelectedWireIds.Count > 0 ||
         SelectedAnnotationIds.Count > 0 || SelectedImageIds.Count > 0 ||

@@ -149,13 +149,9 @@ public partial class FormboardCanvas
         if (dialog.ShowDialog() == true) Commit();
     }
 
-    private void QuickGoTo(FormboardWire wire, FormboardNode? connector)
-    {
-        var table = connector == null ? null : _viewModel?.ConnectionTables
-            .FirstOrDefault(t => t.ConnectorId == connector.Id && t.SpliceId == null && t.LooseEndId == null)
-            ?? new ConnectionTable { ConnectorId = connector.Id };
-        GoToNextConnection(wire.Id, table!);
-    }
+    /// <summary>Jumps to the far end of the wire as seen from the connector; GoToNextConnection reads only the table's owner id.</summary>
+    private void QuickGoTo(FormboardWire wire, FormboardNode? connector) =>
+        GoToNextConnection(wire.Id, connector == null ? null! : new ConnectionTable { ConnectorId = connector.Id });
 
     private void RemoveWireFromBoard(FormboardWire wire)
     {

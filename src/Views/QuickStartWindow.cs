@@ -15,7 +15,7 @@ public class QuickStartWindow : Window
 {
     private static QuickStartWindow? _open;
 
-    private readonly List<QuickStartLesson> _lessons = QuickStartLesson.Load();
+    private readonly List<QuickStartLesson> _lessons;
     private readonly TextBlock _title = new() { FontSize = 18, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _summary = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 10) };
     private readonly MediaElement _video = new() { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Stop, MaxHeight = 360 };
@@ -26,10 +26,10 @@ public class QuickStartWindow : Window
     private QuickStartLesson? _lesson;
 
     /// <summary>One Quick Start window at a time; a second request brings it forward.</summary>
-    public static void ShowOrActivate(Window owner, Action openUserManual)
+    public static void ShowOrActivate(Window owner, Action openUserManual, List<QuickStartLesson>? lessons = null)
     {
         if (_open != null) { _open.Activate(); return; }
-        _open = new QuickStartWindow(openUserManual) { Owner = owner };
+        _open = new QuickStartWindow(openUserManual, lessons ?? QuickStartLesson.Load()) { Owner = owner };
         _open.Closed += (_, _) => _open = null;
         _open.Show();
     }
@@ -37,12 +37,14 @@ public class QuickStartWindow : Window
     /// <summary>Shows the lessons at start-up unless the user turned that off or none are installed.</summary>
     public static void ShowAtStartupIfNeeded(Window owner, Action openUserManual)
     {
-        if (QuickStartLesson.ShowAtStartup && QuickStartLesson.Load().Count > 0)
-            ShowOrActivate(owner, openUserManual);
+        if (!QuickStartLesson.ShowAtStartup) return;
+        var lessons = QuickStartLesson.Load();
+        if (lessons.Count > 0) ShowOrActivate(owner, openUserManual, lessons);
     }
 
-    private QuickStartWindow(Action openUserManual)
+    private QuickStartWindow(Action openUserManual, List<QuickStartLesson> lessons)
     {
+        _lessons = lessons;
         Title = "Quick Start";
         Width = 900;
         Height = 620;

@@ -70,7 +70,6 @@ public partial class SchematicCanvas : UserControl
     private static readonly Dictionary<(Guid ConnectorId, string ViewType), (object identity, BitmapImage bitmap)> _connectorViewImageCache = new();
     private readonly Dictionary<Guid, (byte[] Data, BitmapImage Image)> _imageCache = new();
     private static readonly Dictionary<Guid, (byte[] Data, BitmapImage Image)> _templateImageCache = new();
-    private static readonly Dictionary<Color, SolidColorBrush> _brushCache = new();
     private static readonly ContextMenu LazyMenuPlaceholder = new ContextMenu();
 
     /// <summary>Counted per instance: how many full redraws this canvas has done.</summary>
@@ -181,14 +180,7 @@ public partial class SchematicCanvas : UserControl
 
     private static SolidColorBrush GetCachedBrush(byte a, byte r, byte g, byte b) => GetCachedBrush(Color.FromArgb(a, r, g, b));
 
-    private static SolidColorBrush GetCachedBrush(Color color)
-    {
-        if (_brushCache.TryGetValue(color, out var cached)) return cached;
-        var brush = new SolidColorBrush(color);
-        brush.Freeze();
-        _brushCache[color] = brush;
-        return brush;
-    }
+    private static SolidColorBrush GetCachedBrush(Color color) => FormboardCanvas.GetCachedColorBrush(color);
 
     /// <summary>Gives the element a placeholder menu; the real menu is built by
     /// <paramref name="factory"/> each time the user right-clicks it.</summary>

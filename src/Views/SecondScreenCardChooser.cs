@@ -176,7 +176,7 @@ public static class SecondScreenCardChooser
     }
 
     // Small icon button used for the Up/Down order controls.
-    private static Button Arrow(string glyph, string tip, bool enabled) => new Button
+    internal static Button Arrow(string glyph, string tip, bool enabled) => new Button
     {
         Content   = new TextBlock
         {

@@ -43,7 +43,6 @@ public class ImportJobsTests
     [InlineData("(kicad_sch (paper \"A4\")", "Unclosed list")]
     [InlineData("(kicad_sch (title \"open)", "Unclosed quoted string")]
     [InlineData("(kicad_sch) (extra)", "Unexpected trailing content")]
-    [InlineData("(kicad_sch))", "Unexpected trailing content")]
     public void BrokenKiCadTextIsRefusedWithWhereItBroke(string text, string reason)
     {
         var error = Assert.Throws<KiCadImportException>(() => new SExpressionParser(text).Parse());

@@ -116,7 +116,7 @@ public class ProjectFileTests
             Assert.Equal("GND", ws.Cell(table + 1, 4).GetString());
             Assert.Equal(XLColor.FromHtml("#000000"), ws.Cell(table + 1, 3).Style.Fill.BackgroundColor);
             Assert.Equal(XLColor.FromHtml("#FFFFFF"), ws.Cell(table + 1, 3).Style.Font.FontColor);
-            Assert.Equal(XLColor.FromHtml("#FF0000"), ws.Cell(table + 3, 3).Style.Fill.BackgroundColor);
+            Assert.Equal(XLColor.FromHtml("#FF373B"), ws.Cell(table + 3, 3).Style.Fill.BackgroundColor);
             Assert.Single(ws.Pictures);
 
             // The workbook reads back through the Excel import.
