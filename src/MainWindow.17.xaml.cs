@@ -1926,10 +1926,8 @@ public partial class MainWindow : Window
         DashLibraryFavoriteCount.FontSize = 22;
         switchToLibraryButton.Content = "Open Library";
         dashboardUserManualButton.Content = "User Manual";
-        var newSchematicButton = ButtonFor("New Schematic Sheet", WelcomeNewSchematic_Click);
-        var newFormboardButton = ButtonFor("New Formboard Sheet", WelcomeNewFormboard_Click);
         DashboardRail.Width = 240;
-        foreach (var part in new UIElement[] { Heading("START"), newSchematicButton, newFormboardButton, Heading("LIBRARY"),
+        foreach (var part in new UIElement[] { Heading("LIBRARY"),
                      Row(DashLibraryConnectorCount, Text(" ", 12), DashLibraryConnectorLabel), Row(DashLibraryFavoriteCount, Text(" ", 12), DashLibraryFavoriteLabel),
                      switchToLibraryButton, Heading("HELP"), dashboardUserManualButton, HomeQuickStartButton })
             DashboardRail.Children.Add(part);

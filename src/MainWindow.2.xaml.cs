@@ -74,6 +74,7 @@ namespace IxdeLor
             HeaderProjectTitle.Visibility = UsesFieldHeader && width >= 1450
                 ? Visibility.Visible
                 : Visibility.Collapsed;
+            HeaderWindowButtons.Visibility = UsesFieldHeader ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void HeaderMinimize_Click(object sender, RoutedEventArgs e) => SystemCommands.MinimizeWindow(this);

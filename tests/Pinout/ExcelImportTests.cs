@@ -1,11 +1,17 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using ClosedXML.Excel;
+using ECUPinoutManager.Models;
 using ECUPinoutManager.Services;
+using IxdeLor.Services.Licensing;
 using Xunit;
 
 namespace IxdeLor.Tests.Pinout;
 
+/// <summary>The read-back of an export goes through the trial gate, so these run with it pinned.</summary>
+[Collection("pinned trial")]
 public class ExcelImportTests
 {
     // A 1x1 PNG.
@@ -110,5 +116,36 @@ public class ExcelImportTests
         Assert.Equal("Pins", only.Name);
         Assert.Equal("7", Assert.Single(only.Pins).PinNumber);
         Assert.Single(nameless.Warnings);
+    }
+
+    [Fact]
+    public void AnExportReadsBackWithEachPictureOnItsOwnConnectorAndItsDateInADayFirstLocale()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"pinout-export-{Guid.NewGuid():N}.xlsx");
+        var culture = CultureInfo.CurrentCulture;
+        TrialLimits.Override = () => false;
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        try
+        {
+            // A's second picture sits 10 rows below its first, inside B's block.
+            var project = new Project { Title = "SWAP", CreatedDate = new DateTime(2024, 3, 4) };
+            foreach (var (name, views) in new[] { ("A", 2), ("B", 1) })
+            {
+                var connector = new Connector { Name = name, FrontViewImage = Png, SideViewImage = views > 1 ? Png : null };
+                connector.Pins.Add(new Pin { PinNumber = "1" });
+                project.Connectors.Add(connector);
+            }
+            ExportService.ExportProjectToExcel(path, project);
+
+            var result = ExcelImportService.Import(path);
+            Assert.Equal(new DateTime(2024, 3, 4), result.Date);
+            Assert.Equal(new[] { ("A", 2), ("B", 1) }, result.Connectors.Select(c => (c.Name, c.Images.Count)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            TrialLimits.Override = null;
+            File.Delete(path);
+        }
     }
 }

@@ -200,11 +200,14 @@ public static class ExcelImportService
             }
         }
 
-        // Each picture belongs to the connector whose block it starts in.
+        // Each picture belongs to the connector the export named it after (<connector>_Image<n>),
+        // else to the connector whose block it starts in.
         foreach (var picture in ws.Pictures)
         {
             int row = picture.TopLeftCell.Address.RowNumber;
-            var owner = sheetConnectors.LastOrDefault(c => c.StartRow <= row);
+            var owner = sheetConnectors.FirstOrDefault(c => picture.Name.StartsWith(c.Name + "_Image", StringComparison.Ordinal)
+                                                            && int.TryParse(picture.Name.Substring(c.Name.Length + "_Image".Length), out _))
+                        ?? sheetConnectors.LastOrDefault(c => c.StartRow <= row);
             if (owner == null)
             {
                 result.Warnings.Add($"Picture '{picture.Name}' on sheet '{ws.Name}' is above every connector and was skipped.");
@@ -288,7 +291,10 @@ public static class ExcelImportService
     private static DateTime? ReadDate(IXLCell cell, string text)
     {
         if (cell.Value.IsDateTime) return cell.Value.GetDateTime();
-        if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out var d)) return d;
+        // The export writes the date as text in "M/d/yyyy", '/' being its machine's date separator.
+        if (DateTime.TryParseExact(text, "M/d/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            || DateTime.TryParseExact(text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.None, out d)) return d;
+        if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)) return d;
         if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
         return null;
     }

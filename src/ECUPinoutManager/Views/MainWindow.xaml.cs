@@ -104,6 +104,14 @@ namespace ECUPinoutManager.Views
             this.NotesColumn.Header = settings.HeaderNotes ?? "NOTES";
         }
 
+        /// <summary>
+        /// The default header of a pin table column, found by the column itself, so it holds
+        /// whatever the user renamed the header to. Other columns give "".
+        /// </summary>
+        private string ColumnKey(DataGridColumn? column) =>
+            column == WireColorColumn ? "WIRE COLOR" : column == FunctionColumn ? "FUNCTION"
+            : column == SignalTypeColumn ? "SYSTEM" : column == NotesColumn ? "NOTES" : "";
+
         #endregion
 
         #region Keyboard Shortcuts
@@ -1746,7 +1754,7 @@ namespace ECUPinoutManager.Views
                 currentProject.ModifiedDate = DateTime.Now;
 
             // Save ComboBox values to lists (WIRE COLOR, FUNCTION, SYSTEM)
-            var columnHeader = e.Column.Header as string ?? "";
+            var columnHeader = ColumnKey(e.Column);
 
             // The ComboBox is either the editing element itself or sits inside a ContentPresenter
             var comboBox = e.EditingElement as ComboBox;
@@ -1775,7 +1783,7 @@ namespace ECUPinoutManager.Views
                             if (currentIndex + 1 < items.Count)
                             {
                                 var nextItem = items[currentIndex + 1];
-                                var wireCol = PinGrid.Columns.FirstOrDefault(c => c.Header as string == "WIRE COLOR");
+                                var wireCol = WireColorColumn;
                                 if (wireCol != null)
                                 {
                                     PinGrid.CurrentCell = new DataGridCellInfo(nextItem, wireCol);
@@ -2654,7 +2662,7 @@ namespace ECUPinoutManager.Views
             }
 
             var currentCellInfo = PinGrid.CurrentCell;
-            var currentColumn = currentCellInfo.Column?.Header?.ToString() ?? "";
+            var currentColumn = ColumnKey(currentCellInfo.Column);
 
             // Dropdown columns: handle Up/Down/Enter to open and select, plus any typed letter
             bool isDropdownColumn = currentColumn == "WIRE COLOR" || currentColumn == "FUNCTION" || currentColumn == "SYSTEM";
@@ -2996,7 +3004,7 @@ namespace ECUPinoutManager.Views
         private void PinGrid_PreparingCellForEdit(object sender, DataGridPreparingCellForEditEventArgs e)
         {
             // Track which column we're editing
-            _activeColumnName = e.Column.Header?.ToString();
+            _activeColumnName = ColumnKey(e.Column);
 
             // Initialize TextBox for editing - uppercase all input
             if (e.EditingElement is TextBox textBox)
