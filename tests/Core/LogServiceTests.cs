@@ -5,6 +5,7 @@ using Xunit;
 
 namespace IxdeLor.Tests.Core;
 
+[Collection("MainStorage")]
 public class LogServiceTests
 {
     [Fact]
@@ -25,6 +26,5 @@ public class LogServiceTests
         Assert.Contains(nameof(CrashReport_IsWrittenUnderAppStorage_WithTheWholeException_AndLogged), report);
         Assert.Contains("[Crash]", File.ReadAllText(LogService.LogPath));
         Assert.Contains(marker, File.ReadAllText(LogService.LogPath));
-        File.Delete(path!);
     }
 }

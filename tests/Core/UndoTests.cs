@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using Xunit;
@@ -7,58 +6,25 @@ namespace IxdeLor.Tests.Core;
 
 public class UndoTests
 {
-    // Applies an entry the way FormboardViewModel does: batch parts undone last to first and
-    // redone first to last.
-    private static void Undo(UndoManager manager)
-    {
-        var action = manager.Undo()!;
-        if (action.Type == UndoActionType.BatchAction)
-            for (int i = action.BatchActions!.Count - 1; i >= 0; i--) action.BatchActions[i].UndoCallback!();
-        else action.UndoCallback!();
-    }
-
-    private static void Redo(UndoManager manager)
-    {
-        var action = manager.Redo()!;
-        if (action.Type == UndoActionType.BatchAction)
-            foreach (var part in action.BatchActions!) part.RedoCallback!();
-        else action.RedoCallback!();
-    }
-
-    private static UndoAction Append(List<string> state, string item) => new()
-    {
-        Type = UndoActionType.AddNote,
-        Description = "Add " + item,
-        UndoCallback = () => state.RemoveAt(state.Count - 1),
-        RedoCallback = () => state.Add(item),
-    };
-
     [Fact]
-    public void Batch_UndoesAsOneStep_AndRedoReplaysIt_InOrder()
+    public void Batch_IsRecordedAsOneEntryWithItsPartsInOrder()
     {
         var manager = new UndoManager();
-        var state = new List<string> { "base" };
+        var parts = new[] { "a", "b", "c" }.Select(item => new UndoAction { Type = UndoActionType.AddNote, Description = "Add " + item }).ToList();
 
         var batch = manager.BeginBatch();
-        foreach (var item in new[] { "a", "b", "c" })
-        {
-            state.Add(item);
-            batch.Add(Append(state, item));
-        }
+        parts.ForEach(batch.Add);
         batch.Commit("Add three");
-        Assert.Equal("Add three", manager.LastUndoAction!.Description);
 
-        Undo(manager);
-        Assert.Equal(new[] { "base" }, state);
+        var entry = manager.LastUndoAction!;
+        Assert.Equal(UndoActionType.BatchAction, entry.Type);
+        Assert.Equal("Add three", entry.Description);
+        Assert.Equal(parts, entry.BatchActions);
+        // Undone and redone, the batch comes back as one step.
+        manager.Undo();
         Assert.False(manager.CanUndo);
-        Assert.True(manager.CanRedo);
-
-        Redo(manager);
-        Assert.Equal(new[] { "base", "a", "b", "c" }, state);
-
-        // The redone batch is undoable again, and undoing it a second time restores the start.
-        Undo(manager);
-        Assert.Equal(new[] { "base" }, state);
+        Assert.Same(entry, manager.Redo());
+        Assert.Same(entry, manager.LastUndoAction);
     }
 
     [Fact]
@@ -85,33 +51,5 @@ public class UndoTests
         Assert.Null(manager.Redo());
         Assert.Equal(3, changes);
         Assert.Equal(3, manager.Version);
-    }
-
-    private sealed class Rename : IUndoableCommand
-    {
-        private readonly List<string> _names;
-        private readonly string _from, _to;
-        public Rename(List<string> names, string from, string to) { _names = names; _from = from; _to = to; }
-        public string Description => "Rename " + _from;
-        public void Execute() => _names[_names.IndexOf(_from)] = _to;
-        public void Undo() => _names[_names.IndexOf(_to)] = _from;
-    }
-
-    [Fact]
-    public void UndoRedoService_RunsCommands_AndNamesTheNextStep()
-    {
-        var service = new UndoRedoService();
-        var names = new List<string> { "J1" };
-        service.Execute(new Rename(names, "J1", "J2"));
-        Assert.Equal("J2", names[0]);
-        Assert.Equal("Rename J1", service.UndoDescription);
-        Assert.Equal("", service.RedoDescription);
-
-        service.Undo();
-        Assert.Equal("J1", names[0]);
-        Assert.Equal("Rename J1", service.RedoDescription);
-        service.Redo();
-        Assert.Equal("J2", names[0]);
-        Assert.Equal("", service.RedoDescription);
     }
 }

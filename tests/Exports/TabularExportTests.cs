@@ -31,27 +31,15 @@ public class TabularExportTests : IDisposable
     };
 
     [Fact]
-    public void PdfReportCarriesTitleSectionAndRows()
+    public void PdfReportCarriesTitleAndSection_AndALongTableRunsOnUnderItsHeader()
     {
         var path = Path.Combine(_dir, "list.pdf");
-        TabularExportService.Export(path, "Demo — Connection List", Connections(3));
-
-        using var pdf = PigDocument.Open(path);
-        var text = string.Join(" ", pdf.GetPages().Select(p => p.Text));
-        Assert.Contains("Demo", text);
-        Assert.Contains("Connections", text);
-        Assert.Contains("W3", text);
-        Assert.Contains("18 AWG", text);
-    }
-
-    [Fact]
-    public void LongTableRunsOnWithItsHeaderRepeated()
-    {
-        var path = Path.Combine(_dir, "long.pdf");
-        TabularExportService.Export(path, "Long list", Connections(120));
+        TabularExportService.Export(path, "Demo — Connection List", Connections(120));
 
         using var pdf = PigDocument.Open(path);
         var pages = pdf.GetPages().ToList();
+        Assert.Contains("Demo", pages[0].Text);
+        Assert.Contains("Connections", pages[0].Text);
         Assert.True(pages.Count >= 2);
         Assert.Contains("Wire ID", pages[1].Text);
         Assert.Contains("W120", string.Join(" ", pages.Select(p => p.Text)));

@@ -7,7 +7,7 @@ namespace IxdeLor.Tests.Formboard;
 public class AnnotationTableTests
 {
     [Fact]
-    public void BendingAnArrowAddsAPointOnItsLineAndSquaringMovesOnlyTheFarEnd()
+    public void BendingAnArrowAddsAPointOnItsLine_SquaringMovesOnlyTheFarEnd_AndTheHeadIgnoresPointsStackedOnIt()
     {
         var arrow = new ArrowAnnotation { Start = new(0, 0), End = new(100, 40) };
 
@@ -20,18 +20,10 @@ public class AnnotationTableTests
         Assert.Equal(new[] { new Point2D(60, 0) }, arrow.Waypoints);
         Assert.Equal(new Point2D(60, 40), arrow.End);
         Assert.Equal(Math.PI / 2, ArrowPath.EndAngle(arrow), 9);
-    }
 
-    [Fact]
-    public void AnArrowHeadIgnoresPointsStackedOnItsEnd()
-    {
-        var arrow = new ArrowAnnotation { Start = new(0, 10), End = new(10, 0), Waypoints = { new Point2D(10, 0) } };
-        Assert.Equal(-Math.PI / 4, ArrowPath.EndAngle(arrow), 9);
-
-        // Start and End are not waypoints and cannot be removed.
-        ArrowPath.RemoveWaypoint(arrow, 0);
-        ArrowPath.RemoveWaypoint(arrow, 2);
-        Assert.Single(arrow.Waypoints);
+        // The head ignores a point stacked on the end.
+        arrow.Waypoints.Add(arrow.End);
+        Assert.Equal(Math.PI / 2, ArrowPath.EndAngle(arrow), 9);
     }
 
     [Fact]

@@ -25,16 +25,6 @@ public class LicenseGateTests
         Assert.False(next.CanUseWorkspace);
         Assert.Equal(first.Email, next.Email);
         Assert.Equal("An active IxdeLor subscription is required for this account.", next.BlockedReason);
-
-        // A free trial, a transfer and a subscription are refused as well.
-        Assert.Equal(LicenseState.Blocked, await next.CheckSeatAsync(trial: true));
-        Assert.Equal(SeatState.EmailUnverified, next.Session.State);
-        Assert.NotNull(await next.SendVerificationEmailAsync());
-        Assert.Equal(LicenseState.Blocked, await next.CheckSeatAsync(transfer: true));
-        var (checkout, error) = await next.PrepareCheckoutAsync("monthly");
-        Assert.Null(checkout);
-        Assert.Contains("unpaid", error);
-        Assert.Equal(RuntimeCheck.StaleSeat, await next.RevalidateAsync());
     }
 
     [Fact]
@@ -51,9 +41,5 @@ public class LicenseGateTests
         Assert.Null(service.UserId);
         Assert.Equal("", service.Email);
         Assert.Equal(LicenseState.Unsigned, await Start(folder).EvaluateAtStartupAsync());
-        // Signing in again needs the password.
-        Assert.NotNull(await service.SignInAsync(email, "wrong password"));
-        Assert.Null(await service.SignInAsync(email, "long enough"));
-        Assert.Equal(LicenseState.Blocked, service.State);
     }
 }

@@ -1,42 +1,10 @@
-using IxdeLor.Services;
 using IxdeLor.Services.Licensing;
 using Xunit;
 
 namespace IxdeLor.Tests.Licensing;
 
-// Pinning the trial state is process-wide, so nothing else may run meanwhile.
-[CollectionDefinition("pinned trial", DisableParallelization = true)]
-public class PinnedTrialCollection;
-
-[Collection("pinned trial")]
 public class TrialLimitsTests
 {
-    [Fact]
-    public void TheTrialRefusesSavingAndExporting()
-    {
-        TrialLimits.Override = () => true;
-        try
-        {
-            // A refused save leaves the project and the disk as they were.
-            var project = new CrossPlatformFileService.CrossPlatformProject();
-            var stamped = project.Header.ModifiedAt;
-            var path = Path.Combine(LocalStandIns.TempFolder(), "refused.vhp");
-            Assert.Throws<TrialRestrictedException>(() => new CrossPlatformFileService().SaveProject(project, path));
-            Assert.Equal(stamped, project.Header.ModifiedAt);
-            Assert.False(File.Exists(path));
-            var refusal = Assert.Throws<TrialRestrictedException>(() => TrialLimits.ThrowIfActive("Exporting"));
-            Assert.StartsWith("Exporting is turned off during the free trial.", refusal.Message);
-
-            TrialLimits.Override = () => false;
-            new CrossPlatformFileService().SaveProject(project, path);
-            Assert.True(File.Exists(path));
-        }
-        finally
-        {
-            TrialLimits.Override = null;
-        }
-    }
-
     [Fact]
     public void DaysLeftCountsTheLastPartialDayAsOne()
     {

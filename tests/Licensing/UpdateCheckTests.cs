@@ -4,6 +4,7 @@ using Xunit;
 
 namespace IxdeLor.Tests.Licensing;
 
+[Collection("MainStorage")]
 public class UpdateCheckTests
 {
     [Fact]

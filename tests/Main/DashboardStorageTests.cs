@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using IxdeLor.Models;
 using IxdeLor.Services;
 using Xunit;
@@ -5,23 +6,25 @@ using Xunit;
 namespace IxdeLor.Tests.Main;
 
 /// <summary>
-/// The dashboard's lists: recent files, pinned projects, folder roots and the project cards.
-/// The services keep their files under the user's local data folder, which the tests point at a
-/// temporary folder of their own.
+/// The tests that read or write the user's local data folder (AppStorage.Root and the dashboard's
+/// lists). AppStorage.Root is read once, so the folder is pointed at a temporary one before any
+/// test starts, and these tests run by themselves.
 /// </summary>
+[CollectionDefinition("MainStorage", DisableParallelization = true)]
+public class MainStorageCollection
+{
+    [ModuleInitializer]
+    internal static void UseATemporaryDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("ixdelor-data-").FullName);
+}
+
+/// <summary>The dashboard's lists: recent files, pinned projects, folder roots and the project cards.</summary>
 [Collection("MainStorage")]
 public class DashboardStorageTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("ixdelor-main-").FullName;
-    private readonly string? _savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public DashboardStorageTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "data"));
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _savedDataHome);
-        Directory.Delete(_root, true);
-    }
+    public void Dispose() => Directory.Delete(_root, true);
 
     private string Project(string name)
     {

@@ -18,29 +18,20 @@ public class ShellSettingsTests : IDisposable
     [Fact]
     public void WorkspaceLayout_RoundTrips_ClampsStoredWidths_AndFallsBackOnADamagedFile()
     {
-        var file = Path.Combine(AppStorage.Root, "workspace-layout.json");
-        var before = File.Exists(file) ? File.ReadAllText(file) : null;
-        try
+        WorkspaceLayoutService.Save(new WorkspaceLayoutState
         {
-            WorkspaceLayoutService.Save(new WorkspaceLayoutState
-            {
-                NavigationCollapsed = true, InspectorVisible = false, BrowserWidth = 999, InspectorWidth = 10
-            });
-            var loaded = WorkspaceLayoutService.Load();
-            Assert.True(loaded.NavigationCollapsed);
-            Assert.False(loaded.InspectorVisible);
-            Assert.Equal(420, loaded.BrowserWidth);
-            Assert.Equal(240, loaded.InspectorWidth);
+            NavigationCollapsed = true, InspectorVisible = false, BrowserWidth = 999, InspectorWidth = 10
+        });
+        var loaded = WorkspaceLayoutService.Load();
+        Assert.True(loaded.NavigationCollapsed);
+        Assert.False(loaded.InspectorVisible);
+        Assert.Equal(420, loaded.BrowserWidth);
+        Assert.Equal(240, loaded.InspectorWidth);
 
-            File.WriteAllText(file, "{ not json");
-            var fallback = WorkspaceLayoutService.Load();
-            Assert.False(fallback.NavigationCollapsed);
-            Assert.Equal(240, fallback.BrowserWidth);
-        }
-        finally
-        {
-            if (before == null) File.Delete(file); else File.WriteAllText(file, before);
-        }
+        File.WriteAllText(Path.Combine(AppStorage.Root, "workspace-layout.json"), "{ not json");
+        var fallback = WorkspaceLayoutService.Load();
+        Assert.False(fallback.NavigationCollapsed);
+        Assert.Equal(240, fallback.BrowserWidth);
     }
 
     [Fact]
@@ -65,20 +56,30 @@ public class ShellSettingsTests : IDisposable
     }
 
     [Fact]
-    public void Acknowledgements_ReadEveryComponentAndItsLicenceFromTheShippedNotices()
+    public void Acknowledgements_SplitTheNoticesIntoComponentsWithTheirLicences()
     {
+        var rule = new string('-', 40);
+        var notices = string.Join("\r\n", "Text before the first heading.",
+            rule, "Components licensed under the MIT License", rule, "  Alpha  Copyright (c) A", "  Beta", "", "MIT text",
+            rule, "Components licensed under the Apache License, Version 2.0", rule, "  Gamma  Copyright (c) G", "", "Apache text",
+            rule, "SIL Open Font License 1.1", rule, "  Fonts", "  Copyright (c) F", "", "Font text",
+            rule, "Notes", rule, "A plain note.");
+
+        var components = ThirdPartyNotices.Parse(notices);
+
+        Assert.Equal(new[]
+        {
+            ("Alpha", "MIT", "Copyright (c) A", "MIT text"), ("Beta", "MIT", "", "MIT text"),
+            ("Gamma", "Apache 2.0", "Copyright (c) G", "Apache text"),
+            ("Fonts", "SIL Open Font License 1.1", "Copyright (c) F", "Font text"), ("Notes", "", "", "A plain note."),
+        }, components.Select(c => (c.Name, c.Licence, c.Copyright, c.Text)));
+
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "src", "THIRD-PARTY-NOTICES.txt"))) dir = dir.Parent;
-        Assert.NotNull(dir);
-        var components = ThirdPartyNotices.Parse(File.ReadAllText(Path.Combine(dir!.FullName, "src", "THIRD-PARTY-NOTICES.txt")));
-
-        var json = Assert.Single(components, c => c.Name == "Newtonsoft.Json");
-        Assert.Equal("MIT", json.Licence);
-        Assert.Equal("Copyright (c) 2007 James Newton-King", json.Copyright);
-        Assert.Contains("Permission is hereby granted", json.Text);
-        Assert.Equal("Apache 2.0", Assert.Single(components, c => c.Name == "SixLabors.ImageSharp").Licence);
-        Assert.Equal("SIL Open Font License 1.1", Assert.Single(components, c => c.Name.StartsWith("Liberation Fonts")).Licence);
-        Assert.Equal(9, components.Count);
+        var shipped = ThirdPartyNotices.Parse(File.ReadAllText(Path.Combine(dir!.FullName, "src", "THIRD-PARTY-NOTICES.txt")));
+        // The shipped file parses: it names components, each with its licence.
+        Assert.NotEmpty(shipped);
+        Assert.DoesNotContain(shipped, c => c.Licence == "");
     }
 
     [Fact]

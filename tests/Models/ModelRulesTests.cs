@@ -96,16 +96,6 @@ public class ModelRulesTests
     }
 
     [Fact]
-    public void ImportedWireLengthComesOnlyFromTheSource()
-    {
-        var source = new ZukenWireSource { ConductorLengthPoints = 100, DrawingLengthPoints = 40 };
-        Assert.Equal(100, source.LengthPoints);
-        source.ManufacturingLengthPoints = 120;
-        Assert.Equal(120, source.LengthPoints);
-        Assert.Null(new ZukenWireSource { DrawingLengthPoints = 40 }.LengthPoints);
-    }
-
-    [Fact]
     public void LabelContentTravelsAsPlainJsonThroughSystemTextJson()
     {
         var label = new BranchLabel { ContentElements = JArray.Parse("[{\"kind\":\"text\",\"value\":\"TO ECU\"}]") };

@@ -62,6 +62,8 @@ public class ProjectFileRoundTripTests
         fb.Nodes.Add(node);
         fb.Splices.Add(splice);
         fb.Wires.Add(fbWire);
+        fb.Wires.Add(new FormboardWire { WireId = "W2",
+            ZukenSource = new ZukenWireSource { ConductorLengthPoints = 100, ManufacturingLengthPoints = 120, DrawingLengthPoints = 40 } });
         fb.BranchNodes.Add(new BranchNode { Position = new Point2D(200, 80), ParentWireId = fbWire.Id,
             DimensionConstraint = new BranchDimensionConstraint { ReferencePoint = BranchReferencePoint.FromEnd, Distance = 12 } });
         fb.Notes.Add(new FormboardNote { Text = "Tape here", BorderStyle = NoteBorderStyle.Dotted, TextAlignment = NoteTextAlignment.Right });
@@ -106,6 +108,8 @@ public class ProjectFileRoundTripTests
         Assert.Same(fb.Splices[0], wire.EndSplice);
         // The locked first segment counts 150; the second is measured (200,80) → (400,50).
         Assert.Equal(150 + Math.Sqrt(200 * 200 + 30 * 30), wire.CalculatedLength, 6);
+        // An imported wire is as long as its source's cut length, not its drawn length.
+        Assert.Equal(120, fb.Wires[1].CalculatedLength);
         Assert.True(fb.Nodes[0].PerViewFlipH[ConnectorViewType.Front]);
         Assert.Equal(CoveringType.HeatShrink, fb.SegmentCoverings["seg-1"][0].Type);
     }
@@ -129,7 +133,9 @@ public class ProjectFileRoundTripTests
     public void FileNamingAForeignTypeIsRefused()
     {
         var json = "{\"Name\":\"x\",\"Sheets\":{\"$type\":\"System.Collections.Generic.List`1[[System.Object, System.Private.CoreLib]], System.Private.CoreLib\",\"$values\":[]}}";
-        Assert.Throws<JsonSerializationException>(() => ProjectFileService.DeserializeFragment<Project>(json));
+        var refusal = Assert.Throws<JsonSerializationException>(() => ProjectFileService.DeserializeFragment<Project>(json));
+        // The allow-list refuses it, before Newtonsoft would find the list unfit for Sheets.
+        Assert.Contains("disallowed type", refusal.InnerException?.Message);
     }
 
     [Fact]

@@ -10,6 +10,10 @@ using Xunit;
 
 namespace IxdeLor.Tests.Pinout;
 
+// Pinning the trial state is process-wide, so nothing else may run meanwhile.
+[CollectionDefinition("pinned trial", DisableParallelization = true)]
+public class PinnedTrialCollection;
+
 /// <summary>Saving, reopening and exporting go through the trial gate, so these run with it pinned.</summary>
 [Collection("pinned trial")]
 public class ProjectFileTests
@@ -142,7 +146,8 @@ public class ProjectFileTests
         {
             var project = SampleProject();
             Assert.Throws<TrialRestrictedException>(() => ProjectService.Instance.SaveProject(pm));
-            Assert.Throws<TrialRestrictedException>(() => ExportService.ExportProjectToExcel(xlsx, project));
+            var refusal = Assert.Throws<TrialRestrictedException>(() => ExportService.ExportProjectToExcel(xlsx, project));
+            Assert.StartsWith("Exporting is turned off during the free trial.", refusal.Message);
             Assert.False(File.Exists(pm));
             Assert.False(File.Exists(xlsx));
         }

@@ -7,7 +7,7 @@ namespace IxdeLor.Tests.Pinout;
 public class UndoRedoTests
 {
     [Fact]
-    public void UndoRestoresTheSnapshotAndRedoReturnsTheEdit()
+    public void UndoRestoresTheSnapshot_RedoReturnsTheEdit_AndANewEditDropsRedo()
     {
         var manager = new UndoRedoManager();
         var project = new Project { Title = "BEFORE" };
@@ -15,6 +15,7 @@ public class UndoRedoTests
         project.Connectors[0].Pins.Add(new Pin { PinNumber = "1", WireColor = "BLK" });
 
         manager.SaveState(project);
+        manager.SaveState(project); // an unchanged state is not stacked twice
         project.Title = "AFTER";
         project.Connectors[0].Pins[0].WireColor = "RED";
 
@@ -29,20 +30,9 @@ public class UndoRedoTests
         Assert.Equal("AFTER", redone.Title);
         Assert.Equal("RED", redone.Connectors[0].Pins[0].WireColor);
         Assert.True(manager.CanUndo);
-    }
 
-    [Fact]
-    public void ANewEditDropsRedoAndAnUnchangedStateIsNotStackedTwice()
-    {
-        var manager = new UndoRedoManager();
-        var project = new Project { Title = "A" };
-        manager.SaveState(project);
-        manager.SaveState(project);
-        project.Title = "B";
-        var undone = manager.Undo(project);
-        Assert.False(manager.CanUndo);
-
-        manager.SaveState(undone);
+        // A new edit drops what could be redone.
+        manager.SaveState(manager.Undo(redone));
         Assert.False(manager.CanRedo);
     }
 
