@@ -1144,7 +1144,8 @@ public partial class MainWindow : Window
         SetResourceReference(ForegroundProperty, "TextPrimary");
         InputBindings.Add(new KeyBinding { Key = Key.N, Modifiers = ModifierKeys.Control, Command = new CommunityToolkit.Mvvm.Input.RelayCommand(() => DashboardNewProject_Click(this, new RoutedEventArgs())) });
         foreach (var (key, mods, command) in new[] { (Key.O, ModifierKeys.Control, "OpenCommand"), (Key.S, ModifierKeys.Control, "SaveCommand"),
-                     (Key.S, ModifierKeys.Control | ModifierKeys.Shift, "SaveAsCommand") })
+                     (Key.S, ModifierKeys.Control | ModifierKeys.Shift, "SaveAsCommand"), (Key.Z, ModifierKeys.Control, "UndoCommand"),
+                     (Key.Y, ModifierKeys.Control, "RedoCommand") })
         {
             var binding = new KeyBinding { Key = key, Modifiers = mods };
             BindingOperations.SetBinding(binding, InputBinding.CommandProperty, new Binding(command));
@@ -1579,7 +1580,7 @@ public partial class MainWindow : Window
         SchComponentsList.ItemTemplate = new DataTemplate { VisualTree = componentRow };
         ((MenuItem)schComponentsMenu.Items[0]).Header = "Rename…";
         SchComponentsPanel.Children.Add(SchComponentsList);
-        addSchematicSymbolButton.Content = "New Symbol Template…";
+        addSchematicSymbolButton.Content = "+ Add template…";
         SchSymbolsEmptyHint.Text = "No symbol templates yet.";
         SchSymbolsPanel.Children.Add(new ScrollViewer { Content = Stack(addSchematicSymbolButton, SchSymbolsEmptyHint, SchematicTemplateSidebarList) });
         SchWireSearchBox.ToolTip = "Search wires";

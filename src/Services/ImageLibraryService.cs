@@ -123,7 +123,7 @@ public class ImageLibraryService
         return ext is ".png" or ".jpg" or ".jpeg" or ".bmp" or ".gif" ? ext : ".png";
     }
 
-    private static BitmapImage Decode(byte[] data, int? decodeWidth = null)
+    internal static BitmapImage Decode(byte[] data, int? decodeWidth = null)
     {
         var bmp = new BitmapImage();
         bmp.BeginInit();

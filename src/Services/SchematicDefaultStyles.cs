@@ -17,26 +17,38 @@ public static class SchematicDefaultStyles
     public static int ApplyToAll(SchematicData data, IEnumerable<SymbolInstance> symbols)
         => Apply(data, symbols, AllParts);
 
-    /// <summary>How many symbols differ from the defaults in any of the chosen parts.</summary>
+    /// <summary>How many symbols differ from the defaults in any of the chosen parts that apply to them.</summary>
     public static int CountDiffering(SchematicData data, IEnumerable<SymbolInstance> symbols, SchematicStyleParts parts)
-        => symbols.Count(s => Differs(data, s, parts));
+        => symbols.Count(s => Differs(data, s, PartsFor(s.Type, parts)));
 
-    /// <summary>Sets the chosen parts to the defaults; returns how many symbols changed.</summary>
+    /// <summary>Sets the chosen parts that apply to each symbol to the defaults; returns how many symbols changed.</summary>
     public static int Apply(SchematicData data, IEnumerable<SymbolInstance> symbols, SchematicStyleParts parts)
     {
         int changed = 0;
         foreach (var symbol in symbols.ToList())
         {
-            if (!Differs(data, symbol, parts)) continue;
-            if (parts.HasFlag(SchematicStyleParts.PinStyle)) symbol.PinStyle = data.DefaultPinStyle;
-            if (parts.HasFlag(SchematicStyleParts.BlockStyle)) symbol.BlockStyle = data.DefaultBlockStyle;
-            if (parts.HasFlag(SchematicStyleParts.ConnectorStyle)) symbol.ConnectorStyle = data.DefaultConnectorStyle;
-            if (parts.HasFlag(SchematicStyleParts.RingTerminalStyle)) symbol.RingTerminalStyle = data.DefaultRingTerminalStyle;
-            if (parts.HasFlag(SchematicStyleParts.ShowManufacturer)) symbol.ShowManufacturer = data.DefaultShowManufacturer;
+            var own = PartsFor(symbol.Type, parts);
+            if (!Differs(data, symbol, own)) continue;
+            if (own.HasFlag(SchematicStyleParts.PinStyle)) symbol.PinStyle = data.DefaultPinStyle;
+            if (own.HasFlag(SchematicStyleParts.BlockStyle)) symbol.BlockStyle = data.DefaultBlockStyle;
+            if (own.HasFlag(SchematicStyleParts.ConnectorStyle)) symbol.ConnectorStyle = data.DefaultConnectorStyle;
+            if (own.HasFlag(SchematicStyleParts.RingTerminalStyle)) symbol.RingTerminalStyle = data.DefaultRingTerminalStyle;
+            if (own.HasFlag(SchematicStyleParts.ShowManufacturer)) symbol.ShowManufacturer = data.DefaultShowManufacturer;
             changed++;
         }
         return changed;
     }
+
+    /// <summary>The chosen parts that apply to a symbol of this type: pin style and manufacturer to every
+    /// symbol, each body style only to its own type (connector, block, ring terminal).</summary>
+    private static SchematicStyleParts PartsFor(SymbolType type, SchematicStyleParts parts)
+        => parts & (SchematicStyleParts.PinStyle | SchematicStyleParts.ShowManufacturer | type switch
+        {
+            SymbolType.Connector => SchematicStyleParts.ConnectorStyle,
+            SymbolType.CustomBlock => SchematicStyleParts.BlockStyle,
+            SymbolType.RingTerminal => SchematicStyleParts.RingTerminalStyle,
+            _ => SchematicStyleParts.None
+        });
 
     private static bool Differs(SchematicData data, SymbolInstance symbol, SchematicStyleParts parts)
         => (parts.HasFlag(SchematicStyleParts.PinStyle) && symbol.PinStyle != data.DefaultPinStyle)

@@ -253,7 +253,7 @@ public partial class FormboardCanvas : UserControl
 
     /// <summary>Gives the element a placeholder menu; the real menu is built by <paramref name="factory"/> only when
     /// the user actually right-clicks it.</summary>
-    private static void AttachLazyContextMenu(FrameworkElement element, Func<ContextMenu?> factory)
+    internal static void AttachLazyContextMenu(FrameworkElement element, Func<ContextMenu?> factory)
     {
         element.ContextMenu = LazyMenuPlaceholder;
         // The factory runs on every opening, so the menu reflects the element's state at that

@@ -19,6 +19,8 @@ namespace IxdeLor.Views
         /// </summary>
         private void Canvas_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
+            // Every press gives the canvas keyboard focus, including presses handled below.
+            Focus();
             // Right-click during MarqueeZoom steps back one zoom level and
             // returns to Select.
             if (e.ChangedButton == MouseButton.Right && _currentTool == "MarqueeZoom" && !_isMarqueeZooming)
@@ -63,7 +65,6 @@ namespace IxdeLor.Views
             // Middle button: pan
             if (e.ChangedButton == MouseButton.Middle && e.ButtonState == MouseButtonState.Pressed)
             {
-                Focus();
                 _isPanning = true;
                 _lastMousePosition = e.GetPosition(this);
                 // Pan moves are applied relative to the transform captured at press time, not
@@ -359,6 +360,7 @@ namespace IxdeLor.Views
                             _multiDragInitialPositions.Clear();
                             _multiDragInitialWireWaypoints.Clear();
                             _multiDragInitialAnnotationPositions.Clear();
+                            _multiDragInitialWireLabelOffsets.Clear();
                             foreach (var id in _viewModel.SelectedSymbolIds)
                             {
                                 var s = _viewModel.Symbols.FirstOrDefault(si => si.Id == id);
@@ -535,6 +537,7 @@ namespace IxdeLor.Views
                                 _multiDragInitialPositions.Clear();
                                 _multiDragInitialWireWaypoints.Clear();
                                 _multiDragInitialAnnotationPositions.Clear();
+                                _multiDragInitialWireLabelOffsets.Clear();
                                 _multiDragInitialImagePositions.Clear();
                                 _multiDragInitialDimensionPositions.Clear();
                                 foreach (var id in _viewModel.SelectedSymbolIds)
@@ -919,6 +922,7 @@ namespace IxdeLor.Views
                             _multiDragInitialPositions.Clear();
                             _multiDragInitialWireWaypoints.Clear();
                             _multiDragInitialAnnotationPositions.Clear();
+                            _multiDragInitialWireLabelOffsets.Clear();
                             _multiDragInitialImagePositions.Clear();
                             _multiDragInitialDimensionPositions.Clear();
                             foreach (var id in _viewModel.SelectedSymbolIds)

@@ -198,6 +198,7 @@ public partial class SchematicCanvas : UserControl
             _multiDragInitialPositions.Clear();
             _multiDragInitialWireWaypoints.Clear();
             _multiDragInitialAnnotationPositions.Clear();
+            _multiDragInitialWireLabelOffsets.Clear();
             _multiDragInitialImagePositions.Clear();
             _multiDragInitialDimensionPositions.Clear();
             _placementAlignGuideX = null;

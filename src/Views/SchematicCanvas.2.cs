@@ -472,12 +472,12 @@ namespace IxdeLor.Views
         {
             if (_viewModel == null) return;
 
-            // Revision changes are ignored. onDataChanged redraws while the dialog is open, and
-            // the redraw after it closes also picks up a logo change.
+            // No show callback, so the dialog offers no show-title-block box. onDataChanged redraws
+            // while the dialog is open, and the redraw after it closes also picks up a logo change.
             var dialog = new TitleBlockPropertiesDialog(
                 _viewModel.Data.TitleBlockData,
                 isOfficialPreApprovedRelease: true,
-                onRevisionChanged: (_) => { },
+                onRevisionChanged: null,
                 onDataChanged: () => RefreshCanvas(),
                 formType: "Schematic")
             {

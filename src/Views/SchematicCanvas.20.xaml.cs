@@ -291,6 +291,7 @@ namespace IxdeLor.Views
             _multiDragInitialPositions.Clear();
             _multiDragInitialWireWaypoints.Clear();
             _multiDragInitialAnnotationPositions.Clear();
+            _multiDragInitialWireLabelOffsets.Clear();
             _multiDragInitialImagePositions.Clear();
             _multiDragInitialDimensionPositions.Clear();
             foreach (var id in _viewModel.SelectedSymbolIds)

@@ -312,9 +312,7 @@ public partial class SchematicCanvas
 
         var imgMenu = new MenuItem { Header = "Connector Image" };
         var hideItem = new MenuItem { Header = "Hide", IsCheckable = true, IsChecked = !symbol.ShowConnectorImage };
-        // Connector image visibility and scale change the symbol's hit geometry, so the cached
-        // geometry is cleared before redrawing.
-        hideItem.Click += (_, _) => { _viewModel?.SaveUndoState(); symbol.ShowConnectorImage = !symbol.ShowConnectorImage; HitTestCache.GeometryCache.Clear(); RefreshCanvas(); };
+        hideItem.Click += (_, _) => { _viewModel?.SaveUndoState(); symbol.ShowConnectorImage = !symbol.ShowConnectorImage; RefreshCanvas(); };
         imgMenu.Items.Add(hideItem);
         imgMenu.Items.Add(new Separator());
 
@@ -333,7 +331,6 @@ public partial class SchematicCanvas
                 _viewModel?.SaveUndoState();
                 symbol.ConnectorImageViewType = viewType;
                 symbol.ShowConnectorImage = true;
-                HitTestCache.GeometryCache.Clear();
                 RefreshCanvas();
             };
             imgMenu.Items.Add(item);
@@ -361,7 +358,6 @@ public partial class SchematicCanvas
             {
                 _viewModel?.SaveUndoState();
                 symbol.ConnectorImageScale = capturedScale;
-                HitTestCache.GeometryCache.Clear();
                 RefreshCanvas();
             };
             scaleMenu.Items.Add(mi);
@@ -381,7 +377,6 @@ public partial class SchematicCanvas
             {
                 _viewModel?.SaveUndoState();
                 symbol.ConnectorImageScale = pct / 100.0;
-                HitTestCache.GeometryCache.Clear();
                 RefreshCanvas();
             }
         };
@@ -410,7 +405,6 @@ public partial class SchematicCanvas
             {
                 _viewModel?.SaveUndoState();
                 AlignConnectorImages(targets, capturedMode);
-                HitTestCache.GeometryCache.Clear();
                 RefreshCanvas();
             };
             alignMenu.Items.Add(item);

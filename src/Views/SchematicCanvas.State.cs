@@ -70,7 +70,6 @@ public partial class SchematicCanvas : UserControl
     private static readonly Dictionary<(Guid ConnectorId, string ViewType), (object identity, BitmapImage bitmap)> _connectorViewImageCache = new();
     private readonly Dictionary<Guid, (byte[] Data, BitmapImage Image)> _imageCache = new();
     private static readonly Dictionary<Guid, (byte[] Data, BitmapImage Image)> _templateImageCache = new();
-    private static readonly ContextMenu LazyMenuPlaceholder = new ContextMenu();
 
     /// <summary>Counted per instance: how many full redraws this canvas has done.</summary>
     internal int FullDrawCount { get; private set; }
@@ -182,39 +181,15 @@ public partial class SchematicCanvas : UserControl
 
     private static SolidColorBrush GetCachedBrush(Color color) => FormboardCanvas.GetCachedColorBrush(color);
 
-    /// <summary>Gives the element a placeholder menu; the real menu is built by
-    /// <paramref name="factory"/> each time the user right-clicks it.</summary>
-    private static void AttachLazyContextMenu(FrameworkElement element, Func<ContextMenu?> factory)
-    {
-        element.ContextMenu = LazyMenuPlaceholder;
-        element.ContextMenuOpening += (s, e) =>
-        {
-            var menu = factory();
-            if (menu == null || menu.Items.Count == 0) { e.Handled = true; return; }
-            element.ContextMenu = menu;
-        };
-    }
-
-    private static BitmapImage Decode(byte[] data)
-    {
-        var bmp = new BitmapImage();
-        using (var mem = new MemoryStream(data))
-        {
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.StreamSource = mem;
-            bmp.EndInit();
-        }
-        bmp.Freeze();
-        return bmp;
-    }
+    private static void AttachLazyContextMenu(FrameworkElement element, Func<ContextMenu?> factory) =>
+        FormboardCanvas.AttachLazyContextMenu(element, factory);
 
     /// <summary>A placed image's bitmap, decoded again only when its bytes change.</summary>
     private BitmapImage? GetDecodedImage(Guid id, byte[]? data)
     {
         if (data is null || data.Length == 0) return null;
         if (_imageCache.TryGetValue(id, out var hit) && ReferenceEquals(hit.Data, data)) return hit.Image;
-        var bmp = Decode(data);
+        var bmp = ImageLibraryService.Decode(data);
         _imageCache[id] = (data, bmp);
         return bmp;
     }
@@ -226,7 +201,7 @@ public partial class SchematicCanvas : UserControl
         if (_templateImageCache.TryGetValue(templateId, out var hit) && ReferenceEquals(hit.Data, data)) return hit.Image;
         try
         {
-            var bmp = Decode(data);
+            var bmp = ImageLibraryService.Decode(data);
             _templateImageCache[templateId] = (data, bmp);
             return bmp;
         }
@@ -244,7 +219,7 @@ public partial class SchematicCanvas : UserControl
             if (info == null) return null;
             using var ms = new MemoryStream();
             info.Stream.CopyTo(ms);
-            return Decode(ms.ToArray());
+            return ImageLibraryService.Decode(ms.ToArray());
         }
         catch
         {
@@ -340,19 +315,6 @@ public partial class SchematicCanvas : UserControl
         var menu = new ContextMenu();
         AppendAlignmentMenuItems(menu);
         AppendSelectionWireCornerItems(menu);
-        if (_viewModel != null)
-        {
-            var wireIds = _viewModel.SelectedWireIds.ToList();
-            if (wireIds.Count >= 2 && _viewModel.Wires.Where(w => wireIds.Contains(w.Id)).All(w => w.TwistedPairGroupId == null))
-            {
-                var twist = new MenuItem { Header = $"Twist Wires ({wireIds.Count})" };
-                twist.Click += (s, e) => { if (_viewModel.CreateTwistedPair(wireIds) != null) RefreshCanvas(); };
-                menu.Items.Add(twist);
-            }
-        }
-        var duplicate = new MenuItem { Header = "Duplicate Selected" };
-        duplicate.Click += (s, e) => PerformEditTool(DuplicateTool);
-        menu.Items.Add(duplicate);
         var delete = new MenuItem { Header = "Delete Selected", InputGestureText = "Del" };
         delete.Click += (s, e) => DeleteSelected();
         menu.Items.Add(delete);

@@ -11,8 +11,6 @@ namespace IxdeLor.Views
     {
         private void Canvas_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Focus();
-
             var rawPos = e.GetPosition(DrawingCanvas);
 
             // Place pending image on left-click
@@ -145,6 +143,7 @@ namespace IxdeLor.Views
 
                     case "Splice":
                         _viewModel?.AddSpliceCommand.Execute(new Point2D(snapped.X, snapped.Y));
+                        RefreshCanvas();
                         SetTool("Select");
                         break;
 

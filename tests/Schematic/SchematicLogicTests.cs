@@ -143,4 +143,20 @@ public class SchematicLogicTests
         Assert.Equal(20, small.Width, 6);
         Assert.Equal(20, small.Height, 6);
     }
+
+    /// <summary>Sheet settings' "apply to existing symbols": a style that doesn't apply to a symbol's
+    /// type (a resistor's connector style) neither counts it nor changes it.</summary>
+    [Fact]
+    public void Restyle_counts_only_the_parts_that_apply_to_each_symbol_type()
+    {
+        var data = new SchematicData { DefaultConnectorStyle = ConnectorStyle.Circular };
+        var resistor = new SymbolInstance { Type = SymbolType.Resistor, ConnectorStyle = ConnectorStyle.DSub };
+        var connector = new SymbolInstance { Type = SymbolType.Connector, ConnectorStyle = ConnectorStyle.DSub };
+        var symbols = new[] { resistor, connector };
+
+        Assert.Equal(1, SchematicDefaultStyles.CountDiffering(data, symbols, SchematicStyleParts.ConnectorStyle));
+        Assert.Equal(1, SchematicDefaultStyles.Apply(data, symbols, SchematicStyleParts.ConnectorStyle));
+        Assert.Equal(ConnectorStyle.Circular, connector.ConnectorStyle);
+        Assert.Equal(ConnectorStyle.DSub, resistor.ConnectorStyle);
+    }
 }
