@@ -1,14 +1,15 @@
 // Plumbing of the local stand-ins (it replaces nothing by itself): one HttpListener on this
 // machine's loopback address for each base address, which hands every request to the stand-in
 // mapped to the first segment of its path. The stand-ins that use it are LicenseServerStandIn,
-// CheckoutStandIn and UpdateFeedStandIn.
+// CheckoutStandIn, UpdateFeedStandIn and AIProviderStandIn.
+using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Text;
 
 namespace IxdeLor.Stubs;
 
-public sealed record LoopbackRequest(string Path, string Authorization, string Body);
+public sealed record LoopbackRequest(string Path, string Authorization, string Body, NameValueCollection Headers);
 
 public sealed record LoopbackReply(int Status, string ContentType, byte[] Body)
 {
@@ -67,7 +68,8 @@ public static class LoopbackHost
                 body = reader.ReadToEnd();
             Func<LoopbackRequest, LoopbackReply>? handler;
             lock (_hosts) routes.TryGetValue(path.Split('/')[0], out handler);
-            var reply = handler?.Invoke(new LoopbackRequest(path, context.Request.Headers["Authorization"] ?? "", body))
+            var reply = handler?.Invoke(new LoopbackRequest(path, context.Request.Headers["Authorization"] ?? "", body,
+                            context.Request.Headers))
                         ?? LoopbackReply.Json(404, "{\"error\":{\"status\":\"NOT_FOUND\",\"message\":\"Nothing is served here.\"}}");
             context.Response.StatusCode = reply.Status;
             context.Response.ContentType = reply.ContentType;

@@ -124,10 +124,9 @@ public static class WireColorAbbreviations
     private static bool TryParseHex(string? hex, out int r, out int g, out int b)
     {
         r = g = b = 0;
-        var s = (hex ?? "").Trim().TrimStart('#');
+        var s = WireColorCatalog.Normalize(hex).TrimStart('#');
         // #AARRGGBB keeps its colour part.
         if (s.Length == 8) s = s.Substring(2);
-        if (s.Length == 3) s = $"{s[0]}{s[0]}{s[1]}{s[1]}{s[2]}{s[2]}";
         if (s.Length != 6 || !int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int value))
             return false;
         r = (value >> 16) & 0xFF;

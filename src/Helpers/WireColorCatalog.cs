@@ -9,8 +9,9 @@ namespace IxdeLor.Helpers;
 /// <summary>
 /// The wire colours a user can pick: the stock colours plus those added or re-shaded in the
 /// connector library. The library's name → hex map is cached until <see cref="Invalidate"/>.
+/// Normalize, which needs no library, is in WireColorCatalog.Hex.cs.
 /// </summary>
-public static class WireColorCatalog
+public static partial class WireColorCatalog
 {
     private static Dictionary<string, string>? _libraryHex;
     private static List<string>? _libraryNames;
@@ -37,14 +38,6 @@ public static class WireColorCatalog
         }
         _libraryHex = hex;
         _libraryNames = names;
-    }
-
-    /// <summary>"#RRGGBB" in upper case for any hex spelling ("fff", "#ffffff"); other text trimmed as it is.</summary>
-    public static string Normalize(string? hex)
-    {
-        var s = (hex ?? "").Trim().TrimStart('#').ToUpperInvariant();
-        if (s.Length == 3) s = $"{s[0]}{s[0]}{s[1]}{s[1]}{s[2]}{s[2]}";
-        return s.Length == 6 && s.All(Uri.IsHexDigit) ? "#" + s : (hex ?? "").Trim();
     }
 
     /// <summary>The library's shade of a colour name as "#RRGGBB", or null when the library has no such colour.</summary>

@@ -12,7 +12,8 @@ namespace IxdeLor.Helpers;
 /// </summary>
 public static class WireLabelResolver
 {
-    public static string GetDisplayText(WireConnection wire, WireLabel label, ColorCodeStandard standard)
+    public static string GetDisplayText(WireConnection wire, WireLabel label, ColorCodeStandard standard,
+        IEnumerable<WireAttributeTemplate> library)
     {
         string? live = label.LabelType switch
         {
@@ -22,13 +23,14 @@ public static class WireLabelResolver
             WireLabelType.Gauge => wire.Gauge,
             WireLabelType.Signal => !string.IsNullOrEmpty(wire.Signal) ? wire.Signal : wire.Function,
             WireLabelType.Function => wire.Function,
-            WireLabelType.Combined => Template(label) is { } t ? Combine(t, f => SchematicValue(f, wire, t, standard)) : null,
+            WireLabelType.Combined => Template(label, library) is { } t ? Combine(t, f => SchematicValue(f, wire, t, standard)) : null,
             _ => null,
         };
         return string.IsNullOrEmpty(live) ? label.Text ?? string.Empty : live;
     }
 
-    public static string GetDisplayText(FormboardWire wire, WireLabel label, ColorCodeStandard standard)
+    public static string GetDisplayText(FormboardWire wire, WireLabel label, ColorCodeStandard standard,
+        IEnumerable<WireAttributeTemplate> library)
     {
         string? live = label.LabelType switch
         {
@@ -37,7 +39,7 @@ public static class WireLabelResolver
             WireLabelType.Gauge => wire.Gauge,
             // Formboard wires carry only a function, which stands for the signal too.
             WireLabelType.Signal or WireLabelType.Function => wire.WireFunction,
-            WireLabelType.Combined => Template(label) is { } t ? Combine(t, f => FormboardValue(f, wire, t, standard)) : null,
+            WireLabelType.Combined => Template(label, library) is { } t ? Combine(t, f => FormboardValue(f, wire, t, standard)) : null,
             _ => null,
         };
         return string.IsNullOrEmpty(live) ? label.Text ?? string.Empty : live;
@@ -53,8 +55,12 @@ public static class WireLabelResolver
         return FormboardValue(template.WireProperty, wire, template, standard);
     }
 
-    private static WireAttributeTemplate? Template(WireLabel label)
-        => label.TemplateId is { } id ? WireAttributeTemplate.FindById(id) : null;
+    /// <summary>
+    /// A label's template: one of the library's templates (the ids painted labels carry), else a
+    /// built-in, whose id is new each run.
+    /// </summary>
+    private static WireAttributeTemplate? Template(WireLabel label, IEnumerable<WireAttributeTemplate> library)
+        => label.TemplateId is { } id ? library.FirstOrDefault(t => t.Id == id) ?? WireAttributeTemplate.FindById(id) : null;
 
     private static string Combine(WireAttributeTemplate template, Func<WirePropertyField, string?> value)
         => string.Join(template.Separator, template.CombinedProperties

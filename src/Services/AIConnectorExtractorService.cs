@@ -23,7 +23,7 @@ namespace IxdeLor.Services
     {
         private const string AnthropicModel = "claude-sonnet-4-6";
         /// <summary>A provider stand-in on this machine, until the AI settings name another address.</summary>
-        public const string DefaultAnthropicEndpoint = "http://127.0.0.1:8765/v1/messages";
+        public const string DefaultAnthropicEndpoint = "http://localhost:8765/v1/messages";
         /// <summary>Messages endpoint, from the AI settings (ApiKeyStore.AnthropicEndpoint).</summary>
         public string AnthropicEndpoint { get; set; } = DefaultAnthropicEndpoint;
         private const string AnthropicVersion = "2023-06-01";

@@ -175,7 +175,8 @@ namespace IxdeLor.Services
             if (!label.IsVisible || points.Count < 2)
                 return;
 
-            string labelText = WireLabelResolver.GetDisplayText(wire, label, _currentOptions.ColorCodeStandard);
+            string labelText = WireLabelResolver.GetDisplayText(wire, label, _currentOptions.ColorCodeStandard,
+                ConnectorLibraryService.Instance.WireAttributeTemplates);
             if (string.IsNullOrWhiteSpace(labelText))
                 return;
 

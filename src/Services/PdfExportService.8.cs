@@ -378,7 +378,8 @@ public partial class PdfExportService
         // The user rotation is added after folding, so it can still turn the text past vertical.
         var effectiveAngle = angleDeg + label.Rotation;
 
-        string labelText = IxdeLor.Helpers.WireLabelResolver.GetDisplayText(wire, label, _currentOptions.ColorCodeStandard);
+        string labelText = IxdeLor.Helpers.WireLabelResolver.GetDisplayText(wire, label, _currentOptions.ColorCodeStandard,
+            ConnectorLibraryService.Instance.WireAttributeTemplates);
         if (string.IsNullOrEmpty(labelText))
         {
             return;

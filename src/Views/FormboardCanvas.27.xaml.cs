@@ -70,7 +70,8 @@ public partial class FormboardCanvas
         foreach (var label in wire.Labels)
         {
             if (!label.IsVisible) continue;
-            var text = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard);
+            var text = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard,
+                ConnectorLibraryService.Instance.WireAttributeTemplates);
             if (string.IsNullOrWhiteSpace(text)) continue;
 
             var anchor = PointAtFraction(points, Math.Clamp(label.PositionT, 0, 1)).Item2;

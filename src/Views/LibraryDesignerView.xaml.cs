@@ -602,10 +602,14 @@ namespace IxdeLor.Views
             editor.ShowDialog();
             if (editor.WasSaved)
             {
-                // A deleted entry has nothing to keep selected or propagate, so a plain reload is
-                // enough.
+                // The editor only removes a deleted entry: it is saved and removed from the cloud
+                // here, and has nothing to keep selected or propagate, so a plain reload is enough.
                 if (editor.WasDeleted)
+                {
+                    FirestoreSyncService.Instance.DeleteConnectorAsync(editor.Connector.Id);
+                    _library.Save();
                     LoadConnectors();
+                }
                 else
                     RefreshAfterConnectorEdit(editor.Connector);
             }
@@ -961,6 +965,7 @@ namespace IxdeLor.Views
             if (!ImportOwnershipDialog.Confirm(owner, Path.GetFileName(dialog.FileName))) return;
 
             var zuken = new ZukenImportService { DatabasePath = dialog.FileName };
+            var failure = new ImportFailure();
             List<Connector> found;
             try
             {
@@ -972,17 +977,18 @@ namespace IxdeLor.Views
                     ThemedMessageBox.Show(message, "Zuken Import", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                found = await zuken.ImportConnectorsAsync();
+                found = await zuken.ImportConnectorsAsync(failure);
             }
             finally
             {
                 Mouse.OverrideCursor = null;
             }
-            if (found.Count == 0)
-            {
+            // A failed read keeps the connectors converted before it, so the error is shown first.
+            if (failure.Status != null)
+                ThemedMessageBox.Show(failure.Status, "Zuken Import", MessageBoxButton.OK, MessageBoxImage.Warning);
+            else if (found.Count == 0)
                 ThemedMessageBox.Show("No connectors were found in this database.", "Zuken Import", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
+            if (found.Count == 0) return;
 
             var picker = new ImportSelectionDialog(found) { Owner = owner };
             if (picker.ShowDialog() != true || picker.SelectedConnectors.Count == 0) return;
@@ -990,6 +996,19 @@ namespace IxdeLor.Views
             _library.AddConnectors(picker.SelectedConnectors);
             LoadConnectors();
             UpdateLibraryStats();
+        }
+
+        /// <summary>
+        /// Keeps the error an import reports (a total of 0) at once: Progress&lt;T&gt; would post it to
+        /// run after the import's result is already read.
+        /// </summary>
+        private sealed class ImportFailure : IProgress<(int current, int total, string status)>
+        {
+            public string? Status { get; private set; }
+            public void Report((int current, int total, string status) value)
+            {
+                if (value.total == 0) Status = value.status;
+            }
         }
 
         private void ExportConnectors_Click(object sender, RoutedEventArgs e)

@@ -177,7 +177,8 @@ public partial class SchematicCanvas : UserControl
         };
         var tb = new CanvasText
         {
-            Text = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard),
+            Text = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard,
+                ConnectorLibraryService.Instance.WireAttributeTemplates),
             FontSize = label.FontSize,
             FontFamily = FontCache.Get(label.FontFamily),
             FontWeight = fw

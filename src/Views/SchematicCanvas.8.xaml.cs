@@ -468,7 +468,8 @@ public partial class SchematicCanvas : UserControl
             FontWeightOption.Bold => FontWeights.Bold,
             _ => FontWeights.Normal
         };
-        string displayText = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard);
+        string displayText = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard,
+            ConnectorLibraryService.Instance.WireAttributeTemplates);
 
         var text = new CanvasText
         {

@@ -11,7 +11,8 @@ namespace IxdeLor.Views
     /// <summary>
     /// Manages the shared wire attribute templates (the labels the attribute painter writes on
     /// wires): add, duplicate, delete, edit and choose the default for new projects. Every change
-    /// is saved to the library at once.
+    /// is saved to the library at once. The paint editor (WireAttributeEditorDialog) is this
+    /// dialog with a Start Painting step.
     /// </summary>
     public class WireAttributeLibraryDialog : Window
     {
@@ -32,7 +33,11 @@ namespace IxdeLor.Views
         private readonly Panel _editor;
         private WireAttributeTemplate? _editing;
 
-        public WireAttributeLibraryDialog()
+        /// <summary>The footer beside Save, where the paint editor adds its Start Painting step.</summary>
+        protected DockPanel Footer { get; } = new() { Margin = new Thickness(0, 8, 0, 0) };
+
+        /// <summary>Opens on the library's copy of select, else on the first template.</summary>
+        public WireAttributeLibraryDialog(WireAttributeTemplate? select = null)
         {
             Title = "Wire Attribute Library";
             Width = 640;
@@ -75,12 +80,11 @@ namespace IxdeLor.Views
             AddRow(editor, "Font size", _fontSizeBox);
             AddRow(editor, "Font weight", _fontWeightCombo);
 
-            var bottom = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
             var saveBtn = MakeButton("Save", (_, _) => SaveEditing());
             DockPanel.SetDock(saveBtn, Dock.Right);
-            bottom.Children.Add(saveBtn);
-            bottom.Children.Add(_statusText);
-            editor.Children.Add(bottom);
+            Footer.Children.Add(saveBtn);
+            Footer.Children.Add(_statusText);
+            editor.Children.Add(Footer);
 
             _editor = editor;
             var scroll = new ScrollViewer { Content = editor, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -88,10 +92,11 @@ namespace IxdeLor.Views
             root.Children.Add(scroll);
             Content = root;
 
-            RefreshList(_library.WireAttributeTemplates.FirstOrDefault());
+            RefreshList(_library.WireAttributeTemplates.FirstOrDefault(t => t.Id == select?.Id)
+                ?? _library.WireAttributeTemplates.FirstOrDefault());
         }
 
-        private static Button MakeButton(string text, RoutedEventHandler click)
+        protected static Button MakeButton(string text, RoutedEventHandler click)
         {
             var button = new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 6) };
             button.Click += click;
@@ -138,23 +143,24 @@ namespace IxdeLor.Views
             _statusText.Text = t.Id == _library.DefaultWireAttributeTemplateId ? "Default for new projects" : "";
         }
 
-        private void SaveEditing()
+        /// <summary>Saves the form into the selected template; null when nothing is selected or the form is refused.</summary>
+        protected WireAttributeTemplate? SaveEditing()
         {
-            if (_editing == null) return;
+            if (_editing == null) return null;
             var combined = new List<WirePropertyField>();
             foreach (var part in _combinedBox.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 if (!Enum.TryParse<WirePropertyField>(part, true, out var field))
                 {
                     _statusText.Text = $"Unknown property '{part}'. Use: {string.Join(", ", Enum.GetNames<WirePropertyField>())}";
-                    return;
+                    return null;
                 }
                 combined.Add(field);
             }
             if (!double.TryParse(_fontSizeBox.Text, out var fontSize) || fontSize <= 0)
             {
                 _statusText.Text = "Font size must be a positive number.";
-                return;
+                return null;
             }
 
             var t = _editing;
@@ -177,6 +183,7 @@ namespace IxdeLor.Views
             _library.Save();
             RefreshList(t);
             _statusText.Text = $"Saved '{t.Name}'";
+            return t;
         }
 
         private void AddTemplate(WireAttributeTemplate template)

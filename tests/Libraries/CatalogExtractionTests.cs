@@ -24,11 +24,11 @@ public class CatalogExtractionTests
     [Fact]
     public async Task WizardRequestComesBackAsALibraryConnector()
     {
-        using var provider = AIProviderStandIn.Start();
         var extractor = new AIConnectorExtractorService
         {
-            AnthropicEndpoint = $"http://127.0.0.1:{provider.Port}/v1/messages"
+            AnthropicEndpoint = IxdeLor.Tests.Licensing.LocalStandIns.FreeBase() + "v1/messages"
         };
+        AIProviderStandIn.StartFor(extractor.AnthropicEndpoint);
 
         var found = await extractor.ExtractWithClaudeAsync(CatalogPdf("DT06-4S Plug 4 Pin housing"), "test-key");
 
