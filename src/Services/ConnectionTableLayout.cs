@@ -103,25 +103,10 @@ namespace IxdeLor.Services
 
             int numRows = wires.Count;
             FormboardNode? node = board.Nodes.FirstOrDefault(n => n.Id == table.ConnectorId);
-            // A connector table counts the rows that ConnectorEndpoints yields, not the matched
-            // wire list.
-            List<(FormboardWire w, bool isStart, ConnectorPin? pin)>? cw = node == null ? null : HarnessTables.ConnectorEndpoints(board.Wires, node.Id).ToList();
-            if(cw != null)
+            // A connector table counts the rows its canvas and PDF draw.
+            if(node != null)
             {
-                numRows = cw.Count;
-            }
-
-            if(table.ShowUnconnectedPins && node != null)
-            {
-                // cw is non-null here because node is. Endpoints without a pin add null, which
-                // matches no pin number.
-                var connected = cw!.Select(e => e.pin?.Number).ToHashSet();
-                // Pins come from the configured pin list when it has entries, otherwise
-                // "1".."TotalPins". Duplicates are counted once.
-                var numbers = node.Connector.PinConfiguration is { Count: > 0 } pins
-                    ? pins.Select(p => p.Number)
-                    : Enumerable.Range(1, node.Connector.TotalPins).Select(n => n.ToString());
-                numRows += numbers.Distinct().Count(n => !connected.Contains(n));
+                numRows = HarnessTables.ConnectorTableRows(board.Wires, node, table.ShowUnconnectedPins).Count;
             }
             // A custom row is at least fontSize + 3 high, and a board row at least one text line
             // high.

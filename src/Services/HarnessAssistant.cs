@@ -1,6 +1,9 @@
 using System.IO;
 using IxdeLor.Models;
 using UglyToad.PdfPig;
+using Windows.Graphics.Imaging;
+using Windows.Media.Ocr;
+using Windows.Storage;
 
 namespace IxdeLor.Services;
 
@@ -17,45 +20,75 @@ public sealed record HarnessAssistantReading(string Source, string Text);
 public static class HarnessAssistant
 {
     /// <summary>
-    /// Reads one page of a PDF as text, one table row a line, with cells separated by tabs where
-    /// the words stand apart.
+    /// Reads one page of a PDF, or one picture (a page of a multi-page TIFF), as text, one table
+    /// row a line, with cells separated by tabs where the words stand apart.
     /// </summary>
-    public static Task<HarnessAssistantReading> ReadLocalAsync(string path, int page) => Task.Run(() =>
+    public static Task<HarnessAssistantReading> ReadLocalAsync(string path, int page) =>
+        !Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? ReadImageAsync(path, page) : Task.Run(() =>
     {
-        if (!Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("Text recognition for images is not available. Transcribe the pin table into the text box.");
         using var document = PdfDocument.Open(path);
         if (page < 1 || page > document.NumberOfPages)
             throw new InvalidOperationException($"Choose a page from 1 to {document.NumberOfPages}.");
-        var words = document.GetPage(page).GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text)).ToList();
-        var lines = new List<List<UglyToad.PdfPig.Content.Word>>();
-        // Words whose baselines lie within half a word height belong to one row. PDF y grows
-        // upward, so rows are read from the largest y down.
-        foreach (var word in words.OrderByDescending(w => w.BoundingBox.Bottom))
+        // PDF y grows upward, so rows are read from the largest y down.
+        var words = document.GetPage(page).GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text))
+            .OrderByDescending(w => w.BoundingBox.Bottom)
+            .Select(w => new PlacedWord(w.Text, w.BoundingBox.Left, w.BoundingBox.Right, w.BoundingBox.Width, w.BoundingBox.Bottom, w.BoundingBox.Height));
+        return new HarnessAssistantReading($"{Path.GetFileName(path)} p.{page}", Transcript(words));
+    });
+
+    /// <summary>Reads a picture with Windows' own text recognizer (Windows.Media.Ocr) in the languages of the user's profile.</summary>
+    private static async Task<HarnessAssistantReading> ReadImageAsync(string path, int page)
+    {
+        var file = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
+        using var stream = await file.OpenAsync(FileAccessMode.Read);
+        var decoder = await BitmapDecoder.CreateAsync(stream);
+        if (page < 1 || page > decoder.FrameCount)
+            throw new InvalidOperationException($"Choose a page from 1 to {decoder.FrameCount}.");
+        var frame = await decoder.GetFrameAsync((uint)(page - 1));
+        using var bitmap = await frame.GetSoftwareBitmapAsync();
+        var engine = OcrEngine.TryCreateFromUserProfileLanguages()
+            ?? throw new InvalidOperationException("Windows has no text recognition language installed. Add a language with its optical character recognition feature, or transcribe the pin table into the text box.");
+        var result = await engine.RecognizeAsync(bitmap);
+        // Image y grows downward, so rows are read from the smallest y down.
+        var words = result.Lines.SelectMany(l => l.Words).Where(w => !string.IsNullOrWhiteSpace(w.Text))
+            .Select(w => new PlacedWord(w.Text, w.BoundingRect.X, w.BoundingRect.X + w.BoundingRect.Width, w.BoundingRect.Width, w.BoundingRect.Y + w.BoundingRect.Height, w.BoundingRect.Height))
+            .OrderBy(w => w.Bottom);
+        return new HarnessAssistantReading(decoder.FrameCount > 1 ? $"{Path.GetFileName(path)} p.{page}" : Path.GetFileName(path), Transcript(words));
+    }
+
+    /// <summary>A word read off a page, with its box in page units.</summary>
+    private readonly record struct PlacedWord(string Text, double Left, double Right, double Width, double Bottom, double Height);
+
+    /// <summary>The words, given in reading order of their rows, as tab-separated rows.</summary>
+    private static string Transcript(IEnumerable<PlacedWord> words)
+    {
+        var lines = new List<List<PlacedWord>>();
+        // Words whose baselines lie within half a word height belong to one row.
+        foreach (var word in words)
         {
             var row = lines.LastOrDefault();
-            if (row != null && Math.Abs(row[0].BoundingBox.Bottom - word.BoundingBox.Bottom) <= Math.Max(1, row[0].BoundingBox.Height / 2)) row.Add(word);
+            if (row != null && Math.Abs(row[0].Bottom - word.Bottom) <= Math.Max(1, row[0].Height / 2)) row.Add(word);
             else lines.Add(new() { word });
         }
         var text = new System.Text.StringBuilder();
         foreach (var row in lines)
         {
-            var ordered = row.OrderBy(w => w.BoundingBox.Left).ToList();
+            var ordered = row.OrderBy(w => w.Left).ToList();
             for (int i = 0; i < ordered.Count; i++)
             {
                 if (i > 0)
                 {
                     // A gap wider than two average characters starts a new cell.
                     var previous = ordered[i - 1];
-                    var charWidth = previous.BoundingBox.Width / Math.Max(1, previous.Text.Length);
-                    text.Append(ordered[i].BoundingBox.Left - previous.BoundingBox.Right > 2 * charWidth ? '\t' : ' ');
+                    var charWidth = previous.Width / Math.Max(1, previous.Text.Length);
+                    text.Append(ordered[i].Left - previous.Right > 2 * charWidth ? '\t' : ' ');
                 }
                 text.Append(ordered[i].Text);
             }
             text.AppendLine();
         }
-        return new HarnessAssistantReading($"{Path.GetFileName(path)} p.{page}", text.ToString());
-    });
+        return text.ToString();
+    }
 
     /// <summary>
     /// Reads the transcript as a table whose header row names a Pin and a Signal column. Cells are

@@ -7,7 +7,7 @@ namespace IxdeLor.Services;
 /// materials, the connection list, and the project information block. Built in one place so
 /// every page that shows them gets the same rows.
 /// </summary>
-public static class HarnessTables
+public static partial class HarnessTables
 {
     /// <summary>Multiply a length measured in internal units (1/72 inch) by this to get the
     /// document's chosen wiring-length unit, and return the suffix used in column headers.</summary>
@@ -18,88 +18,6 @@ public static class HarnessTables
         LengthUnit.Centimeters => (2.54 / 72.0, "cm"),
         _ => (25.4 / 72.0, "mm"),
     };
-
-    /// <summary>Display designator and pin for one end of a wire: the loose end's or splice's
-    /// designator, else the connector's; the pin is "LOOSE" for a loose end, the splice pin for a
-    /// splice, else the connector pin number.</summary>
-    public static (string designator, string pin) WireEndpoint(FormboardWire w, bool start)
-    {
-        // An unattached ZUKEN end falls back to the source's own designator and pin names.
-        if ((start ? w.StartLooseEnd == null && w.StartSplice == null && w.StartNode == null
-                   : w.EndLooseEnd == null && w.EndSplice == null && w.EndNode == null)
-            && w.ZukenSource is { } source)
-        {
-            // Both the designator and the pin come from the imported source, even if one of them
-            // is empty.
-            return start
-                ? (source.FromDesignator, source.FromPin)
-                : (source.ToDesignator, source.ToPin);
-        }
-
-        static string LiveDesignator(FormboardNode? node) => node?.Designator ?? "";
-        static string LivePin(ConnectorPin? pin) => pin?.Number ?? "";
-        if (start)
-        {
-            // A loose end wins over a splice, and a splice over a connector. An end with none of
-            // them reads as an empty designator.
-            string designator = w.StartLooseEnd?.Designator
-                ?? w.StartSplice?.Designator
-                ?? LiveDesignator(w.StartNode);
-            // The pin follows the same order as the designator, so a loose end never reports a
-            // splice or connector pin.
-            string pin = w.StartLooseEnd != null ? "LOOSE"
-                : w.StartSplice != null ? (w.StartSplicePin ?? "")
-                : LivePin(w.StartPin);
-            return (designator, pin);
-        }
-        else
-        {
-            string designator = w.EndLooseEnd?.Designator
-                ?? w.EndSplice?.Designator
-                ?? LiveDesignator(w.EndNode);
-            string pin = w.EndLooseEnd != null ? "LOOSE"
-                : w.EndSplice != null ? (w.EndSplicePin ?? "")
-                : LivePin(w.EndPin);
-            return (designator, pin);
-        }
-    }
-
-    /// <summary>Every wire end that lands directly on the given connector, with its pin. Ends at a
-    /// splice or a loose end are skipped.</summary>
-    internal static IEnumerable<(FormboardWire wire, bool start, ConnectorPin? pin)> ConnectorEndpoints(
-        IEnumerable<FormboardWire> wires, Guid nodeId)
-    {
-        foreach (var wire in wires)
-        {
-            // A connector can still be set on an end that also has a splice or loose end. Such
-            // ends belong to the splice or loose end, so they are not counted here.
-            if (wire.StartNode?.Id == nodeId && wire.StartSplice == null && wire.StartLooseEnd == null)
-                yield return (wire, true, wire.StartPin);
-            if (wire.EndNode?.Id == nodeId && wire.EndSplice == null && wire.EndLooseEnd == null)
-                yield return (wire, false, wire.EndPin);
-        }
-    }
-    /// <summary>A short description of where one end of a wire goes: the designator of a splice or
-    /// loose end, or designator-pin for a connector. A connector end without a pin shows "?" as
-    /// its pin, and an end with nothing known reads as a dash.</summary>
-    internal static string ConnectionDestination(FormboardWire wire, bool start)
-    {
-        var (designator, pin) = WireEndpoint(wire, start);
-        // Splice and loose-end ends show only their designator and never a pin.
-        bool spliced = start ? wire.StartLooseEnd != null || wire.StartSplice != null
-                             : wire.EndLooseEnd != null || wire.EndSplice != null;
-        if (spliced) return string.IsNullOrEmpty(designator) ? "—" : designator;
-
-        bool connectorEnd = start ? wire.StartNode != null : wire.EndNode != null;
-        // "?" is used only when a connector is actually set. An unattached end filled from an
-        // imported source keeps its empty pin.
-        if (connectorEnd && string.IsNullOrEmpty(pin)) pin = "?";
-
-        if (string.IsNullOrEmpty(designator) && string.IsNullOrEmpty(pin)) return "—";
-        // For example, designator J1 with pin 3 gives "J1-3", and a designator with no pin gives
-        // just "J1".
-        return designator + (string.IsNullOrEmpty(pin) ? "" : "-" + pin);
-    }
 
     /// <summary>The pin label a wire occupies on a splice: the one stored on the wire, else the
     /// splice connection recorded for the wire's Id, else the given ordinal.</summary>

@@ -45,85 +45,8 @@ namespace IxdeLor.Services
             rowH = Math.Max(fb.ConnectionTableRowHeight, minTableCellHeight);
             ftrH = Math.Max(fb.ConnectionTableFooterHeight, minTableCellHeight + 2);
 
-            // Build rows from live node/wire state
-            var rows = new List<(string pinNum, string dest, string wireId, string color,
-                                 string stripeColor, string gauge, string wireFunc, bool connected, FormboardWire? wire)>();
-
-            var eps = HarnessTables.ConnectorEndpoints(fb.Wires, node.Id).ToList();
-
-            // Union of node.Connector.PinConfiguration and wire pins
-            var allConfigPins = node.Connector.PinConfiguration;
-            if (allConfigPins != null && allConfigPins.Count > 0)
-            {
-                // Wire pins missing from the configuration are appended after it, and DistinctBy
-                // keeps the first entry per Number, so a configured pin wins over a wire pin with
-                // the same number.
-                allConfigPins = allConfigPins.Concat(eps.Select(e => e.pin).OfType<ConnectorPin>()).DistinctBy(p => p.Number).ToList();
-            }
-
-            if (allConfigPins != null && allConfigPins.Count > 0)
-            {
-                // Numeric pins sort by value and the rest sort after them as 9999, so "2", "10",
-                // "A" comes out in that order; a pin literally numbered 9999 ties with non-numeric
-                // ones.
-                foreach (var pin in allConfigPins.OrderBy(p => int.TryParse(p.Number, out int n) ? n : 9999).ThenBy(p => p.Number).ToList())
-                {
-                    var wiresForPin = eps.Where(e => e.pin?.Number == pin.Number).ToList();
-                    foreach (var (w, isFrom, _) in wiresForPin)
-                    {
-                        // The destination is the wire's opposite end from this connector.
-                        var dest = HarnessTables.ConnectionDestination(w, !isFrom);
-                        // The " AWG" suffix is stripped for the narrow gauge column; a missing
-                        // gauge shows "—".
-                        rows.Add((pin.Number, dest, w.WireId ?? "", w.Color, w.StripeColor,
-                                  w.Gauge?.Replace(" AWG", "") ?? "—",
-                                  !string.IsNullOrEmpty(w.WireFunction) ? w.WireFunction : "—",
-                                  true, w));
-                    }
-                    // Placeholder rows are marked unconnected so they draw in gray and get no
-                    // color code.
-                    if (wiresForPin.Count == 0 && node.ShowUnconnectedPins)
-                        rows.Add((pin.Number, "—", "—", null, null, "—", "—", false, null));
-                }
-            }
-            else
-            {
-                // Fallback for no config
-                var seen = new HashSet<string>();
-                foreach (var (w, isFrom, pin) in eps)
-                {
-                    // Endpoints with no pin are listed under "—" rather than dropped.
-                    string pinNum = pin?.Number ?? "—";
-                    string dest = HarnessTables.ConnectionDestination(w, !isFrom);
-                    seen.Add(pinNum);
-                    rows.Add((pinNum, dest, w.WireId ?? "", w.Color, w.StripeColor,
-                              w.Gauge?.Replace(" AWG", "") ?? "—",
-                              !string.IsNullOrEmpty(w.WireFunction) ? w.WireFunction : "—",
-                              true, w));
-                }
-
-                if (node.ShowUnconnectedPins)
-                {
-                    // Unconnected pins are assumed to be numbered 1..TotalPins; a TotalPins of
-                    // zero or less adds none.
-                    int po = node.Connector.TotalPins;
-                    for (int pin = 1; pin <= po; pin++)
-                    {
-                        string pn = pin.ToString();
-                        if (!seen.Contains(pn))
-                            rows.Add((pn, "—", "—", null, null, "—", "—", false, null));
-                    }
-                }
-
-                // Both pins numeric compare by value, otherwise case-insensitive ordinal;
-                // List.Sort is unstable, so rows sharing a pin may not keep endpoint order.
-                rows.Sort((a, b) =>
-                {
-                    if (int.TryParse(a.pinNum, out int ia) && int.TryParse(b.pinNum, out int ib))
-                        return ia.CompareTo(ib);
-                    return string.Compare(a.pinNum, b.pinNum, StringComparison.OrdinalIgnoreCase);
-                });
-            }
+            // Build rows from live node/wire state, by the rule the canvas's table shares.
+            var rows = HarnessTables.ConnectorTableRows(fb.Wires, node, node.ShowUnconnectedPins);
 
             // With no rows nothing is drawn and no bounds are recorded.
             if (rows.Count == 0) return;
@@ -137,15 +60,15 @@ namespace IxdeLor.Services
             var preferredWireFuncW = colWireFunc;
             foreach (var row in rows)
             {
-                var wireIdText = row.wireId;
-                if (row.connected && row.color != null) {
+                var wireIdText = row.WireId;
+                if (row.Connected && row.Color != null) {
                     // The wire ID cell is measured with its color code appended, "ID - code", so
                     // the column fits the longer text.
-                    var c = WireColorAbbreviations.FormatWireColorByName(row.color, row.stripeColor, _currentOptions.ColorCodeStandard);
-                    if (!string.IsNullOrEmpty(c)) wireIdText = row.wireId + " - " + c;
+                    var c = WireColorAbbreviations.FormatWireColorByName(row.Color, row.StripeColor, _currentOptions.ColorCodeStandard);
+                    if (!string.IsNullOrEmpty(c)) wireIdText = row.WireId + " - " + c;
                 }
                 preferredWireIdW = Math.Max(preferredWireIdW, gfx.MeasureString(wireIdText, cellFont).Width + 12);
-                preferredWireFuncW = Math.Max(preferredWireFuncW, gfx.MeasureString(row.wireFunc ?? "", cellFont).Width + 10);
+                preferredWireFuncW = Math.Max(preferredWireFuncW, gfx.MeasureString(row.Function ?? "", cellFont).Width + 10);
             }
             // Growth is capped at 105 for wire ID and 120 for function; longer text is not given
             // more width.
@@ -206,12 +129,12 @@ namespace IxdeLor.Services
             for (int ri = 0; ri < rows.Count; ri++) {
                 var row = rows[ri];
                 double ry = ty + hdrH + ri * rowH;
-                var rowBrush = row.connected ? XBrushes.Black : grayBrush;
+                var rowBrush = row.Connected ? XBrushes.Black : grayBrush;
                 double rx = tx;
                 foreach (var (lbl, cw, key) in pdfCols) {
                     DrawPdfTableCell(gfx, (lbl, cw, key), rx, ry, rowH, rowFont, rowBrush, grayBrush,
-                        row.pinNum, row.dest, row.wireId, row.color, row.stripeColor, row.gauge, row.wireFunc,
-                        row.connected, row.wire, fb, storedTableFb?.ShowWireColorName ?? true);
+                        row.Pin, row.Destination, row.WireId, row.Color, row.StripeColor, row.Gauge, row.Function,
+                        row.Connected, row.Wire, fb, storedTableFb?.ShowWireColorName ?? true);
                     rx += cw;
                 }
                 // No separator under the last row; the footer line or the border closes it.

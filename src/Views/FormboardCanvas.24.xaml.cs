@@ -506,22 +506,20 @@ namespace IxdeLor.Views
         private void Undo_Click(object sender, RoutedEventArgs e)
         {
             var drawsBefore = FullDrawCount;
-            var before = _viewModel?.Data;
-            _viewModel?.Undo();
-            // Undo may already have done a full redraw. Redraw here only if it did not, or if the
-            // Data object is still the same instance, since in-place undo callbacks can change it
-            // without a full draw.
-            if (FullDrawCount == drawsBefore || ReferenceEquals(before, _viewModel?.Data)) RefreshCanvas();
+            // Through the main window's command, as Edit > Undo: it honours a released drawing's
+            // lock and tells the workbench of the change.
+            (Window.GetWindow(this)?.DataContext as MainViewModel)?.UndoCommand.Execute(null);
+            // The change notice redraws the board after the whole undo; redraw here only if it
+            // did not.
+            if (FullDrawCount == drawsBefore) RefreshCanvas();
         }
 
         private void Redo_Click(object sender, RoutedEventArgs e)
         {
             var drawsBefore = FullDrawCount;
-            var before = _viewModel?.Data;
-            _viewModel?.Redo();
-            // Same rule as Undo_Click: skip a second redraw only when Redo did a full draw and
-            // also swapped the Data object.
-            if (FullDrawCount == drawsBefore || ReferenceEquals(before, _viewModel?.Data)) RefreshCanvas();
+            (Window.GetWindow(this)?.DataContext as MainViewModel)?.RedoCommand.Execute(null);
+            // Same rule as Undo_Click.
+            if (FullDrawCount == drawsBefore) RefreshCanvas();
         }
 
         // === Zoom Controls ===

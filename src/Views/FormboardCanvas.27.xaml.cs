@@ -62,12 +62,15 @@ public partial class FormboardCanvas
 
     /// <summary>
     /// Draws the wire's visible labels along the given path: each sits at its PositionT plus its
-    /// Offset, centred, turned with the wire when it follows the wire's angle.
+    /// Offset, centred, turned with the wire when it follows the wire's angle. A wire without
+    /// labels shows the default wire-number label the PDF prints; its tag carries no LabelId, so
+    /// its first move makes it one of the wire's labels.
     /// </summary>
     private void DrawWireLabels(FormboardWire wire, List<Point2D> points)
     {
         if (points.Count < 2) return;
-        foreach (var label in wire.Labels)
+        bool unlabelled = wire.Labels.Count == 0;
+        foreach (var label in unlabelled ? [new WireLabel { LabelType = WireLabelType.WireId, PositionT = 0.5, Offset = new Point2D(0, -15), FontSize = 9, IsVisible = true }] : wire.Labels)
         {
             if (!label.IsVisible) continue;
             var text = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard);
@@ -94,7 +97,7 @@ public partial class FormboardCanvas
             border.Tag = new WireLabelTag
             {
                 Wire = wire,
-                LabelId = label.Id,
+                LabelId = unlabelled ? null : label.Id,
                 PositionT = label.PositionT,
                 CenterShift = new Point2D(size.Width / 2, size.Height / 2),
                 Points = points

@@ -38,8 +38,10 @@ public partial class FormboardCanvas
             {
                 Type = UndoActionType.WorkbenchEdit,
                 Description = "Move selection",
-                UndoCallback = () => { write(item, before); RefreshCanvas(); },
-                RedoCallback = () => { write(item, after); RefreshCanvas(); }
+                // No redraw here: the batch holds one entry per item, and whoever runs the undo
+                // or redo redraws once, as for snapshot entries.
+                UndoCallback = () => write(item, before),
+                RedoCallback = () => write(item, after)
             };
         });
     }
@@ -68,8 +70,8 @@ public partial class FormboardCanvas
     }
 
     /// <summary>
-    /// The rows of a connection table: one per wire end on its connector, splice or loose end,
-    /// ordered by pin, then (when the table shows them) the connector's free pins.
+    /// The rows of a connection table: a connector's as the PDF prints them (the rule both share),
+    /// a splice's or loose end's one per wire end on it, ordered by pin.
     /// </summary>
     private List<ConnectionTableRow> GetWiresForConnectionTable(ConnectionTable table)
     {
@@ -86,7 +88,15 @@ public partial class FormboardCanvas
                 .Where(x => (x.Item2 ? x.w.StartLooseEnd?.Id : x.w.EndLooseEnd?.Id) == looseId)
                 .Select(x => (x.w, x.Item2, (ConnectorPin?)null));
         else
-            ends = HarnessTables.ConnectorEndpoints(wires, table.ConnectorId);
+        {
+            var node = _viewModel.Nodes.FirstOrDefault(n => n.Id == table.ConnectorId);
+            if (node == null) return rows;
+            return HarnessTables.ConnectorTableRows(wires, node, table.ShowUnconnectedPins).Select(r => new ConnectionTableRow
+            {
+                Pin = r.Pin, Destination = r.Destination, Color = r.Color, StripeColor = r.StripeColor, WireId = r.WireId,
+                Gauge = r.Gauge, Function = r.Function, HasWire = r.Connected, Wire = r.Wire, PinType = r.PinType
+            }).ToList();
+        }
 
         foreach (var (wire, start, pin) in ends)
         {
@@ -105,14 +115,6 @@ public partial class FormboardCanvas
             });
         }
         rows.Sort((a, b) => ComparePins(a.Pin, b.Pin));
-
-        var node = _viewModel.Nodes.FirstOrDefault(n => n.Id == table.ConnectorId);
-        if (table.SpliceId == null && table.LooseEndId == null && node?.Connector != null && table.ShowUnconnectedPins)
-        {
-            var used = rows.Select(r => r.Pin).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var free in node.Connector.Pins.Where(p => !used.Contains(p.Number)))
-                rows.Add(new ConnectionTableRow { Pin = free.Number, PinType = free.Type });
-        }
         return rows;
 
         // Numeric pins sort by value (2 before 10); others by text.

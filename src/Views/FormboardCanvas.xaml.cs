@@ -213,6 +213,10 @@ namespace IxdeLor.Views
             }
 
             _currentTool = tool;
+            // The canvas's tool buttons follow, so a tool that ended itself can be chosen again;
+            // a tool they lack clears them all.
+            foreach (var radio in ToolRadios.Children.OfType<RadioButton>())
+                radio.IsChecked = Equals(radio.Tag, tool);
             // Sheet table mode is one-shot: the next board click is where the table
             // goes. Switching tools drops an un-placed pending table.
             _pendingSheetTable = null;
