@@ -51,9 +51,10 @@ namespace IxdeLor
         {
             base.OnStartup(e);
             IxdeLor.Models.Project.NewFormboardDefaults = IxdeLor.Services.TableStyleDefaults.ApplyTo;
-            // A resolver that is already assigned is left in place.
-            if (PdfSharpCore.Fonts.GlobalFontSettings.FontResolver == null)
-                PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new IxdeLor.Services.EmbeddedFontResolver();
+            IxdeLor.Models.FormboardWire.PinPositionOf = IxdeLor.Services.HarnessNodeGeometry.PinPosition;
+            IxdeLor.Services.TabularExportService.WireColorHex = IxdeLor.Views.FormboardCanvas.GetWireColorHex;
+            // PDF, print and report pages draw with the fonts shipped in src/Fonts, never the machine's.
+            PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new IxdeLor.Services.EmbeddedFontResolver();
 
             // Last-resort crash handling. Each handler logs the full exception to a file via Services.LogService.WriteCrashReport so a user can share it when reporting a problem; the dispatcher one also shows a dialog and marks the exception handled so the app keeps running.
             DispatcherUnhandledException += (s, args) =>

@@ -4,9 +4,16 @@ using IxdeLor.Services;
 
 namespace IxdeLor.Models
 {
-    /// <summary>The wire's drawn path, which places connector-pin ends through HarnessNodeGeometry (WPF imaging).</summary>
+    /// <summary>The wire's drawn path, with connector-pin ends placed by <see cref="PinPositionOf"/>.</summary>
     public partial class FormboardWire
     {
+        /// <summary>
+        /// Where a connector pin sits on the sheet, read from the connector's picture; null when the
+        /// picture records no spot for it. App sets it at start to HarnessNodeGeometry.PinPosition
+        /// (WPF imaging); unset, every pin counts as unrecorded.
+        /// </summary>
+        public static Func<FormboardNode, ConnectorPin, Point2D?>? PinPositionOf { get; set; }
+
         /// <summary>
         /// Returns the path points with connector-attached endpoints offset to the wire termination point,
         /// producing a visual stub from the connector body to the wire path.
@@ -22,12 +29,12 @@ namespace IxdeLor.Models
                 if (sourcePoints.Count < 2) return sourcePoints;
                 if (StartLooseEnd == null && StartSplice == null)
                 {
-                    var pin = HarnessNodeGeometry.PinPosition(StartNode, StartPin);
+                    var pin = PinPositionOf?.Invoke(StartNode, StartPin);
                     if (pin.HasValue) sourcePoints[0] = pin.Value;
                 }
                 if (EndLooseEnd == null && EndSplice == null)
                 {
-                    var pin = HarnessNodeGeometry.PinPosition(EndNode, EndPin);
+                    var pin = PinPositionOf?.Invoke(EndNode, EndPin);
                     if (pin.HasValue) sourcePoints[^1] = pin.Value;
                 }
                 return sourcePoints;
@@ -50,7 +57,7 @@ namespace IxdeLor.Models
                 // The clip direction aims at the first waypoint or, with no waypoints, at the
                 // other end's centre. It never aims at the other end's clipped point.
                 var target = Waypoints.Count > 0 ? Waypoints[0] : (EndLooseEnd?.Position ?? EndSplice?.Position ?? EndNode?.Position ?? new Point2D(0, 0));
-                var pinPos = HarnessNodeGeometry.PinPosition(StartNode, StartPin);
+                var pinPos = PinPositionOf?.Invoke(StartNode, StartPin);
                 // A known pin position wins. Otherwise route-junction nodes terminate at their
                 // centre and other connectors at the clipped image edge plus the stub.
                 start = pinPos ?? (StartNode.Connector?.PartNumber == "ROUTE JUNCTION" ? StartNode.Position : StartNode.CalculateWireTerminationPoint(target, stubOutLength));
@@ -75,7 +82,7 @@ namespace IxdeLor.Models
             {
                 // Mirrors the start case, aiming at the last waypoint or the start end's centre.
                 var target = Waypoints.Count > 0 ? Waypoints[^1] : (StartLooseEnd?.Position ?? StartSplice?.Position ?? StartNode?.Position ?? new Point2D(0, 0));
-                var pinPos = HarnessNodeGeometry.PinPosition(EndNode, EndPin);
+                var pinPos = PinPositionOf?.Invoke(EndNode, EndPin);
                 end = pinPos ?? (EndNode.Connector?.PartNumber == "ROUTE JUNCTION" ? EndNode.Position : EndNode.CalculateWireTerminationPoint(target, stubOutLength));
             }
             else end = new Point2D(0, 0);

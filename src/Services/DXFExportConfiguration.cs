@@ -43,6 +43,7 @@ namespace IxdeLor.Services
         public string TablesLayer { get; set; } = "TABLES";
         public string AnnotationsLayer { get; set; } = "ANNOTATIONS";
         public string TitleBlockLayer { get; set; } = "TITLEBLOCK";
+        public string CoveringsLayer { get; set; } = "COVERINGS";
 
         // Wire line type names
         public string WireLineType { get; set; } = "CONTINUOUS";
@@ -60,5 +61,6 @@ namespace IxdeLor.Services
         public int TablesColor { get; set; } = 6;      // Magenta
         public int AnnotationsColor { get; set; } = 7; // White
         public int TitleBlockColor { get; set; } = 8;  // Gray
+        public int CoveringsColor { get; set; } = 30;  // Orange
     }
 }

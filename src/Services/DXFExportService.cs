@@ -9,8 +9,8 @@ using IxdeLor.Models;
 namespace IxdeLor.Services
 {
     /// <summary>
-    /// Writes a formboard as an ASCII DXF drawing: wires as polylines, connectors as their
-    /// outlines, splices as circles, labels and tables as text, dimensions as lines with their
+    /// Writes a formboard as an ASCII DXF drawing: wires as polylines, coverings and connectors as
+    /// their outlines, splices as circles, labels and tables as text, dimensions as lines with their
     /// value, and the title block, each element type on its own layer.
     /// Drawing units are millimetres; sheet points (1/72 in) are converted and the Y axis is
     /// flipped, so the drawing reads the same way up as on screen.
@@ -36,6 +36,7 @@ namespace IxdeLor.Services
             dxf.AddLayer(_config.TablesLayer, _config.TablesColor);
             dxf.AddLayer(_config.AnnotationsLayer, _config.AnnotationsColor);
             dxf.AddLayer(_config.TitleBlockLayer, _config.TitleBlockColor);
+            dxf.AddLayer(_config.CoveringsLayer, _config.CoveringsColor);
             // Text heights are given in drawing units, so they are not scaled with the geometry.
             double text = _config.TextHeight;
 
@@ -48,6 +49,22 @@ namespace IxdeLor.Services
                     if (_config.ExportLabels && points.Count >= 2 && !string.IsNullOrEmpty(wire.WireId))
                         dxf.Text(_config.TextLayer, PointAlong(points, 0.5), text * 0.8, wire.WireId);
                 }
+            }
+
+            if (_config.ExportCoverings)
+            {
+                // Each covering's outline along the stretch of wire it covers, at its drawn width.
+                var merged = MergedSegmentService.Compute(data.Wires, data.BranchNodes, data.StubOutLength);
+                foreach (var wire in data.Wires)
+                    foreach (var (covering, path, bundleMm) in CoveringPaths.Of(wire, data, merged))
+                    {
+                        dxf.Polyline(_config.CoveringsLayer,
+                            CoveringPaths.Outline(path, CoveringPaths.HalfWidth(covering, bundleMm)), true);
+                        if (!_config.ExportLabels || !covering.ShowLabel || string.IsNullOrWhiteSpace(covering.Label)) continue;
+                        var mid = PointAlong(path, 0.5);
+                        dxf.Text(_config.TextLayer, new Point2D(mid.X + covering.LabelOffset.Width,
+                            mid.Y + covering.LabelOffset.Height), text * 0.8, covering.Label);
+                    }
             }
 
             if (_config.ExportConnectors)
@@ -153,42 +170,20 @@ namespace IxdeLor.Services
             File.WriteAllText(filePath, dxf.ToString(), Encoding.ASCII);
         }
 
-        /// <summary>The connector's pin-to-destination rows as a text table below the connector.</summary>
-        private void WriteConnectionTable(DxfWriter dxf, FormboardData data, FormboardNode node, double text)
-        {
-            var rows = HarnessTables.ConnectorEndpoints(data.Wires, node.Id)
-                .Select(e => (pin: e.pin?.Number ?? "-", dest: HarnessTables.ConnectionDestination(e.wire, !e.start),
-                              wire: e.wire.WireId ?? "", color: e.wire.Color ?? "", gauge: e.wire.Gauge ?? ""))
-                .OrderBy(r => int.TryParse(r.pin, out var n) ? n : int.MaxValue).ThenBy(r => r.pin, StringComparer.Ordinal)
-                .ToList();
-            if (rows.Count == 0) return;
-
-            // Table rows are laid out in sheet points so they sit under the connector at any scale.
-            double rowPts = text / dxf.Scale * 1.6;
-            double colPts = text / dxf.Scale * 8;
-            var origin = new Point2D(node.Position.X + node.TableOffset.Width - colPts * 2.5,
-                node.Position.Y + node.TableOffset.Height - rowPts * (rows.Count + 2) / 2);
-            var lines = new List<string[]> { new[] { "PIN", "TO", "WIRE", "COLOR", "GAUGE" } };
-            lines.AddRange(rows.Select(r => new[] { r.pin, r.dest, r.wire, r.color, r.gauge }));
-            for (int i = 0; i < lines.Count; i++)
-                for (int c = 0; c < lines[i].Length; c++)
-                    dxf.Text(_config.TablesLayer, new Point2D(origin.X + c * colPts, origin.Y + i * rowPts), text * 0.8,
-                        lines[i][c], centered: false);
-            double width = colPts * 5, height = rowPts * (lines.Count + 1);
-            var top = new Point2D(origin.X - rowPts * 0.3, origin.Y - rowPts * 0.8);
-            dxf.Polyline(_config.TablesLayer, new List<Point2D>
-            {
-                top, new(top.X + width, top.Y), new(top.X + width, top.Y + height), new(top.X, top.Y + height)
-            }, true);
-            dxf.Text(_config.TablesLayer, new Point2D(top.X + width / 2, top.Y + height - rowPts * 0.5), text * 0.8,
-                new ConnectionTableFooter(node.Designator, node.EffectivePartNumber, node.Function).Text);
-        }
+        /// <summary>
+        /// The connector's pin-to-destination rows as a text table below the connector. Written in
+        /// DXFExportService.2: the table helpers it uses rest on the connector library (WPF), and this
+        /// file builds without them.
+        /// </summary>
+        partial void WriteConnectionTable(DxfWriter dxf, FormboardData data, FormboardNode node, double text);
 
         /// <summary>The title block in the sheet's lower right corner, 400 × 100 points like the PDF's.</summary>
         private void WriteTitleBlock(DxfWriter dxf, FormboardData data, double text)
         {
+            // A custom sheet is kept in the board's unit: inches, else millimetres, as the canvas sizes it.
+            double perUnit = data.LengthUnit == LengthUnit.Inches ? 72 : 72 / 25.4;
             var (w, h) = data.PrintSize == FormboardPrintSize.Custom
-                ? (data.CustomWidth * 72, data.CustomHeight * 72)
+                ? (data.CustomWidth * perUnit, data.CustomHeight * perUnit)
                 : PrintSizeHelper.GetPdfSizePoints(data.PrintSize);
             // Paper sizes are stored short side first.
             if (data.Orientation == SheetOrientation.Landscape) (w, h) = (Math.Max(w, h), Math.Min(w, h));

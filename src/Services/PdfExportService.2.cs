@@ -211,62 +211,8 @@ namespace IxdeLor.Services
 
         private void DrawFbWireCoverings(XGraphics gfx, FormboardWire wire, FormboardData fb, List<MergedWireSegment> mergedSegments)
         {
-            // Coverings are looked up only under the key ending in ":0".
-            string coveringKey = $"{wire.Id}:0";
-            if (!fb.SegmentCoverings.TryGetValue(coveringKey, out var coverings) || coverings.Count == 0) return;
-
-            var controlPoints = wire.GetVisualPoints(fb.StubOutLength);
-            if (controlPoints.Count < 2) return;
-
-            // The branch-free sampling is tried first. If it returns null, plain wire sampling is
-            // used.
-            var fullPath = MergedSegmentService.SampleBranchFreePath(wire, fb.BranchNodes, controlPoints, 20, 6.0)
-                ?? MergedSegmentService.SampleWirePath(controlPoints, wire, mergedSegments, 20);
-            var legs = GetFbWireLegs(wire, controlPoints, fb);
-            foreach (var covering in coverings)
+            foreach (var (covering, coveredPath, bundleDiameterMm) in CoveringPaths.Of(wire, fb, mergedSegments))
             {
-                if (covering.Type == CoveringType.None) continue;
-
-                // With a leg index, every control segment outside [Item1, Item2) is excluded. For
-                // example, with 8 control points and leg (2,5), segments 0, 1, 5 and 6 are
-                // excluded.
-                var filterExcludedSegments = new HashSet<int>();
-                if (covering.LegIndex.HasValue)
-                {
-                    // A leg index past the known legs skips this covering.
-                    if (covering.LegIndex.Value >= legs.Count) continue;
-                    var targetLeg = legs[covering.LegIndex.Value];
-                    for (int i = 0; i < controlPoints.Count - 1; i++)
-                    {
-                        if (i < targetLeg.Item1 || i >= targetLeg.Item2)
-                        {
-                            filterExcludedSegments.Add(i);
-                        }
-                    }
-                }
-
-                // An empty exclusion set uses the full sampled path as is.
-                var filteredFullPath = filterExcludedSegments.Count > 0
-                    ? GetFbFilteredVisualPath(fullPath, controlPoints, filterExcludedSegments)
-                    : fullPath;
-
-                if (filteredFullPath.Count < 2) continue;
-
-                var coveredPath = GetFbCoveredSubPath(filteredFullPath, covering.StartOffset, covering.EndOffset);
-                if (coveredPath.Count < 2) continue;
-
-                // Without a leg index, the leg spans every control point.
-                var leg = covering.LegIndex.HasValue
-                    ? legs[covering.LegIndex.Value]
-                    : (0, controlPoints.Count - 1);
-                // A bundle diameter is only computed for types that use a physical diameter and
-                // whose size has no nominal inch value. Otherwise it is 0.
-                double bundleDiameterMm = CoveringDimensions.UsesPhysicalDiameter(covering.Type)
-                    && CoveringFitService.NominalInches(covering.Size) is null
-                    ? BundleDiameterService.CoveringBundleDiameterMm(
-                        wire, fb.Wires, mergedSegments, leg.Item1, leg.Item2)
-                    : 0;
-
                 switch (covering.Type)
                 {
                     case CoveringType.SplitLoom:
@@ -293,143 +239,9 @@ namespace IxdeLor.Services
             }
         }
 
-        private static List<Point2D> GetFbFilteredVisualPath(
-            List<Point2D> fullPath,
-            List<Point2D> controlPoints,
-            HashSet<int> excludedSegments)
-        {
-            var subPaths = new List<List<Point2D>>();
-            for (int i = 0; i < controlPoints.Count - 1; i++)
-            {
-                if (!excludedSegments.Contains(i))
-                {
-                    var subPath = ExtractFbSubPath(fullPath, controlPoints[i], controlPoints[i + 1]);
-                    subPaths.Add(subPath);
-                }
-            }
-
-            var result = new List<Point2D>();
-            foreach (var subPath in subPaths)
-            {
-                foreach (var p in subPath)
-                {
-                    if (result.Count > 0)
-                    {
-                        var prev = result[result.Count - 1];
-                        // Points within 0.01 of the previous one are dropped, which removes the
-                        // shared joint between consecutive pieces. Kept segments that are not
-                        // adjacent are joined directly, end to start.
-                        if (Math.Abs(prev.X - p.X) < 0.01 && Math.Abs(prev.Y - p.Y) < 0.01)
-                            continue;
-                    }
-                    result.Add(p);
-                }
-            }
-            return result;
-        }
-
-        private static List<Point2D> ExtractFbSubPath(List<Point2D> fullPath, Point2D start, Point2D end)
-        {
-            if (fullPath.Count < 2) return new List<Point2D> { start, end };
-
-            int startIdx = 0;
-            int endIdx = fullPath.Count - 1;
-            double bestStartDist = double.MaxValue;
-            double bestEndDist = double.MaxValue;
-
-            // Each end snaps to its nearest sample. The strict comparison keeps the first sample
-            // on ties.
-            for (int i = 0; i < fullPath.Count; i++)
-            {
-                double dStart = fullPath[i].DistanceTo(start);
-                double dEnd = fullPath[i].DistanceTo(end);
-                if (dStart < bestStartDist) { bestStartDist = dStart; startIdx = i; }
-                if (dEnd < bestEndDist) { bestEndDist = dEnd; endIdx = i; }
-            }
-
-            int lo = Math.Min(startIdx, endIdx);
-            int hi = Math.Max(startIdx, endIdx);
-            // When both ends snap to one sample, a straight two-point piece is returned.
-            if (lo == hi) return new List<Point2D> { start, end };
-
-            var result = new List<Point2D>(hi - lo + 1);
-            for (int i = lo; i <= hi; i++) result.Add(fullPath[i]);
-
-            // The slice stays in path order, so it starts with whichever endpoint lies earlier
-            // along the path. Its ends are replaced by the exact endpoints.
-            result[0] = startIdx <= endIdx ? start : end;
-            result[result.Count - 1] = startIdx <= endIdx ? end : start;
-
-            return result;
-        }
-
-        private static List<Point2D> GetFbCoveredSubPath(List<Point2D> fullPath, double startOffset, double endOffset)
-        {
-            // With both offsets at or below zero, the same list instance comes back unchanged.
-            if (startOffset <= 0 && endOffset <= 0)
-                return fullPath;
-
-            double totalLength = 0;
-            for (int i = 0; i < fullPath.Count - 1; i++)
-                totalLength += fullPath[i].DistanceTo(fullPath[i + 1]);
-
-            // Paths shorter than 1 are not trimmed.
-            if (totalLength < 1) return fullPath;
-
-            // Offsets are fractions of path length trimmed from each end. At length 200, a start
-            // of 0.1 and an end of 0.25 cover the distance from 20 to 150.
-            double startDist = totalLength * startOffset;
-            double endDist = totalLength * (1.0 - endOffset);
-
-            var result = new List<Point2D>();
-            double cumulative = 0;
-
-            for (int i = 0; i < fullPath.Count - 1; i++)
-            {
-                double segLen = fullPath[i].DistanceTo(fullPath[i + 1]);
-                double segEnd = cumulative + segLen;
-
-                if (segEnd < startDist) { cumulative = segEnd; continue; }
-                if (cumulative > endDist) break;
-
-                // The first kept point is interpolated onto the start distance. Later segments
-                // only append their far end, or the interpolated end point.
-                if (cumulative < startDist && result.Count == 0)
-                {
-                    double t = (startDist - cumulative) / segLen;
-                    result.Add(new Point2D(
-                        fullPath[i].X + (fullPath[i + 1].X - fullPath[i].X) * t,
-                        fullPath[i].Y + (fullPath[i + 1].Y - fullPath[i].Y) * t));
-                }
-                else if (result.Count == 0)
-                {
-                    result.Add(fullPath[i]);
-                }
-
-                if (segEnd > endDist)
-                {
-                    double t = (endDist - cumulative) / segLen;
-                    result.Add(new Point2D(
-                        fullPath[i].X + (fullPath[i + 1].X - fullPath[i].X) * t,
-                        fullPath[i].Y + (fullPath[i + 1].Y - fullPath[i].Y) * t));
-                }
-                else
-                {
-                    result.Add(fullPath[i + 1]);
-                }
-
-                cumulative = segEnd;
-            }
-
-            // If trimming leaves fewer than two points, the untrimmed path is drawn instead.
-            return result.Count >= 2 ? result : fullPath;
-        }
-
         private void DrawFbSolidCovering(XGraphics gfx, List<Point2D> path, WireCovering covering)
         {
-            // Thickness is scaled by 10 and applied to each side. A thickness of 0.3 gives 3 per
-            // side, 6 in total.
-            double thickness = covering.Thickness * 10;
+            double thickness = CoveringPaths.HalfWidth(covering, 0);
             var fillBrush = new XSolidBrush(PdfSharpColor.FromArgb(242, 242, 242));
             var outlinePen = new XPen(XColors.Black, 2.0);
 
@@ -520,49 +332,9 @@ namespace IxdeLor.Services
                 // diameter even though stitch slits use the narrower stitch width.
                 double outerRadius = stitchWidth * 1.4 / 2;
 
-                var perpsPlus = new List<XPoint>();
-                var perpsMinus = new List<XPoint>();
-
-                for (int i = 0; i < path.Count; i++)
-                {
-                    double tx, ty;
-                    if (i == 0)
-                    {
-                        tx = path[1].X - path[0].X;
-                        ty = path[1].Y - path[0].Y;
-                    }
-                    else if (i == path.Count - 1)
-                    {
-                        tx = path[i].X - path[i - 1].X;
-                        ty = path[i].Y - path[i - 1].Y;
-                    }
-                    else
-                    {
-                        tx = path[i + 1].X - path[i - 1].X;
-                        ty = path[i + 1].Y - path[i - 1].Y;
-                    }
-
-                    double tlen = Math.Sqrt(tx * tx + ty * ty);
-                    // Points whose tangent is near zero add nothing to either side, so both sides
-                    // keep equal counts.
-                    if (tlen < 0.001) continue;
-
-                    double px = -ty / tlen * outerRadius;
-                    double py = tx / tlen * outerRadius;
-
-                    perpsPlus.Add(new XPoint(path[i].X + px, path[i].Y + py));
-                    perpsMinus.Add(new XPoint(path[i].X - px, path[i].Y - py));
-                }
-
-                if (perpsPlus.Count >= 2)
-                {
-                    // The plus side runs forward and the minus side runs in reverse, which closes
-                    // the two offsets into one ring around the path.
-                    var outline = new List<XPoint>(perpsPlus);
-                    for (int i = perpsMinus.Count - 1; i >= 0; i--)
-                        outline.Add(perpsMinus[i]);
-                    gfx.DrawPolygon(fillBrush, outline.ToArray(), XFillMode.Winding);
-                }
+                var outline = CoveringPaths.Outline(path, outerRadius);
+                if (outline.Count > 0)
+                    gfx.DrawPolygon(fillBrush, outline.Select(p => new XPoint(p.X, p.Y)).ToArray(), XFillMode.Winding);
             }
 
             // Cycles run at multiples of pitch from zero. The last slit is clipped to the path
@@ -615,15 +387,7 @@ namespace IxdeLor.Services
 
         private void DrawFbTapeCovering(XGraphics gfx, List<Point2D> path, WireCovering covering)
         {
-            // Unlisted sizes fall back to 8 mm.
-            int widthMm = covering.Size == "1/4" ? 6 :
-                          covering.Size == "3/8" ? 8 :
-                          covering.Size == "1/2" ? 10 :
-                          covering.Size == "3/4" ? 12 :
-                          covering.Size == "1" ? 15 : 8;
-
-            // This value is a half width. Size "1/2" at thickness 0.5 gives 5 on each side.
-            double pdfHalfWidth = widthMm * covering.Thickness;
+            double pdfHalfWidth = CoveringPaths.HalfWidth(covering, 0);
             var fillBrush = XBrushes.White;
             var outlinePen = new XPen(XColors.Black, 1.0);
 

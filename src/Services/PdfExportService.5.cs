@@ -227,7 +227,7 @@ public partial class PdfExportService
             return;
         }
 
-        var legs = GetFbWireLegs(wire, allPoints, fb);
+        var legs = CoveringPaths.WireLegs(wire, allPoints, fb);
         for (int legIdx = 0; legIdx < legs.Count; legIdx++)
         {
             var (legStartIdx, legEndIdx) = legs[legIdx];
@@ -304,58 +304,6 @@ public partial class PdfExportService
             gfx.DrawLine(new XPen(XColors.Black, 0.6), x - size.Width / 2, underlineY, x + size.Width / 2, underlineY);
         }
         gfx.Restore(state);
-    }
-
-    /// <summary>Splits a wire's points into legs at the branch nodes on its waypoints.</summary>
-    private List<(int start, int end)> GetFbWireLegs(FormboardWire wire, List<Point2D> points, FormboardData fb)
-    {
-        var legs = new List<(int, int)>();
-        if (points.Count < 2) return legs;
-        var branchIndices = new HashSet<int>();
-        for (int wi = 0; wi < wire.Waypoints.Count; wi++)
-        {
-            foreach (var node in fb.BranchNodes)
-            {
-                // Wires with a ZukenSource split only at nodes attached to them (parent or
-                // connected branch) that sit exactly on a waypoint. Other wires accept any node
-                // within 1 point on both axes.
-                if (wire.ZukenSource != null)
-                {
-                    if ((node.ParentWireId == wire.Id || node.ConnectedBranches.Contains(wire.Id)) &&
-                        wire.Waypoints[wi].DistanceTo(node.Position) <= 1e-7)
-                        branchIndices.Add(wi);
-                }
-                else
-                {
-                    // With PreserveMeasuredRouteLengths, nodes that belong to other wires are
-                    // ignored, so a nearby foreign branch cannot split this wire's measured legs.
-                    if (wire.PreserveMeasuredRouteLengths && node.ParentWireId != wire.Id && !node.ConnectedBranches.Contains(wire.Id))
-                        continue;
-                    if (Math.Abs(wire.Waypoints[wi].X - node.Position.X) < 1.0 && Math.Abs(wire.Waypoints[wi].Y - node.Position.Y) < 1.0)
-                    {
-                        branchIndices.Add(wi);
-                        break;
-                    }
-                }
-            }
-        }
-        int legStart = 0;
-        for (int i = 0; i < wire.Waypoints.Count; i++)
-        {
-            if (branchIndices.Contains(i))
-            {
-                // Waypoint i is taken as point i + 1, so a leg ends at the branch point and the
-                // next leg starts on that same point.
-                int legEnd = i + 1;
-                if (legEnd > legStart) legs.Add((legStart, legEnd));
-                legStart = legEnd;
-            }
-        }
-        int lastIdx = points.Count - 1;
-        // The remaining points after the last branch form the final leg. With no branch nodes, the
-        // whole wire is one leg.
-        if (legStart < lastIdx) legs.Add((legStart, lastIdx));
-        return legs;
     }
 
     /// <summary>Draws a sized annotation box: background, optional border, and word-wrapped,
@@ -544,7 +492,9 @@ public partial class PdfExportService
     /// cx just above topY, moved by the label's badge offset, in the library's label-badge style.</summary>
     private void DrawLabelDesignatorBadgePdf(XGraphics gfx, BranchLabel label, double cx, double topY)
     {
-        var style = ConnectorLibraryService.Instance.LabelBadge;
+        // The project's own badge style when it carries one, else the library's.
+        var style = (SourceSnapshot?.Project ?? SheetTableFields.ProjectSource?.Invoke())?.EmbeddedLabelBadge
+                    ?? ConnectorLibraryService.Instance.LabelBadge;
         if (!label.ShowDesignatorBadge || !style.Show || string.IsNullOrEmpty(label.Designator)) return;
         var font = CreateFont("Arial", style.FontSize);
         var size = gfx.MeasureString(label.Designator, font);

@@ -190,14 +190,16 @@ public partial class PdfExportService
             }
         }
 
-        var stripeSegments0 = FindStripeSegmentsForWire(sineOffsets[0]!);
-        var stripeSegments1 = FindStripeSegmentsForWire(sineOffsets[1]!);
+        // Chunks of one half-wave each (the wires cross at every half-wave), then the same chunks
+        // widened at both ends so each overlaps its neighbours, as the canvas splits them.
+        var stripeSegments0 = Views.SchematicCanvas.SplitAtHalfWaves(sineOffsets[0]!, halfWave);
+        var stripeSegments1 = Views.SchematicCanvas.SplitAtHalfWaves(sineOffsets[1]!, halfWave);
 
         int maxSegments = Math.Max(stripeSegments0.Count, stripeSegments1.Count);
 
         double solidIndicatorThickness = wireThickness + 4.0;
-        var stripeParts0 = SplitForStripeRegions(sineOffsets[0]!, solidIndicatorThickness);
-        var stripeParts1 = SplitForStripeRegions(sineOffsets[1]!, solidIndicatorThickness);
+        var stripeParts0 = Views.SchematicCanvas.SplitAtHalfWavesExtended(sineOffsets[0]!, halfWave, solidIndicatorThickness);
+        var stripeParts1 = Views.SchematicCanvas.SplitAtHalfWavesExtended(sineOffsets[1]!, halfWave, solidIndicatorThickness);
         int maxStripeParts = Math.Max(stripeParts0.Count, stripeParts1.Count);
 
         for (int seg = 0; seg < maxSegments; seg++)
@@ -311,39 +313,6 @@ public partial class PdfExportService
             var labelSize = gfx.MeasureString(group.Designator, labelFont);
             gfx.DrawString(group.Designator, labelFont, XBrushes.Black,
                 new XPoint(labelX - labelSize.Width / 2, labelY + labelSize.Height / 2));
-        }
-
-        // Chunks of one half-wave each, the point crossing a boundary closing the chunk before
-        // it, so consecutive chunks join up. The wires cross at every half-wave.
-        List<List<(XPoint Point, double ArcLen)>> FindStripeSegmentsForWire(List<(XPoint Point, double ArcLen)> points)
-        {
-            var result = new List<List<(XPoint Point, double ArcLen)>>();
-            int lastIdx = -1;
-            foreach (var pt in points)
-            {
-                int idx = (int)(pt.ArcLen / halfWave);
-                while (result.Count <= idx) result.Add(new List<(XPoint Point, double ArcLen)>());
-                if (lastIdx >= 0 && idx > lastIdx) result[lastIdx].Add(pt);
-                result[idx].Add(pt);
-                lastIdx = idx;
-            }
-            return result;
-        }
-
-        // The same chunks widened by margin at both ends, so each overlaps its neighbours.
-        List<List<(XPoint Point, double ArcLen)>> SplitForStripeRegions(List<(XPoint Point, double ArcLen)> points, double margin)
-        {
-            var result = new List<List<(XPoint Point, double ArcLen)>>();
-            if (points.Count == 0) return result;
-            double maxS = points[^1].ArcLen;
-            int numChunks = Math.Max(1, (int)Math.Ceiling(maxS / halfWave));
-            for (int chunkIdx = 0; chunkIdx < numChunks; chunkIdx++)
-            {
-                double startS = Math.Max(0, chunkIdx * halfWave - margin);
-                double endS = Math.Min(maxS, (chunkIdx + 1) * halfWave + margin);
-                result.Add(points.Where(p => p.ArcLen >= startS && p.ArcLen <= endS).ToList());
-            }
-            return result;
         }
     }
 

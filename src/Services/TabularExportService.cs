@@ -340,7 +340,7 @@ public static class TabularExportService
     }
 
     /// <summary>Text shortened with an ellipsis to fit the width.</summary>
-    private static string Fit(XGraphics gfx, string text, XFont font, double width)
+    internal static string Fit(XGraphics gfx, string text, XFont font, double width)
     {
         if (width <= 0 || string.IsNullOrEmpty(text)) return "";
         if (gfx.MeasureString(text, font).Width <= width) return text;
@@ -352,12 +352,19 @@ public static class TabularExportService
         return "";
     }
 
-    /// <summary>A wire colour as written in a table: "#RRGGBB" or a colour name such as "Light Green".</summary>
+    /// <summary>
+    /// The program's wire-colour lookup, the one the canvas and the drawing's PDF paint wires with
+    /// (built-in shades, the owner's shades and added colours from the library's colour catalog):
+    /// a colour name or "#RRGGBB" to "#RRGGBB". Set at start; without it tables get no colour pills.
+    /// </summary>
+    public static Func<string, string>? WireColorHex { get; set; }
+
+    /// <summary>A wire colour as written in a table, in the shade the drawing gives it.</summary>
     private static bool TryWireColor(string text, out XColor color)
     {
         color = XColors.Black;
-        if (string.IsNullOrWhiteSpace(text)) return false;
-        if (!Color.TryParse(text.Replace(" ", ""), out var parsed)) return false;
+        if (string.IsNullOrWhiteSpace(text) || WireColorHex == null) return false;
+        if (!Color.TryParseHex(WireColorHex(text.Trim()), out var parsed)) return false;
         var rgba = parsed.ToPixel<Rgba32>();
         color = XColor.FromArgb(rgba.A, rgba.R, rgba.G, rgba.B);
         return true;

@@ -48,6 +48,7 @@ namespace IxdeLor.Views
             Configuration.ExportDimensions = ExportDimensions.IsChecked == true;
             Configuration.ExportTables = ExportTables.IsChecked == true;
             Configuration.ExportTitleBlock = ExportTitleBlock.IsChecked == true;
+            Configuration.ExportCoverings = ExportCoverings.IsChecked == true;
 
             // Layer names are only trimmed. An empty box yields an empty name.
             Configuration.WiresLayer = WiresLayerBox.Text.Trim();

@@ -713,11 +713,13 @@ namespace IxdeLor.Views
             AnnotationsLayer.Children.Add(container);
         }
 
-        /// <summary>Builds the designator chip shown above a label, in the library's label-badge
-        /// style; null when the label has no designator or its badge is hidden.</summary>
+        /// <summary>Builds the designator chip shown above a label, in the project's label-badge
+        /// style when it carries one, else the library's; null when the label has no designator or
+        /// its badge is hidden.</summary>
         private Border BuildLabelDesignatorChip(BranchLabel label)
         {
-            var style = Services.ConnectorLibraryService.Instance.LabelBadge;
+            var style = Services.SheetTableFields.ProjectSource?.Invoke()?.EmbeddedLabelBadge
+                        ?? Services.ConnectorLibraryService.Instance.LabelBadge;
             if (!label.ShowDesignatorBadge || !style.Show || string.IsNullOrEmpty(label.Designator)) return null;
             var chip = new Border
             {

@@ -305,21 +305,21 @@ public partial class SchematicCanvas : UserControl
     /// The point that crosses a boundary is added to both neighbouring chunks
     /// so consecutive chunks join up.
     /// </summary>
-    private List<List<(Point point, double s)>> SplitAtHalfWaves(List<(Point point, double s)> points, double halfWave)
+    internal static List<List<(T point, double s)>> SplitAtHalfWaves<T>(List<(T point, double s)> points, double halfWave)
     {
-        var result = new List<List<(Point point, double s)>>();
+        var result = new List<List<(T point, double s)>>();
         if (points.Count == 0) return result;
         if (halfWave <= 0.001)
         {
             // A zero half-wave yields one chunk holding every point, whereas the extended variant
             // returns no chunks.
-            result.Add(new List<(Point point, double s)>(points));
+            result.Add(new List<(T point, double s)>(points));
             return result;
         }
 
-        List<(Point point, double s)> GetSegment(int index)
+        List<(T point, double s)> GetSegment(int index)
         {
-            while (result.Count <= index) result.Add(new List<(Point point, double s)>());
+            while (result.Count <= index) result.Add(new List<(T point, double s)>());
             return result[index];
         }
 
@@ -349,9 +349,9 @@ public partial class SchematicCanvas : UserControl
     /// Instead of splitting exactly at s=halfWave, splits at s=halfWave±margin,
     /// so neighbouring chunks overlap.
     /// </summary>
-    private List<List<(Point point, double s)>> SplitAtHalfWavesExtended(List<(Point point, double s)> points, double halfWave, double margin)
+    internal static List<List<(T point, double s)>> SplitAtHalfWavesExtended<T>(List<(T point, double s)> points, double halfWave, double margin)
     {
-        var result = new List<List<(Point point, double s)>>();
+        var result = new List<List<(T point, double s)>>();
         if (points.Count == 0 || halfWave < 0.001) return result;
         
         double maxS = points[^1].s;
@@ -371,7 +371,7 @@ public partial class SchematicCanvas : UserControl
 
             while (pos < points.Count && points[pos].s < startS) pos++;
 
-            var chunk = new List<(Point point, double s)>();
+            var chunk = new List<(T point, double s)>();
             for (int j = pos; j < points.Count && points[j].s <= endS; j++)
                 chunk.Add(points[j]);
 

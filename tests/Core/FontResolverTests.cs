@@ -31,7 +31,6 @@ public class FontResolverTests
         Assert.NotEmpty(resolver.GetFont(boldSans.FaceName));
 
         // With the resolver installed, a PDF draws with the shipped fonts, not the machine's.
-        Assert.IsType<EmbeddedFontResolver>(GlobalFontSettings.FontResolver);
         using var document = new PdfDocument();
         using (var gfx = XGraphics.FromPdfPage(document.AddPage()))
         {

@@ -133,18 +133,50 @@ public class ProjectFileTests
     }
 
     [Fact]
+    public void ThePdfExportCarriesTheProjectAndEachConnectorsPinTable()
+    {
+        var path = TempPath(".pdf");
+        TrialLimits.Override = () => false;
+        try
+        {
+            ExportService.ExportProjectToPdf(path, SampleProject());
+
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+            var page = pdf.GetPage(1);
+            var text = page.Text;
+            Assert.Contains("2005 Silvia ECU Pinout", text);
+            Assert.Contains("CONNECTOR: ECU-A", text);
+            Assert.Contains("Kick panel", text);
+            // Under the table's header the pins run in number order, each row with its colour and function.
+            var lines = page.GetWords().GroupBy(w => Math.Round(w.BoundingBox.Bottom)).OrderByDescending(g => g.Key)
+                .Select(g => string.Join(" ", g.OrderBy(w => w.BoundingBox.Left).Select(w => w.Text))).ToList();
+            int header = lines.IndexOf("PIN # WIRE COLOR FUNCTION SYSTEM NOTES");
+            Assert.Equal(new[] { "1 BLK/WHT GND", "2", "10 RED IGN", "Notes: Gray" }, lines.Skip(header + 1).Take(4));
+            Assert.Single(page.GetImages());
+        }
+        finally
+        {
+            TrialLimits.Override = null;
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void InATrialNeitherSaveNorExportWritesAFile()
     {
         var pm = TempPath(".pm");
         var xlsx = TempPath(".xlsx");
+        var pdf = TempPath(".pdf");
         TrialLimits.Override = () => true;
         try
         {
             var project = SampleProject();
             Assert.Throws<TrialRestrictedException>(() => ProjectService.Instance.SaveProject(pm));
             Assert.Throws<TrialRestrictedException>(() => ExportService.ExportProjectToExcel(xlsx, project));
+            Assert.Throws<TrialRestrictedException>(() => ExportService.ExportProjectToPdf(pdf, project));
             Assert.False(File.Exists(pm));
             Assert.False(File.Exists(xlsx));
+            Assert.False(File.Exists(pdf));
         }
         finally
         {

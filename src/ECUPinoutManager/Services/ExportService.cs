@@ -4,11 +4,14 @@ using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
 using ECUPinoutManager.Models;
+using PdfSharpCore;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 
 namespace ECUPinoutManager.Services;
 
 /// <summary>
-/// Service for exporting ECU Pinout Projects to Excel with images
+/// Service for exporting ECU Pinout Projects to Excel and PDF with images
 /// </summary>
 public static class ExportService
 {
@@ -171,23 +174,7 @@ public static class ExportService
                     currentRow++; // Spacer
                 }
 
-                // Images (up to 3)
-                var images = new List<string>();
-                if (!string.IsNullOrEmpty(connector.FrontViewImage)) images.Add(connector.FrontViewImage);
-                if (!string.IsNullOrEmpty(connector.SideViewImage)) images.Add(connector.SideViewImage);
-                if (!string.IsNullOrEmpty(connector.IsometricViewImage)) images.Add(connector.IsometricViewImage);
-
-                // Also check legacy Images list
-                if (connector.Images != null)
-                {
-                    foreach (var img in connector.Images.Where(i => !string.IsNullOrEmpty(i.ImageData)))
-                    {
-                        // Duplicates are detected by exact Base64 string equality, so the same
-                        // picture shown in two fields is embedded once.
-                        if (!images.Contains(img.ImageData))
-                            images.Add(img.ImageData);
-                    }
-                }
+                var images = Pictures(connector);
 
                 // Embed images
                 int imageRow = currentRow;
@@ -324,15 +311,168 @@ public static class ExportService
     }
 
     /// <summary>
-    /// PDF export is not available yet; only the trial gate is checked.
+    /// A connector's pictures as Base64: the front, side and isometric views, then the legacy
+    /// Images list. Duplicates are detected by exact Base64 string equality, so the same picture
+    /// shown in two fields is embedded once.
+    /// </summary>
+    private static List<string> Pictures(Connector connector)
+    {
+        var images = new List<string>();
+        if (!string.IsNullOrEmpty(connector.FrontViewImage)) images.Add(connector.FrontViewImage);
+        if (!string.IsNullOrEmpty(connector.SideViewImage)) images.Add(connector.SideViewImage);
+        if (!string.IsNullOrEmpty(connector.IsometricViewImage)) images.Add(connector.IsometricViewImage);
+        if (connector.Images != null)
+            foreach (var img in connector.Images.Where(i => !string.IsNullOrEmpty(i.ImageData)))
+                if (!images.Contains(img.ImageData!))
+                    images.Add(img.ImageData!);
+        return images;
+    }
+
+    /// <summary>
+    /// Export a project to PDF with what the Excel export holds: the title and project
+    /// information, then each connector with its details, its first two pictures, its pin table
+    /// (pin, wire colour with its fill, function, system, notes) and its notes, on A4 pages. A
+    /// pin table that runs past a page goes on under a repeated header row.
     /// </summary>
     public static void ExportProjectToPdf(string filePath, Project project)
     {
         // Free trial: saving is the final gate; nothing is written.
         IxdeLor.Services.Licensing.TrialLimits.ThrowIfActive("Exporting");
-        // The trial check runs first, so trial users get the trial error rather than this one.
-        throw new NotSupportedException(
-            "PDF export is being ported to IxdeLor's PDF engine and will return shortly. " +
-            "Excel export is available in the meantime.");
+        const double margin = 40, row = 16;
+        string[] headers = { "PIN #", "WIRE COLOR", "FUNCTION", "SYSTEM", "NOTES" };
+        double[] widths = { 50, 100, 135, 100, 130 };
+        var titleFont = new XFont("Arial", 16, XFontStyle.Bold);
+        var bold = new XFont("Arial", 9, XFontStyle.Bold);
+        var font = new XFont("Arial", 9, XFontStyle.Regular);
+        var heading = new XFont("Arial", 12, XFontStyle.Bold);
+        var dark = new XSolidBrush(XColor.FromArgb(0x2D, 0x2D, 0x30));
+        var shade = new XSolidBrush(XColor.FromArgb(0xF5, 0xF5, 0xF5));
+        var rule = new XPen(XColors.Gray, 0.5);
+
+        using var document = new PdfDocument();
+        document.Info.Title = !string.IsNullOrEmpty(project.Application) ? $"{project.Application} ECU Pinout" : project.Title;
+        document.Info.Creator = "IxdeLor";
+        PdfPage page = null!;
+        XGraphics gfx = null!;
+        double y = 0;
+        void NewPage()
+        {
+            gfx?.Dispose();
+            page = document.AddPage();
+            page.Size = PageSize.A4;
+            gfx = XGraphics.FromPdfPage(page);
+            y = margin;
+        }
+        // Starts a new page unless the height still fits on this one; true when it did.
+        bool Room(double height)
+        {
+            if (y + height <= page.Height.Point - margin) return false;
+            NewPage();
+            return true;
+        }
+        // Texts in the table's columns from column first on, each shortened to its column.
+        void Cells(int first, XFont cellFont, XBrush brush, params string[] texts)
+        {
+            double x = margin + widths.Take(first).Sum();
+            for (int c = first; c < first + texts.Length; x += widths[c++])
+                gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, texts[c - first], cellFont, widths[c] - 6), cellFont,
+                    brush, new XRect(x + 3, y, widths[c] - 6, row), XStringFormats.CenterLeft);
+        }
+        static XSolidBrush Fill(string hex) => new(XColor.FromArgb(
+            Convert.ToByte(hex.Substring(1, 2), 16), Convert.ToByte(hex.Substring(3, 2), 16), Convert.ToByte(hex.Substring(5, 2), 16)));
+        void Field(string label, string? value)
+        {
+            if (string.IsNullOrWhiteSpace(value)) return;
+            Room(row);
+            gfx.DrawString(label, bold, XBrushes.Black, new XRect(margin, y, 110, row), XStringFormats.CenterLeft);
+            gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, value, font, widths.Sum() - 110), font,
+                XBrushes.Black, new XRect(margin + 110, y, widths.Sum() - 110, row), XStringFormats.CenterLeft);
+            y += row;
+        }
+        void TableHeader()
+        {
+            gfx.DrawRectangle(dark, margin, y, widths.Sum(), row);
+            Cells(0, bold, XBrushes.White, headers);
+            y += row;
+        }
+
+        NewPage();
+        gfx.DrawString(document.Info.Title, titleFont, XBrushes.Black, new XRect(margin, y, widths.Sum(), 24), XStringFormats.CenterLeft);
+        y += 32;
+        Field("Author:", project.Author);
+        Field("Date:", project.CreatedDate.ToString("M/d/yyyy"));
+        Field("Company:", project.Company);
+        Field("Company PH:", project.CompanyPhone);
+        Field("Application:", project.Application);
+        Field("Original Engine:", project.OriginalEngine);
+        Field("Original Trans:", project.OriginalTransmission);
+        Field("Conversion Engine:", project.ConversionEngine);
+        Field("Conversion Trans:", project.ConversionTransmission);
+        Field("Customer:", project.CustomerName);
+
+        foreach (var connector in project.Connectors)
+        {
+            y += row;
+            Room(row * 4);
+            gfx.DrawRectangle(dark, margin, y, widths.Sum(), row + 4);
+            gfx.DrawString($"CONNECTOR: {connector.Name}", heading, XBrushes.White,
+                new XRect(margin + 4, y, widths.Sum() - 8, row + 4), XStringFormats.CenterLeft);
+            y += row + 8;
+            Field("Description:", connector.Description);
+            Field("Manufacturer:", connector.Manufacturer);
+            Field("Location:", connector.Location);
+            Field("Part Number:", connector.PartNumber);
+            Field("Series:", connector.Series);
+
+            // Pictures side by side, each fitted into 180 × 140 as in the workbook; one that
+            // cannot be read is skipped.
+            double pictureX = margin, pictureHeight = 0;
+            foreach (var imgBase64 in Pictures(connector).Take(2))
+            {
+                try
+                {
+                    var bytes = Convert.FromBase64String(imgBase64);
+                    var image = XImage.FromStream(() => new MemoryStream(bytes));
+                    double scale = Math.Min(180 / image.PointWidth, 140 / image.PointHeight);
+                    double w = image.PointWidth * scale, h = image.PointHeight * scale;
+                    if (pictureHeight == 0) Room(h + 8);
+                    gfx.DrawImage(image, pictureX, y + 4, w, h);
+                    pictureX += w + 12;
+                    pictureHeight = Math.Max(pictureHeight, h + 8);
+                }
+                catch
+                {
+                    // Skip invalid images
+                }
+            }
+            y += pictureHeight;
+
+            Room(row * 2);
+            TableHeader();
+            bool alternateRow = false;
+            foreach (var pin in connector.Pins.OrderBy(p => p.PinNumberNumeric))
+            {
+                if (Room(row)) TableHeader();
+                if (alternateRow) gfx.DrawRectangle(shade, margin, y, widths.Sum(), row);
+                // The wire colour's fill, with its stripe across the middle, before the code.
+                var (primaryHex, secondaryHex) = WireColors.GetStripeColors(pin.WireColor);
+                double swatchX = margin + widths[0] + 3;
+                if (primaryHex != null)
+                {
+                    gfx.DrawRectangle(rule, Fill(primaryHex), swatchX, y + 3, 16, row - 6);
+                    if (secondaryHex != null) gfx.DrawRectangle(Fill(secondaryHex), swatchX, y + row / 2 - 1.5, 16, 3);
+                }
+                Cells(0, font, XBrushes.Black, pin.PinNumber ?? "--");
+                gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, pin.WireColor ?? "", font, widths[1] - 26), font,
+                    XBrushes.Black, new XRect(swatchX + 20, y, widths[1] - 26, row), XStringFormats.CenterLeft);
+                Cells(2, font, XBrushes.Black, pin.Function ?? "", pin.SignalType ?? "", pin.Notes ?? "");
+                gfx.DrawLine(rule, margin, y + row, margin + widths.Sum(), y + row);
+                y += row;
+                alternateRow = !alternateRow;
+            }
+            Field("Notes:", connector.ConnectorNotes);
+        }
+        gfx.Dispose();
+        document.Save(filePath);
     }
 }
