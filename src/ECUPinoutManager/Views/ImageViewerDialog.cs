@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using ECUPinoutManager.Models;
 using ECUPinoutManager.Services;
 
@@ -22,16 +20,7 @@ public class ImageViewerDialog : Window
         var view = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(8) };
         try
         {
-            var bitmap = new BitmapImage();
-            using (var ms = new MemoryStream(Convert.FromBase64String(image?.ImageData ?? "")))
-            {
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = ms;
-                bitmap.EndInit();
-                bitmap.Freeze();
-            }
-            view.Source = bitmap;
+            view.Source = IxdeLor.Services.ImageLibraryService.Decode(Convert.FromBase64String(image?.ImageData ?? ""));
             Content = view;
         }
         catch
