@@ -374,6 +374,9 @@ namespace IxdeLor.Models
         /// <summary>On the formboard, turn the label with its wire instead of using Rotation.</summary>
         public bool FormboardFollowWireAngle { get; set; }
         public bool IsVisible { get; set; } = true;
+
+        /// <summary>The wire-number label a wire without labels of its own shows, on the canvas and in the PDF.</summary>
+        public static WireLabel DefaultWireNumber() => new() { LabelType = WireLabelType.WireId, FontSize = 9 };
     }
 
     /// <summary>Wires twisted together, drawn with a twist callout.</summary>

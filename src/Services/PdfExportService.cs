@@ -450,7 +450,7 @@ public partial class PdfExportService
                 }
                 else
                 {
-                    TryDraw(() => DrawFbWireLabel(gfx, wire, new WireLabel { LabelType = WireLabelType.WireId, PositionT = 0.5, Offset = new Point2D(0, -15), FontSize = 9, IsVisible = true }, wireMidPts));
+                    TryDraw(() => DrawFbWireLabel(gfx, wire, WireLabel.DefaultWireNumber(), wireMidPts));
                 }
             }
         }

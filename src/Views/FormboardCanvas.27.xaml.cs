@@ -70,7 +70,7 @@ public partial class FormboardCanvas
     {
         if (points.Count < 2) return;
         bool unlabelled = wire.Labels.Count == 0;
-        foreach (var label in unlabelled ? [new WireLabel { LabelType = WireLabelType.WireId, PositionT = 0.5, Offset = new Point2D(0, -15), FontSize = 9, IsVisible = true }] : wire.Labels)
+        foreach (var label in unlabelled ? [WireLabel.DefaultWireNumber()] : wire.Labels)
         {
             if (!label.IsVisible) continue;
             var text = WireLabelResolver.GetDisplayText(wire, label, _colorCodeStandard,
