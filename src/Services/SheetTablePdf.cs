@@ -15,7 +15,7 @@ public static class SheetTablePdf
     /// Accepts RRGGBB or AARRGGBB, with an optional leading '#'. Any other length, or a non-hex
     /// digit (Convert.ToByte throws), gives the fallback.
     /// </summary>
-    private static XColor ParseColor(string? value, XColor fallback)
+    internal static XColor ParseColor(string? value, XColor fallback)
     {
         var hex = (value ?? "").Trim().TrimStart('#');
         try

@@ -378,8 +378,7 @@ public static class ExportService
                 gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, texts[c - first], cellFont, widths[c] - 6), cellFont,
                     brush, new XRect(x + 3, y, widths[c] - 6, row), XStringFormats.CenterLeft);
         }
-        static XSolidBrush Fill(string hex) => new(XColor.FromArgb(
-            Convert.ToByte(hex.Substring(1, 2), 16), Convert.ToByte(hex.Substring(3, 2), 16), Convert.ToByte(hex.Substring(5, 2), 16)));
+        static XSolidBrush Fill(string hex) => new(IxdeLor.Services.SheetTablePdf.ParseColor(hex, XColors.Black));
         void Field(string label, string? value)
         {
             if (string.IsNullOrWhiteSpace(value)) return;
