@@ -527,11 +527,6 @@ public partial class MainWindow : Window
         {
             var editor = new ConnectorEditorWindow(connector) { Owner = this };
             editor.ShowDialog();
-            if (editor.WasDeleted)
-            {
-                FirestoreSyncService.Instance.DeleteConnectorAsync(connector.Id);
-                ConnectorLibraryService.Instance.Save();
-            }
             if (editor.WasSaved)
             {
                 RefreshConnectorList();

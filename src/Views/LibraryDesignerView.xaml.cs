@@ -602,14 +602,10 @@ namespace IxdeLor.Views
             editor.ShowDialog();
             if (editor.WasSaved)
             {
-                // The editor only removes a deleted entry: it is saved and removed from the cloud
-                // here, and has nothing to keep selected or propagate, so a plain reload is enough.
+                // A deleted entry has nothing to keep selected or propagate, so a plain reload is
+                // enough.
                 if (editor.WasDeleted)
-                {
-                    FirestoreSyncService.Instance.DeleteConnectorAsync(editor.Connector.Id);
-                    _library.Save();
                     LoadConnectors();
-                }
                 else
                     RefreshAfterConnectorEdit(editor.Connector);
             }

@@ -2172,9 +2172,11 @@ namespace IxdeLor.Views
                 var connectorToRemove = libraryService.Connectors.FirstOrDefault(c => c.Id == _connector.Id);
                 if (connectorToRemove != null)
                     libraryService.Connectors.Remove(connectorToRemove);
+                libraryService.Save();
+                FirestoreSyncService.Instance.DeleteConnectorAsync(_connector.Id);
 
                 WasDeleted = true;
-                WasSaved = true; // So caller saves the library
+                WasSaved = true; // So the caller refreshes its list
                 Close();
             }
         }

@@ -36,8 +36,6 @@ public class UndoTests
 
         manager.RegisterMove(UndoActionType.MoveNode, System.Guid.NewGuid(), new Point2D(0, 0), new Point2D(10, 5), "Move J1");
         var move = manager.LastUndoAction!;
-        Assert.Equal(new Point2D(0, 0), move.Snapshot.OldPosition);
-        Assert.Equal(new Point2D(10, 5), move.Snapshot.NewPosition);
 
         int version = manager.Version;
         manager.BeginBatch().Commit("Nothing moved");

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using IxdeLor.Services;
-using PdfSharpCore.Fonts;
 using PdfSharpCore.Pdf;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -12,9 +11,6 @@ namespace IxdeLor.Tests.Exports;
 public class TabularExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ixdelor-exports-").FullName;
-
-    // The program installs its own fonts at start-up (App), before any PDF is drawn.
-    public TabularExportTests() => GlobalFontSettings.FontResolver ??= new EmbeddedFontResolver();
 
     public void Dispose() => Directory.Delete(_dir, true);
 

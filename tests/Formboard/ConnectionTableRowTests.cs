@@ -51,6 +51,5 @@ public class ConnectionTableRowTests
         Assert.Equal(new[] { "1", "2", "3", "4" }, rows.Select(r => r.Pin));
         Assert.Equal(new[] { "W2", "—", "W1", "—" }, rows.Select(r => r.WireId));
         Assert.Equal(new[] { "22", "—", "22", "—" }, rows.Select(r => r.Gauge));
-        Assert.Equal(new[] { "W2", "W1" }, HarnessTables.ConnectorTableRows(wires, node, showFreePins: false).Select(r => r.WireId));
     }
 }

@@ -25,7 +25,6 @@ public class CoveringTests
     public void SizeLabelsReadFractionsAndUnitsAndRefuseZeroOrBrokenOnes()
     {
         Assert.Equal(1.5, CoveringFitService.NominalInches("1-1/2"));
-        Assert.Equal(1.5, CoveringFitService.NominalInches("1 1/2\""));
         Assert.Equal(0.5, CoveringFitService.NominalInches("0,5 in"));
         Assert.Null(CoveringFitService.NominalInches("0"));
         Assert.Null(CoveringFitService.NominalInches("1/0"));

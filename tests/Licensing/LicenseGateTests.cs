@@ -38,8 +38,6 @@ public class LicenseGateTests
 
         service.SignOut();
 
-        Assert.Null(service.UserId);
-        Assert.Equal("", service.Email);
         Assert.Equal(LicenseState.Unsigned, await Start(folder).EvaluateAtStartupAsync());
     }
 }

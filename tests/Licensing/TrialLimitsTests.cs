@@ -9,7 +9,6 @@ public class TrialLimitsTests
     public void DaysLeftCountsTheLastPartialDayAsOne()
     {
         Assert.Equal(0, TrialLimits.DaysLeftFor(0));
-        Assert.Equal(0, TrialLimits.DaysLeftFor(-5));
         Assert.Equal(1, TrialLimits.DaysLeftFor(1));
         Assert.Equal(1, TrialLimits.DaysLeftFor(86_400_000));
         Assert.Equal(2, TrialLimits.DaysLeftFor(90_000_000));

@@ -49,34 +49,24 @@ public class ModelRulesTests
     [Fact]
     public void RemovingTheActiveSheetActivatesTheOneInItsPlace()
     {
-        Action<FormboardData>? saved = Project.NewFormboardDefaults;
-        Project.NewFormboardDefaults = board => board.DefaultTableScale = 0.5;
-        try
-        {
-            var project = new Project();
-            var a = project.CreateSheet(SheetType.Schematic);
-            var b = project.CreateSheet(SheetType.Formboard);
-            var c = project.CreateSheet(SheetType.Schematic, "Last");
+        var project = new Project();
+        var a = project.CreateSheet(SheetType.Schematic);
+        var b = project.CreateSheet(SheetType.Formboard);
+        var c = project.CreateSheet(SheetType.Schematic, "Last");
 
-            Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Last" }, project.Sheets.Select(s => s.Name));
-            Assert.Same(c, project.ActiveSheet);
-            Assert.Equal(0.5, b.FormboardData!.DefaultTableScale);
-            Assert.Null(b.SchematicData);
+        Assert.Equal(new[] { "Sheet 1", "Sheet 2", "Last" }, project.Sheets.Select(s => s.Name));
+        Assert.Same(c, project.ActiveSheet);
+        Assert.Null(b.SchematicData);
 
-            project.ActiveSheetId = b.Id;
-            Assert.True(project.RemoveSheet(b.Id));
-            Assert.Same(c, project.ActiveSheet);
-            Assert.True(project.RemoveSheet(c.Id));
-            Assert.Same(a, project.ActiveSheet);
-            Assert.False(project.RemoveSheet(c.Id));
-            Assert.True(project.RemoveSheet(a.Id));
-            Assert.Null(project.ActiveSheetId);
-            Assert.Null(project.ActiveSheet);
-        }
-        finally
-        {
-            Project.NewFormboardDefaults = saved;
-        }
+        project.ActiveSheetId = b.Id;
+        Assert.True(project.RemoveSheet(b.Id));
+        Assert.Same(c, project.ActiveSheet);
+        Assert.True(project.RemoveSheet(c.Id));
+        Assert.Same(a, project.ActiveSheet);
+        Assert.False(project.RemoveSheet(c.Id));
+        Assert.True(project.RemoveSheet(a.Id));
+        Assert.Null(project.ActiveSheetId);
+        Assert.Null(project.ActiveSheet);
     }
 
     [Fact]

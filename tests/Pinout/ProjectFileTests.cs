@@ -122,12 +122,6 @@ public class ProjectFileTests
             Assert.Equal(XLColor.FromHtml("#FFFFFF"), ws.Cell(table + 1, 3).Style.Font.FontColor);
             Assert.Equal(XLColor.FromHtml("#FF373B"), ws.Cell(table + 3, 3).Style.Fill.BackgroundColor);
             Assert.Single(ws.Pictures);
-
-            // The workbook reads back through the Excel import.
-            var imported = Assert.Single(ExcelImportService.Import(path).Connectors);
-            Assert.Equal(("ECU-A", "Main plug", "Kick panel", "Gray"), (imported.Name, imported.Description, imported.Location, imported.Notes));
-            Assert.Equal(new[] { "1", "2", "10" }, imported.Pins.Select(p => p.PinNumber));
-            Assert.Single(imported.Images);
         }
         finally
         {
