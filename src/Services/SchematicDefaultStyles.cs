@@ -39,13 +39,14 @@ public static class SchematicDefaultStyles
         return changed;
     }
 
-    /// <summary>The chosen parts that apply to a symbol of this type: pin style and manufacturer to every
-    /// symbol, each body style only to its own type (connector, block, ring terminal).</summary>
+    /// <summary>The chosen parts that apply to a symbol of this type, i.e. that its drawing shows: pin style to
+    /// every symbol but splices and junctions (no pins), the manufacturer to connectors and custom blocks only,
+    /// each body style only to its own type (connector, block, ring terminal).</summary>
     private static SchematicStyleParts PartsFor(SymbolType type, SchematicStyleParts parts)
-        => parts & (SchematicStyleParts.PinStyle | SchematicStyleParts.ShowManufacturer | type switch
+        => parts & ((type is SymbolType.Splice or SymbolType.Junction ? SchematicStyleParts.None : SchematicStyleParts.PinStyle) | type switch
         {
-            SymbolType.Connector => SchematicStyleParts.ConnectorStyle,
-            SymbolType.CustomBlock => SchematicStyleParts.BlockStyle,
+            SymbolType.Connector => SchematicStyleParts.ConnectorStyle | SchematicStyleParts.ShowManufacturer,
+            SymbolType.CustomBlock => SchematicStyleParts.BlockStyle | SchematicStyleParts.ShowManufacturer,
             SymbolType.RingTerminal => SchematicStyleParts.RingTerminalStyle,
             _ => SchematicStyleParts.None
         });

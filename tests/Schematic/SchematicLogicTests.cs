@@ -145,7 +145,7 @@ public class SchematicLogicTests
     }
 
     /// <summary>Sheet settings' "apply to existing symbols": a style that doesn't apply to a symbol's
-    /// type (a resistor's connector style) neither counts it nor changes it.</summary>
+    /// type (a resistor's connector style, a splice's pins or manufacturer) neither counts it nor changes it.</summary>
     [Fact]
     public void Restyle_counts_only_the_parts_that_apply_to_each_symbol_type()
     {
@@ -158,5 +158,15 @@ public class SchematicLogicTests
         Assert.Equal(1, SchematicDefaultStyles.Apply(data, symbols, SchematicStyleParts.ConnectorStyle));
         Assert.Equal(ConnectorStyle.Circular, connector.ConnectorStyle);
         Assert.Equal(ConnectorStyle.DSub, resistor.ConnectorStyle);
+
+        // Splices draw no pins and no manufacturer, so neither part counts or changes them.
+        var splice = new SymbolInstance { Type = SymbolType.Splice, PinStyle = PinStyle.Square, ShowManufacturer = false };
+        connector.ShowManufacturer = false;
+        var parts = SchematicStyleParts.PinStyle | SchematicStyleParts.ShowManufacturer;
+        Assert.Equal(1, SchematicDefaultStyles.CountDiffering(data, new[] { splice, connector }, parts));
+        Assert.Equal(1, SchematicDefaultStyles.Apply(data, new[] { splice, connector }, parts));
+        Assert.True(connector.ShowManufacturer);
+        Assert.Equal(PinStyle.Square, splice.PinStyle);
+        Assert.False(splice.ShowManufacturer);
     }
 }
