@@ -489,11 +489,12 @@ public partial class PdfExportService
         XColor.FromArgb((byte)(c.R + (255 - c.R) * f), (byte)(c.G + (255 - c.G) * f), (byte)(c.B + (255 - c.B) * f));
 
     /// <summary>Draws a label's designator badge as the canvas shows it: a small box centred on
-    /// cx just above topY, moved by the label's badge offset, in the library's label-badge style.</summary>
+    /// cx just above topY, moved by the label's badge offset, in the label-badge style picked below.</summary>
     private void DrawLabelDesignatorBadgePdf(XGraphics gfx, BranchLabel label, double cx, double topY)
     {
-        // The project's own badge style when it carries one, else the library's.
-        var style = (SourceSnapshot?.Project ?? SheetTableFields.ProjectSource?.Invoke())?.EmbeddedLabelBadge
+        // The style captured in the snapshot when one is set, else the project's own badge style
+        // when it carries one, else the library's.
+        var style = SourceSnapshot?.LabelBadge ?? SheetTableFields.ProjectSource?.Invoke()?.EmbeddedLabelBadge
                     ?? ConnectorLibraryService.Instance.LabelBadge;
         if (!label.ShowDesignatorBadge || !style.Show || string.IsNullOrEmpty(label.Designator)) return;
         var font = CreateFont("Arial", style.FontSize);
