@@ -1570,6 +1570,19 @@ public partial class MainViewModel : ObservableObject
         WorkbenchDataChanged?.Invoke();
     }
 
+    /// <summary>
+    /// Undo or redo on one board editor, which need not be the active sheet's: a floated formboard
+    /// canvas keeps its board while a schematic sheet is active. Honours that board's release lock.
+    /// </summary>
+    public void UndoFormboard(FormboardViewModel board, bool redo)
+    {
+        if (Services.DrawingRelease.IsLocked(Sheets.FirstOrDefault(s => s.FormboardData == board.Data))) return;
+        if (!(redo ? board.UndoManager.CanRedo : board.UndoManager.CanUndo)) return;
+        if (redo) board.Redo(); else board.Undo();
+        MarkDocumentChanged();
+        WorkbenchDataChanged?.Invoke();
+    }
+
     partial void OnCurrentProjectChanged(Project value)
     {
         ProjectImageLibraryService.ActiveProject = value;

@@ -506,9 +506,11 @@ namespace IxdeLor.Views
         private void Undo_Click(object sender, RoutedEventArgs e)
         {
             var drawsBefore = FullDrawCount;
-            // Through the main window's command, as Edit > Undo: it honours a released drawing's
-            // lock and tells the workbench of the change.
-            (Window.GetWindow(this)?.DataContext as MainViewModel)?.UndoCommand.Execute(null);
+            // Through the main view model, as Edit > Undo: it honours a released drawing's lock and
+            // tells the workbench of the change. The host window first, then the application main
+            // window (a floated or detached canvas); the board undone is this canvas's own.
+            var main = Window.GetWindow(this) as MainWindow ?? Application.Current?.MainWindow as MainWindow;
+            if (_viewModel != null) (main?.DataContext as MainViewModel)?.UndoFormboard(_viewModel, false);
             // The change notice redraws the board after the whole undo; redraw here only if it
             // did not.
             if (FullDrawCount == drawsBefore) RefreshCanvas();
@@ -517,7 +519,8 @@ namespace IxdeLor.Views
         private void Redo_Click(object sender, RoutedEventArgs e)
         {
             var drawsBefore = FullDrawCount;
-            (Window.GetWindow(this)?.DataContext as MainViewModel)?.RedoCommand.Execute(null);
+            var main = Window.GetWindow(this) as MainWindow ?? Application.Current?.MainWindow as MainWindow;
+            if (_viewModel != null) (main?.DataContext as MainViewModel)?.UndoFormboard(_viewModel, true);
             // Same rule as Undo_Click.
             if (FullDrawCount == drawsBefore) RefreshCanvas();
         }
