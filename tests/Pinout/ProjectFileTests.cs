@@ -150,13 +150,42 @@ public class ProjectFileTests
             var text = page.Text;
             Assert.Contains("2005 Silvia ECU Pinout", text);
             Assert.Contains("CONNECTOR: ECU-A", text);
-            Assert.Contains("Kick panel", text);
-            // Under the table's header the pins run in number order, each row with its colour and function.
             var lines = page.GetWords().GroupBy(w => Math.Round(w.BoundingBox.Bottom)).OrderByDescending(g => g.Key)
                 .Select(g => string.Join(" ", g.OrderBy(w => w.BoundingBox.Left).Select(w => w.Text))).ToList();
+            Assert.Contains("Location: Kick panel", lines);
+            // Under the table's header the pins run in number order, each row with its colour and function.
             int header = lines.IndexOf("PIN # WIRE COLOR FUNCTION SYSTEM NOTES");
             Assert.Equal(new[] { "1 BLK/WHT GND", "2", "10 RED IGN", "Notes: Gray" }, lines.Skip(header + 1).Take(4));
             Assert.Single(page.GetImages());
+        }
+        finally
+        {
+            TrialLimits.Override = null;
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void ThePdfExportWrapsLongTextsAndGrowsTheirRows()
+    {
+        var path = TempPath(".pdf");
+        TrialLimits.Override = () => false;
+        try
+        {
+            var project = SampleProject();
+            var connector = project.Connectors[0];
+            // Thirty words with a line break among them.
+            string Long(string prefix) => string.Concat(Enumerable.Range(1, 30).Select(i => $"{prefix}{i}{(i == 15 ? '\n' : ' ')}"));
+            (connector.Pins[1].Function, connector.Pins[1].Notes, connector.ConnectorNotes) = (Long("fn"), Long("pn"), Long("cn"));
+            ExportService.ExportProjectToPdf(path, project);
+
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+            var words = pdf.GetPage(1).GetWords().ToList();
+            foreach (var prefix in new[] { "fn", "pn", "cn" })
+                Assert.All(Enumerable.Range(1, 30), i => Assert.Single(words, w => w.Text == $"{prefix}{i}"));
+            // The next pin's row starts below the wrapped function and note.
+            Assert.True(words.Single(w => w.Text == "10").BoundingBox.Top
+                < words.Where(w => w.Text.StartsWith("fn") || w.Text.StartsWith("pn")).Min(w => w.BoundingBox.Bottom));
         }
         finally
         {

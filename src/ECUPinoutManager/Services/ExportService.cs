@@ -6,6 +6,8 @@ using ClosedXML.Excel;
 using ECUPinoutManager.Models;
 using PdfSharpCore;
 using PdfSharpCore.Drawing;
+using PdfSharpCore.Drawing.Layout;
+using PdfSharpCore.Drawing.Layout.enums;
 using PdfSharpCore.Pdf;
 
 namespace ECUPinoutManager.Services;
@@ -345,6 +347,7 @@ public static class ExportService
         var bold = new XFont("Arial", 9, XFontStyle.Bold);
         var font = new XFont("Arial", 9, XFontStyle.Regular);
         var heading = new XFont("Arial", 12, XFontStyle.Bold);
+        double lineHeight = font.GetHeight();
         var dark = new XSolidBrush(XColor.FromArgb(0x2D, 0x2D, 0x30));
         var shade = new XSolidBrush(XColor.FromArgb(0xF5, 0xF5, 0xF5));
         var rule = new XPen(XColors.Gray, 0.5);
@@ -370,23 +373,32 @@ public static class ExportService
             NewPage();
             return true;
         }
-        // Texts in the table's columns from column first on, each shortened to its column.
+        // Where a row's text starts: its first line sits where a one-row text would.
+        XRect Cell(double x, double width) => new(x, y + (row - lineHeight) / 2, width, row);
+        // The text wrapped on whole words within the width, its lines running on below the row.
+        // The formatter's overload without an alignment justifies, and fails on a line break.
+        var topLeft = new TextFormatAlignment { Horizontal = XParagraphAlignment.Left, Vertical = XVerticalAlignment.Top };
+        void Wrap(string text, XFont textFont, XBrush brush, double x, double width) =>
+            new XTextFormatter(gfx) { AllowVerticalOverflow = true }.DrawString(text, textFont, brush, Cell(x, width), topLeft);
+        // The height the text takes wrapped within the width, at least one row.
+        double Height(string text, double width) => row - lineHeight + Math.Max(lineHeight,
+            new XTextFormatter(gfx) { AllowVerticalOverflow = true }.GetLayout(text, font, XBrushes.Black, Cell(0, width)).Height);
+        // Texts in the table's columns from column first on, each wrapped within its column.
         void Cells(int first, XFont cellFont, XBrush brush, params string[] texts)
         {
             double x = margin + widths.Take(first).Sum();
             for (int c = first; c < first + texts.Length; x += widths[c++])
-                gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, texts[c - first], cellFont, widths[c] - 6), cellFont,
-                    brush, new XRect(x + 3, y, widths[c] - 6, row), XStringFormats.CenterLeft);
+                Wrap(texts[c - first], cellFont, brush, x + 3, widths[c] - 6);
         }
         static XSolidBrush Fill(string hex) => new(IxdeLor.Services.SheetTablePdf.ParseColor(hex, XColors.Black));
         void Field(string label, string? value)
         {
             if (string.IsNullOrWhiteSpace(value)) return;
-            Room(row);
-            gfx.DrawString(label, bold, XBrushes.Black, new XRect(margin, y, 110, row), XStringFormats.CenterLeft);
-            gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, value, font, widths.Sum() - 110), font,
-                XBrushes.Black, new XRect(margin + 110, y, widths.Sum() - 110, row), XStringFormats.CenterLeft);
-            y += row;
+            double height = Height(value, widths.Sum() - 110);
+            Room(height);
+            gfx.DrawString(label, bold, XBrushes.Black, Cell(margin, 110), XStringFormats.TopLeft);
+            Wrap(value, font, XBrushes.Black, margin + 110, widths.Sum() - 110);
+            y += height;
         }
         void TableHeader()
         {
@@ -423,9 +435,9 @@ public static class ExportService
             Field("Part Number:", connector.PartNumber);
             Field("Series:", connector.Series);
 
-            // Pictures side by side, each fitted into 180 × 140 as in the workbook; one that
-            // cannot be read is skipped.
-            double pictureX = margin, pictureHeight = 0;
+            // Pictures side by side, each fitted into 180 × 140 as in the workbook, on a page with
+            // room for the taller; one that cannot be read is skipped.
+            var pictures = new List<(XImage Image, double W, double H)>();
             foreach (var imgBase64 in Pictures(connector).Take(2))
             {
                 try
@@ -433,16 +445,19 @@ public static class ExportService
                     var bytes = Convert.FromBase64String(imgBase64);
                     var image = XImage.FromStream(() => new MemoryStream(bytes));
                     double scale = Math.Min(180 / image.PointWidth, 140 / image.PointHeight);
-                    double w = image.PointWidth * scale, h = image.PointHeight * scale;
-                    if (pictureHeight == 0) Room(h + 8);
-                    gfx.DrawImage(image, pictureX, y + 4, w, h);
-                    pictureX += w + 12;
-                    pictureHeight = Math.Max(pictureHeight, h + 8);
+                    pictures.Add((image, image.PointWidth * scale, image.PointHeight * scale));
                 }
                 catch
                 {
                     // Skip invalid images
                 }
+            }
+            double pictureX = margin, pictureHeight = pictures.Count > 0 ? pictures.Max(p => p.H) + 8 : 0;
+            if (pictureHeight > 0) Room(pictureHeight);
+            foreach (var (image, w, h) in pictures)
+            {
+                gfx.DrawImage(image, pictureX, y + 4, w, h);
+                pictureX += w + 12;
             }
             y += pictureHeight;
 
@@ -451,8 +466,10 @@ public static class ExportService
             bool alternateRow = false;
             foreach (var pin in connector.Pins.OrderBy(p => p.PinNumberNumeric))
             {
-                if (Room(row)) TableHeader();
-                if (alternateRow) gfx.DrawRectangle(shade, margin, y, widths.Sum(), row);
+                string[] texts = { pin.Function ?? "", pin.SignalType ?? "", pin.Notes ?? "" };
+                double height = texts.Select((text, i) => Height(text, widths[i + 2] - 6)).Max();
+                if (Room(height)) TableHeader();
+                if (alternateRow) gfx.DrawRectangle(shade, margin, y, widths.Sum(), height);
                 // The wire colour's fill, with its stripe across the middle, before the code.
                 var (primaryHex, secondaryHex) = WireColors.GetStripeColors(pin.WireColor);
                 double swatchX = margin + widths[0] + 3;
@@ -461,12 +478,12 @@ public static class ExportService
                     gfx.DrawRectangle(rule, Fill(primaryHex), swatchX, y + 3, 16, row - 6);
                     if (secondaryHex != null) gfx.DrawRectangle(Fill(secondaryHex), swatchX, y + row / 2 - 1.5, 16, 3);
                 }
-                Cells(0, font, XBrushes.Black, pin.PinNumber ?? "--");
+                Cells(0, font, XBrushes.Black, IxdeLor.Services.TabularExportService.Fit(gfx, pin.PinNumber ?? "--", font, widths[0] - 6));
                 gfx.DrawString(IxdeLor.Services.TabularExportService.Fit(gfx, pin.WireColor ?? "", font, widths[1] - 26), font,
-                    XBrushes.Black, new XRect(swatchX + 20, y, widths[1] - 26, row), XStringFormats.CenterLeft);
-                Cells(2, font, XBrushes.Black, pin.Function ?? "", pin.SignalType ?? "", pin.Notes ?? "");
-                gfx.DrawLine(rule, margin, y + row, margin + widths.Sum(), y + row);
-                y += row;
+                    XBrushes.Black, Cell(swatchX + 20, widths[1] - 26), XStringFormats.TopLeft);
+                Cells(2, font, XBrushes.Black, texts);
+                gfx.DrawLine(rule, margin, y + height, margin + widths.Sum(), y + height);
+                y += height;
                 alternateRow = !alternateRow;
             }
             Field("Notes:", connector.ConnectorNotes);
