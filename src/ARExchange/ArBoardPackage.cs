@@ -163,7 +163,7 @@ namespace IxdeLor.ARExchange
             var nodes = List(data["Nodes"], "Id Position Rotation AutoRotate IsFlippedHorizontally ImageScale SelectedViewType");
             if (nodes.Count == 0) throw new InvalidDataException("The formboard has no placed connectors.");
             foreach (var n in nodes) if (!(n["Position"] is JObject)) throw new InvalidDataException("A connector position is missing.");
-            foreach (var w in data["Wires"] as JArray ?? new JArray()) { var r = w["RoutePoints"] as JArray; if (r == null || r.Count < 2) throw new InvalidDataException("Save the printed formboard project with its sampled wire routes before exporting for AR."); }
+            foreach (var w in data["Wires"] as JArray ?? data["Wires"]?["$values"] as JArray ?? new JArray()) { var r = w["RoutePoints"] as JArray; if (r == null || r.Count < 2) throw new InvalidDataException("Save the printed formboard project with its sampled wire routes before exporting for AR."); }
             var payload = new JObject { ["Sheet"] = P(sheet, "Id Width Height"), ["Grid"] = P(markers, "Dictionary SheetWidthPts SheetHeightPts GridSpacingPts MarkerSizePts Cols Rows IdModulo"), ["Settings"] = P(data, "Scale StubOutLength"), ["Nodes"] = nodes, ["Wires"] = List(data["Wires"], "Id RoutePoints Waypoints IsSpline SegmentSplines SegmentLengthConstraints CalculatedLength"), ["Branches"] = List(data["BranchNodes"], "Id Position Diameter"), ["Splices"] = List(data["Splices"], "Id Position Rotation") };
             // No indentation, so whitespace never reaches the hash.
             return Hash(payload.ToString(Formatting.None));
