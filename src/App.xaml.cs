@@ -237,7 +237,7 @@ namespace IxdeLor
         {
             try
             {
-                using var client = new NamedPipeClientStream(".", SingleInstancePipeName, PipeDirection.Out);
+                using var client = new NamedPipeClientStream(".", SingleInstancePipeName + "." + Process.GetCurrentProcess().SessionId, PipeDirection.Out);
                 client.Connect(timeout: 2000);
                 using var writer = new StreamWriter(client);
                 // Only the first argument is sent. With no arguments an empty string is written,
@@ -264,7 +264,7 @@ namespace IxdeLor
                         // A fresh server per connection, disposed after each read, so the next
                         // loop pass can create one under the same name. ReadToEnd returns once the
                         // client disposes its end.
-                        using var server = new NamedPipeServerStream(SingleInstancePipeName, PipeDirection.In);
+                        using var server = new NamedPipeServerStream(SingleInstancePipeName + "." + Process.GetCurrentProcess().SessionId, PipeDirection.In);
                         server.WaitForConnection();
                         using var reader = new StreamReader(server);
                         var path = reader.ReadToEnd().Trim();
