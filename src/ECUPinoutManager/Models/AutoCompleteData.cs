@@ -17,6 +17,7 @@ namespace ECUPinoutManager.Models
     {
         private static readonly string _dataPath;
         private static bool _isInitialized = false;
+        private static bool _loadFailed = false;
         
         // Use HashSet for O(1) lookup instead of O(n) Contains
         private static readonly HashSet<string> _notesSet = new()
@@ -282,8 +283,8 @@ namespace ECUPinoutManager.Models
             // Set before the read, so a failed load is not retried in this process.
             _isInitialized = true;
 
-            // Any read or parse failure leaves only the built-in entries, and the next add or
-            // remove overwrites the file with just what is in memory.
+            // Any read or parse failure leaves only the built-in entries, and the file is then
+            // left untouched for the rest of this process.
             try
             {
                 if (File.Exists(_dataPath))
@@ -312,7 +313,8 @@ namespace ECUPinoutManager.Models
             }
             catch
             {
-                // Ignore load errors
+                // Ignore load errors, but keep the existing file from being overwritten
+                _loadFailed = true;
             }
         }
 
@@ -322,6 +324,7 @@ namespace ECUPinoutManager.Models
         /// </summary>
         private static void SaveCustomData()
         {
+            if (_loadFailed) return;
             try
             {
                 // These repeat the seeds of _locationsSet and _manufacturersSet and must list the
