@@ -130,7 +130,7 @@ private void ShowSidebarPanel(string tab)
         SchComponentsPanel.Visibility = Visibility.Collapsed;
         SchSymbolsPanel.Visibility = Visibility.Collapsed;
         SchWiresPanel.Visibility = Visibility.Collapsed;
-        SchSettingsPanel.Visibility = Visibility.Collapsed;
+        if (_openSettingsPanel != SchSettingsPanel) SchSettingsPanel.Visibility = Visibility.Collapsed;
 
         // Show the selected panel
         if (sender == SchTabSheets)
