@@ -54,6 +54,8 @@ namespace IxdeLor
 
 		private void SchColorCodeStandard_Changed(object sender, SelectionChangedEventArgs e)
 		{
+			// The combo can raise SelectionChanged before a project is loaded.
+			if (_viewModel?.CurrentProject == null) return;
 			if (SchColorCodeStandardCombo?.SelectedItem is System.Windows.Controls.ComboBoxItem item && item.Tag is string tag)
 			{
 				// Any tag other than "Toyota" falls back to Vision.
