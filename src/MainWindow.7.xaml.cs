@@ -362,7 +362,7 @@ public partial class MainWindow : Window
             ctxS.Items.Add(renameS);
             ctxS.Items.Add(new Separator());
             var deleteS = new MenuItem { Header = $"Delete {splice.Designator}", Foreground = Brushes.Red };
-            deleteS.Click += (s, ev) => { fb.Splices.Remove(capturedSplice); fb.HasUnsavedChanges = true; FormboardCanvas?.RefreshCanvas(); };
+            deleteS.Click += (s, ev) => { fb.Splices.Remove(capturedSplice); fb.HasUnsavedChanges = true; FormboardCanvas?.RefreshCanvas(); RefreshSplicesList(); };
             ctxS.Items.Add(deleteS);
             border.ContextMenu = ctxS;
 
