@@ -181,6 +181,7 @@ public partial class MainWindow : Window
                     }
                     fb.HasUnsavedChanges = true;
                     FormboardCanvas?.RefreshCanvas();
+                    RefreshCoveringsList();
                 };
                 contextMenu.Items.Add(deleteItem);
                 rowBorder.ContextMenu = contextMenu;
