@@ -340,10 +340,10 @@ public partial class MainWindow : Window
         if (string.IsNullOrEmpty(designator)) return ("", null);
         // The lazy stem and trailing digits split off only the final run of digits. For example,
         // "A1B22" gives ("A1B", 22), "123" gives ("", 123) and "P" gives ("P", null). A digit run
-        // too large for int makes int.Parse throw OverflowException.
+        // too large for int gives no number.
         var m = Regex.Match(designator, @"^(.*?)(\d+)$");
         if (!m.Success) return (designator, null);
-        return (m.Groups[1].Value, int.Parse(m.Groups[2].Value));
+        return (m.Groups[1].Value, int.TryParse(m.Groups[2].Value, out int number) ? number : (int?)null);
     }
 
     /// <summary>
