@@ -18,6 +18,7 @@ namespace IxdeLor
             _viewModel.NewSheetCommand.Execute("Formboard");
             _isFormboardView = true;
             _isLibraryView = false;
+            _isDashboardView = false;
             NavFormboard.IsChecked = true;
             RefreshSheetLists();
             UpdateViewMode();
@@ -36,6 +37,7 @@ namespace IxdeLor
             _viewModel.NewSheetCommand.Execute("Schematic");
             _isFormboardView = false;
             _isLibraryView = false;
+            _isDashboardView = false;
             NavSchematic.IsChecked = true;
             RefreshSheetLists();
             UpdateViewMode();
