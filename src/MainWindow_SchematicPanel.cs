@@ -461,6 +461,7 @@ namespace IxdeLor
                 if (wire != null)
                 {
                     wire.IsSpline = isSpline;
+                    _viewModel.IsModified = true;
                     FormboardCanvas.RefreshCanvas();
                 }
             }
