@@ -212,8 +212,8 @@ namespace IxdeLor.Models
         public void CopyStateFrom(FormboardWire source)
         {
             // ZukenSource is deep-copied through a serialize round-trip. The lists and
-            // dictionaries below are assigned by reference, so both wires then share them and an
-            // edit to one shows on the other. Id, the endpoint nodes, splices and loose ends,
+            // dictionaries below are copied into new collections, so each wire owns its own
+            // and an edit to one does not show on the other. Id, the endpoint nodes, splices and loose ends,
             // insertion depths and custom fields are left as they are.
             ZukenSource = source.ZukenSource == null
                 ? null
@@ -226,20 +226,28 @@ namespace IxdeLor.Models
             Gauge = source.Gauge;
             WireFunction = source.WireFunction;
             WireTypeId = source.WireTypeId;
-            Waypoints = source.Waypoints;
+            Waypoints = new List<Point2D>(source.Waypoints);
             IsSpline = source.IsSpline;
-            SegmentSplines = source.SegmentSplines;
-            RoutingNodes = source.RoutingNodes;
+            SegmentSplines = new Dictionary<int, bool>(source.SegmentSplines);
+            RoutingNodes = new List<Point2D>(source.RoutingNodes);
             PreserveMeasuredRouteLengths = source.PreserveMeasuredRouteLengths;
             MeasuredRouteLabelVersion = source.MeasuredRouteLabelVersion;
-            SegmentLengthConstraints = source.SegmentLengthConstraints;
-            SegmentAngleConstraints = source.SegmentAngleConstraints;
-            SegmentLabelOffsets = source.SegmentLabelOffsets;
+            SegmentLengthConstraints = new Dictionary<int, double>(source.SegmentLengthConstraints);
+            SegmentAngleConstraints = new Dictionary<int, double>(source.SegmentAngleConstraints);
+            SegmentLabelOffsets = new Dictionary<int, Size2D>(source.SegmentLabelOffsets);
             ShowSegmentLengths = source.ShowSegmentLengths;
-            LegLengthConstraints = source.LegLengthConstraints;
-            LegLabelOffsets = source.LegLabelOffsets;
-            LengthConstraint = source.LengthConstraint;
-            Labels = source.Labels;
+            LegLengthConstraints = new Dictionary<int, double>(source.LegLengthConstraints);
+            LegLabelOffsets = new Dictionary<int, Size2D>(source.LegLabelOffsets);
+            LengthConstraint = source.LengthConstraint == null
+                ? null
+                : new WireLengthConstraint
+                {
+                    TargetLength = source.LengthConstraint.TargetLength,
+                    IsHard = source.LengthConstraint.IsHard,
+                    Tolerance = source.LengthConstraint.Tolerance,
+                    Units = source.LengthConstraint.Units
+                };
+            Labels = new List<WireLabel>(source.Labels);
             StartPin = source.StartPin;
             EndPin = source.EndPin;
             StartSplicePin = source.StartSplicePin;
