@@ -107,8 +107,11 @@ namespace IxdeLor.Models
                     if (cleaned.StartsWith(color, StringComparison.OrdinalIgnoreCase) && 
                         cleaned.Length > color.Length)
                     {
-                        var stripeColor = cleaned.Substring(color.Length);
-                        return CreateStriped(color, stripeColor, order);
+                        var stripeColor = cleaned.Substring(color.Length).Trim();
+                        if (stripeColor.StartsWith("with ", StringComparison.OrdinalIgnoreCase))
+                            stripeColor = stripeColor.Substring(5).Trim();
+                        var stripeAbbrev = GetBaseColorByName(stripeColor)?.Abbreviation ?? stripeColor;
+                        return CreateStriped(GetBaseColorByName(color)!.Abbreviation, stripeAbbrev, order);
                     }
                 }
             }

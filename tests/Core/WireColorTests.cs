@@ -36,4 +36,14 @@ public class WireColorTests
         Assert.Equal("", WireColorAbbreviations.FormatWireColorByName("", null, ColorCodeStandard.Toyota));
         Assert.Equal("MAG", WireColorAbbreviations.FormatWireColorByName("Magenta", null, ColorCodeStandard.ANSI_NEMA));
     }
+
+    [Fact]
+    public void StripeText_ResolvesBaseAndStripeByName()
+    {
+        var entry = WireColorEntry.ParseColorCode("Blue with White Stripe")!;
+
+        Assert.Equal("0088FF", entry.HexColor);
+        Assert.Equal("FFFFFF", entry.StripeHexColor);
+        Assert.Equal("BLU/WHT", entry.FullAbbreviation);
+    }
 }
