@@ -177,7 +177,7 @@ namespace IxdeLor.Services
         private static string DetermineGender(string description)
         {
             var desc = description.ToLowerInvariant();
-            if (desc.Contains("plug") || desc.Contains("male")) return "Male";
+            if (desc.Contains("plug") || Regex.IsMatch(desc, @"\bmale\b")) return "Male";
             if (desc.Contains("receptacle") || desc.Contains("socket") || desc.Contains("female")) return "Female";
             return "Unknown";
         }

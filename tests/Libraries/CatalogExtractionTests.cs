@@ -55,4 +55,12 @@ public class CatalogExtractionTests
         Assert.Equal(6, connector.Pins.Count);
         Assert.Null(connector.OperatingTemp);
     }
+
+    [Fact]
+    public void AFemaleHousingIsNotReadAsMale()
+    {
+        var found = new AIConnectorExtractorService().ExtractWithPatterns("DT06-4S Female housing 4 Pin");
+
+        Assert.Equal("Female", Assert.Single(found).Gender);
+    }
 }
