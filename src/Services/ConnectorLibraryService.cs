@@ -96,6 +96,9 @@ public class ConnectorLibraryService
     /// <summary>True when the library in memory came from the pre-v2.2.2 file.</summary>
     private static volatile bool _loadedFromLegacyFile;
 
+    /// <summary>True when the library file could not be read or copied aside; saving is then skipped.</summary>
+    private static volatile bool _libraryReadFailed;
+
     /// <summary>
     /// Connectors in the last saved library file (the new file if present, otherwise
     /// the legacy one). Returns nothing when neither file exists.
@@ -585,8 +588,22 @@ public class ConnectorLibraryService
 
             return libraryData;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            LogService.Error("ConnectorLibrary", "Library load failed", ex);
+            // Keep a copy of the unreadable file, since the next save replaces it.
+            try
+            {
+                if (File.Exists(path))
+                    File.Copy(path, Path.Combine(Path.GetDirectoryName(path)!,
+                        $"connector_library.unreadable-{DateTime.Now:yyyyMMdd-HHmmss}.json"));
+            }
+            catch (Exception copyEx)
+            {
+                _libraryReadFailed = true;
+                LogService.Error("ConnectorLibrary",
+                    "Unreadable library could not be copied; saving is disabled for this session", copyEx);
+            }
         }
         return null;
     }
@@ -793,6 +810,8 @@ public class ConnectorLibraryService
 
     private void SaveLibrary()
     {
+        // A library file that could not be read nor copied aside is never overwritten.
+        if (_libraryReadFailed) return;
         // Build the snapshot on the UI thread: everything the background write reads
         // afterwards is a detached plain-list copy of the ObservableCollections, so the
         // write can never be affected by later collection mutation. No
