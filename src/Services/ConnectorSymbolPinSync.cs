@@ -27,12 +27,21 @@ public static class ConnectorSymbolPinSync
         var matchedNew = new List<PinInstance>();
         var newPins = new List<PinInstance>();
 
+        // Number and name matches are claimed first, so a positional fallback cannot take a
+        // slot that a later row matches by number or name.
+        var matches = new int[desired.Count];
+        for (var i = 0; i < desired.Count; i++)
+        {
+            matches[i] = FindMatch(existing, used, desired[i], existing.Count);
+            if (matches[i] >= 0) used.Add(matches[i]);
+        }
+
         for (var i = 0; i < desired.Count; i++)
         {
             var d = desired[i];
             // Claimed indices are skipped, so each existing pin is matched at most once and
             // earlier desired rows win.
-            var match = FindMatch(existing, used, d, i);
+            var match = matches[i] >= 0 ? matches[i] : FindMatch(existing, used, d, i);
             if (match < 0) { newPins.Add(d); continue; }
 
             var old = existing[match];

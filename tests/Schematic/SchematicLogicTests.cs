@@ -125,6 +125,21 @@ public class SchematicLogicTests
         Assert.Equal(4, merged.Count);
     }
 
+    /// <summary>A pin added ahead of the kept ones in the part is new: it takes no kept pin's
+    /// slot, so each kept pin keeps its identity and wire.</summary>
+    [Fact]
+    public void Pin_sync_gives_a_pin_inserted_first_no_kept_pins_identity()
+    {
+        var existing = new List<PinInstance> { new() { Number = "1" }, new() { Number = "2" } };
+        var desired = new List<PinInstance> { new() { Number = "A" }, new() { Number = "1" }, new() { Number = "2" } };
+
+        var merged = ConnectorSymbolPinSync.Merge(existing, desired, _ => false, preserveGeometry: false);
+
+        Assert.DoesNotContain(merged[0].Id, existing.Select(p => p.Id));
+        Assert.Equal(existing[0].Id, merged[1].Id);
+        Assert.Equal(existing[1].Id, merged[2].Id);
+    }
+
     /// <summary>Resizing a placed image by a corner keeps the opposite corner still and never
     /// shrinks it below the minimum.</summary>
     [Fact]
