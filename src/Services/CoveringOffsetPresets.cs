@@ -137,7 +137,7 @@ public class CoveringOffsetPresets
         if (s.Length == 0) return false;
 
         // Fraction, optionally with a leading whole number: "1 1/2" or "1/4"
-        var frac = Regex.Match(s, @"^(\d+)?[\s-]*(\d+)/(\d+)$");
+        var frac = Regex.Match(s, @"^(?:(\d+)(?=[\s-]))?[\s-]*(\d+)/(\d+)$");
         if (frac.Success)
         {
             double whole = frac.Groups[1].Success ? double.Parse(frac.Groups[1].Value, CultureInfo.InvariantCulture) : 0;

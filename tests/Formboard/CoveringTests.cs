@@ -60,4 +60,11 @@ public class CoveringTests
         Assert.Equal(0.1, edited.StartOffset);
         Assert.Equal(0, edited.EndOffset);
     }
+
+    [Fact]
+    public void AFractionWithATwoDigitNumeratorIsNotSplitIntoAWholeNumber()
+    {
+        Assert.Equal(0.9375, CoveringFitService.NominalInches("15/16"));
+        Assert.Equal(1.5, CoveringFitService.NominalInches("1 1/2"));
+    }
 }
