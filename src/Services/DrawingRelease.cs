@@ -571,7 +571,7 @@ namespace IxdeLor.Services
         // ------------------------------------------------------------------
 
         private static readonly Regex RevisionSuffix = new(
-            @"\s*[\(\[]?\s*rev(?:ision)?\.?\s*[A-Za-z0-9]+\s*[\)\]]?\s*$",
+            @"\s*[\(\[]?\s*\brev(?:ision)?(?:\.\s*|\s+|(?=\d|[A-Za-z]\b))[A-Za-z0-9]+\s*[\)\]]?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
     }
 

@@ -158,4 +158,13 @@ public class ImportJobsTests
         Assert.Null(DrawingRelease.CanvasWatermarkText(sheet, marksShown: false));
         Assert.Same(revB, DrawingRelease.CurrentRelease(project, sheet));
     }
+
+    [Fact]
+    public void BaseNameDropsOnlyAWholeRevisionSuffix()
+    {
+        Assert.Equal("Preview", DrawingRelease.BaseName("Preview"));
+        Assert.Equal("Harness Preview", DrawingRelease.BaseName("Harness Preview Rev B"));
+        foreach (var name in new[] { "Harness Rev A", "Harness rev.B", "Harness (Revision 3)", "Harness [rev 2]", "Harness Rev2", "Harness RevB" })
+            Assert.Equal("Harness", DrawingRelease.BaseName(name));
+    }
 }
