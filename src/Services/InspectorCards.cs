@@ -148,7 +148,7 @@ public static class InspectorCards
         // Empty text leaves the key removed, which deletes the note rather than storing an empty
         // string.
         if (text.Length > 0) Notebook[key] = text;
-        while (Notebook.Count > MaxNotedProjects) Notebook.Remove(Notebook.Keys.First());
+        while (Notebook.Count > MaxNotedProjects) Notebook.Remove(Notebook.Keys.First(k => k != key));
         TryWrite(NotesPath, JsonSerializer.Serialize(Notebook));
     }
 

@@ -56,6 +56,15 @@ public class ShellSettingsTests : IDisposable
     }
 
     [Fact]
+    public void InspectorCards_ANewNoteBeyondTheCapIsKept()
+    {
+        InspectorCards.UseStorage(Path.Combine(_root, "inspector-cards.json"));
+        var projects = Enumerable.Range(0, 202).Select(_ => Guid.NewGuid()).ToList();
+        foreach (var project in projects) InspectorCards.SaveNotes(project, "note");
+        Assert.Equal("note", InspectorCards.NotesFor(projects[^1]));
+    }
+
+    [Fact]
     public void Acknowledgements_SplitTheNoticesIntoComponentsWithTheirLicences()
     {
         var rule = new string('-', 40);
