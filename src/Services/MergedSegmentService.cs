@@ -1090,10 +1090,10 @@ public static class MergedSegmentService
                 if (!wiresById.TryGetValue(connectedId, out var branchWire) || branchWire.ZukenSource != null)
                     continue;
 
-                bool branchAtPrimaryEnd = primaryWire.EndNode?.Id == branchWire.StartNode?.Id ||
-                    primaryWire.EndNode?.Id == branchWire.EndNode?.Id;
-                bool branchAtPrimaryStart = primaryWire.StartNode?.Id == branchWire.EndNode?.Id ||
-                    primaryWire.StartNode?.Id == branchWire.StartNode?.Id;
+                bool branchAtPrimaryEnd = primaryWire.EndNode != null && (primaryWire.EndNode.Id == branchWire.StartNode?.Id ||
+                    primaryWire.EndNode.Id == branchWire.EndNode?.Id);
+                bool branchAtPrimaryStart = primaryWire.StartNode != null && (primaryWire.StartNode.Id == branchWire.EndNode?.Id ||
+                    primaryWire.StartNode.Id == branchWire.StartNode?.Id);
 
                 // With the one-point start offset, segment junctionIndex ends at the junction and
                 // segment junctionIndex + 1 starts there. A branch sharing both end nodes is added

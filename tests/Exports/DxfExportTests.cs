@@ -94,4 +94,26 @@ public class DxfExportTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void ABranchBetweenLooseEndsJoinsNoneOfItsParentsRuns()
+    {
+        // A wire between two loose ends and a branch leaving its middle, also between loose ends.
+        var parent = new FormboardWire
+        {
+            StartLooseEnd = new FormboardLooseEnd { Position = new Point2D(0, 0) },
+            EndLooseEnd = new FormboardLooseEnd { Position = new Point2D(200, 0) },
+            Waypoints = { new Point2D(100, 0) },
+        };
+        var branch = new FormboardWire
+        {
+            StartLooseEnd = new FormboardLooseEnd { Position = new Point2D(100, 0) },
+            EndLooseEnd = new FormboardLooseEnd { Position = new Point2D(100, 100) },
+        };
+        var node = new BranchNode { Position = new Point2D(100, 0), ParentWireId = parent.Id, ConnectedBranches = { branch.Id } };
+
+        var segments = MergedSegmentService.Compute(new[] { parent, branch }, new[] { node }, 0);
+
+        Assert.DoesNotContain(segments, s => s.WireIds.Contains(parent.Id) && s.WireIds.Contains(branch.Id));
+    }
 }
