@@ -105,7 +105,11 @@ namespace IxdeLor.Services
                     else
                     {
                         // The formatter wraps the text inside the padded box.
-                        new XTextFormatter(gfx).DrawString(text, font, textBrush, textRect);
+                        var formatter = new XTextFormatter(gfx);
+                        formatter.Alignment = annotation.TextAlignment == TextAlignmentOption.Center ? XParagraphAlignment.Center
+                            : annotation.TextAlignment == TextAlignmentOption.Right ? XParagraphAlignment.Right
+                            : XParagraphAlignment.Left;
+                        formatter.DrawString(text, font, textBrush, textRect);
                     }
                 }
             }
