@@ -193,6 +193,8 @@ namespace IxdeLor.Services
                     double iTLy = cy - o.Y * imgHPt;
 
                     var cGfxState = gfx.Save();
+                    try
+                    {
                     // Rotation is applied before the mirror, so the flip happens in the rotated
                     // frame about the node position.
                     if (node.Rotation != 0)
@@ -207,7 +209,11 @@ namespace IxdeLor.Services
                     // Bounds are noted after the transforms, under the same transform as the draw.
                     NoteItemBounds(gfx, iTLx, iTLy, imgWPt, imgHPt);
                     gfx.DrawImage(xImg, iTLx, iTLy, imgWPt, imgHPt);
-                    gfx.Restore(cGfxState);
+                    }
+                    finally
+                    {
+                        gfx.Restore(cGfxState);
+                    }
                 }
                 catch
                 {
@@ -244,6 +250,8 @@ namespace IxdeLor.Services
                     double evTLy = evOriginY - evArt.Height / 2;
 
                     var evGs = gfx.Save();
+                    try
+                    {
                     if (ev.Rotation != 0)
                         gfx.RotateAtTransform(ev.Rotation,
                             new XPoint(evOriginX, evOriginY));
@@ -255,7 +263,11 @@ namespace IxdeLor.Services
                     }
                     NoteItemBounds(gfx, evTLx, evTLy, evArt.Width, evArt.Height);
                     gfx.DrawImage(xEv, evTLx, evTLy, evArt.Width, evArt.Height);
-                    gfx.Restore(evGs);
+                    }
+                    finally
+                    {
+                        gfx.Restore(evGs);
+                    }
                 }
                 catch { /* best-effort */ }
             }
@@ -356,10 +368,16 @@ namespace IxdeLor.Services
                 if (img.Rotation != 0)
                 {
                     var gs = gfx.Save();
+                    try
+                    {
                     gfx.RotateAtTransform(img.Rotation, new XPoint(img.Position.X, img.Position.Y));
                     NoteItemBounds(gfx, img.Position.X - w / 2, img.Position.Y - h / 2, w, h);
                     gfx.DrawImage(xImg, img.Position.X - w / 2, img.Position.Y - h / 2, w, h);
-                    gfx.Restore(gs);
+                    }
+                    finally
+                    {
+                        gfx.Restore(gs);
+                    }
                 }
                 else
                 {
