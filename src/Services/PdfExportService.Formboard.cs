@@ -82,8 +82,9 @@ namespace IxdeLor.Services
                     }
                     // The measured harness is added too, limited to the crop area.
                     var cropArea = new XRect(cropX, cropY, cropW, cropH);
-                    foreach (var r in _measuredHarness)
+                    foreach (var harnessRect in _measuredHarness)
                     {
+                        var r = harnessRect;
                         r.Intersect(cropArea);
                         if (!r.IsEmpty && r.Width > 0 && r.Height > 0) pieceRects.Add(r);
                     }
