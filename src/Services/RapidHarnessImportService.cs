@@ -246,7 +246,16 @@ public class RapidHarnessImportService
             // is left out and counted as unresolved.
             bool attached = AttachEndpoint(wire, from, true, nodes, splices, looseEnds, nodePinsByCavity)
                             && AttachEndpoint(wire, to, false, nodes, splices, looseEnds, nodePinsByCavity);
-            if (!attached) { unresolved++; continue; }
+            if (!attached)
+            {
+                if (wire.StartSplice is { } startSplice
+                    && startSplice.Connections.LastOrDefault(c => c.WireId == wire.Id) is { } orphan)
+                {
+                    startSplice.Connections.Remove(orphan);
+                    startSplice.WireCount = startSplice.Connections.Count;
+                }
+                unresolved++; continue;
+            }
 
             var wireName = (string?)Prop(conn["conductor"], "wireName");
             wire.WireId = wireName ?? "";
