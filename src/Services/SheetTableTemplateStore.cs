@@ -29,12 +29,7 @@ public static class SheetTableTemplateStore
     {
         try
         {
-            if (!File.Exists(_path))
-            {
-                return new List<SheetTable>();
-            }
-            var all = JsonConvert.DeserializeObject<List<SheetTable>>(File.ReadAllText(_path)) ?? new List<SheetTable>();
-            return all.Where(t => t != null).Select(t => t.Normalize()).ToList();
+            return LoadExisting();
         }
         catch (System.Exception ex)
         {
@@ -46,8 +41,8 @@ public static class SheetTableTemplateStore
     public static void Save(SheetTable table)
     {
         var copy = table.Clone().Normalize();
-        // An unreadable file loads as empty, so saving then writes a file holding only this table.
-        var all = Load();
+        // An unreadable or invalid file throws here, so saving never replaces templates it could not read.
+        var all = LoadExisting();
         // Names match ignoring case. A save replaces any template of that name and puts the new
         // one last.
         all.RemoveAll(t => string.Equals(t.Name, copy.Name, System.StringComparison.OrdinalIgnoreCase));
@@ -63,6 +58,16 @@ public static class SheetTableTemplateStore
         {
             Write(all);
         }
+    }
+
+    private static List<SheetTable> LoadExisting()
+    {
+        if (!File.Exists(_path))
+        {
+            return new List<SheetTable>();
+        }
+        var all = JsonConvert.DeserializeObject<List<SheetTable>>(File.ReadAllText(_path)) ?? new List<SheetTable>();
+        return all.Where(t => t != null).Select(t => t.Normalize()).ToList();
     }
 
     private static void Write(List<SheetTable> tables)
