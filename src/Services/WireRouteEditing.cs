@@ -279,6 +279,10 @@ public static class WireRouteEditing
             if (endAnchored)
             {
                 x = KeepStub(next.X, corner.X, x);
+                if (!startAnchored)
+                {
+                    waypoints[index - 1] = new Point2D(x, previous.Y);
+                }
             }
             else
             {
@@ -288,6 +292,10 @@ public static class WireRouteEditing
         else if (endAnchored)
         {
             y = KeepStub(next.Y, corner.Y, y);
+            if (!startAnchored)
+            {
+                waypoints[index - 1] = new Point2D(previous.X, y);
+            }
         }
         else
         {

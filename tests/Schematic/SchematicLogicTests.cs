@@ -184,4 +184,18 @@ public class SchematicLogicTests
         Assert.Equal(PinStyle.Square, splice.PinStyle);
         Assert.False(splice.ShowManufacturer);
     }
+
+    /// <summary>Dragging the corner before a fixed end past its stub keeps both of its segments
+    /// orthogonal: the free neighbour follows the clamped corner.</summary>
+    [Fact]
+    public void Dragging_a_bend_into_a_fixed_ends_stub_keeps_the_route_orthogonal()
+    {
+        var intoHorizontal = new List<Point2D> { new(-50, 0), new(0, 0), new(0, 50), new(100, 50) };
+        Assert.True(WireRouteEditing.DragBend(intoHorizontal, 2, new Point2D(95, 60), false, true));
+        Assert.Equal(new Point2D[] { new(-50, 0), new(80, 0), new(80, 50), new(100, 50) }, intoHorizontal);
+
+        var intoVertical = new List<Point2D> { new(0, -50), new(0, 0), new(100, 0), new(100, 50) };
+        Assert.True(WireRouteEditing.DragBend(intoVertical, 2, new Point2D(110, 40), false, true));
+        Assert.Equal(new Point2D[] { new(0, -50), new(0, 30), new(100, 30), new(100, 50) }, intoVertical);
+    }
 }
