@@ -255,7 +255,7 @@ internal static class ZukenSvgDrawing
             group.Transform = new MatrixTransform(ParseTransform(transform.Value));
         string opacity = SvgValue("opacity", "", e, style);
         if (opacity.Length > 0) group.Opacity = Number(opacity);
-        if (e.Attribute("style")?.Value.Contains("clip-path:") == true)
+        if (SvgValue("clip-path", "", e, style).Length > 0)
         {
             string clip = SvgValue("clip-path", "", e, style);
             var match = Regex.Match(clip, @"url\(#([^)]*)\)");
@@ -275,6 +275,8 @@ internal static class ZukenSvgDrawing
         {
             foreach (var child in e.Elements())
             {
+                // A symbol draws only through a use reference, never in place.
+                if (child.Name.LocalName == "symbol") continue;
                 var drawing = BuildSvgElement(child, style, depth + 1, state);
                 if (drawing != null) group.Children.Add(drawing);
             }
@@ -320,7 +322,7 @@ internal static class ZukenSvgDrawing
         {
             Geometry geometry = name switch
             {
-                "path" => Geometry.Parse((string?)e.Attribute("d") ?? ""),
+                "path" => Geometry.Parse((SvgValue("fill-rule", "nonzero", e, style) == "evenodd" ? "F0 " : "F1 ") + ((string?)e.Attribute("d") ?? "")),
                 "line" => new LineGeometry(new Point(SvgAttributeNumber("x1", 0, e, style), SvgAttributeNumber("y1", 0, e, style)),
                     new Point(SvgAttributeNumber("x2", 0, e, style), SvgAttributeNumber("y2", 0, e, style))),
                 "circle" => new EllipseGeometry(new Point(SvgAttributeNumber("cx", 0, e, style), SvgAttributeNumber("cy", 0, e, style)),
@@ -330,7 +332,7 @@ internal static class ZukenSvgDrawing
                 "rect" => new RectangleGeometry(new Rect(SvgAttributeNumber("x", 0, e, style), SvgAttributeNumber("y", 0, e, style),
                     SvgAttributeNumber("width", 0, e, style), SvgAttributeNumber("height", 0, e, style)),
                     SvgAttributeNumber("rx", 0, e, style), SvgAttributeNumber("ry", 0, e, style)),
-                "polygon" or "polyline" => Geometry.Parse("M " + (string)e.Attribute("points")! + (name == "polygon" ? " Z" : "")),
+                "polygon" or "polyline" => Geometry.Parse((SvgValue("fill-rule", "nonzero", e, style) == "evenodd" ? "F0 M " : "F1 M ") + (string)e.Attribute("points")! + (name == "polygon" ? " Z" : "")),
                 "text" => Text(e, style),
                 _ => throw new InvalidDataException("Unsupported native SVG element '" + name + "'.")
             };
