@@ -254,7 +254,7 @@ public partial class FormboardViewModel : ObservableObject
                 if (snap.OldState is not null)
                 {
                     var restored = JsonSerializer.Deserialize<FormboardWire>(snap.OldState);
-                    if (restored is not null) { Wires.Add(restored); _formboardData.Wires.Add(restored); }
+                    if (restored is not null) { RelinkWireNodes(restored); Wires.Add(restored); _formboardData.Wires.Add(restored); }
                 }
                 break;
             }
