@@ -685,8 +685,7 @@ namespace IxdeLor.ViewModels
             }
             else if (SelectedSplice != null)
             {
-                _formboardData.Splices.Remove(SelectedSplice);
-                Splices.Remove(SelectedSplice);
+                DeleteSplice(SelectedSplice);
             }
             else if (SelectedLooseEnd != null)
             {
