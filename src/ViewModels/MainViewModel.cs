@@ -369,9 +369,25 @@ public partial class MainViewModel : ObservableObject
             MessageBoxButton.YesNoCancel, System.Windows.Application.Current.MainWindow);
 
         if (result == MessageBoxResult.Cancel) return false;
-        if (result == MessageBoxResult.Yes) Save();
+        if (result == MessageBoxResult.Yes) return SaveAndWait();
 
         return true;
+    }
+
+    /// <summary>
+    /// Run Save to completion while the window keeps pumping messages. True once the project has
+    /// nothing left unsaved.
+    /// </summary>
+    private bool SaveAndWait()
+    {
+        var task = Save();
+        if (!task.IsCompleted)
+        {
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+        }
+        return !IsModified;
     }
 
     [RelayCommand]
@@ -1166,7 +1182,8 @@ public partial class MainViewModel : ObservableObject
     private void DeleteSelected()
     {
         if (Services.DrawingRelease.IsLocked(ActiveSheet)) return;
-        SchematicViewModel?.DeleteSelectedCommand.Execute(null); IsModified = true;
+        if (ActiveSheet?.SheetType != SheetType.Schematic || SchematicViewModel is null) return;
+        SchematicViewModel.DeleteSelectedCommand.Execute(null); IsModified = true;
     }
     #endregion
 
@@ -1182,7 +1199,7 @@ public partial class MainViewModel : ObservableObject
             MessageBoxButton.YesNoCancel, System.Windows.Application.Current.MainWindow);
 
         if (result == MessageBoxResult.Cancel) return false;
-        if (result == MessageBoxResult.Yes) Save();
+        if (result == MessageBoxResult.Yes) return SaveAndWait();
 
         return true;
     }
