@@ -36,8 +36,18 @@ namespace IxdeLor.Views
         {
             // The chained constructor has already bound the list view to _filteredConnectors and
             // filled the manufacturer box from the sample entries. Replacing _connectors therefore
-            // needs only a refilter, not a new ItemsSource.
+            // needs the sample manufacturers swapped for the new ones and a refilter, not a new
+            // ItemsSource.
+            foreach (var item in ManufacturerFilterCombo.Items.OfType<ComboBoxItem>()
+                .Where(i => _connectors.Any(c => c.Manufacturer == i.Content as string)).ToList())
+            {
+                ManufacturerFilterCombo.Items.Remove(item);
+            }
             _connectors = new ObservableCollection<Connector>(connectors);
+            foreach (var manufacturer in _connectors.Select(c => c.Manufacturer).Distinct().OrderBy(m => m))
+            {
+                ManufacturerFilterCombo.Items.Add(new ComboBoxItem { Content = manufacturer });
+            }
             ApplyFilters();
         }
 
@@ -150,7 +160,7 @@ namespace IxdeLor.Views
                     return false;
 
                 // Same rule as the type filter. The manufacturer entries come from the distinct
-                // Manufacturer values of the sample set.
+                // Manufacturer values of the set the window was opened with.
                 if (!string.IsNullOrEmpty(mfrFilter) && mfrFilter != "All Manufacturers" && c.Manufacturer != mfrFilter)
                     return false;
 
