@@ -328,7 +328,7 @@ namespace IxdeLor.Views
                     // Labels come from the "0.##mm" format in PopulateFilterDropdowns. "2.54mm"
                     // parses to 2.54, which matches pitches within 0.001 of it.
                     if (double.TryParse(pitchStr.Replace("mm", "").Trim(), System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out double pitchWanted))
+                        System.Globalization.CultureInfo.CurrentCulture, out double pitchWanted))
                         query = query.Where(c => Math.Abs(c.Pitch - pitchWanted) < 0.001);
                 }
 
