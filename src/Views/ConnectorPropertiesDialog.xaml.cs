@@ -71,6 +71,7 @@ namespace IxdeLor.Views
             // Values at or below zero show as "0". Others show two decimals, so 36 pts shows as
             // 0.50 in.
             InsertionDepthBox.Text = insertionDepthInUnit > 0 ? insertionDepthInUnit.ToString("F2") : "0";
+            _loadedInsertionDepthText = InsertionDepthBox.Text;
             InsertionUnitLabel.Text = _unit switch
             {
                 LengthUnit.Millimeters => "mm",
@@ -175,6 +176,7 @@ namespace IxdeLor.Views
         }
         
         private Connector? _pendingConnector;
+        private string? _loadedInsertionDepthText;
 
         private void Apply_Click(object sender, RoutedEventArgs e)
         {
@@ -230,10 +232,11 @@ namespace IxdeLor.Views
                 node.Function = FunctionBox.Text.Trim();
 
                 // Insertion depth (display unit → pts)
-                if (double.TryParse(InsertionDepthBox.Text.Trim(), out var insertionDepth)
+                if (InsertionDepthBox.Text != _loadedInsertionDepthText
+                    && double.TryParse(InsertionDepthBox.Text.Trim(), out var insertionDepth)
                     && insertionDepth >= 0)
                 {
-                    // Text that fails to parse, or is negative, leaves the stored depth as it was.
+                    // Text left as loaded, or that fails to parse, or is negative, leaves the stored depth as it was.
                     node.InsertionDepthPts = DisplayUnitToPts(insertionDepth);
                 }
 
