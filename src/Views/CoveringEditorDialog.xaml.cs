@@ -141,7 +141,9 @@ public partial class CoveringEditorDialog : Window
         bool wasAutoLabel = LabelTextBox.Text == BuildCoveringLabel(Covering.Type, Covering.Size);
 
         Covering.Size = size;
-        SelectSize(size);
+        _isLoading = true;
+        try { SelectSize(size); }
+        finally { _isLoading = false; }
         if (wasAutoLabel)
         {
             Covering.Label = BuildCoveringLabel(Covering.Type, size);
