@@ -279,12 +279,12 @@ public partial class EquipmentBayView : UserControl
     }
 
     /// <summary>
-    /// Single-key connector delete. Only plain Space — any modifier belongs
+    /// Single-key connector delete. Only plain Delete — any modifier belongs
     /// to another shortcut.
     /// </summary>
     private void Cards_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Space || Keyboard.Modifiers != ModifierKeys.None
+        if (e.Key != Key.Delete || Keyboard.Modifiers != ModifierKeys.None
             || SelectedConnector == null) return;
         e.Handled = true;
         DeleteRequested?.Invoke(this, EventArgs.Empty);
