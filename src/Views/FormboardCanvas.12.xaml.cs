@@ -348,11 +348,11 @@ namespace IxdeLor.Views
 
             var dialog = new BranchLabelEditorDialog(label, false) { Owner = Window.GetWindow(this), TokenContext = LabelTokenContextFor };
 
-            // The dialog's flag is copied as given, so it can clear HasUnsavedChanges as well as
-            // set it.
-            dialog.LiveChanged += unsaved =>
+            // Every live edit or revert marks the sheet unsaved. The dialog's flag only says whether
+            // it was a revert, so it never clears HasUnsavedChanges.
+            dialog.LiveChanged += _ =>
             {
-                if (_viewModel != null) _viewModel.HasUnsavedChanges = unsaved;
+                if (_viewModel != null) _viewModel.HasUnsavedChanges = true;
             };
             dialog.Applied += () => RefreshCanvas();
 
