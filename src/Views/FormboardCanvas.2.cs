@@ -326,7 +326,10 @@ namespace IxdeLor.Views
                     deleteAllItem.Foreground = truncatedWireBrush;
                     deleteAllItem.Click += (s, e) =>
                     {
-                        _viewModel?.RemoveAllCoveringsForWire(wire);
+                        if (legIndex.HasValue)
+                            foreach (var c in coveringsForLeg) _viewModel?.RemoveSegmentCovering(wire, 0, c.Id);
+                        else
+                            _viewModel?.RemoveAllCoveringsForWire(wire);
                         RefreshCanvas();
                     };
                     menu.Items.Add(deleteAllItem);

@@ -409,15 +409,18 @@ public partial class FormboardCanvas : UserControl
                 coveringsMenu.Items.Add(delItem);
             }
 
-            // This is shown only when more than one covering is listed, but it removes every
-            // covering on the wire, including those on legs not listed here.
+            // This is shown only when more than one covering is listed. With a leg, it removes
+            // only the coverings listed here.
             if (existingOnLeg.Count > 1)
             {
                 coveringsMenu.Items.Add(new Separator());
                 var removeAllItem = new MenuItem { Header = "Remove All Coverings", Foreground = errorBrush };
                 removeAllItem.Click += (s, e) =>
                 {
-                    _viewModel?.RemoveAllCoveringsForWire(wire);
+                    if (capturedLegIdx != null)
+                        foreach (var c in existingOnLeg) _viewModel?.RemoveSegmentCovering(wire, 0, c.Id);
+                    else
+                        _viewModel?.RemoveAllCoveringsForWire(wire);
                     RefreshCanvas();
                 };
                 coveringsMenu.Items.Add(removeAllItem);
