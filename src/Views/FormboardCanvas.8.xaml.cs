@@ -77,6 +77,11 @@ public partial class FormboardCanvas
                     // Both halves of the split segment are curved.
                     newSplines[splitIdx + 1] = true;
                     wire.SegmentSplines = newSplines;
+
+                    // Length and angle constraints and label offsets above splitIdx move up one key too.
+                    ShiftDictionaryIndices(wire.SegmentLengthConstraints, splitIdx);
+                    ShiftDictionaryIndices(wire.SegmentAngleConstraints, splitIdx);
+                    ShiftSegmentLabelOffsets(wire.SegmentLabelOffsets, splitIdx);
                 }
             }
         }
@@ -796,23 +801,9 @@ public partial class FormboardCanvas
                         // with it.
                         var oldState = System.Text.Json.JsonSerializer.Serialize(wire);
 
-                        int presetKeyAdjustment = 0;
-                        foreach (var key in captWire.LegLengthConstraints.Keys.ToList())
-                        {
-                            if (key < captLegIdx)
-                            {
-                                var legAtKey = legs[key];
-                                // Each earlier leg holding a constraint lowers the segment keys
-                                // cleared below by its segment count minus one. Earlier
-                                // constrained legs of 3 and 2 segments give 2 + 1 = 3, so a leg
-                                // over segments 5 and 6 clears keys 2 and 3.
-                                presetKeyAdjustment += (legAtKey.EndSegment - legAtKey.StartSegment) - 1;
-                            }
-                        }
-
                         for (int seg = capLegStart; seg < capLegEnd; seg++)
                         {
-                            captWire.SegmentLengthConstraints.Remove(seg - presetKeyAdjustment);
+                            captWire.SegmentLengthConstraints.Remove(seg);
                         }
 
                         captWire.LegLengthConstraints.Remove(captLegIdx);
