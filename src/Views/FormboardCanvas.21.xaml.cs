@@ -80,7 +80,10 @@ namespace IxdeLor.Views
                         BorderStyle = ann.BorderStyle,
                         CornerRadius = ann.CornerRadius,
                         Padding = ann.Padding,
-                        Rotation = ann.Rotation
+                        Rotation = ann.Rotation,
+                        Size = ann.Size,
+                        TextAlignment = ann.TextAlignment,
+                        VerticalAlignment = ann.VerticalAlignment
                     };
                     _viewModel.Annotations.Add(newAnn);
                     _viewModel.Data.Annotations.Add(newAnn);

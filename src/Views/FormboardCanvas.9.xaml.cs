@@ -194,7 +194,11 @@ namespace IxdeLor.Views
                     BorderWidth = annotation.BorderWidth,
                     CornerRadius = annotation.CornerRadius,
                     Padding = annotation.Padding,
-                    Rotation = annotation.Rotation
+                    Rotation = annotation.Rotation,
+                    Size = annotation.Size,
+                    TextAlignment = annotation.TextAlignment,
+                    VerticalAlignment = annotation.VerticalAlignment,
+                    BorderStyle = annotation.BorderStyle
                 };
                 // The new note goes into both the document data and the view model's collection.
                 _viewModel.Data.Annotations.Add(newAnnotation);
