@@ -145,7 +145,8 @@ public partial class FormboardCanvas
     private bool IsSamePart(FormboardNode a, FormboardNode b)
         => a.Connector != null && b.Connector != null &&
            (a.Connector.Id == b.Connector.Id ||
-            string.Equals(a.EffectivePartNumber, b.EffectivePartNumber, StringComparison.OrdinalIgnoreCase));
+            (!string.IsNullOrWhiteSpace(a.EffectivePartNumber) &&
+             string.Equals(a.EffectivePartNumber, b.EffectivePartNumber, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>
     /// Every connector snapshot that represents this node's part: its own project
