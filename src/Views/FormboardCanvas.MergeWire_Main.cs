@@ -104,6 +104,7 @@ namespace IxdeLor.Views
                     foreach (var branch in _viewModel.BranchNodes.Where(b => b.ParentWireId == wire.Id))
                     {
                         // Move branch node to match the wire's new X position
+                        var oldBranchPos = branch.Position;
                         branch.Position = new Point2D(x, branch.Position.Y);
 
                         // Update connected wires' waypoints that are near the branch node to match new X
@@ -114,9 +115,9 @@ namespace IxdeLor.Views
                             {
                                 for (int i = 0; i < connectedWire.Waypoints.Count; i++)
                                 {
-                                    // Any connected waypoint within 50mm of the moved node takes
-                                    // the node's full position, not just its X.
-                                    if (connectedWire.Waypoints[i].DistanceTo(branch.Position) < 50) // Within 50mm
+                                    // Any connected waypoint within 50mm of the node's old position
+                                    // takes the node's full position, not just its X.
+                                    if (connectedWire.Waypoints[i].DistanceTo(oldBranchPos) < 50) // Within 50mm
                                     {
                                         connectedWire.Waypoints[i] = branch.Position;
                                     }
@@ -414,10 +415,11 @@ namespace IxdeLor.Views
 
         private void ShowSetWireAngleDialog(FormboardWire wire)
         {
-            // The angle and length are measured from StartNode to EndNode. The length is kept, so
+            // The angle and length are measured from the wire's start to its end. The length is kept, so
             // start (0,0) to end (100,0) at a new angle of 90 gives an end of about (0,100).
-            var startPos = wire.StartNode.Position;
-            var endPos = wire.EndNode.Position;
+            if (!((wire.StartLooseEnd?.Position ?? wire.StartSplice?.Position ?? wire.StartNode?.Position) is Point2D startPos) ||
+                !((wire.EndLooseEnd?.Position ?? wire.EndSplice?.Position ?? wire.EndNode?.Position) is Point2D endPos))
+                return;
 
             double currentDeltaX = endPos.X - startPos.X;
             double currentDeltaY = endPos.Y - startPos.Y;
@@ -457,7 +459,7 @@ namespace IxdeLor.Views
                     var newEndX = startPos.X + length * Math.Cos(newAngleRad);
                     var newEndY = startPos.Y + length * Math.Sin(newAngleRad);
 
-                    wire.EndNode.Position = new Point2D(newEndX, newEndY);
+                    SetWireEndPosition(wire, new Point2D(newEndX, newEndY));
 
                     // Preserve branch node waypoints, remove only non-branch waypoints
                     var branchNodeWaypointIndices = GetBranchNodeWaypointIndices(wire);
