@@ -151,7 +151,7 @@ namespace IxdeLor.Views
                 RefreshCanvas();
             }
 
-            Apply(false);
+            Apply(true);
             _viewModel.UndoManager.RegisterAction(new Services.UndoAction
             {
                 Type = Services.UndoActionType.WorkbenchEdit,
@@ -159,7 +159,11 @@ namespace IxdeLor.Views
                 // Undo restores each splice's exact old on/off state.
                 UndoCallback = () =>
                 {
-                    foreach (var t in states) t.sp.ShowSpliceSymbol = t.oldShow;
+                    foreach (var t in states)
+                    {
+                        t.sp.ShowSpliceSymbol = t.oldShow;
+                        t.sp.ShowConnectionTable = t.oldTable;
+                    }
                     _viewModel.HasUnsavedChanges = true;
                     RefreshCanvas();
                 },
