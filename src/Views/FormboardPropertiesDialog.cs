@@ -64,8 +64,8 @@ namespace IxdeLor.Views
                 case FormboardPrintSize.Custom: SizeCustom.IsChecked = true; break;
             }
 
-            CustomWidthBox.Text = _data.CustomWidth.ToString("F0");
-            CustomHeightBox.Text = _data.CustomHeight.ToString("F0");
+            CustomWidthBox.Text = _data.CustomWidth.ToString();
+            CustomHeightBox.Text = _data.CustomHeight.ToString();
 
             for (int i = 0; i < FontFamilyCombo.Items.Count; i++)
             {
