@@ -147,8 +147,7 @@ namespace IxdeLor.Views
             {
                 // The full original bytes are kept for saving, while the preview below is decoded
                 // at only 300 pixels wide.
-                ImageData = File.ReadAllBytes(filePath);
-                ImagePath = filePath;
+                var data = File.ReadAllBytes(filePath);
 
                 var bmp = new BitmapImage();
                 bmp.BeginInit();
@@ -156,6 +155,9 @@ namespace IxdeLor.Views
                 bmp.DecodePixelWidth = 300;
                 bmp.CacheOption = BitmapCacheOption.OnLoad;
                 bmp.EndInit();
+
+                ImageData = data;
+                ImagePath = filePath;
 
                 PreviewImage.Source = bmp;
                 PreviewImage.Visibility = Visibility.Visible;
