@@ -336,7 +336,6 @@ namespace IxdeLor.Views
                 double fw = flag.Width, fh = flag.Height;
 
                 // A flag taller than the preview is scaled down to fit it.
-                double reach = fw - 6;
                 // The scale never exceeds 1. A flag 296 high in a 148-high canvas gives (148 − 12)
                 // / 296 ≈ 0.46.
                 double k = Math.Min(1, (ch - 12) / fh);
@@ -346,7 +345,7 @@ namespace IxdeLor.Views
                     shown = new Viewbox { Width = fw * k, Height = fh * k, Child = flag };
                 }
                 Canvas.SetLeft(shown, cx - fw * k / 2);
-                Canvas.SetTop(shown, cy - reach * k / 2);
+                Canvas.SetTop(shown, cy - fh * k / 2);
                 PreviewCanvas.Children.Add(shown);
             }
         }
