@@ -176,6 +176,7 @@ namespace IxdeLor.Views
                 // rows. Reading its choice back keeps _selectedConnector equal to what is actually
                 // highlighted.
                 _selectedConnector = EquipmentBay.SelectedConnector;
+                _selectedConnectors = EquipmentBay.SelectedConnectors.ToList();
             }
             finally
             {
@@ -862,8 +863,13 @@ namespace IxdeLor.Views
             {
                 // Computed before removal, while the entry is still a displayed row.
                 var replacement = NeighbourAfterRemoval(new HashSet<Guid> { _selectedConnector.Id });
+                var deletedId = _selectedConnector.Id;
                 FirestoreSyncService.Instance.DeleteConnectorAsync(_selectedConnector.Id);
                 _library.Connectors.Remove(_selectedConnector);
+                foreach (var c in _library.RecentConnectors.Where(c => c.Id == deletedId).ToList())
+                    _library.RecentConnectors.Remove(c);
+                foreach (var c in _library.FavoriteConnectors.Where(c => c.Id == deletedId).ToList())
+                    _library.FavoriteConnectors.Remove(c);
                 _library.Save();
                 _selectedConnector = replacement;
                 LoadConnectors();
@@ -1135,10 +1141,10 @@ namespace IxdeLor.Views
             _selectedWireType.ConductorMaterial = (WireTypeConductorBox.Text ?? "").Trim();
             _selectedWireType.DefaultGauge = (WireTypeGaugeBox.Text ?? "").Trim();
             _library.Save();
-            // Selection is restored by position in the re-sorted list, not by item.
-            var idx = WireTypeListBox.SelectedIndex;
+            // Selection is restored by item, since a rename can move it in the re-sorted list.
+            var selected = _selectedWireType;
             LoadWireTypes();
-            WireTypeListBox.SelectedIndex = idx;
+            WireTypeListBox.SelectedItem = selected;
         }
 
         private void AddWireType_Click(object sender, RoutedEventArgs e)
