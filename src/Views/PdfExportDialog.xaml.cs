@@ -184,7 +184,7 @@ namespace IxdeLor.Views
             }
 
             PrintPagesPanel.Visibility = Visibility.Visible;
-            _printPageCount = PrintPages.Count(_formboardData?.Shapes);
+            _printPageCount = PrintPages.Count((_formboardData ?? _sheet?.FormboardData)?.Shapes);
 
             // No page boxes on the board - nothing to cut, so the export goes onto the
             // whole sheet and the print-page choices have no meaning.
