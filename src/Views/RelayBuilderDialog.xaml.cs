@@ -56,6 +56,11 @@ public partial class RelayBuilderDialog : Window
         PopulateCombos();
         PopulatePresets();
         PinNameList.ItemsSource = _pinRows;
+        _currentPins = Result.Pins.Select(p => new TemplatePin
+        {
+            Name = p.Name, Position = p.Position, Orientation = p.Orientation,
+        }).ToList();
+        RefreshPinRows();
         LoadFromResult();
         // The canvas has zero size until layout. RebuildPreview returns early until then, so it is
         // triggered by Loaded and by SizeChanged.
