@@ -137,6 +137,7 @@ namespace IxdeLor.Views
             if (string.IsNullOrEmpty(labelText))
             {
                 _paintedWireSegments.Remove((wire.Id, segmentIndex));
+                _paintedLabelAnchors.Remove((wire.Id, absoluteLabel));
                 // Property isn't populated on this wire: roll back, cancel the
                 // operation and tell the user which value is missing.
                 var missingField = _selectedPaintTemplate!.WireProperty;
