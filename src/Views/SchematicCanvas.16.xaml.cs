@@ -1012,25 +1012,25 @@ public partial class SchematicCanvas : UserControl
                     // Widths never go below 20. Corner handles change both axes and edge handles
                     // only one.
                     newW = Math.Max(20, _resizeOriginalSize.Width - resizeDx);
-                    newH = Math.Max(MaxZoom, _resizeOriginalSize.Height - resizeDy);
+                    newH = Math.Max(20, _resizeOriginalSize.Height - resizeDy);
                     break;
                 case ResizeHandle.TopRight:
                     newW = Math.Max(20, _resizeOriginalSize.Width + resizeDx);
-                    newH = Math.Max(MaxZoom, _resizeOriginalSize.Height - resizeDy);
+                    newH = Math.Max(20, _resizeOriginalSize.Height - resizeDy);
                     break;
                 case ResizeHandle.BottomLeft:
                     newW = Math.Max(20, _resizeOriginalSize.Width - resizeDx);
-                    newH = Math.Max(MaxZoom, _resizeOriginalSize.Height + resizeDy);
+                    newH = Math.Max(20, _resizeOriginalSize.Height + resizeDy);
                     break;
                 case ResizeHandle.BottomRight:
                     newW = Math.Max(20, _resizeOriginalSize.Width + resizeDx);
-                    newH = Math.Max(MaxZoom, _resizeOriginalSize.Height + resizeDy);
+                    newH = Math.Max(20, _resizeOriginalSize.Height + resizeDy);
                     break;
                 case ResizeHandle.Top:
-                    newH = Math.Max(MaxZoom, _resizeOriginalSize.Height - resizeDy);
+                    newH = Math.Max(20, _resizeOriginalSize.Height - resizeDy);
                     break;
                 case ResizeHandle.Bottom:
-                    newH = Math.Max(MaxZoom, _resizeOriginalSize.Height + resizeDy);
+                    newH = Math.Max(20, _resizeOriginalSize.Height + resizeDy);
                     break;
                 case ResizeHandle.Left:
                     newW = Math.Max(20, _resizeOriginalSize.Width - resizeDx);
