@@ -170,7 +170,7 @@ namespace IxdeLor.Views
                     // middle of the straight section's right edge. The arc is stroked only, 1.3
                     // times thicker than the outlines.
                     var hookArc = new PathFigure { StartPoint = ArcPoint(hookR, 0, hookW, 180), IsFilled = false };
-                    hookArc.Segments.Add(new ArcSegment(ArcPoint(hookR, 0, hookW, 60), new Size(hookW, hookW), 0, false, SweepDirection.Clockwise, true));
+                    hookArc.Segments.Add(new ArcSegment(ArcPoint(hookR, 0, hookW, 60), new Size(hookW, hookW), 0, true, SweepDirection.Clockwise, true));
                     c.Children.Add(new Path
                     {
                         Stroke = Brushes.Black, StrokeThickness = sw * 1.3,
