@@ -269,8 +269,10 @@ public partial class SchematicCanvas : UserControl
             var data = GetSchematicData();
             if (data != null)
             {
+                _viewModel?.SaveUndoState();
                 data.Images.Remove(image);
                 _selectedImageId = null;
+                MarkModified();
                 RefreshCanvas();
             }
         };
