@@ -73,9 +73,9 @@ namespace IxdeLor.Views
                 {
                     // Keep label on its original vertical constraint line with normal wire slope
                     if (Math.Abs(dx) > 1.0 && len2 > 0)
-                        t = Math.Clamp((_verticalConstraintX - p1.X) / dx, MinZoom, 0.90);
+                        t = Math.Clamp((_verticalConstraintX - p1.X) / dx, 0.10, 0.90);
                     else if (len2 > 0)
-                        t = Math.Clamp(((position.X - p1.X) * dx + (position.Y - p1.Y) * dy) / len2, MinZoom, 0.90);
+                        t = Math.Clamp(((position.X - p1.X) * dx + (position.Y - p1.Y) * dy) / len2, 0.10, 0.90);
                     // offsetX is the gap between the point at t and the constraint line. It is
                     // nonzero only when t was clamped or came from projecting the click.
                     double projX = p1.X + dx * t;
@@ -87,9 +87,9 @@ namespace IxdeLor.Views
                     // to projecting the click, and offsetY carries the label onto the constraint
                     // line.
                     if (Math.Abs(dy) > 1.0 && len2 > 0)
-                        t = Math.Clamp((_horizontalConstraintY - p1.Y) / dy, MinZoom, 0.90);
+                        t = Math.Clamp((_horizontalConstraintY - p1.Y) / dy, 0.10, 0.90);
                     else if (len2 > 0)
-                        t = Math.Clamp(((position.X - p1.X) * dx + (position.Y - p1.Y) * dy) / len2, MinZoom, 0.90);
+                        t = Math.Clamp(((position.X - p1.X) * dx + (position.Y - p1.Y) * dy) / len2, 0.10, 0.90);
                     double projY = p1.Y + dy * t;
                     offsetY = _horizontalConstraintY - projY;
                 }
@@ -97,7 +97,7 @@ namespace IxdeLor.Views
                 {
                     // With no constraint, the click is projected onto the segment. The 0.90 upper
                     // bound keeps the label off the segment's far end.
-                    t = Math.Clamp(((position.X - p1.X) * dx + (position.Y - p1.Y) * dy) / len2, MinZoom, 0.90);
+                    t = Math.Clamp(((position.X - p1.X) * dx + (position.Y - p1.Y) * dy) / len2, 0.10, 0.90);
                 }
             }
 

@@ -302,7 +302,7 @@ namespace IxdeLor.Views
                 {
                     var rectPos = new Point(Canvas.GetLeft(rect) + rect.Width / 2, Canvas.GetTop(rect) + rect.Height / 2);
                     var dist = Math.Sqrt(Math.Pow(position.X - rectPos.X, 2) + Math.Pow(position.Y - rectPos.Y, 2));
-                    if (dist < MaxZoom)
+                    if (dist < 10)
                     {
                         if (rect.Tag is (TextAnnotation anno, ResizeHandle handle))
                         {

@@ -62,7 +62,7 @@ public partial class SchematicCanvas : System.Windows.Controls.UserControl
             // A NaN or non-positive zoom is treated as 1. At zoom 2 the tolerance is 4 units; at
             // zoom 10 the raw 0.8 is raised to 1.5.
             double zoom = double.IsNaN(_zoom) || _zoom <= 0 ? 1 : _zoom;
-            return Math.Clamp(8.0 / zoom, 1.5, MaxZoom);
+            return Math.Clamp(8.0 / zoom, 1.5, 10);
         }
     }
 

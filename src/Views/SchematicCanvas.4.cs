@@ -423,8 +423,8 @@ namespace IxdeLor.Views
                 Height     = 20
             };
 
-            Canvas.SetLeft(sc, splice.Position.X - MaxZoom);
-            Canvas.SetTop (sc, splice.Position.Y - MaxZoom);
+            Canvas.SetLeft(sc, splice.Position.X - 10);
+            Canvas.SetTop (sc, splice.Position.Y - 10);
 
             var dot = new Ellipse { Width = 12, Height = 12,
                                     Fill = Brushes.Black, Stroke = Brushes.Black,
