@@ -479,7 +479,7 @@ namespace IxdeLor.Views
             var path = new System.Windows.Shapes.Path();
             path.Stroke = Brushes.Black;
             path.StrokeThickness = 2;
-            path.Data = Geometry.Parse($"M {-30 * s},0 L {-20 * s},0 L {-15 * s},{-8 * s} L {-5 * s},{8 * s} L {5 * s},{-8 * s} L {15 * s},{8 * s} L {20 * s},0 L {30 * s},0");
+            path.Data = Geometry.Parse(FormattableString.Invariant($"M {-30 * s},0 L {-20 * s},0 L {-15 * s},{-8 * s} L {-5 * s},{8 * s} L {5 * s},{-8 * s} L {15 * s},{8 * s} L {20 * s},0 L {30 * s},0"));
             return path;
         }
 
@@ -500,7 +500,7 @@ namespace IxdeLor.Views
             path.StrokeThickness = 2;
             // Four arcs, each 10*s wide with radius 5*s, form the coil humps between the leads.
             path.Fill = Brushes.Transparent;
-            path.Data = Geometry.Parse($"M {-30 * s},0 L {-20 * s},0 A {5 * s},{5 * s} 0 0 1 {-10 * s},0 A {5 * s},{5 * s} 0 0 1 0,0 A {5 * s},{5 * s} 0 0 1 {10 * s},0 A {5 * s},{5 * s} 0 0 1 {20 * s},0 L {30 * s},0");
+            path.Data = Geometry.Parse(FormattableString.Invariant($"M {-30 * s},0 L {-20 * s},0 A {5 * s},{5 * s} 0 0 1 {-10 * s},0 A {5 * s},{5 * s} 0 0 1 0,0 A {5 * s},{5 * s} 0 0 1 {10 * s},0 A {5 * s},{5 * s} 0 0 1 {20 * s},0 L {30 * s},0"));
             return path;
         }
 
@@ -516,7 +516,7 @@ namespace IxdeLor.Views
             var path = new System.Windows.Shapes.Path();
             path.Stroke = Brushes.Black;
             path.StrokeThickness = 1.5;
-            path.Data = Geometry.Parse($"M {-10 * s},0 C {-5 * s},{-4 * s} {5 * s},{4 * s} {10 * s},0");
+            path.Data = Geometry.Parse(FormattableString.Invariant($"M {-10 * s},0 C {-5 * s},{-4 * s} {5 * s},{4 * s} {10 * s},0"));
             canvas.Children.Add(path);
             return canvas;
         }
