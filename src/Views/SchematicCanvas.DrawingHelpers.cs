@@ -69,6 +69,10 @@ namespace IxdeLor.Views
             canvas.Children.Add(new Line { X1 = 8 * s, Y1 = -15 * s, X2 = 8 * s, Y2 = -22 * s, Stroke = Brushes.Black, StrokeThickness = 2 });
             canvas.Children.Add(new Line { X1 = -8 * s, Y1 = 6 * s, X2 = 8 * s, Y2 = 15 * s, Stroke = Brushes.Black, StrokeThickness = 2 });
             canvas.Children.Add(new Line { X1 = 8 * s, Y1 = 15 * s, X2 = 8 * s, Y2 = 22 * s, Stroke = Brushes.Black, StrokeThickness = 2 });
+            // The emitter arrow points out along the emitter line for NPN and back toward the base for PNP.
+            var arrowTip = isNPN ? new Point(8 * s, 15 * s) : new Point(2.8 * s, 12.1 * s);
+            var arrowBack = isNPN ? new Point(2.8 * s, 12.1 * s) : new Point(8 * s, 15 * s);
+            canvas.Children.Add(new Polygon { Points = new PointCollection { arrowTip, new Point(arrowBack.X - 1.5 * s, arrowBack.Y + 2.6 * s), new Point(arrowBack.X + 1.5 * s, arrowBack.Y - 2.6 * s) }, Fill = Brushes.Black });
             return canvas;
         }
 
