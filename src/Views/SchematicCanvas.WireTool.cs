@@ -275,9 +275,12 @@ namespace IxdeLor.Views
                 }
                 else
                 {
-                    // One undo reverses the wire created above. Drawing stays in Wire mode so the
+                    // One undo reverses the wire created above, and a second one removes the splice
+                    // this click split off a hovered wire. Drawing stays in Wire mode so the
                     // tech can retry.
                     _viewModel.Undo();       // tech discarded - roll back the wire
+                    if (madeSplice)
+                        _viewModel.Undo();   // and the splice created on the hovered wire
                     SetTool("Wire");          // keep drawing mode — they may want to try again
                     RefreshCanvas();
                 }
