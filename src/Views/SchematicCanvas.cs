@@ -300,12 +300,20 @@ namespace IxdeLor.Views
         {
             // Matches by reference, so a copied annotation with the same id is not found;
             // MoveAnnotationVisualDirect matches by Id.
-            foreach (UIElement el in AnnotationsLayer.Children)
+            for (int i = 0; i < AnnotationsLayer.Children.Count; i++)
             {
-                if (el is FrameworkElement fe && fe.Tag == annotation)
+                if (AnnotationsLayer.Children[i] is FrameworkElement fe && fe.Tag == annotation)
                 {
                     Canvas.SetLeft(fe, x);
                     Canvas.SetTop(fe, y);
+                    // The dashed/dotted overlay is untagged and added directly after its border.
+                    if (i + 1 < AnnotationsLayer.Children.Count
+                        && AnnotationsLayer.Children[i + 1] is System.Windows.Shapes.Rectangle overlay
+                        && overlay.Tag == null)
+                    {
+                        Canvas.SetLeft(overlay, x);
+                        Canvas.SetTop(overlay, y);
+                    }
                 }
             }
         }
@@ -606,12 +614,21 @@ namespace IxdeLor.Views
 
         private void MoveAnnotationVisualDirect(TextAnnotation annotation)
         {
-            foreach (UIElement child in AnnotationsLayer.Children)
+            for (int i = 0; i < AnnotationsLayer.Children.Count; i++)
             {
+                var child = AnnotationsLayer.Children[i];
                 if (child is FrameworkElement fe && fe.Tag is TextAnnotation ann && ann.Id == annotation.Id)
                 {
                     Canvas.SetLeft(fe, annotation.Position.X);
                     Canvas.SetTop(fe, annotation.Position.Y);
+                    // The dashed/dotted overlay is untagged and added directly after its border.
+                    if (i + 1 < AnnotationsLayer.Children.Count
+                        && AnnotationsLayer.Children[i + 1] is System.Windows.Shapes.Rectangle overlay
+                        && overlay.Tag == null)
+                    {
+                        Canvas.SetLeft(overlay, annotation.Position.X);
+                        Canvas.SetTop(overlay, annotation.Position.Y);
+                    }
                 }
             }
         }
