@@ -81,6 +81,7 @@ public partial class SegmentLengthEditorDialog : Window
     private double DisplayToPoints(double val) => _unit == LengthUnit.Inches ? val * 72.0 : val / 25.4 * 72.0;
     private string UnitSuffix => _unit == LengthUnit.Inches ? "in" : "mm";
     private string UnitFormat => _unit == LengthUnit.Inches ? "F2" : "F1";
+    private string InsertionText(double depth) => depth > 0 ? PointsToDisplay(depth).ToString(UnitFormat) : "0";
 
     private void LoadSegmentInfo()
     {
@@ -163,9 +164,9 @@ public partial class SegmentLengthEditorDialog : Window
         if (_legMode)
         {
             // Insertion depths are applied to the wire directly and are not recorded for undo.
-            if (double.TryParse(StartInsertionBox.Text, out var sLegIns))
+            if (StartInsertionBox.Text != InsertionText(_wire.StartInsertionDepth) && double.TryParse(StartInsertionBox.Text, out var sLegIns))
                 _wire.StartInsertionDepth = DisplayToPoints(sLegIns);
-            if (double.TryParse(EndInsertionBox.Text, out var eLegIns))
+            if (EndInsertionBox.Text != InsertionText(_wire.EndInsertionDepth) && double.TryParse(EndInsertionBox.Text, out var eLegIns))
                 _wire.EndInsertionDepth = DisplayToPoints(eLegIns);
             // A length of zero or less, or text that doesn't parse, leaves LegTargetLengthPoints
             // null.
@@ -235,21 +236,25 @@ public partial class SegmentLengthEditorDialog : Window
                 angleChanged = true;
         }
 
+        bool insertionChanged = StartInsertionBox.Text != InsertionText(_wire.StartInsertionDepth)
+            || EndInsertionBox.Text != InsertionText(_wire.EndInsertionDepth);
+
         // When nothing changed, no undo action is recorded and HasUnsavedChanges is left as is.
-        if (!lengthChanged && !angleChanged)
+        if (!lengthChanged && !angleChanged && !insertionChanged)
         {
             DialogResult = true;
             return;
         }
 
-        if (double.TryParse(StartInsertionBox.Text, out var sIns))
-            _wire.StartInsertionDepth = DisplayToPoints(sIns);
-        if (double.TryParse(EndInsertionBox.Text, out var eIns))
-            _wire.EndInsertionDepth = DisplayToPoints(eIns);
-
-        // Captured before constraints and endpoint positions change, so undo can restore the prior
-        // wire.
+        // Captured before insertion depths, constraints and endpoint positions change, so undo can
+        // restore the prior wire.
         var oldWireState = System.Text.Json.JsonSerializer.Serialize(_wire);
+
+        // A box left as loaded keeps its stored depth rather than the rounded text.
+        if (StartInsertionBox.Text != InsertionText(_wire.StartInsertionDepth) && double.TryParse(StartInsertionBox.Text, out var sIns))
+            _wire.StartInsertionDepth = DisplayToPoints(sIns);
+        if (EndInsertionBox.Text != InsertionText(_wire.EndInsertionDepth) && double.TryParse(EndInsertionBox.Text, out var eIns))
+            _wire.EndInsertionDepth = DisplayToPoints(eIns);
         Point2D? oldEndpointPos = null;
         Point2D? oldSplicePos = null;
         FormboardNode? movedEndpointNode = null;
