@@ -304,6 +304,7 @@ namespace IxdeLor.Views
         private void AutoFit_Click(object sender, RoutedEventArgs e)
         {
             SheetTableVisual.AutoFitColumns(_table, _fields);
+            if (_lastTextBox != TitleBox) _lastTextBox = null;
             ShowTable();
         }
 
