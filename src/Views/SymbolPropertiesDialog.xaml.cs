@@ -17,6 +17,8 @@ namespace IxdeLor.Views
         /// </summary>
         private readonly SymbolInstance _symbol;
         private readonly List<PinEditItem> _pinItems;
+        private readonly List<PinInstance> _originalPins;
+        private readonly List<PinEditItem> _originalItems;
 
         public bool WasApplied { get; private set; }
 
@@ -34,8 +36,16 @@ namespace IxdeLor.Views
                 Orientation = p.Orientation.ToString(),
                 IsConnected = p.IsConnected
             }).ToList();
+            _originalPins = symbol.Pins.ToList();
+            _originalItems = _pinItems.ToList();
 
             LoadData();
+        }
+
+        private PinInstance FindSourcePin(PinEditItem item)
+        {
+            int idx = _originalItems.FindIndex(p => ReferenceEquals(p, item));
+            return idx >= 0 ? _originalPins[idx] : null;
         }
 
         private void LoadData()
@@ -465,48 +475,48 @@ namespace IxdeLor.Views
             {
                 for (int i = 0; i < _symbol.Pins.Count && i < _pinItems.Count; i++)
                 {
-                    if (Enum.TryParse<PinOrientation>(_pinItems[i].Orientation, out var newOri)
-                        && newOri != _symbol.Pins[i].Orientation)
+                    if (!ReferenceEquals(FindSourcePin(_pinItems[i]), _symbol.Pins[i])
+                        || (Enum.TryParse<PinOrientation>(_pinItems[i].Orientation, out var newOri)
+                        && newOri != _symbol.Pins[i].Orientation))
                     { orientationChanged = true; break; }
                 }
             }
-            // Pins are matched by index, not identity. After Reverse Order or Remove, each model
-            // pin takes the name and side of whichever item now sits at its index, and keeps its
-            // own connections. Text that doesn't parse leaves that pin's orientation as it was.
+            // Pins are matched by identity. Each model pin takes the name and side of its own
+            // edit item and keeps its own connections, and the model order follows the list.
+            // Text that doesn't parse leaves that pin's orientation as it was.
             // Enum.TryParse is case-sensitive here and also accepts numeric text.
-            for (int i = 0; i < _symbol.Pins.Count && i < _pinItems.Count; i++)
+            var newPins = new List<PinInstance>();
+            foreach (var item in _pinItems)
             {
-                _symbol.Pins[i].Name = _pinItems[i].Name;
-                if (Enum.TryParse<PinOrientation>(_pinItems[i].Orientation, out var ori))
-                    _symbol.Pins[i].Orientation = ori;
-            }
-
-            // Add new pins
-            for (int i = _symbol.Pins.Count; i < _pinItems.Count; i++)
-            {
-                PinOrientation orientation = Enum.TryParse<PinOrientation>(_pinItems[i].Orientation, out var ori) ? ori : default(PinOrientation);
-                // New pins start at the origin. Adding pins always makes the counts differ, so
-                // orientationChanged is true and RepositionCustomBlockPins lays them out below.
-                _symbol.Pins.Add(new PinInstance
+                var pin = FindSourcePin(item);
+                if (pin == null)
                 {
-                    Name = _pinItems[i].Name,
-                    Position = Point2D.Zero,
-                    Orientation = orientation
-                });
-            }
-
-            // Remove excess pins (only unconnected)
-            if (_pinItems.Count < _symbol.Pins.Count)
-            {
-                // The loop walks down from the end so that RemoveAt never shifts an index still to
-                // be visited. Connected pins past the edited count are kept, so Pins.Count can end
-                // up larger than the list shown in the dialog.
-                for (int i = _symbol.Pins.Count - 1; i >= _pinItems.Count; i--)
-                {
-                    if (!_symbol.Pins[i].IsConnected)
-                        _symbol.Pins.RemoveAt(i);
+                    PinOrientation orientation = Enum.TryParse<PinOrientation>(item.Orientation, out var newPinOri) ? newPinOri : default(PinOrientation);
+                    // New pins start at the origin. Adding pins always makes the counts differ, so
+                    // orientationChanged is true and RepositionCustomBlockPins lays them out below.
+                    pin = new PinInstance
+                    {
+                        Name = item.Name,
+                        Position = Point2D.Zero,
+                        Orientation = orientation
+                    };
                 }
+                else
+                {
+                    pin.Name = item.Name;
+                    if (Enum.TryParse<PinOrientation>(item.Orientation, out var ori))
+                        pin.Orientation = ori;
+                }
+                newPins.Add(pin);
             }
+
+            // Pins removed in the dialog are dropped unless connected. Connected pins missing
+            // from the list are kept at the end, so Pins.Count can end up larger than the list
+            // shown in the dialog.
+            newPins.AddRange(_symbol.Pins.Where(p => p.IsConnected && !newPins.Any(n => ReferenceEquals(n, p))).ToList());
+            _symbol.Pins.Clear();
+            foreach (var pin in newPins)
+                _symbol.Pins.Add(pin);
 
             // Reposition pins if orientations changed
             if (orientationChanged)
