@@ -896,6 +896,7 @@ namespace IxdeLor.Views
             var oldLoose = isStart ? _wire.StartLooseEnd : _wire.EndLooseEnd;
 
             bool changed = (oldLoose?.Id ?? currentSplice?.Id ?? currentNode?.Id ?? Guid.Empty) != choice.Id;
+            var otherSplice = isStart ? _wire.EndSplice : _wire.StartSplice;
 
             // Drop this wire from whatever splice it was attached to before
             if (currentSplice != null && (changed || (isStart ? _wire.StartSplicePin : _wire.EndSplicePin) != pin))
@@ -903,11 +904,15 @@ namespace IxdeLor.Views
                 // A new pin label on the same splice also removes the entry; it is added back with
                 // the new label below, because the Any check then finds none.
                 currentSplice.Connections.RemoveAll(c => c.WireId == _wire.Id);
+                // The other end, already on this splice, keeps an entry under its own label.
+                if (changed && otherSplice?.Id == currentSplice.Id)
+                    currentSplice.Connections.Add(new SpliceConnection { WireId = _wire.Id, PinLabel = (isStart ? _wire.EndSplicePin : _wire.StartSplicePin) ?? "1" });
             }
 
             // A loose end that no wire uses any more is removed along with the
             // last wire that used it
-            if (oldLoose != null && changed && !_viewModel.Wires.Any(w =>
+            if (oldLoose != null && changed && (isStart ? _wire.EndLooseEnd : _wire.StartLooseEnd)?.Id != oldLoose.Id
+                && !_viewModel.Wires.Any(w =>
                     w.Id != _wire.Id &&
                     (w.StartLooseEnd?.Id == oldLoose.Id || w.EndLooseEnd?.Id == oldLoose.Id)))
             {
@@ -967,6 +972,10 @@ namespace IxdeLor.Views
             }
             else if (choice.LooseEnd != null)
             {
+                if (!_viewModel.LooseEnds.Contains(choice.LooseEnd))
+                    _viewModel.LooseEnds.Add(choice.LooseEnd);
+                if (!_viewModel.Data.LooseEnds.Contains(choice.LooseEnd))
+                    _viewModel.Data.LooseEnds.Add(choice.LooseEnd);
                 if (isStart)
                 {
                     _wire.StartNode = null;
