@@ -1450,14 +1450,22 @@ namespace IxdeLor.Views
             if (source == null || source.Length == 0) return;
 
             var bitmap = new BitmapImage();
-            using (var input = new MemoryStream(source))
+            try
             {
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = input;
-                bitmap.EndInit();
-                // Frozen and fully loaded before the source stream is disposed.
-                bitmap.Freeze();
+                using (var input = new MemoryStream(source))
+                {
+                    bitmap.BeginInit();
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmap.StreamSource = input;
+                    bitmap.EndInit();
+                    // Frozen and fully loaded before the source stream is disposed.
+                    bitmap.Freeze();
+                }
+            }
+            catch (Exception ex)
+            {
+                ThemedMessageBox.Show("Error loading image: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             // A 90° turn swaps pixel width and height.
@@ -1492,6 +1500,15 @@ namespace IxdeLor.Views
             else
                 _connector.OriginDefault = mappedOrigin;
 
+            // Pin placements live in the same pixel space. Views without their own image show
+            // the main image, so their placements follow a main image edit.
+            var placementKeys = ConnectorImageSlots.Keys.Where(k => k == _currentViewType
+                || (_currentViewType == "Main" && k != "Main" && ConnectorImageSlots.Image(_connector, k) == null)).ToList();
+            foreach (var pin in PinItems)
+                foreach (var key in placementKeys)
+                    if (pin.ImagePositions.TryGetValue(key, out var placed))
+                        pin.ImagePositions[key] = originMap(placed);
+
             if (CurrentImageCarriesEntrySide())
             {
                 // Setting the combo raises its SelectionChanged handler, which stores the mapped
@@ -1503,6 +1520,7 @@ namespace IxdeLor.Views
             // The analysis cache is keyed by "Id:view" and the pixels changed.
             ImageContentAnalyzer.Invalidate($"{_connector.Id}:{MapViewTypeToEnum(_currentViewType)}");
             LoadImage(bytes);
+            RefreshPlacementView();
         }
 
         private static ConnectorViewType MapViewTypeToEnum(string viewType) => viewType switch
@@ -2128,6 +2146,19 @@ namespace IxdeLor.Views
                 Rows = _connector.Rows,
                 Pitch = _connector.Pitch,
                 IsSealed = _connector.IsSealed,
+                MountingType = _connector.MountingType,
+                VoltageRating = _connector.VoltageRating,
+                CurrentRating = _connector.CurrentRating,
+                Material = _connector.Material,
+                Color = _connector.Color,
+                Datasheet = _connector.Datasheet,
+                OperatingTemp = _connector.OperatingTemp != null
+                    ? new TemperatureRange { Min = _connector.OperatingTemp.Min, Max = _connector.OperatingTemp.Max }
+                    : null,
+                OriginDefault = _connector.OriginDefault,
+                OriginFront = _connector.OriginFront,
+                OriginSide = _connector.OriginSide,
+                OriginIsometric = _connector.OriginIsometric,
                 ImageData = _connector.ImageData,
                 FrontImageData = _connector.FrontImageData,
                 SideImageData = _connector.SideImageData,
