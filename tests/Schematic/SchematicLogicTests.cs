@@ -125,6 +125,21 @@ public class SchematicLogicTests
         Assert.Equal(4, merged.Count);
     }
 
+    /// <summary>A pin added ahead of the kept ones in the part is new: it takes no kept pin's
+    /// slot, so each kept pin keeps its identity and wire.</summary>
+    [Fact]
+    public void Pin_sync_gives_a_pin_inserted_first_no_kept_pins_identity()
+    {
+        var existing = new List<PinInstance> { new() { Number = "1" }, new() { Number = "2" } };
+        var desired = new List<PinInstance> { new() { Number = "A" }, new() { Number = "1" }, new() { Number = "2" } };
+
+        var merged = ConnectorSymbolPinSync.Merge(existing, desired, _ => false, preserveGeometry: false);
+
+        Assert.DoesNotContain(merged[0].Id, existing.Select(p => p.Id));
+        Assert.Equal(existing[0].Id, merged[1].Id);
+        Assert.Equal(existing[1].Id, merged[2].Id);
+    }
+
     /// <summary>Resizing a placed image by a corner keeps the opposite corner still and never
     /// shrinks it below the minimum.</summary>
     [Fact]
@@ -168,5 +183,19 @@ public class SchematicLogicTests
         Assert.True(connector.ShowManufacturer);
         Assert.Equal(PinStyle.Square, splice.PinStyle);
         Assert.False(splice.ShowManufacturer);
+    }
+
+    /// <summary>Dragging the corner before a fixed end past its stub keeps both of its segments
+    /// orthogonal: the free neighbour follows the clamped corner.</summary>
+    [Fact]
+    public void Dragging_a_bend_into_a_fixed_ends_stub_keeps_the_route_orthogonal()
+    {
+        var intoHorizontal = new List<Point2D> { new(-50, 0), new(0, 0), new(0, 50), new(100, 50) };
+        Assert.True(WireRouteEditing.DragBend(intoHorizontal, 2, new Point2D(95, 60), false, true));
+        Assert.Equal(new Point2D[] { new(-50, 0), new(80, 0), new(80, 50), new(100, 50) }, intoHorizontal);
+
+        var intoVertical = new List<Point2D> { new(0, -50), new(0, 0), new(100, 0), new(100, 50) };
+        Assert.True(WireRouteEditing.DragBend(intoVertical, 2, new Point2D(110, 40), false, true));
+        Assert.Equal(new Point2D[] { new(0, -50), new(0, 30), new(100, 30), new(100, 50) }, intoVertical);
     }
 }
