@@ -172,7 +172,7 @@ namespace IxdeLor.Services
 
         /// <summary>
         /// The connector's pin-to-destination rows as a text table below the connector. Written in
-        /// DXFExportService.2: its footer's file (ConnectionTablePresentation) rests on HarnessNodeGeometry
+        /// DXFExportService.ConnectionTables: its footer's file (ConnectionTablePresentation) rests on HarnessNodeGeometry
         /// (WPF imaging), and this file builds without it.
         /// </summary>
         partial void WriteConnectionTable(DxfWriter dxf, FormboardData data, FormboardNode node, double text);
