@@ -202,8 +202,8 @@ namespace IxdeLor.Services
 
             // Use SpliceConnection entries to find connected wires
             var rows = new List<(string pinLabel, string dest, FormboardWire wire)>();
-            // knt counts only the wires listed, so it runs 1, 2, 3… across this table's rows.
-            int knt = 1;
+            // rowNumber counts only the wires listed, so it runs 1, 2, 3… across this table's rows.
+            int rowNumber = 1;
             foreach (var w in fb.Wires)
             {
                 // Rows follow fb.Wires order and include only wires that a splice Connection
@@ -214,14 +214,14 @@ namespace IxdeLor.Services
                 // destination "—".
                 bool entryConnected = isStart || w.EndSplice?.Id == splice.Id || w.EndLooseEnd?.Id == splice.Id;
                 // Loose-end tables label rows by the wire endpoint's pin;
-                // otherwise use the splice pin or the running number knt.
+                // otherwise use the splice pin or the running number rowNumber.
                 var pinLabel = storedSpliceTable?.LooseEndId != null
                     ? HarnessTables.WireEndpoint(w, isStart).pin
-                    : HarnessTables.SplicePin(w, splice, isStart, knt);
+                    : HarnessTables.SplicePin(w, splice, isStart, rowNumber);
                 rows.Add((pinLabel,
                           entryConnected ? HarnessTables.ConnectionDestination(w, !isStart) : "—",
                           w));
-                knt++;
+                rowNumber++;
             }
             if (rows.Count == 0) return;
 

@@ -110,9 +110,9 @@ namespace IxdeLor.Services
                         var swatchBrush = new XSolidBrush(ParseColor(cleanedMajor));
                         // The swatch is inset 4 left and right and 3 top and bottom. A 60-wide
                         // column with 18-high rows gives a 52 x 12 swatch.
-                        double sw = cx + 4, sh = ry + 3, sz = col.Width - 8, sht = rowH - 6;
+                        double swatchX = cx + 4, swatchY = ry + 3, swatchW = col.Width - 8, swatchH = rowH - 6;
                         var swatchPen = new XPen(XColor.FromArgb(140, 0, 0, 0), 0.6);
-                        gfx.DrawRoundedRectangle(swatchPen, swatchBrush, sw, sh, sz, sht, 4, 4);
+                        gfx.DrawRoundedRectangle(swatchPen, swatchBrush, swatchX, swatchY, swatchW, swatchH, 4, 4);
 
                         if (!string.IsNullOrEmpty(stripeColor))
                         {
@@ -120,7 +120,7 @@ namespace IxdeLor.Services
                             var stripePen = new XPen(ParseColor(cleanedMinor), 3);
                             // The stripe runs across the swatch's vertical middle, stopping 4
                             // short of each end.
-                            gfx.DrawLine(stripePen, sw + 4, sh + sht / 2, sw + sz - 4, sh + sht / 2);
+                            gfx.DrawLine(stripePen, swatchX + 4, swatchY + swatchH / 2, swatchX + swatchW - 4, swatchY + swatchH / 2);
                         }
                     }
                     else

@@ -784,10 +784,10 @@ public partial class BranchLabelEditorDialog : Window
         // The diagonal is the widest the content can be at any rotation. The floor of 1 avoids
         // dividing by zero for empty content.
         double contentDiagonal = Math.Max(Math.Sqrt(contentWidth * contentWidth + contentHeight * contentHeight), 1);
-        double maxScale = Math.Min(canvasWidth, canvasHeight) - 24;
+        double availableSide = Math.Min(canvasWidth, canvasHeight) - 24;
         // Example: a 30×40 band has a diagonal of 50. On a 330×420 canvas, (330 − 24) / 50 = 6.12,
         // which is capped at 5 (500%). The lower limit is 25%.
-        double scale = Math.Max(0.25, Math.Min(5.0, maxScale / contentDiagonal));
+        double scale = Math.Max(0.25, Math.Min(5.0, availableSide / contentDiagonal));
 
         // Stretch.Fill at exactly contentWidth×scale by contentHeight×scale scales both axes by
         // the same factor.

@@ -221,22 +221,22 @@ public partial class FormboardCanvas : UserControl
         BorderRulerLayer.Children.Add(projectText);
 
         // Fixed 7-row layout.
-        var tb7 = data.TitleBlock;
-        var fields7 = new[]
+        var titleBlock = data.TitleBlock;
+        var fields = new[]
         {
-            ("Drawing #:", string.IsNullOrEmpty(tb7.DrawingNumber) ? "—" : tb7.DrawingNumber),
-            ("Revision:",  string.IsNullOrEmpty(tb7.Revision)      ? "A" : tb7.Revision),
-            ("Drawn By:",  string.IsNullOrEmpty(tb7.DrawnBy)       ? "—" : tb7.DrawnBy),
-            ("Checked By:", string.IsNullOrEmpty(tb7.CheckedBy)    ? "—" : tb7.CheckedBy),
-            ("Approved By:", string.IsNullOrEmpty(tb7.ApprovedBy)  ? "—" : tb7.ApprovedBy),
-            ("Sheet:",     (string.IsNullOrEmpty(tb7.SheetNumber) ? "1" : tb7.SheetNumber) + " / " +
-                            (string.IsNullOrEmpty(tb7.SheetTotal) ? "1" : tb7.SheetTotal)),
-            ("Date:",      tb7.DateCreated.ToString("d"))
+            ("Drawing #:", string.IsNullOrEmpty(titleBlock.DrawingNumber) ? "—" : titleBlock.DrawingNumber),
+            ("Revision:",  string.IsNullOrEmpty(titleBlock.Revision)      ? "A" : titleBlock.Revision),
+            ("Drawn By:",  string.IsNullOrEmpty(titleBlock.DrawnBy)       ? "—" : titleBlock.DrawnBy),
+            ("Checked By:", string.IsNullOrEmpty(titleBlock.CheckedBy)    ? "—" : titleBlock.CheckedBy),
+            ("Approved By:", string.IsNullOrEmpty(titleBlock.ApprovedBy)  ? "—" : titleBlock.ApprovedBy),
+            ("Sheet:",     (string.IsNullOrEmpty(titleBlock.SheetNumber) ? "1" : titleBlock.SheetNumber) + " / " +
+                            (string.IsNullOrEmpty(titleBlock.SheetTotal) ? "1" : titleBlock.SheetTotal)),
+            ("Date:",      titleBlock.DateCreated.ToString("d"))
         };
         // Rows share the space below the header: (180 − 34) / 7 ≈ 20.9 each. Adding a field makes
         // every row shorter.
-        double canvasRowH = (blockHeight - headerHeight) / fields7.Length;
-        for (int i = 0; i < fields7.Length; i++)
+        double canvasRowH = (blockHeight - headerHeight) / fields.Length;
+        for (int i = 0; i < fields.Length; i++)
         {
             double rowY = y + headerHeight + i * canvasRowH;
             // Row 0 gets no divider because the header line is already drawn at that y.
@@ -246,11 +246,11 @@ public partial class FormboardCanvas : UserControl
                     X1 = x, Y1 = rowY, X2 = x + blockWidth, Y2 = rowY,
                     Stroke = Brushes.Black, StrokeThickness = 0.5
                 });
-            var label = new CanvasText { Text = fields7[i].Item1, FontSize = 10, FontWeight = FontWeights.SemiBold, Foreground = Brushes.Black };
+            var label = new CanvasText { Text = fields[i].Item1, FontSize = 10, FontWeight = FontWeights.SemiBold, Foreground = Brushes.Black };
             Canvas.SetLeft(label, x + 8);
             Canvas.SetTop(label, rowY + (canvasRowH - 12) / 2);
             BorderRulerLayer.Children.Add(label);
-            var val = new CanvasText { Text = fields7[i].Item2, FontSize = 10, Foreground = Brushes.Black };
+            var val = new CanvasText { Text = fields[i].Item2, FontSize = 10, Foreground = Brushes.Black };
             Canvas.SetLeft(val, x + col2X + 8);
             Canvas.SetTop(val, rowY + (canvasRowH - 12) / 2);
             BorderRulerLayer.Children.Add(val);

@@ -477,16 +477,16 @@ public partial class SchematicCanvas
     private bool CycleSelectionAt(Point2D point)
     {
         if (_viewModel == null) return false;
-        var huttList = _viewModel.HitTestAll(point);
+        var hits = _viewModel.HitTestAll(point);
         // Returning false on an empty hit list leaves the current selection untouched.
-        if (huttList.Count == 0) return false;
+        if (hits.Count == 0) return false;
 
-        int huttIdx = -1;
+        int selectedIndex = -1;
         // Only the first selected hit counts; further selected hits lower in the list are ignored.
-        for (int i = 0; i < huttList.Count; i++)
+        for (int i = 0; i < hits.Count; i++)
         {
-            var huitem = huttList[i];
-            bool hutSel = huitem switch
+            var hit = hits[i];
+            bool isSelected = hit switch
             {
                 SymbolInstance s => _viewModel.SelectedSymbol?.Id == s.Id || _viewModel.SelectedSymbolIds.Contains(s.Id),
                 WireConnection w => _viewModel.SelectedWire?.Id == w.Id || _viewModel.SelectedWireIds.Contains(w.Id),
@@ -494,18 +494,18 @@ public partial class SchematicCanvas
                 SchematicImage img => _viewModel.SelectedImageIds.Contains(img.Id),
                 _ => false
             };
-            if (hutSel) { huttIdx = i; break; }
+            if (isSelected) { selectedIndex = i; break; }
         }
 
-        // When nothing in the hit list is selected, huttIdx stays -1 and the pick is index 0.
+        // When nothing in the hit list is selected, selectedIndex stays -1 and the pick is index 0.
         // Otherwise it is the next hit after the first selected one, wrapping around: with 3 hits
         // and index 2 selected, (2 + 1) % 3 picks index 0.
-        var hutPick = huttList[(huttIdx + 1) % huttList.Count];
+        var next = hits[(selectedIndex + 1) % hits.Count];
         _viewModel.ClearAllSelections();
 
         // Hit types other than these four fall through, so picking one leaves nothing selected
         // after the clear.
-        switch (hutPick)
+        switch (next)
         {
             case SymbolInstance sSym:
                 _viewModel.SelectedSymbolIds.Add(sSym.Id); _viewModel.SelectedSymbol = sSym; break;
