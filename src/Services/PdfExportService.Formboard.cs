@@ -486,7 +486,7 @@ namespace IxdeLor.Services
                         bool miss = i + 2 < spine.Count && (dx == 0) != (dy == 0);
                         if (miss)
                             reach = Math.Max(reach,
-                                FormboardCanvas.MissAlignedMarkerReach(width) + (double)FormboardCanvas.WirePenWidth / 2);
+                                FormboardCanvas.MissAlignedMarkerReach(width) + FormboardCanvas.WirePenWidth / 2);
                     }
                     // The reach applies to the points of the merged segments this wire belongs to,
                     // not to the wire's own spine.

@@ -347,8 +347,8 @@ public partial class SchematicCanvas
                         // The template origin as a fraction of the image is placed at the group
                         // center. Flipping mirrors only the horizontal fraction. For example,
                         // OriginX 100 of 400 px gives 0.25, or 0.75 when flipped.
-                        double ox = (double)hlTmpl.OriginX / hlImg.PixelWidth;
-                        double oy = (double)hlTmpl.OriginY / hlImg.PixelHeight;
+                        double ox = hlTmpl.OriginX / hlImg.PixelWidth;
+                        double oy = hlTmpl.OriginY / hlImg.PixelHeight;
                         var geometricOx = symbol.IsFlipped ? (1 - ox) : ox;
                         hlBounds = new Rect(
                             symbolSize.Width / 2 - geometricOx * imgW - 3,
