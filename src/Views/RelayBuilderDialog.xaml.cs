@@ -263,8 +263,7 @@ public partial class RelayBuilderDialog : Window
             RelayThrowType.SPST_NC => slot == 0 ? "COMMON" : slot == 1 ? "NC" : "Pin",
             _ => "Pin",
         };
-        string poleStr = poles > 1 ? $"P{pole} {contact}" : contact;
-        return poleStr;
+        return poles > 1 ? $"P{pole} {contact}" : contact;
     }
 
     private void PinNameBox_TextChanged(object sender, TextChangedEventArgs e)

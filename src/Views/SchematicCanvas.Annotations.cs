@@ -177,14 +177,12 @@ public partial class SchematicCanvas
         arrangeItem.Items.Add(aBack);
         menu.Items.Add(arrangeItem);
 
-        var dupeheader = DuplicateTool;
-        var dupeAnnotItem = new MenuItem { Header = dupeheader };
+        var dupeAnnotItem = new MenuItem { Header = DuplicateTool };
         dupeAnnotItem.Click += (s, e) => { _viewModel?.DuplicateAnnotation(annotation); RefreshCanvas(); };
         menu.Items.Add(dupeAnnotItem);
 
         menu.Items.Add(new Separator());
-        var deleteheader = DeleteTool;
-        var deleteAnnotItem = new MenuItem { Header = deleteheader };
+        var deleteAnnotItem = new MenuItem { Header = DeleteTool };
         deleteAnnotItem.Click += (s, e) =>
         {
             if (_viewModel != null)
