@@ -37,7 +37,7 @@ public partial class FormboardViewModel : ObservableObject
 
     /// <summary>
     /// Move a connection table by a delta — its auto X/Y nudge, or a user
-    /// drag of the free table (#607). Auto tables (derived from a wire end)
+    /// drag of the free table. Auto tables (derived from a wire end)
     /// store the offset on the owning node/splice; user tables move their
     /// own anchor. Once moved the table no longer follows its component.
     /// </summary>
@@ -64,7 +64,7 @@ public partial class FormboardViewModel : ObservableObject
 
     /// <summary>
     /// Nudge one of a component's MFG labels (designator / part number /
-    /// manufacturer) by a delta (#648), stored on the owning node as an
+    /// manufacturer) by a delta, stored on the owning node as an
     /// offset from its auto-stacked position.
     /// </summary>
     private void MoveLabelBy(Guid nodeId, string kind, double dx, double dy)
@@ -173,7 +173,7 @@ public partial class FormboardViewModel : ObservableObject
     public ObservableCollection<ConnectionTable> ConnectionTables { get; } = new();
     public ObservableCollection<DrawnWireSegment> DrawnWireSegments { get; } = new();
 
-    // New connector system (Phase A)
+    // Connector system
     public ObservableCollection<FormboardConnector> Connectors { get; } = new();
     public ObservableCollection<FormboardWireSegment> Segments { get; } = new();
     public ObservableCollection<WireTypeDefinition> WireTypes { get; } = new();
@@ -223,10 +223,10 @@ public partial class FormboardViewModel : ObservableObject
     private LengthUnit _lengthUnit = LengthUnit.Inch;
 
     /// <summary>
-    /// Form-board theme (#422): dark-grey surface for long design and review
+    /// Form-board theme: dark-grey surface for long design and review
     /// sessions, light by default. A view concern — canvas surface + floating
     /// panels follow it — but, like LengthUnit, stored with the project so it
-    /// survives save/reopen (#435).
+    /// survives save/reopen.
     /// </summary>
     [ObservableProperty]
     private bool _isDarkTheme;
@@ -311,7 +311,7 @@ public partial class FormboardViewModel : ObservableObject
     public void Undo()
     {
         // Restore passes are undo/redo itself, not new edits — keep the wire
-        // registry identities so live bindings survive (#564).
+        // registry identities so live bindings survive.
         using var _ = WireIdentityPolicy.RestoreScope();
         var action = UndoManager.Undo();
         if (action == null) return;

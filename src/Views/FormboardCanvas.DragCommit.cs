@@ -68,7 +68,7 @@ public partial class FormboardCanvas : UserControl
         _multiDragLightweight = false;
         try
         {
-            // SP8 BranchLabel half: if a sleeve/label was dragged, snap its wire end to its target
+            // If a sleeve/label was dragged, snap its wire end to its target
             // bundle's outgoing point so the two stay connected (no-op if a leader end was moved,
             // or when the drag was cancelled before any movement).
             if (_hasDragMoved && _dragTargetData is BranchLabel
@@ -82,7 +82,7 @@ public partial class FormboardCanvas : UserControl
                 if (_dragTargetData is BranchLabel snapLabel)
                     SnapSleeveToBundle(snapLabel, quiet: false);
             }
-            // SP9: a single-selection drag of a branch node offers to merge it onto a parent wire.
+            // A single-selection drag of a branch node offers to merge it onto a parent wire.
             // A multi-selection drag skips this.
             bool mergeApplied = false, undoCancelled = false;
             // A merge is offered only when at most one item is selected, so a multi-selection drag
@@ -163,7 +163,7 @@ public partial class FormboardCanvas : UserControl
                 if (labelNode?.Connector != null)
                     SaveNodeLabelLayoutAsPartDefault(labelNode);
             }
-            // SP10-Fix1: length constraints on the wires attached to a moved connector no longer
+            // Length constraints on the wires attached to a moved connector no longer
             // match their route, so they are cleared unless the wire keeps its measured lengths.
             if (_hasDragMoved
                 && (_dragTargetData is FormboardNode or FormboardSplice or BranchNode or FormboardLooseEnd)
@@ -189,7 +189,7 @@ public partial class FormboardCanvas : UserControl
                     }
                 }
             }
-            // R33-1: Merge pending undo sub-actions into one compound
+            // Merge pending undo sub-actions into one compound
             if (_nativeCurveDragBefore != null)
             {
                 CommitWireRoutingUndo(_nativeCurveDragBefore, "Reshape curve", LabelFollowUndoActions());
@@ -200,7 +200,7 @@ public partial class FormboardCanvas : UserControl
             {
                 LabelFollowUndoActions();
                 _multiDragUndo = null;
-                // SP10: lengths set on a route that this move actually reroutes are stale — the
+                // Lengths set on a route that this move actually reroutes are stale — the
                 // route no longer passes through the old points. An untouched wire keeps them.
                 if (_hasDragMoved)
                 {

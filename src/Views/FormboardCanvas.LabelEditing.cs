@@ -19,7 +19,7 @@ using Segment = IxdeLor.Models.FormboardWireSegment;
 namespace IxdeLor.Views
 {
     /// <summary>
-    /// Formboard Canvas for visual harness diagram viewing and editing (Phase 1)
+    /// Formboard Canvas for visual harness diagram viewing and editing
     /// </summary>
     public partial class FormboardCanvas : UserControl
     {

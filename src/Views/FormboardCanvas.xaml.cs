@@ -197,7 +197,7 @@ namespace IxdeLor.Views
             // The release-lock check runs first and may rewrite the tool through the ref. Because
             // requested is captured after it, only the rewrites made later in this method count as
             // reverts.
-            RefuseToolForReleaseLock(ref tool);   // Release-lock enforcement #4/#8 — connector mutations
+            RefuseToolForReleaseLock(ref tool);   // Release-lock enforcement — connector mutations
             // Captured before _currentTool is overwritten, so the event check at the end can tell
             // a real switch from re-selecting the same tool.
             var previous = _currentTool;

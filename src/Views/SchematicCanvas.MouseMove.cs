@@ -72,7 +72,7 @@ public partial class SchematicCanvas : UserControl
         {
             var delta = new Point(pos.X - _dragStart.X, pos.Y - _dragStart.Y);
 
-            // Stage 6.E: 4-px threshold before any visible response, so the
+            // 4-px threshold before any visible response, so the
             // jitter of a double-click is not read as a micro-drag.
             if (!_symbolDragEngaged)
             {
@@ -84,7 +84,7 @@ public partial class SchematicCanvas : UserControl
                 _symbolDragEngaged = true;
             }
 
-            // Stage 6.F: 8 ms minimum gap between intra-drag redraws, so rapid
+            // 8 ms minimum gap between intra-drag redraws, so rapid
             // mouse events don't saturate the dispatcher with unpainted work.
             int now = Environment.TickCount;
             // The int subtraction still gives the elapsed milliseconds when TickCount wraps, under
@@ -97,7 +97,7 @@ public partial class SchematicCanvas : UserControl
             // waypoints, even when only one symbol is dragged.
             if (_viewModel != null && (_multiDragInitialPositions.Count > 1 || _multiDragInitialWireWaypoints.Count > 0))
             {
-                // Stage 6.D: redraw ONLY what changed - moved symbols,
+                // Redraw ONLY what changed - moved symbols,
                 // wire endpoints, and selected visuals.
                 var multiDelta = new Point(pos.X - _dragStart.X, pos.Y - _dragStart.Y);
                 var multiDeltaSnapped = SnapToGrid(new Point(multiDelta.X, 0));
@@ -111,7 +111,7 @@ public partial class SchematicCanvas : UserControl
                     // added to the shared delta, so every group member shifts by the same amount
                     // and the layout inside the group is kept.
                     var pivot = new Point(dragPivotInitial.X + multiDx, dragPivotInitial.Y + multiDy);
-                    // Stage 7.1: magnetic alignment — same treatment the
+                    // Magnetic alignment — same treatment the
                     // single-symbol drag below gets.
                     var adjusted = ApplyPlacementAlignment(pivot, _multiDragInitialPositions.Keys);
                     multiDx += adjusted.X - pivot.X;
@@ -281,7 +281,7 @@ public partial class SchematicCanvas : UserControl
         {
             var pinDx = pos.X - _pinLabelDragStart.X;
             var pinDy = pos.Y - _pinLabelDragStart.Y;
-            // Stage 6.1: microdrag-threshold. Jitter between mouse-down and
+            // Microdrag threshold. Jitter between mouse-down and
             // mouse-up must not commit a new LabelOffset; the undo snapshot
             // is taken once the threshold is passed.
             if (!_pinLabelDragMovedPastThreshold)
@@ -321,7 +321,7 @@ public partial class SchematicCanvas : UserControl
         {
             var cDx = pos.X - _labelDragStart.X;
             var cDy = pos.Y - _labelDragStart.Y;
-            // Stage 7.1 microdrag-threshold: same reasoning as the pin-label
+            // Microdrag threshold: same reasoning as the pin-label
             // path - sub-pixel jitter must not commit a fresh LabelOffset.
             if (!_labelDragMovedPastThreshold)
             {
@@ -565,7 +565,7 @@ public partial class SchematicCanvas : UserControl
                 return;
             }
 
-            // Stage 6.1: lazy-snapshot for Ctrl+Z, deferred to the first
+            // Lazy snapshot for Ctrl+Z, deferred to the first
             // move so a bare click doesn't leave a phantom undo step.
             if (_connectorImageDragUndoPending)
             {
@@ -1141,7 +1141,7 @@ public partial class SchematicCanvas : UserControl
                 }
             }
 
-            // Pin hover highlight and wire color feedback (P1.2)
+            // Pin hover highlight and wire color feedback
             if (_viewModel != null)
             {
                 var pinMousePos = new Point2D(pos.X, pos.Y);
@@ -1237,7 +1237,7 @@ public partial class SchematicCanvas : UserControl
         // Selection rectangle
         if (_isSelecting)
         {
-            // Stage 7.1: if the button was released outside the canvas, the
+            // If the button was released outside the canvas, the
             // MouseUp was lost - resync from the live button state and clear
             // the rectangle here.
             if (e.LeftButton != MouseButtonState.Pressed)

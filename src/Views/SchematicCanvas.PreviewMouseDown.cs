@@ -180,12 +180,11 @@ namespace IxdeLor.Views
                                     (_viewModel?.SelectedAnnotationIds.Count ?? 0);
 
                 // ── 2. Label hit test (single selection only) — DEFERRED clear ──
-                // UR-M26 ONLY: "a left-click on a designator or attribute value
-                // SHALL move only that label just clicked" — that is explicitly
-                // about the SINGLE-selected symbol. The 2.0 multi-label-cluster
-                // behaviors (UR-2.14.5 / 2.18.8 / 2.19.7 / 2.20.11 / 2.21.0 …)
-                // are about the MULTI-selected group and REMAIN in effect when
-                // totalSelected > 1 — don't change the multi path.
+                // With at most one item selected, a left-click on a designator or
+                // attribute value moves only the label just clicked. With more than
+                // one item selected (totalSelected > 1) this label check is skipped,
+                // so the selected group keeps its multi-label behaviour; don't change
+                // that multi-selection path.
                 if (_viewModel != null && totalSelected <= 1)
                 {
                     // Check label hit FIRST against the actual hit-tested visual
@@ -279,7 +278,7 @@ namespace IxdeLor.Views
                                 _dragLabelSymbol = hsym;
                                 _draggedLabelType = hlt;
                                 _labelDragStart = pos1;
-                                // URM 2.25.2 — capture this label's snap-aware frame so
+                                // Capture this label's snap-aware frame so
                                 // _dragSnapTargets (built lazily on first drag move) knows
                                 // exactly which rect the user started dragging. Frame stays
                                 // unchanged for the whole drag (labels don't resize on drag).
@@ -441,7 +440,7 @@ namespace IxdeLor.Views
                                 _viewModel.SelectedWireLabelIds.Clear();
                                 _viewModel.SelectedSymbol = null;
                                 _viewModel.SelectedWire = null;
-                                // URM 2.22.2: left-drag an image MUST move the WHOLE CO-SELECTED SET
+                                // Left-drag an image MUST move the WHOLE CO-SELECTED SET
                                 // that was already toggled into the selection via ctrl+click. Never
                                 // replace that set. Snapshot every currently-selected image id's
                                 // offset so the block-move applies the same delta to every one.
@@ -640,7 +639,7 @@ namespace IxdeLor.Views
                                               + _viewModel.SelectedImageIds.Count
                                               + _viewModel.SelectedDimensionIds.Count;
 
-                            // URM 2.26.2 — Plain left-click on a MULTI-SELECTED wire does NOT switch
+                            // Plain left-click on a MULTI-SELECTED wire does NOT switch
                             // into an individual wire drag. Dispatch to StartSelectionDrag (the same
                             // path the body drag uses) so the whole co-selected set moves in one
                             // operation.
@@ -680,7 +679,7 @@ namespace IxdeLor.Views
                             // Straighten 3-collinear-point zigzag artifacts on the pre-drag
                             // waypoint list so the immediately-entered drag doesn't spawn a
                             // draggable marker on a 0.5 mm stair-step that no longer renders.
-                            // No-op on SPLINE-saved wires; 0.5 mm threshold. URM: 2.8.7.
+                            // No-op on SPLINE-saved wires; 0.5 mm threshold.
                             var mousePos = new Point2D(pos1.X, pos1.Y);
                             // This runs before the waypoint and segment hit tests so the indices
                             // they return refer to the cleaned list rather than the pre-cleanup
@@ -747,7 +746,7 @@ namespace IxdeLor.Views
                             return;
                         }
 
-                        // --- Shape annotation click (drag support for rect v5.96I) ---
+                        // --- Shape annotation click (drag support for rect) ---
                         var shapeAnn = fe.Tag as ShapeAnnotation;
                         if (shapeAnn != null)
                         {
