@@ -179,13 +179,13 @@ namespace IxdeLor.Views
                         double h = w * ((double)img.PixelHeight / img.PixelWidth);
                         double originFracX = img.PixelWidth > 0 ? tpl.OriginX / img.PixelWidth : 0.5;
                         double originFracY = img.PixelHeight > 0 ? tpl.OriginY / img.PixelHeight : 0.5;
-                        // Despite the name this is the full box size: twice the larger share on
+                        // The full box size: twice the larger share on
                         // either side of the origin, so a box centred on the anchor still covers
                         // the whole image. Example: origin at 25% of a 40-wide image gives 2 *
                         // 0.75 * 40 = 60.
-                        double halfW = 2 * Math.Max(originFracX, 1.0 - originFracX) * w;
-                        double halfH = 2 * Math.Max(originFracY, 1.0 - originFracY) * h;
-                        return new Size(halfW, halfH);
+                        double boxW = 2 * Math.Max(originFracX, 1.0 - originFracX) * w;
+                        double boxH = 2 * Math.Max(originFracY, 1.0 - originFracY) * h;
+                        return new Size(boxW, boxH);
                     }
                 }
             }
