@@ -357,12 +357,12 @@ public partial class FormboardViewModel : ObservableObject
         {
             // The hit area is a square centred on the node with a side of 90 × ImageScale. At
             // scale 0.5 it reaches 22.5 units on each side.
-            var radius = 90 * node.ImageScale;
+            var side = 90 * node.ImageScale;
             var bounds = new Rect2D(
-                node.Position.X - radius / 2,
-                node.Position.Y - radius / 2,
-                radius,
-                radius);
+                node.Position.X - side / 2,
+                node.Position.Y - side / 2,
+                side,
+                side);
 
             if (bounds.Contains(position))
                 return node;
