@@ -1154,10 +1154,6 @@ public class RapidHarnessImportService
     /// Example: 96 source units become 72 pt.
     /// </summary>
     private const double RhUnitsToPoints = 0.75; // 96 dots/inch -> 72 pt/inch
-    /// <summary>
-    /// This also serves as points per inch in DimensionInPoints.
-    /// </summary>
-    private const double SheetMargin = 72.0;
     private static readonly Size2D TableHalfExtent = new(170, 120);
 
     internal static void UpgradePrintedLayout(FormboardData fb)
@@ -1268,9 +1264,9 @@ public class RapidHarnessImportService
         // 595.3 pt.
         return (((string?)Prop(value, "unit"))?.ToLowerInvariant()) switch
         {
-            "in" => amount * SheetMargin,
-            "mm" => amount * SheetMargin / 25.4,
-            "cm" => amount * SheetMargin / 2.54,
+            "in" => amount * LengthService.PointsPerInch,
+            "mm" => amount * LengthService.PointsPerInch / 25.4,
+            "cm" => amount * LengthService.PointsPerInch / 2.54,
             "pt" => amount,
             _ => 0
         };
