@@ -291,8 +291,8 @@ public class RapidHarnessImportService
             : NormalizeAndSize(fb);
         fb.PrintSize = FormboardPrintSize.Custom;
         // Points to inches. Example: a 792 pt height gives 11 in.
-        fb.CustomWidth = width / 72.0;
-        fb.CustomHeight = height / 72.0;
+        fb.CustomWidth = width / LengthService.PointsPerInch;
+        fb.CustomHeight = height / LengthService.PointsPerInch;
         // A square sheet comes out as Portrait.
         fb.Orientation = width > height ? SheetOrientation.Landscape : SheetOrientation.Portrait;
         // Success needs at least one connector, splice or loose end. A design with only wires or
@@ -649,7 +649,7 @@ public class RapidHarnessImportService
             // With nothing placed, the sheet is 612×792 pt (8.5×11 in), and nothing is shifted.
             return (612, 792);
         }
-        const double margin = 72;
+        const double margin = LengthService.PointsPerInch;
         double minX = xs.Min(), minY = ys.Min();
         // Example: x from 100 to 500 gives a width of 400 + 144 = 544, and a shift of 72 − 100 =
         // −28.
