@@ -136,10 +136,10 @@ public partial class SchematicCanvas
             tb.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             var d = tb.DesiredSize;
             // The box adds padding on both sides plus 4. For example, text measuring 80x16 with
-            // padding 5 gives 94x30. Width never drops below DuplicateOffset and height never
+            // padding 5 gives 94x30. Width never drops below 30 and height never
             // drops below 20.
             annotation.Size = new Size2D(
-                Math.Max(DuplicateOffset, d.Width  + updated.Padding * 2 + 4),
+                Math.Max(30, d.Width  + updated.Padding * 2 + 4),
                 Math.Max(20, d.Height + updated.Padding * 2 + 4));
         }
 

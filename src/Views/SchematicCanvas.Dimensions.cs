@@ -255,7 +255,7 @@ namespace IxdeLor.Views
             double height = measureText.DesiredSize.Height + ann.Padding * 2 + 4;
 
             // An "auto" text colour becomes black, and a "transparent" background or border
-            // becomes fully transparent (#00000000). Size is never narrower than DuplicateOffset
+            // becomes fully transparent (#00000000). Size is never narrower than 30
             // or lower than 20.
             return new TextAnnotation
             {
@@ -285,7 +285,7 @@ namespace IxdeLor.Views
                     _        => VerticalAlignmentOption.Center
                 },
                 Rotation            = ann.Rotation,
-                Size                = new Size2D(Math.Max(DuplicateOffset, width), Math.Max(20, height))
+                Size                = new Size2D(Math.Max(30, width), Math.Max(20, height))
             };
         }
 

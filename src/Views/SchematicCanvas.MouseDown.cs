@@ -263,7 +263,7 @@ namespace IxdeLor.Views
                     CompleteWireToPin(sym.Id, pin.Id, new Point(abs.X, abs.Y), open90Degree: false);
                     return;
                 }
-                var spliceHit = _viewModel?.FindSpliceAtPosition(pos, DuplicateOffset);
+                var spliceHit = _viewModel?.FindSpliceAtPosition(pos, 30.0);
                 if (spliceHit != null)
                 {
                     // A splice whose id matches _wireStartSymbolId is not used as the end, so the

@@ -202,7 +202,7 @@ namespace IxdeLor.Views
                 case SymbolType.Inductor:
                 case SymbolType.Fuse:
                     length = 70;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Capacitor:
                     length = 70;
@@ -211,15 +211,15 @@ namespace IxdeLor.Views
                 case SymbolType.Diode:
                 case SymbolType.LED:
                     length = 70;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Ground:
-                    length = DuplicateOffset;
-                    height = DuplicateOffset;
+                    length = 30;
+                    height = 30;
                     break;
                 case SymbolType.Power:
                     length = 26;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Battery:
                     length = 70;
@@ -237,7 +237,7 @@ namespace IxdeLor.Views
                 case SymbolType.Switch:
                 case SymbolType.Pushbutton:
                     length = 70;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Relay:
                     length = 80;
@@ -256,12 +256,12 @@ namespace IxdeLor.Views
                     break;
                 case SymbolType.Splice:
                 case SymbolType.Junction:
-                    length = DuplicateOffset;
-                    height = DuplicateOffset;
+                    length = 30;
+                    height = 30;
                     break;
                 case SymbolType.TestPoint:
                     length = 20;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.RingTerminal:
                     length = 64;

@@ -88,7 +88,7 @@ namespace IxdeLor.Views
                 else
                 {
                     // Check if clicking on an existing splice marker to start from it.
-                    var spliceWire = _viewModel.FindSpliceAtPosition(hitPoint, DuplicateOffset);
+                    var spliceWire = _viewModel.FindSpliceAtPosition(hitPoint, 30.0);
                     if (spliceWire != null)
                     {
                         var spliceStart = new Point(spliceWire.Position.X, spliceWire.Position.Y);
@@ -177,7 +177,7 @@ namespace IxdeLor.Views
 
                 // Check if there's an existing splice/junction nearby to connect to.
                 // Prevent completing onto the same splice the wire started from.
-                var nearbySplice = _viewModel.FindSpliceAtPosition(hitPoint, DuplicateOffset);
+                var nearbySplice = _viewModel.FindSpliceAtPosition(hitPoint, 30.0);
                 // The starting splice is excluded here as well. Without a splice the click only
                 // adds a waypoint and the wire stays open.
                 if (nearbySplice != null && nearbySplice.Id != _wireStartSymbolId)
@@ -783,7 +783,7 @@ namespace IxdeLor.Views
                     if (_wireStartSymbolId.HasValue)
                     {
                         // The end is resolved like a click would be: a pin first, then a splice
-                        // within DuplicateOffset, otherwise unattached.
+                        // within 30, otherwise unattached.
                         var endHit = _viewModel.FindPinAtPosition(new Point2D(endPoint.X, endPoint.Y), 20.0);
                         Guid? endSymbolId = null;
                         Guid? endPinId = null;
@@ -795,7 +795,7 @@ namespace IxdeLor.Views
                         }
                         else
                         {
-                            var nearbySpliceCheck = _viewModel.FindSpliceAtPosition(new Point2D(endPoint.X, endPoint.Y), DuplicateOffset);
+                            var nearbySpliceCheck = _viewModel.FindSpliceAtPosition(new Point2D(endPoint.X, endPoint.Y), 30.0);
                             if (nearbySpliceCheck != null)
                             {
                                 endSymbolId = nearbySpliceCheck.Id;
