@@ -510,7 +510,7 @@ namespace IxdeLor.Views
             double w = sideLen, lip = sideLen, h = squareSide * 1.5 * 72;
 
             // A band that differs from the default dimensions was customized — honor it.
-            bool customized = label.BandWidth != DimensionSnapRadius || label.BandHeight != 40;
+            bool customized = label.BandWidth != 30 || label.BandHeight != 40;
             // When customized, the stored band width and height are used. The lip is capped at 24,
             // or at the width if that is smaller.
             if (customized)

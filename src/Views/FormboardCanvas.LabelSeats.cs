@@ -25,8 +25,8 @@ namespace IxdeLor.Views
             if (_viewModel == null || _clipboardElement == null) return;
             _pasteCount++;
             // Each paste lands further out than the previous one, so repeated pastes do not stack.
-            // The third paste sits 3 × DimensionSnapRadius right and down from the source.
-            double offset = DimensionSnapRadius * _pasteCount;
+            // The third paste sits 3 × 30 right and down from the source.
+            double offset = 30.0 * _pasteCount;
 
             switch (_clipboardElement)
             {

@@ -27,9 +27,9 @@ public partial class FormboardCanvas
 
         Point2D? ctrl = null;
         var chordLen = Math.Sqrt(Math.Pow(segment.End.X - segment.Start.X, 2) + Math.Pow(segment.End.Y - segment.Start.Y, 2));
-        // Segments no longer than DimensionSnapRadius are only flagged as splines, with no control
+        // Segments no longer than 30 are only flagged as splines, with no control
         // point added.
-        if (chordLen > DimensionSnapRadius)
+        if (chordLen > 30)
         {
             double midX = (segment.Start.X + segment.End.X) / 2;
             double midY = (segment.Start.Y + segment.End.Y) / 2;

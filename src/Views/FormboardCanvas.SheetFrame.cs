@@ -222,13 +222,13 @@ namespace IxdeLor.Views
 
             // Divider Lines
             // Global Project Region divider
-            AddFbTitleBlockLine(x, y + DimensionSnapRadius, x + blockW, y + DimensionSnapRadius);
+            AddFbTitleBlockLine(x, y + 30, x + blockW, y + 30);
             // Middle split divider
             AddFbTitleBlockLine(x, y + 55, x + blockW, y + 55);
             // Description/Sheet divider
             AddFbTitleBlockLine(x, y + 75, x + blockW, y + 75);
             // Vertical divider inside middle split
-            AddFbTitleBlockLine(x + 200, y + DimensionSnapRadius, x + 200, y + 55);
+            AddFbTitleBlockLine(x + 200, y + 30, x + 200, y + 55);
             // Vertical divider inside Description/Sheet
             AddFbTitleBlockLine(x + 300, y + 55, x + 300, y + 75);
             // Vertical divider inside Sheet split
