@@ -155,14 +155,14 @@ public partial class FormboardCanvas : UserControl
                             System.Globalization.CultureInfo.InvariantCulture,
                             FlowDirection.LeftToRight,
                             LabelTypeface,
-                            FormboardCanvas.MaxZoom,
+                            10,
                             dark ? Brushes.Beige : Brushes.Black,
                             dpi);
                         _labels[(entries, dark)] = ft;
                     }
-                    // The text is centred horizontally on mid and lifted by MaxZoom, the same
+                    // The text is centred horizontally on mid and lifted by 10, the same
                     // value used as its font size, so it sits above the wire rather than on it.
-                    dc.DrawText(ft, new Point(mid.X - ft.Width / 2, mid.Y - FormboardCanvas.MaxZoom - ft.Height / 2));
+                    dc.DrawText(ft, new Point(mid.X - ft.Width / 2, mid.Y - 10 - ft.Height / 2));
                 }
             }
         }

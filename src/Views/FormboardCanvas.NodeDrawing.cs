@@ -304,7 +304,7 @@ namespace IxdeLor.Views
                 var nameText = new CanvasText
                 {
                     Text = node.EffectivePartNumber,
-                    FontSize = MaxZoom,
+                    FontSize = 10,
                     Foreground = Brushes.Gray,
                     TextWrapping = TextWrapping.Wrap,
                     Width = width - 8

@@ -123,9 +123,9 @@ namespace IxdeLor.Views
 
             if (majorGridBrush is SolidColorBrush major)
             {
-                // Major lines are spaced at spacing * MaxZoom, so they scale with the minor pitch
+                // Major lines are spaced at spacing * 10, so they scale with the minor pitch
                 // rather than sitting at a fixed distance.
-                layer.Children.Add(GridTileRectangle(width, height, spacing * MaxZoom, major.Color, 0.5));
+                layer.Children.Add(GridTileRectangle(width, height, spacing * 10, major.Color, 0.5));
             }
         }
 

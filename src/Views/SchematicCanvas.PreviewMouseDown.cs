@@ -882,7 +882,7 @@ namespace IxdeLor.Views
                             var symRect = new Rect(
                                 sym.Position.X - s.Width / 2 - 5,
                                 sym.Position.Y - s.Height / 2 - 5,
-                                s.Width + MaxZoom, s.Height + MaxZoom);
+                                s.Width + 10, s.Height + 10);
                             // The first hit breaks the scan, so only one symbol is ever taken from
                             // this fallback.
                             if (symRect.Contains(pos1)) { onSymbol = sym; break; }

@@ -292,7 +292,7 @@ namespace IxdeLor.Views
             var wp1 = wire.Waypoints[1];
 
             // Position near the start of the wire
-            var x = (wp0.X + wp1.X) / 2.0 - MaxZoom;
+            var x = (wp0.X + wp1.X) / 2.0 - 10;
             // The label sits 15 units above the midpoint of the first segment.
             var y = (wp0.Y + wp1.Y) / 2.0 - 15;
 
