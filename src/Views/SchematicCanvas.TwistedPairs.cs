@@ -138,7 +138,7 @@ public partial class SchematicCanvas : UserControl
                 double pathS = arcLen[s];
 
                 // Wave direction: from the center curve around this sample.
-                int w0 = Math.Min(MaxZoomHistory, (numSamples / 4));
+                int w0 = Math.Min(10, (numSamples / 4));
                 int idx0 = Math.Max(0, s - w0);
                 int idx1 = Math.Min(numSamples - 1, s + w0);
                 double waveTangentX = wp[idx1].X - wp[idx0].X;
