@@ -348,7 +348,7 @@ namespace IxdeLor.Services
                 SymbolType.Capacitor => new Size(70 * scale, 36 * scale),
                 SymbolType.Diode or SymbolType.LED => new Size(70 * scale, 30 * scale),
                 SymbolType.Ground => new Size(30 * scale, 30 * scale),
-                SymbolType.Power => new Size(HarnessReach * scale, 30 * scale),
+                SymbolType.Power => new Size(26 * scale, 30 * scale),
                 SymbolType.Battery => new Size(70 * scale, 40 * scale),
                 SymbolType.TransistorNPN or SymbolType.TransistorPNP => new Size(70 * scale, 50 * scale),
                 SymbolType.MOSFET => new Size(70 * scale, 50 * scale),
