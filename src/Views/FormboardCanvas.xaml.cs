@@ -49,7 +49,6 @@ namespace IxdeLor.Views
         private WpfPoint? _pendingLibraryPlacePoint;
         private List<MergedWireSegment> _labelSeatMerged;
         private List<Geometry> _harnessLoomMasks;
-        public const int HarnessExportMaxPixels = 8192;
         private bool _dragCarriesTable;
         private const string ImageFileFilter = "Image Files (*.png;*.jpg;*.jpeg;*.bmp;*.gif)|*.png;*.jpg;*.jpeg;*.bmp;*.gif|All Files (*.*)|*.*";
         private List<MergedWireSegment> _staticMergedSegments;
