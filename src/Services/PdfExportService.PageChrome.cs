@@ -622,7 +622,7 @@ namespace IxdeLor.Services
             if (watermark == null) return;
             var pdfFont = CreateFont("Arial", DrawingRelease.WatermarkFontSize(watermark, pw, ph), bold: true);
             // 255 × 0.12 rounds to an alpha of 31.
-            var pdfBrush = new XSolidBrush(XColor.FromArgb((int)Math.Round(255 * 0.12), 0, 0, 0)); // 12% black
+            var pdfBrush = new XSolidBrush(XColor.FromArgb((int)Math.Round(255 * DrawingRelease.WatermarkOpacity), 0, 0, 0)); // 12% black
             var pdfState = gfx.Save();
             try
             {
@@ -630,7 +630,7 @@ namespace IxdeLor.Services
                 // frame, -45 makes the text rise from left to right. The finally block restores
                 // the state even when drawing throws.
                 gfx.TranslateTransform(pw / 2, ph / 2);
-                gfx.RotateTransform(-45);
+                gfx.RotateTransform(DrawingRelease.WatermarkAngle);
                 gfx.DrawString(watermark, pdfFont, pdfBrush, new XPoint(0, 0), XStringFormats.Center);
             }
             finally { gfx.Restore(pdfState); }
@@ -645,12 +645,12 @@ namespace IxdeLor.Services
             double blockX = centered ? ((pw - 400) / 2) : (pw - 400 - 20);
             double blockY = ph - 100 - 20;
             string stamp = DrawingRelease.StampText(sheet);
-            var stampFont = CreateFont("Arial", 9, bold: true);
+            var stampFont = CreateFont("Arial", DrawingRelease.StampFontSize, bold: true);
             var stampSize = gfx.MeasureString(stamp, stampFont);
             // The stamp's right edge lines up with the title block's right edge. It sits 4 above
             // the block and is 14 high, with 10 added to the text width.
-            var stampRect = new XRect(blockX + 400 - stampSize.Width - 10, blockY - 4 - 14,
-                                       stampSize.Width + 10, 14);
+            var stampRect = new XRect(blockX + 400 - stampSize.Width - 10, blockY - DrawingRelease.StampGap - DrawingRelease.StampHeight,
+                                       stampSize.Width + 10, DrawingRelease.StampHeight);
             gfx.DrawRectangle(new XPen(XColors.Black, 1), XBrushes.White, stampRect);
             gfx.DrawString(stamp, stampFont, XBrushes.Black, stampRect, XStringFormats.Center);
         }

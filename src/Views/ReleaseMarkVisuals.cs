@@ -29,7 +29,7 @@ internal static class ReleaseMarkVisuals
             FontWeight = FontWeights.Black,
             FontFamily = FontCache.Get("Segoe UI"),
             Foreground = darkPaper ? Brushes.White : Brushes.Black,
-            Opacity = 0.12,
+            Opacity = DrawingRelease.WatermarkOpacity,
             IsHitTestVisible = false
         };
         // DesiredSize stays zero until the element is measured, and the centring below depends on
@@ -40,7 +40,7 @@ internal static class ReleaseMarkVisuals
         // Rotating about the element's own centre keeps the text centred on the sheet. A render
         // transform does not change the Canvas position set above.
         tb.RenderTransformOrigin = new Point(0.5, 0.5);
-        tb.RenderTransform = new RotateTransform(-45);
+        tb.RenderTransform = new RotateTransform(DrawingRelease.WatermarkAngle);
         return tb;
     }
 
@@ -55,7 +55,7 @@ internal static class ReleaseMarkVisuals
         var tb = new CanvasText
         {
             Text = DrawingRelease.StampText(sheet),
-            FontSize = 9,
+            FontSize = DrawingRelease.StampFontSize,
             FontWeight = FontWeights.Bold,
             FontFamily = FontCache.Get("Segoe UI"),
             Foreground = Brushes.Black,
@@ -66,7 +66,7 @@ internal static class ReleaseMarkVisuals
             Background = Brushes.White,
             BorderBrush = Brushes.Black,
             BorderThickness = new Thickness(1),
-            Height = 14,
+            Height = DrawingRelease.StampHeight,
             Padding = new Thickness(5, 0, 5, 0),
             Child = tb,
             IsHitTestVisible = false
@@ -76,7 +76,7 @@ internal static class ReleaseMarkVisuals
         border.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         Canvas.SetLeft(border, tbX + tbWidth - border.DesiredSize.Width);
         // 18 is the 14-unit stamp height plus a 4-unit gap.
-        Canvas.SetTop(border, tbY - 4 - 14);   // just above the title block's top edge
+        Canvas.SetTop(border, tbY - DrawingRelease.StampGap - DrawingRelease.StampHeight);   // just above the title block's top edge
         return border;
     }
 }
