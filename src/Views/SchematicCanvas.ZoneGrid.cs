@@ -347,7 +347,7 @@ namespace IxdeLor.Views
             var now = DateTime.UtcNow;
             // Allows at most one redraw per 32 ms while dragging. Calls inside the window are
             // dropped, not queued, so the last move may stay undrawn until another refresh.
-            if ((now - _lastDragRefresh).TotalMilliseconds >= 32)
+            if ((now - _lastDragRefresh).TotalMilliseconds >= DragRefreshIntervalMs)
             {
                 _lastDragRefresh = now;
                 RefreshCanvas();
