@@ -288,7 +288,7 @@ public partial class SchematicCanvas : UserControl
             {
                 // This threshold is a sum of axes: (2,1) is ignored and (2,2) passes. The undo
                 // snapshot is taken once, just before the first real change.
-                if (Math.Abs(pinDx) + Math.Abs(pinDy) < 3) return;
+                if (Math.Abs(pinDx) + Math.Abs(pinDy) < LabelDragThreshold) return;
                 _pinLabelDragMovedPastThreshold = true;
                 _viewModel?.SaveUndoState();
             }
@@ -327,7 +327,7 @@ public partial class SchematicCanvas : UserControl
             {
                 // This uses the same summed 3-unit threshold and one-time undo snapshot as the
                 // pin-label drag.
-                if (Math.Abs(cDx) + Math.Abs(cDy) < 3) return;
+                if (Math.Abs(cDx) + Math.Abs(cDy) < LabelDragThreshold) return;
                 _labelDragMovedPastThreshold = true;
                 _viewModel?.SaveUndoState();
             }
