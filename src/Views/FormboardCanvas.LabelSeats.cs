@@ -374,7 +374,7 @@ namespace IxdeLor.Views
                 // Only a wire whose path passes strictly closer than 6 units to the seat point can
                 // claim the label. The closest such wire wins, so a label farther than 6 from
                 // every wire stays unseated.
-                double best = 6;
+                double best = LabelSeatTolerance;
                 foreach (var w in vm.Wires)
                 {
                     if (routingWireIds != null && !routingWireIds.Contains(w.Id)) continue;
