@@ -110,7 +110,7 @@ public partial class PdfExportService
         gfx.DrawRectangle(whiteBrush, left - cell, top - cell, sizePts + 2 * cell, sizePts + 2 * cell);
 
         // Clamp marker ID to dictionary size
-        markerId = ((markerId % 250) + 250) % 250;
+        markerId = ((markerId % ArucoDict6x6.MarkerCount) + ArucoDict6x6.MarkerCount) % ArucoDict6x6.MarkerCount;
 
         // Draw 8x8 grid: 1-cell black border + 6x6 data bits
         for (int row = 0; row < 8; row++)
