@@ -92,10 +92,10 @@ namespace IxdeLor.Services
                     {
                         // Both axes use a gap of 24. The returned paper length replaces the crop
                         // size as the size the page is laid out for.
-                        var (bands, paper) = PrintPages.CloseUp(cropX, cropW, pieceRects.Select(r => (r.X, r.Width)), 24);
+                        var (bands, paper) = PrintPages.CloseUp(cropX, cropW, pieceRects.Select(r => (r.X, r.Width)), PrintPages.CloseUpGap);
                         cropBandsX = bands;
                         driverX = paper;
-                        var (bandsY, paperY) = PrintPages.CloseUp(cropY, cropH, pieceRects.Select(r => (r.Y, r.Height)), 24);
+                        var (bandsY, paperY) = PrintPages.CloseUp(cropY, cropH, pieceRects.Select(r => (r.Y, r.Height)), PrintPages.CloseUpGap);
                         cropBandsY = bandsY;
                         driverY = paperY;
                     }
