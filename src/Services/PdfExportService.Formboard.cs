@@ -311,10 +311,10 @@ namespace IxdeLor.Services
                     var state = gfx.Save();
                     try
                     {
-                        gfx.IntersectClip(new XRect(36, 36, t.Width, t.Height));
+                        gfx.IntersectClip(new XRect(PrintTiles.Margin, PrintTiles.Margin, t.Width, t.Height));
                         // Each tile has a 36-point (half-inch) margin. This shift puts sheet point
                         // (t.X, t.Y) at paper (36, 36).
-                        gfx.TranslateTransform(36 - t.X, 36 - t.Y);
+                        gfx.TranslateTransform(PrintTiles.Margin - t.X, PrintTiles.Margin - t.Y);
                         gfx.DrawImage(artwork, 0, 0, sheetW, sheetH);
                         // Seams and ticks are drawn in sheet coordinates inside the clip, so each
                         // page shows only the seams within its window. With StepX 500, seams fall
@@ -326,14 +326,14 @@ namespace IxdeLor.Services
                             // Ticks are 10 points long. They start 1 inch in and repeat every 2
                             // inches (72, 216, 360...), at the same sheet positions on both sides
                             // of a seam, so neighbouring pages can be matched tick to tick.
-                            for (double y = 72; y < sheetH; y += 144)
+                            for (double y = PrintTiles.TickSpacing / 2; y < sheetH; y += PrintTiles.TickSpacing)
                                 gfx.DrawLine(markPen, x - 5, y, x + 5, y);
                         }
                         for (int r = 1; r < grid.Rows; r++)
                         {
                             double y = r * grid.StepY;
                             gfx.DrawLine(seamPen, 0, y, sheetW, y);
-                            for (double x = 72; x < sheetW; x += 144)
+                            for (double x = PrintTiles.TickSpacing / 2; x < sheetW; x += PrintTiles.TickSpacing)
                                 gfx.DrawLine(markPen, x, y - 5, x, y + 5);
                         }
                     }
@@ -345,9 +345,9 @@ namespace IxdeLor.Services
                     // Where the page being printed on the sheet ends, so it can be trimmed exactly.
                     // Drawn on the page's near edges only.
                     if (left1)
-                        gfx.DrawLine(cutPen, 36, above ? 0 : 36, 36, paperHeight);
+                        gfx.DrawLine(cutPen, PrintTiles.Margin, above ? 0 : PrintTiles.Margin, PrintTiles.Margin, paperHeight);
                     if (above)
-                        gfx.DrawLine(cutPen, left1 ? 0 : 36, 36, paperWidth, 36);
+                        gfx.DrawLine(cutPen, left1 ? 0 : PrintTiles.Margin, PrintTiles.Margin, paperWidth, PrintTiles.Margin);
 
                     gfx.DrawString(t.Name, boldFont, accent,
                         new XRect(38, 9, 60, 12), left);
