@@ -207,8 +207,8 @@ public partial class FormboardCanvas
                             // Print pages have their own minimum size, so they
                             // bypass the generic 4-unit annotation gate.
                             if (_viewModel != null &&
-                                Math.Abs(end.X - start.X) >= 24 &&
-                                Math.Abs(end.Y - start.Y) >= 24)
+                                Math.Abs(end.X - start.X) >= PrintPages.MinimumSide &&
+                                Math.Abs(end.Y - start.Y) >= PrintPages.MinimumSide)
                             {
                                 _viewModel.Data.ShowPrintPages = true;
                                 _viewModel.AddShape(PrintPages.Create(start, end, _viewModel.Shapes));

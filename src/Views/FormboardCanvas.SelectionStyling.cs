@@ -21,7 +21,7 @@ namespace IxdeLor.Views
             // Each side stays at least 24 units from the anchor, so the page can neither collapse
             // nor flip past it. For example, with the anchor at X=100 and a left corner dragged to
             // X=90, x becomes min(90, 76) = 76.
-            double min = 24;
+            double min = PrintPages.MinimumSide;
             bool left = _resizingPrintPageCorner == 0 || _resizingPrintPageCorner == 3;
             bool top = _resizingPrintPageCorner is 0 or 1;
             double x = left ? Math.Min(position.X, _resizingPrintPageAnchor.X - min)
