@@ -49,9 +49,9 @@ public static class CoveringDimensions
         if (!double.IsFinite(bundleDiameterMm) || bundleDiameterMm <= 0)
             bundleDiameterMm = BundleDiameterService.WireOuterDiameterMm(null);
         var inches = bundleDiameterMm / 25.4;
-        // The 0.8 matches CoveringFitService.MaxFill. An 8 mm bundle is 0.315 in, which gives
+        // CoveringFitService.MaxFill is 0.8. An 8 mm bundle is 0.315 in, which gives
         // 0.394 in.
-        var inchesPerUnit = inches / 0.8;
+        var inchesPerUnit = inches / CoveringFitService.MaxFill;
         // When no standard size holds the bundle, split loom keeps the divided width.
         if (type == CoveringType.SplitLoom
             && CoveringFitService.NominalInches(CoveringFitService.RecommendSize(inches)) is double next)
