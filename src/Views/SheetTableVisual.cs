@@ -107,10 +107,10 @@ namespace IxdeLor.Views
                         FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
                         Foreground = ink,
                         TextWrapping = TextWrapping.Wrap,
-                        LineHeight = fontSize * 1.25,
+                        LineHeight = fontSize * SheetTableLayout.LineHeightFactor,
                         LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                         VerticalAlignment = VerticalAlignment.Center,
-                        Margin = new Thickness(5, 0, 5, 0),
+                        Margin = new Thickness(SheetTableLayout.CellPaddingX, 0, SheetTableLayout.CellPaddingX, 0),
                         TextAlignment = alignment switch
                         {
                             "Center" => TextAlignment.Center,
