@@ -25,7 +25,7 @@ internal static class ZukenNativeTopology {
             var position = canvas(sourceNode.First().Value);
             // The first matching wire becomes the parent, and the rest become connected branches.
             var wires = board.Wires.Where(w => w.ZukenSource.Segments.Any(span => segments[span.SourceId].Nodes.ContainsKey(sourceNode.Key))
-                && w.Waypoints.Any(p => p.DistanceTo(position) <= 0.0000001)).ToList();
+                && w.Waypoints.Any(p => p.DistanceTo(position) <= ZukenGeometry.JoinTolerancePoints)).ToList();
             if (wires.Count == 0) continue;
             board.BranchNodes.Add(new BranchNode {
                 ZukenNodeId = sourceNode.Key, Position = position,
@@ -43,7 +43,7 @@ internal static class ZukenNativeTopology {
             // with a branch at index 2 give boundaries [0, 2, 4], so legs 0 and 1.
             for (int i = 1; i < points.Count - 1; i++)
                 if (board.BranchNodes.Any(b => (b.ParentWireId == wire.Id || b.ConnectedBranches.Contains(wire.Id))
-                    && b.Position.DistanceTo(points[i]) <= 0.0000001)) boundaries.Add(i);
+                    && b.Position.DistanceTo(points[i]) <= ZukenGeometry.JoinTolerancePoints)) boundaries.Add(i);
             boundaries.Add(points.Count - 1);
             var coverings = new List<WireCovering>();
             foreach (var span in wire.ZukenSource.Segments) {

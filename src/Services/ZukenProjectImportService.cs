@@ -1427,7 +1427,7 @@ public partial class ZukenProjectImportService
         }
         private int Node(Point2D point)
         {
-            const double snap = 1e-7;
+            const double snap = ZukenGeometry.JoinTolerancePoints;
             int found = _nodes.FindIndex(p => p.DistanceTo(point) <= snap);
             if (found >= 0) return found;
             _nodes.Add(point);
@@ -1456,7 +1456,7 @@ public partial class ZukenProjectImportService
             result.Points.AddRange(points);
             foreach (var point in points)
             {
-                var node = _nodes.FindIndex(p => p.DistanceTo(point) <= 1e-7);
+                var node = _nodes.FindIndex(p => p.DistanceTo(point) <= ZukenGeometry.JoinTolerancePoints);
                 // A point is flagged as a junction when its node links to three or more distinct
                 // nodes.
                 result.JunctionFlags.Add(node>=0 && _links[node].Count >= 3);
@@ -1465,7 +1465,7 @@ public partial class ZukenProjectImportService
             {
                 // The fragment is matched in either direction. When none matches, the default
                 // tuple gives kind 0.
-                var frag = _fragments.FirstOrDefault(f => f.A.DistanceTo(points[i - 1]) <= 1e-7 && f.B.DistanceTo(points[i]) <= 1e-7 || f.B.DistanceTo(points[i - 1]) <= 1e-7 && f.A.DistanceTo(points[i]) <= 1e-7);
+                var frag = _fragments.FirstOrDefault(f => f.A.DistanceTo(points[i - 1]) <= ZukenGeometry.JoinTolerancePoints && f.B.DistanceTo(points[i]) <= ZukenGeometry.JoinTolerancePoints || f.B.DistanceTo(points[i - 1]) <= ZukenGeometry.JoinTolerancePoints && f.A.DistanceTo(points[i]) <= ZukenGeometry.JoinTolerancePoints);
                 result.SegmentKinds.Add(frag.Kind);
             }
             return result;
