@@ -190,7 +190,7 @@ public static class ZukenDxfCurves
             double perpX = -(b.Y - a.Y) / chord, perpY = (b.X - a.X) / chord;
             double centerX = mx + perpX * offset, centerY = my + perpY * offset;
             double start = Math.Atan2(a.Y - centerY, a.X - centerX);
-            const double maxSagittaMm = 0.01;
+            const double maxSagittaMm = ZukenGeometry.CurveToleranceMm;
             // The step is capped both by maxChordDeg and by the angle whose sagitta r(1 -
             // cos(step/2)) is 0.01 mm. At r = 5 the sagitta limit is about 7.2°, so 2.5° wins. At
             // r = 100 it is about 1.6°. Radii under 0.005 clamp to a full turn.
@@ -312,7 +312,7 @@ public static class ZukenDxfCurves
             // control-point distance from the chord bounds the curve's deviation. The bend
             // allowance halves per depth, so the allowances of all accepted pieces of one span sum
             // to at most 0.001.
-            if (maxDeviation <= 0.01 && bend <= 0.001 * Math.Pow(0.5, depth)) { result.Add((last.X, last.Y)); return; }
+            if (maxDeviation <= ZukenGeometry.CurveToleranceMm && bend <= 0.001 * Math.Pow(0.5, depth)) { result.Add((last.X, last.Y)); return; }
             // Either limit throws rather than return a curve outside the error bound.
             if (depth >= 28 || result.Count > 100000) throw new InvalidDataException("DXF spline exceeds the precision subdivision limit.");
             var left = new (double X, double Y, double W)[points.Length];

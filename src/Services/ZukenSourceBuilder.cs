@@ -62,7 +62,7 @@ internal static class ZukenSourceBuilder
 			Point2D map(Point2D p) => ZukenGeometry.ToCanvas(p, s.Left, s.Top);
 			// About 2.8346 points per millimetre. For example, a 210 mm wide sheet becomes about
 			// 595.3 points.
-			const double printUnitsPerMillimetre = 72.0 / 25.4;
+			const double printUnitsPerMillimetre = ZukenGeometry.PointsPerMm;
 			var pageWidth = (s.Right - s.Left) * printUnitsPerMillimetre;
 			var pageHeight = (s.Top - s.Bottom) * printUnitsPerMillimetre;
 			var sheet = new FormboardSheet
@@ -511,7 +511,7 @@ internal static class ZukenSourceBuilder
 		// Converts millimetres to points and rejects null, zero, negative, NaN and infinite
 		// values. For example, 1000 mm becomes about 2834.6 points.
 		double? Positive(double? wp) =>
-			wp is { } mm && mm > 0 && double.IsFinite(mm) ? mm * (72.0 / 25.4) : null;
+			wp is { } mm && mm > 0 && double.IsFinite(mm) ? mm * ZukenGeometry.PointsPerMm : null;
 		result.FormboardSheetWidthPts = largest?.Size.Width ?? 0;
 		result.FormboardSheetHeightPts = largest?.Size.Height ?? 0;
 		result.Message = !result.Success
