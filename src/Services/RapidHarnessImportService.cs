@@ -140,7 +140,7 @@ public class RapidHarnessImportService
                 if (diameter > 1)
                 {
                     // The view drawing's intrinsic diameter is 90 pt.
-                    imageScale = Math.Clamp(diameter / 90.0, 0.25, 6.0);
+                    imageScale = Math.Clamp(diameter / HarnessNodeGeometry.DefaultImageExtent, 0.25, 6.0);
                 }
             }
             var node = new FormboardNode
@@ -958,7 +958,7 @@ public class RapidHarnessImportService
                         node.SelectedViewType = ConnectorViewType.Front;
                         var footprint = ParseOffset((string?)printedPicture["size"]);
                         // Unlike the first connector pass, this scale is not clamped.
-                        node.ImageScale = Math.Max(footprint.X, footprint.Y) / 90.0;
+                        node.ImageScale = Math.Max(footprint.X, footprint.Y) / HarnessNodeGeometry.DefaultImageExtent;
                         node.DisplaySize = new Size2D(footprint.X, footprint.Y);
                         node.DisplaySizeKey = HarnessNodeGeometry.DisplaySizeKey(node);
                         node.ShowBody = true;
@@ -975,7 +975,7 @@ public class RapidHarnessImportService
                         // A footprint of 1pt or less keeps the default picture size.
                         if (Math.Max(footprint.X, footprint.Y) > 1)
                         {
-                            node.ImageScale = Math.Max(footprint.X, footprint.Y) / 90.0;
+                            node.ImageScale = Math.Max(footprint.X, footprint.Y) / HarnessNodeGeometry.DefaultImageExtent;
                             node.DisplaySize = new Size2D(footprint.X, footprint.Y);
                             node.DisplaySizeKey = HarnessNodeGeometry.DisplaySizeKey(node);
                         }

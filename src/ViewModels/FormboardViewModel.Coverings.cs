@@ -357,7 +357,7 @@ public partial class FormboardViewModel : ObservableObject
         {
             // The hit area is a square centred on the node with a side of 90 × ImageScale. At
             // scale 0.5 it reaches 22.5 units on each side.
-            var side = 90 * node.ImageScale;
+            var side = HarnessNodeGeometry.DefaultImageExtent * node.ImageScale;
             var bounds = new Rect2D(
                 node.Position.X - side / 2,
                 node.Position.Y - side / 2,

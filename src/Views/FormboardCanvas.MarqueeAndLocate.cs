@@ -289,7 +289,7 @@ namespace IxdeLor.Views
         {
             // A 90px square scaled by the node's image scale, narrowed to the
             // image's aspect ratio when the connector has an image for the view.
-            const double imageSize = 90;
+            const double imageSize = HarnessNodeGeometry.DefaultImageExtent;
             double scaledSize = imageSize * node.ImageScale;
             double viewWidth = scaledSize;
             double viewHeight = scaledSize;
