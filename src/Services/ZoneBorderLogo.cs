@@ -30,7 +30,7 @@ public static class ZoneBorderLogo
 
     /// <summary>Zones the sheet's body strip is divided into — body length ÷ 144, never below 1.</summary>
     public static int ZoneCount(double sheetHeight) =>
-        Math.Max(1, (int)Math.Round((sheetHeight - 40) / TargetCell));
+        Math.Max(1, (int)Math.Round((sheetHeight - 2 * StripWidth) / TargetCell));
 
     /// <summary>
     /// Geometry of the logo in a strip divided into <paramref name="zoneCount"/> zones: fitted
@@ -50,7 +50,7 @@ public static class ZoneBorderLogo
 
         double cell = stripHeight / zoneCount;
         // For example, a 576 strip in 4 zones gives cell 144, of which 116 remains available.
-        double available = cell - 28;
+        double available = cell - 2 * LetterClearance;
         if (available <= 8)
         {
             return null;
@@ -91,7 +91,7 @@ public static class ZoneBorderLogo
     {
         // Two strip widths (2·20) are taken off for the top and bottom strips. For example, a 616
         // sheet leaves 576, which is 4 zones of 144.
-        double bodyLength = sheetHeight - 40;
+        double bodyLength = sheetHeight - 2 * StripWidth;
         return bodyLength <= 0
             ? null
             : Place(0, StripWidth, StripWidth, bodyLength,
