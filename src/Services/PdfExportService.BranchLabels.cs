@@ -432,15 +432,15 @@ public partial class PdfExportService
         // -1 matches no row index, so every boundary tick is drawn when there is no logo.
         int logoSpan = lp?.BoundaryIndex ?? -1;
         // A 20pt band is kept on every side for the zone labels.
-        double gw = pw - 40;
-        double gh = ph - 40;
+        double gw = pw - 2 * ZoneBorderLogo.StripWidth;
+        double gh = ph - 2 * ZoneBorderLogo.StripWidth;
         // A page no larger than the bands gets no zone grid.
         if (gw <= 0 || gh <= 0) return;
 
         // Zones are about 144pt (2 in) each, with at least one per axis. For example, a 1224pt
         // width leaves 1184, which rounds to 8 columns of 148.
-        int cols = Math.Max(1, (int)Math.Round(gw / 144));
-        int rows = Math.Max(1, (int)Math.Round(gh / 144));
+        int cols = Math.Max(1, (int)Math.Round(gw / ZoneBorderLogo.TargetCell));
+        int rows = Math.Max(1, (int)Math.Round(gh / ZoneBorderLogo.TargetCell));
         double colW = gw / cols;
         double rowH = gh / rows;
 

@@ -423,7 +423,7 @@ namespace IxdeLor.Views
 
             // Each edge band is 20 units deep. Labels and dividers live inside these bands, and
             // the inner box marks their inner edge.
-            const double zone = 20.0;
+            const double zone = ZoneBorderLogo.StripWidth;
             double gridWidth = canvasWidth - 2 * zone;
             double gridHeight = canvasHeight - 2 * zone;
 
@@ -431,8 +431,8 @@ namespace IxdeLor.Views
             if (gridWidth <= 0 || gridHeight <= 0) return;
 
             // Zone count sized to a pitch of about 144px per zone.
-            int numCols = Math.Max(1, (int)Math.Round(gridWidth / 144.0));
-            int numRows = Math.Max(1, (int)Math.Round(gridHeight / 144.0));
+            int numCols = Math.Max(1, (int)Math.Round(gridWidth / ZoneBorderLogo.TargetCell));
+            int numRows = Math.Max(1, (int)Math.Round(gridHeight / ZoneBorderLogo.TargetCell));
 
             // Example: a 1200-wide canvas gives gridWidth 1160. 1160 / 144 rounds to 8 columns,
             // each 145 wide.

@@ -64,8 +64,8 @@ namespace IxdeLor.Views
         /// </summary>
         private void DrawZoneReferenceGrid(DrawingZoneStyle style)
         {
-            const double band = 20;
-            const double zoneSize = 144;
+            const double band = ZoneBorderLogo.StripWidth;
+            const double zoneSize = ZoneBorderLogo.TargetCell;
 
             double sheetWidth = DrawingCanvas.Width;
             double sheetHeight = DrawingCanvas.Height;
