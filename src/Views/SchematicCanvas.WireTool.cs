@@ -630,6 +630,7 @@ namespace IxdeLor.Views
         /// </summary>
         private void PlaceLooseEndAtWireEnd(Point rawPos)
         {
+            const double STUB = 14;
             if (_viewModel == null || !_isDrawingWire) return;
 
             var snapped = SnapToGridAlways(rawPos);
@@ -678,11 +679,10 @@ namespace IxdeLor.Views
 
                         // Compute this loose end's TIP position (where its wire stub begins)
                         double r = s.Rotation * Math.PI / 180.0;
-                        // The tip is the base minus 14 along the rotation. This must stay in step
-                        // with STUB below, or Shift-alignment would line up with points that
-                        // aren't tips.
-                        double tipX = s.Position.X - 14 * Math.Cos(r);
-                        double tipY = s.Position.Y - 14 * Math.Sin(r);
+                        // The tip is the base minus STUB (14) along the rotation. It shares STUB
+                        // with the placement below, so Shift-alignment lines up with real tips.
+                        double tipX = s.Position.X - STUB * Math.Cos(r);
+                        double tipY = s.Position.Y - STUB * Math.Sin(r);
 
                         // Project onto the axis we care about
                         double candidate = rightwardIsHorizontal ? tipX : tipY;
@@ -712,7 +712,6 @@ namespace IxdeLor.Views
 
             // Compute the PIGTAIL BASE position so that the pigtail's TIP lands
             // exactly at `snapped`.
-            const double STUB = 14;
             double theta = autoAngle * Math.PI / 180.0;
             double dxTip = -STUB * Math.Cos(theta);
             double dyTip = -STUB * Math.Sin(theta);
