@@ -130,7 +130,7 @@ namespace IxdeLor.Views
                     var target = horizontalRun ? endPoint.Y : endPoint.X;
                     // Snap tolerance is 6 units either side. With a target of 100, a value of 103
                     // returns 100 and 107 stays 107.
-                    if (Math.Abs(value - target) <= 6) return target;
+                    if (Math.Abs(value - target) <= WireRouteEditing.PinSnapTolerance) return target;
                 }
             }
             return value;
