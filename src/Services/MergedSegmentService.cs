@@ -864,8 +864,8 @@ public static class MergedSegmentService
                     Point2D P = primaryPrevPt.Value, Q = primaryNextPt.Value;
                     for (int i = 0; i < allPts.Count - 1; i++)
                     {
-                        bool m1 = allPts[i].DistanceTo(P) < 5.0 && allPts[i+1].DistanceTo(Q) < 5.0;
-                        bool m2 = allPts[i].DistanceTo(Q) < 5.0 && allPts[i+1].DistanceTo(P) < 5.0;
+                        bool m1 = allPts[i].DistanceTo(P) < WaypointMatchTolerance && allPts[i+1].DistanceTo(Q) < WaypointMatchTolerance;
+                        bool m2 = allPts[i].DistanceTo(Q) < WaypointMatchTolerance && allPts[i+1].DistanceTo(P) < WaypointMatchTolerance;
                         if (m1 || m2)
                         {
                             // The same one-point offset places the node between full points i and
@@ -888,8 +888,8 @@ public static class MergedSegmentService
                     var allPts = PointsOf(other);
                     for (int i = 0; i < allPts.Count - 1; i++)
                     {
-                        bool m1 = allPts[i].DistanceTo(P) < 5.0;
-                        bool m2 = allPts[i+1].DistanceTo(P) < 5.0;
+                        bool m1 = allPts[i].DistanceTo(P) < WaypointMatchTolerance;
+                        bool m2 = allPts[i+1].DistanceTo(P) < WaypointMatchTolerance;
                         if (m1 || m2)
                         {
                             // Only insert when the node actually lies along this segment.
