@@ -53,7 +53,7 @@ namespace IxdeLor
                 }
                 else
                 {
-                    var open1 = new Microsoft.Win32.OpenFileDialog { Title = "Choose the saved project used to produce the existing print", Filter = "IxdeLor Project (*.vhproj)|*.vhproj|All Files (*.*)|*.*" };
+                    var open1 = new Microsoft.Win32.OpenFileDialog { Title = "Choose the saved project used to produce the existing print", Filter = ProjectFileService.ProjectFileFilter };
                     if (open1.ShowDialog(this) != true) return;
                     baselineJson = System.IO.File.ReadAllText(open1.FileName);
                     // The result is unused. The call runs before the marker grid is requested, so

@@ -212,7 +212,7 @@ namespace IxdeLor
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Title = "Save Unsaved Project Copy",
-                Filter = "IxdeLor Project (*.vhproj)|*.vhproj|All Files (*.*)|*.*",
+                Filter = ProjectFileService.ProjectFileFilter,
                 DefaultExt = ".vhproj",
                 FileName = SafeComponent(_viewModel.CurrentProject.Name) + "-recovery.vhproj"
             };

@@ -712,7 +712,7 @@ namespace IxdeLor
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
                 Title = "Import Sheets from IxdeLor Project",
-                Filter = "IxdeLor Project (*.vhproj)|*.vhproj|All Files (*.*)|*.*",
+                Filter = ProjectFileService.ProjectFileFilter,
                 DefaultExt = ".vhproj"
             };
             if (dialog.ShowDialog() != true)

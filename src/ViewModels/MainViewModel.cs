@@ -568,7 +568,7 @@ public partial class MainViewModel : ObservableObject
         if (Services.Licensing.TrialLimits.Refuse("Saving")) return;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
-            Filter = "IxdeLor Project (*.vhproj)|*.vhproj|All Files (*.*)|*.*",
+            Filter = ProjectFileService.ProjectFileFilter,
             DefaultExt = ".vhproj",
             FileName = CurrentProject.Name,
             // Decide overwriting ourselves — below, behind the themed prompt like every other file
@@ -647,7 +647,7 @@ public partial class MainViewModel : ObservableObject
 
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = "IxdeLor Project (*.vhproj)|*.vhproj|All Files (*.*)|*.*",
+            Filter = ProjectFileService.ProjectFileFilter,
             DefaultExt = ".vhproj"
         };
 
