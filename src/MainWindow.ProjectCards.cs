@@ -319,7 +319,7 @@ namespace IxdeLor
             var dlg = new Microsoft.Win32.OpenFileDialog
             {
                 Title = "Add Pinout Manager Project",
-                Filter = "Pinout Manager Projects (*.pm)|*.pm|All Files (*.*)|*.*",
+                Filter = PinoutProjectsService.FileFilter,
                 Multiselect = true,
                 InitialDirectory = PinoutProjectsService.ProjectDirectory(project)
                     ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
