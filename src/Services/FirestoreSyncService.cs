@@ -571,7 +571,7 @@ public class FirestoreSyncService
         {
             var snapshot = await LibrarySettings.GetSnapshotAsync();
             var aliases = snapshot.Exists
-                && snapshot.TryGetValue("connectorMergeAliases", out Dictionary<string, object>? raw)
+                && snapshot.TryGetValue(ConnectorMergeAliases.FieldName, out Dictionary<string, object>? raw)
                 ? ConnectorMergeAliases.Decode(raw) : new Dictionary<Guid, Guid>();
             // The cloud's alias set replaces ours wholesale. If the read fails, the previously
             // saved aliases stay in force.
@@ -634,7 +634,7 @@ public class FirestoreSyncService
             // and each original are read before the Set and Delete calls below.
             var settingsDoc = await tx.GetSnapshotAsync(LibrarySettings);
             var cloudAliases = settingsDoc.Exists
-                && settingsDoc.TryGetValue("connectorMergeAliases", out Dictionary<string, object>? raw)
+                && settingsDoc.TryGetValue(ConnectorMergeAliases.FieldName, out Dictionary<string, object>? raw)
                 ? ConnectorMergeAliases.Decode(raw) : new Dictionary<Guid, Guid>();
             var cloudFavorites = settingsDoc.Exists
                 && settingsDoc.TryGetValue("favoriteConnectorIds", out List<string>? fav)
@@ -682,7 +682,7 @@ public class FirestoreSyncService
             // MergeAll leaves any other fields in the settings document untouched.
             tx.Set(LibrarySettings, new Dictionary<string, object>
             {
-                ["connectorMergeAliases"] = ConnectorMergeAliases.Encode(cloudAliases),
+                [ConnectorMergeAliases.FieldName] = ConnectorMergeAliases.Encode(cloudAliases),
                 ["favoriteConnectorIds"] = remappedFavorites
             }, SetOptions.MergeAll);
             return cloudAliases;
