@@ -1036,7 +1036,7 @@ namespace IxdeLor.Views
             {
                 Title = "Export Component Library",
                 FileName = "IxdeLor Components.vhlibrary",
-                DefaultExt = ".vhlibrary",
+                DefaultExt = ComponentLibraryArchive.Extension,
                 Filter = "IxdeLor Component Library (*.vhlibrary)|*.vhlibrary"
             };
             if (dialog.ShowDialog(owner) != true) return;
