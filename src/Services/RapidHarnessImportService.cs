@@ -140,7 +140,7 @@ public class RapidHarnessImportService
                 if (diameter > 1)
                 {
                     // The view drawing's intrinsic diameter is 90 pt.
-                    imageScale = Math.Clamp(diameter / 90.0, 0.25, 6.0);
+                    imageScale = Math.Clamp(diameter / HarnessNodeGeometry.DefaultImageExtent, 0.25, 6.0);
                 }
             }
             var node = new FormboardNode
@@ -291,8 +291,8 @@ public class RapidHarnessImportService
             : NormalizeAndSize(fb);
         fb.PrintSize = FormboardPrintSize.Custom;
         // Points to inches. Example: a 792 pt height gives 11 in.
-        fb.CustomWidth = width / 72.0;
-        fb.CustomHeight = height / 72.0;
+        fb.CustomWidth = width / LengthService.PointsPerInch;
+        fb.CustomHeight = height / LengthService.PointsPerInch;
         // A square sheet comes out as Portrait.
         fb.Orientation = width > height ? SheetOrientation.Landscape : SheetOrientation.Portrait;
         // Success needs at least one connector, splice or loose end. A design with only wires or
@@ -649,7 +649,7 @@ public class RapidHarnessImportService
             // With nothing placed, the sheet is 612×792 pt (8.5×11 in), and nothing is shifted.
             return (612, 792);
         }
-        const double margin = 72;
+        const double margin = LengthService.PointsPerInch;
         double minX = xs.Min(), minY = ys.Min();
         // Example: x from 100 to 500 gives a width of 400 + 144 = 544, and a shift of 72 − 100 =
         // −28.
@@ -958,7 +958,7 @@ public class RapidHarnessImportService
                         node.SelectedViewType = ConnectorViewType.Front;
                         var footprint = ParseOffset((string?)printedPicture["size"]);
                         // Unlike the first connector pass, this scale is not clamped.
-                        node.ImageScale = Math.Max(footprint.X, footprint.Y) / 90.0;
+                        node.ImageScale = Math.Max(footprint.X, footprint.Y) / HarnessNodeGeometry.DefaultImageExtent;
                         node.DisplaySize = new Size2D(footprint.X, footprint.Y);
                         node.DisplaySizeKey = HarnessNodeGeometry.DisplaySizeKey(node);
                         node.ShowBody = true;
@@ -975,7 +975,7 @@ public class RapidHarnessImportService
                         // A footprint of 1pt or less keeps the default picture size.
                         if (Math.Max(footprint.X, footprint.Y) > 1)
                         {
-                            node.ImageScale = Math.Max(footprint.X, footprint.Y) / 90.0;
+                            node.ImageScale = Math.Max(footprint.X, footprint.Y) / HarnessNodeGeometry.DefaultImageExtent;
                             node.DisplaySize = new Size2D(footprint.X, footprint.Y);
                             node.DisplaySizeKey = HarnessNodeGeometry.DisplaySizeKey(node);
                         }
@@ -1154,10 +1154,6 @@ public class RapidHarnessImportService
     /// Example: 96 source units become 72 pt.
     /// </summary>
     private const double RhUnitsToPoints = 0.75; // 96 dots/inch -> 72 pt/inch
-    /// <summary>
-    /// This also serves as points per inch in DimensionInPoints.
-    /// </summary>
-    private const double SheetMargin = 72.0;
     private static readonly Size2D TableHalfExtent = new(170, 120);
 
     internal static void UpgradePrintedLayout(FormboardData fb)
@@ -1268,9 +1264,9 @@ public class RapidHarnessImportService
         // 595.3 pt.
         return (((string?)Prop(value, "unit"))?.ToLowerInvariant()) switch
         {
-            "in" => amount * SheetMargin,
-            "mm" => amount * SheetMargin / 25.4,
-            "cm" => amount * SheetMargin / 2.54,
+            "in" => amount * LengthService.PointsPerInch,
+            "mm" => amount * LengthService.PointsPerInch / 25.4,
+            "cm" => amount * LengthService.PointsPerInch / 2.54,
             "pt" => amount,
             _ => 0
         };

@@ -25,8 +25,8 @@ namespace IxdeLor.Views
             if (_viewModel == null || _clipboardElement == null) return;
             _pasteCount++;
             // Each paste lands further out than the previous one, so repeated pastes do not stack.
-            // The third paste sits 3 × DimensionSnapRadius right and down from the source.
-            double offset = DimensionSnapRadius * _pasteCount;
+            // The third paste sits 3 × 30 right and down from the source.
+            double offset = 30.0 * _pasteCount;
 
             switch (_clipboardElement)
             {
@@ -374,7 +374,7 @@ namespace IxdeLor.Views
                 // Only a wire whose path passes strictly closer than 6 units to the seat point can
                 // claim the label. The closest such wire wins, so a label farther than 6 from
                 // every wire stays unseated.
-                double best = 6;
+                double best = LabelSeatTolerance;
                 foreach (var w in vm.Wires)
                 {
                     if (routingWireIds != null && !routingWireIds.Contains(w.Id)) continue;

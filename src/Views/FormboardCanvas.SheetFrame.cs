@@ -123,9 +123,9 @@ namespace IxdeLor.Views
 
             if (majorGridBrush is SolidColorBrush major)
             {
-                // Major lines are spaced at spacing * MaxZoom, so they scale with the minor pitch
+                // Major lines are spaced at spacing * 10, so they scale with the minor pitch
                 // rather than sitting at a fixed distance.
-                layer.Children.Add(GridTileRectangle(width, height, spacing * MaxZoom, major.Color, 0.5));
+                layer.Children.Add(GridTileRectangle(width, height, spacing * 10, major.Color, 0.5));
             }
         }
 
@@ -222,13 +222,13 @@ namespace IxdeLor.Views
 
             // Divider Lines
             // Global Project Region divider
-            AddFbTitleBlockLine(x, y + DimensionSnapRadius, x + blockW, y + DimensionSnapRadius);
+            AddFbTitleBlockLine(x, y + 30, x + blockW, y + 30);
             // Middle split divider
             AddFbTitleBlockLine(x, y + 55, x + blockW, y + 55);
             // Description/Sheet divider
             AddFbTitleBlockLine(x, y + 75, x + blockW, y + 75);
             // Vertical divider inside middle split
-            AddFbTitleBlockLine(x + 200, y + DimensionSnapRadius, x + 200, y + 55);
+            AddFbTitleBlockLine(x + 200, y + 30, x + 200, y + 55);
             // Vertical divider inside Description/Sheet
             AddFbTitleBlockLine(x + 300, y + 55, x + 300, y + 75);
             // Vertical divider inside Sheet split
@@ -423,7 +423,7 @@ namespace IxdeLor.Views
 
             // Each edge band is 20 units deep. Labels and dividers live inside these bands, and
             // the inner box marks their inner edge.
-            const double zone = 20.0;
+            const double zone = ZoneBorderLogo.StripWidth;
             double gridWidth = canvasWidth - 2 * zone;
             double gridHeight = canvasHeight - 2 * zone;
 
@@ -431,8 +431,8 @@ namespace IxdeLor.Views
             if (gridWidth <= 0 || gridHeight <= 0) return;
 
             // Zone count sized to a pitch of about 144px per zone.
-            int numCols = Math.Max(1, (int)Math.Round(gridWidth / 144.0));
-            int numRows = Math.Max(1, (int)Math.Round(gridHeight / 144.0));
+            int numCols = Math.Max(1, (int)Math.Round(gridWidth / ZoneBorderLogo.TargetCell));
+            int numRows = Math.Max(1, (int)Math.Round(gridHeight / ZoneBorderLogo.TargetCell));
 
             // Example: a 1200-wide canvas gives gridWidth 1160. 1160 / 144 rounds to 8 columns,
             // each 145 wide.

@@ -179,13 +179,13 @@ namespace IxdeLor.Views
                         double h = w * ((double)img.PixelHeight / img.PixelWidth);
                         double originFracX = img.PixelWidth > 0 ? tpl.OriginX / img.PixelWidth : 0.5;
                         double originFracY = img.PixelHeight > 0 ? tpl.OriginY / img.PixelHeight : 0.5;
-                        // Despite the name this is the full box size: twice the larger share on
+                        // The full box size: twice the larger share on
                         // either side of the origin, so a box centred on the anchor still covers
                         // the whole image. Example: origin at 25% of a 40-wide image gives 2 *
                         // 0.75 * 40 = 60.
-                        double halfW = 2 * Math.Max(originFracX, 1.0 - originFracX) * w;
-                        double halfH = 2 * Math.Max(originFracY, 1.0 - originFracY) * h;
-                        return new Size(halfW, halfH);
+                        double boxW = 2 * Math.Max(originFracX, 1.0 - originFracX) * w;
+                        double boxH = 2 * Math.Max(originFracY, 1.0 - originFracY) * h;
+                        return new Size(boxW, boxH);
                     }
                 }
             }
@@ -202,7 +202,7 @@ namespace IxdeLor.Views
                 case SymbolType.Inductor:
                 case SymbolType.Fuse:
                     length = 70;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Capacitor:
                     length = 70;
@@ -211,15 +211,15 @@ namespace IxdeLor.Views
                 case SymbolType.Diode:
                 case SymbolType.LED:
                     length = 70;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Ground:
-                    length = DuplicateOffset;
-                    height = DuplicateOffset;
+                    length = 30;
+                    height = 30;
                     break;
                 case SymbolType.Power:
                     length = 26;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Battery:
                     length = 70;
@@ -237,7 +237,7 @@ namespace IxdeLor.Views
                 case SymbolType.Switch:
                 case SymbolType.Pushbutton:
                     length = 70;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.Relay:
                     length = 80;
@@ -256,12 +256,12 @@ namespace IxdeLor.Views
                     break;
                 case SymbolType.Splice:
                 case SymbolType.Junction:
-                    length = DuplicateOffset;
-                    height = DuplicateOffset;
+                    length = 30;
+                    height = 30;
                     break;
                 case SymbolType.TestPoint:
                     length = 20;
-                    height = DuplicateOffset;
+                    height = 30;
                     break;
                 case SymbolType.RingTerminal:
                     length = 64;

@@ -88,7 +88,7 @@ namespace IxdeLor.Views
                 else
                 {
                     // Check if clicking on an existing splice marker to start from it.
-                    var spliceWire = _viewModel.FindSpliceAtPosition(hitPoint, DuplicateOffset);
+                    var spliceWire = _viewModel.FindSpliceAtPosition(hitPoint, 30.0);
                     if (spliceWire != null)
                     {
                         var spliceStart = new Point(spliceWire.Position.X, spliceWire.Position.Y);
@@ -177,7 +177,7 @@ namespace IxdeLor.Views
 
                 // Check if there's an existing splice/junction nearby to connect to.
                 // Prevent completing onto the same splice the wire started from.
-                var nearbySplice = _viewModel.FindSpliceAtPosition(hitPoint, DuplicateOffset);
+                var nearbySplice = _viewModel.FindSpliceAtPosition(hitPoint, 30.0);
                 // The starting splice is excluded here as well. Without a splice the click only
                 // adds a waypoint and the wire stays open.
                 if (nearbySplice != null && nearbySplice.Id != _wireStartSymbolId)
@@ -630,6 +630,7 @@ namespace IxdeLor.Views
         /// </summary>
         private void PlaceLooseEndAtWireEnd(Point rawPos)
         {
+            const double STUB = 14;
             if (_viewModel == null || !_isDrawingWire) return;
 
             var snapped = SnapToGridAlways(rawPos);
@@ -678,11 +679,10 @@ namespace IxdeLor.Views
 
                         // Compute this loose end's TIP position (where its wire stub begins)
                         double r = s.Rotation * Math.PI / 180.0;
-                        // The tip is the base minus 14 along the rotation. This must stay in step
-                        // with STUB below, or Shift-alignment would line up with points that
-                        // aren't tips.
-                        double tipX = s.Position.X - 14 * Math.Cos(r);
-                        double tipY = s.Position.Y - 14 * Math.Sin(r);
+                        // The tip is the base minus STUB (14) along the rotation. It shares STUB
+                        // with the placement below, so Shift-alignment lines up with real tips.
+                        double tipX = s.Position.X - STUB * Math.Cos(r);
+                        double tipY = s.Position.Y - STUB * Math.Sin(r);
 
                         // Project onto the axis we care about
                         double candidate = rightwardIsHorizontal ? tipX : tipY;
@@ -712,7 +712,6 @@ namespace IxdeLor.Views
 
             // Compute the PIGTAIL BASE position so that the pigtail's TIP lands
             // exactly at `snapped`.
-            const double STUB = 14;
             double theta = autoAngle * Math.PI / 180.0;
             double dxTip = -STUB * Math.Cos(theta);
             double dyTip = -STUB * Math.Sin(theta);
@@ -783,7 +782,7 @@ namespace IxdeLor.Views
                     if (_wireStartSymbolId.HasValue)
                     {
                         // The end is resolved like a click would be: a pin first, then a splice
-                        // within DuplicateOffset, otherwise unattached.
+                        // within 30, otherwise unattached.
                         var endHit = _viewModel.FindPinAtPosition(new Point2D(endPoint.X, endPoint.Y), 20.0);
                         Guid? endSymbolId = null;
                         Guid? endPinId = null;
@@ -795,7 +794,7 @@ namespace IxdeLor.Views
                         }
                         else
                         {
-                            var nearbySpliceCheck = _viewModel.FindSpliceAtPosition(new Point2D(endPoint.X, endPoint.Y), DuplicateOffset);
+                            var nearbySpliceCheck = _viewModel.FindSpliceAtPosition(new Point2D(endPoint.X, endPoint.Y), 30.0);
                             if (nearbySpliceCheck != null)
                             {
                                 endSymbolId = nearbySpliceCheck.Id;

@@ -64,8 +64,8 @@ namespace IxdeLor.Views
         /// </summary>
         private void DrawZoneReferenceGrid(DrawingZoneStyle style)
         {
-            const double band = 20;
-            const double zoneSize = 144;
+            const double band = ZoneBorderLogo.StripWidth;
+            const double zoneSize = ZoneBorderLogo.TargetCell;
 
             double sheetWidth = DrawingCanvas.Width;
             double sheetHeight = DrawingCanvas.Height;
@@ -347,7 +347,7 @@ namespace IxdeLor.Views
             var now = DateTime.UtcNow;
             // Allows at most one redraw per 32 ms while dragging. Calls inside the window are
             // dropped, not queued, so the last move may stay undrawn until another refresh.
-            if ((now - _lastDragRefresh).TotalMilliseconds >= 32)
+            if ((now - _lastDragRefresh).TotalMilliseconds >= DragRefreshIntervalMs)
             {
                 _lastDragRefresh = now;
                 RefreshCanvas();
