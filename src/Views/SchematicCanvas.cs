@@ -303,18 +303,24 @@ namespace IxdeLor.Views
             for (int i = 0; i < AnnotationsLayer.Children.Count; i++)
             {
                 if (AnnotationsLayer.Children[i] is FrameworkElement fe && fe.Tag == annotation)
-                {
-                    Canvas.SetLeft(fe, x);
-                    Canvas.SetTop(fe, y);
-                    // The dashed/dotted overlay is untagged and added directly after its border.
-                    if (i + 1 < AnnotationsLayer.Children.Count
-                        && AnnotationsLayer.Children[i + 1] is System.Windows.Shapes.Rectangle overlay
-                        && overlay.Tag == null)
-                    {
-                        Canvas.SetLeft(overlay, x);
-                        Canvas.SetTop(overlay, y);
-                    }
-                }
+                    PlaceAnnotationVisual(i, x, y);
+            }
+        }
+
+        /// <summary>
+        /// Places the annotation visual at <paramref name="index"/> in AnnotationsLayer, and its
+        /// dashed/dotted overlay, which is untagged and added directly after its border.
+        /// </summary>
+        private void PlaceAnnotationVisual(int index, double x, double y)
+        {
+            Canvas.SetLeft(AnnotationsLayer.Children[index], x);
+            Canvas.SetTop(AnnotationsLayer.Children[index], y);
+            if (index + 1 < AnnotationsLayer.Children.Count
+                && AnnotationsLayer.Children[index + 1] is System.Windows.Shapes.Rectangle overlay
+                && overlay.Tag == null)
+            {
+                Canvas.SetLeft(overlay, x);
+                Canvas.SetTop(overlay, y);
             }
         }
 
@@ -616,20 +622,8 @@ namespace IxdeLor.Views
         {
             for (int i = 0; i < AnnotationsLayer.Children.Count; i++)
             {
-                var child = AnnotationsLayer.Children[i];
-                if (child is FrameworkElement fe && fe.Tag is TextAnnotation ann && ann.Id == annotation.Id)
-                {
-                    Canvas.SetLeft(fe, annotation.Position.X);
-                    Canvas.SetTop(fe, annotation.Position.Y);
-                    // The dashed/dotted overlay is untagged and added directly after its border.
-                    if (i + 1 < AnnotationsLayer.Children.Count
-                        && AnnotationsLayer.Children[i + 1] is System.Windows.Shapes.Rectangle overlay
-                        && overlay.Tag == null)
-                    {
-                        Canvas.SetLeft(overlay, annotation.Position.X);
-                        Canvas.SetTop(overlay, annotation.Position.Y);
-                    }
-                }
+                if (AnnotationsLayer.Children[i] is FrameworkElement fe && fe.Tag is TextAnnotation ann && ann.Id == annotation.Id)
+                    PlaceAnnotationVisual(i, annotation.Position.X, annotation.Position.Y);
             }
         }
 
