@@ -17,8 +17,8 @@ namespace IxdeLor.Views
         /// </summary>
         private readonly SymbolInstance _symbol;
         private readonly List<PinEditItem> _pinItems;
-        private readonly List<PinInstance> _originalPins;
-        private readonly List<PinEditItem> _originalItems;
+        /// <summary>The model pin each edit item was made from (PinEditItem has reference equality).</summary>
+        private readonly Dictionary<PinEditItem, PinInstance> _sourcePins;
 
         public bool WasApplied { get; private set; }
 
@@ -36,16 +36,10 @@ namespace IxdeLor.Views
                 Orientation = p.Orientation.ToString(),
                 IsConnected = p.IsConnected
             }).ToList();
-            _originalPins = symbol.Pins.ToList();
-            _originalItems = _pinItems.ToList();
+            _sourcePins = _pinItems.Zip(symbol.Pins)
+                .ToDictionary(x => x.First, x => x.Second);
 
             LoadData();
-        }
-
-        private PinInstance FindSourcePin(PinEditItem item)
-        {
-            int idx = _originalItems.FindIndex(p => ReferenceEquals(p, item));
-            return idx >= 0 ? _originalPins[idx] : null;
         }
 
         private void LoadData()
@@ -475,7 +469,7 @@ namespace IxdeLor.Views
             {
                 for (int i = 0; i < _symbol.Pins.Count && i < _pinItems.Count; i++)
                 {
-                    if (!ReferenceEquals(FindSourcePin(_pinItems[i]), _symbol.Pins[i])
+                    if (!ReferenceEquals(_sourcePins.GetValueOrDefault(_pinItems[i]), _symbol.Pins[i])
                         || (Enum.TryParse<PinOrientation>(_pinItems[i].Orientation, out var newOri)
                         && newOri != _symbol.Pins[i].Orientation))
                     { orientationChanged = true; break; }
@@ -488,7 +482,7 @@ namespace IxdeLor.Views
             var newPins = new List<PinInstance>();
             foreach (var item in _pinItems)
             {
-                var pin = FindSourcePin(item);
+                var pin = _sourcePins.GetValueOrDefault(item);
                 if (pin == null)
                 {
                     PinOrientation orientation = Enum.TryParse<PinOrientation>(item.Orientation, out var newPinOri) ? newPinOri : default(PinOrientation);
