@@ -236,11 +236,12 @@ public partial class SegmentLengthEditorDialog : Window
                 angleChanged = true;
         }
 
-        bool insertionChanged = StartInsertionBox.Text != InsertionText(_wire.StartInsertionDepth)
-            || EndInsertionBox.Text != InsertionText(_wire.EndInsertionDepth);
+        // A box left as loaded keeps its stored depth rather than the rounded text.
+        bool startEdited = StartInsertionBox.Text != InsertionText(_wire.StartInsertionDepth);
+        bool endEdited = EndInsertionBox.Text != InsertionText(_wire.EndInsertionDepth);
 
         // When nothing changed, no undo action is recorded and HasUnsavedChanges is left as is.
-        if (!lengthChanged && !angleChanged && !insertionChanged)
+        if (!lengthChanged && !angleChanged && !startEdited && !endEdited)
         {
             DialogResult = true;
             return;
@@ -250,10 +251,9 @@ public partial class SegmentLengthEditorDialog : Window
         // restore the prior wire.
         var oldWireState = System.Text.Json.JsonSerializer.Serialize(_wire);
 
-        // A box left as loaded keeps its stored depth rather than the rounded text.
-        if (StartInsertionBox.Text != InsertionText(_wire.StartInsertionDepth) && double.TryParse(StartInsertionBox.Text, out var sIns))
+        if (startEdited && double.TryParse(StartInsertionBox.Text, out var sIns))
             _wire.StartInsertionDepth = DisplayToPoints(sIns);
-        if (EndInsertionBox.Text != InsertionText(_wire.EndInsertionDepth) && double.TryParse(EndInsertionBox.Text, out var eIns))
+        if (endEdited && double.TryParse(EndInsertionBox.Text, out var eIns))
             _wire.EndInsertionDepth = DisplayToPoints(eIns);
         Point2D? oldEndpointPos = null;
         Point2D? oldSplicePos = null;
