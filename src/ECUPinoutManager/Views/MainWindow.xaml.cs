@@ -2624,6 +2624,9 @@ namespace ECUPinoutManager.Views
                     var project = await FirebaseService.Instance.DownloadProjectAsync(dialog.SelectedProject.Id, dialog.SelectedProject.JsonData);
                     if (project != null)
                     {
+                        if (!ConfirmReplaceProject())
+                            return;
+                        _undoManager.Clear();
                         ProjectService.Instance.SetCurrentProject(project);
                         UpdateUI();
                     }
