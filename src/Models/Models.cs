@@ -786,7 +786,7 @@ namespace IxdeLor.Models
                 // yield styles that share an Id. Seeding the same project twice produces distinct,
                 // unlinked styles.
                 Name = "Flag Tag",
-                BaseStyle = "Sleeve",
+                BaseStyle = "Flag",
                 CornerRadius = 7.0,
                 FontWeight = "SemiBold",
                 TextTemplate = "TO {DEST}",
@@ -794,7 +794,7 @@ namespace IxdeLor.Models
             new BranchLabelStyle
             {
                 Name = "Heat Shrink Sleeve",
-                BaseStyle = "Flag",
+                BaseStyle = "Sleeve",
                 FontFamily = "Ubuntu Mono",
                 FontSize = 12,
                 CornerRadius = 4.0,

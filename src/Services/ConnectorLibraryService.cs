@@ -714,9 +714,9 @@ public class ConnectorLibraryService
                 // Shrink Sleeve). Matched by BaseStyle so a hand-renamed user style
                 // can never be clobbered, and a style deleted in between is untouched.
                 var sleeveByBase = BranchLabelStyles.FirstOrDefault(
-                    s => s.Name == "Heat Shrink Sleeve" && s.BaseStyle == "Sleeve");
+                    s => s.Name == "Heat Shrink Sleeve" && s.BaseStyle == "Flag");
                 var flagByBase = BranchLabelStyles.FirstOrDefault(
-                    s => s.Name == "Flag Tag" && s.BaseStyle == "Flag");
+                    s => s.Name == "Flag Tag" && s.BaseStyle == "Sleeve");
                 if (sleeveByBase != null) sleeveByBase.Name = "Flag Tag";
                 if (flagByBase != null) flagByBase.Name = "Heat Shrink Sleeve";
 

@@ -97,4 +97,17 @@ public class ModelRulesTests
         Assert.True(JToken.DeepEquals(label.ContentElements, back.ContentElements));
         Assert.Null(JsonSerializer.Deserialize<BranchLabel>("{\"ContentElements\":null}")!.ContentElements);
     }
+
+    [Fact]
+    public void EachDefaultLabelStyleDrawsTheKindItIsNamedFor()
+    {
+        var flag = new BranchLabel();
+        var sleeve = new BranchLabel();
+
+        BranchLabelStyle.DefaultStyles.Single(s => s.Name == "Flag Tag").ApplyTo(flag);
+        BranchLabelStyle.DefaultStyles.Single(s => s.Name == "Heat Shrink Sleeve").ApplyTo(sleeve);
+
+        Assert.Equal("Flag", flag.LabelStyle);
+        Assert.Equal("Sleeve", sleeve.LabelStyle);
+    }
 }
