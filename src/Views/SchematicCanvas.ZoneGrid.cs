@@ -413,9 +413,9 @@ namespace IxdeLor.Views
                         var previous = wire.Waypoints[last - 2];
                         // Mirror of the start case, using the two points before the end.
                         if (Math.Abs(previous.Y - bend.Y) < 3)
-                            wire.Waypoints[last - 1] = new Point2D(bend.X, wire.Waypoints[last].Y);
-                        else if (Math.Abs(previous.X - bend.X) < 3)
                             wire.Waypoints[last - 1] = new Point2D(wire.Waypoints[last].X, bend.Y);
+                        else if (Math.Abs(previous.X - bend.X) < 3)
+                            wire.Waypoints[last - 1] = new Point2D(bend.X, wire.Waypoints[last].Y);
                     }
                 }
             }
