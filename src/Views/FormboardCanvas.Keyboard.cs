@@ -547,6 +547,43 @@ public partial class FormboardCanvas : UserControl
             if (note != null)
                 note.Position = new Point2D(note.Position.X + dx, note.Position.Y + dy);
         }
+        foreach (var dimId in _selectedDimensions)
+        {
+            var dim = _viewModel.Dimensions.FirstOrDefault(d => d.Id == dimId);
+            if (dim == null) continue;
+            dim.Start = new Point2D(dim.Start.X + dx, dim.Start.Y + dy);
+            dim.End = new Point2D(dim.End.X + dx, dim.End.Y + dy);
+        }
+        foreach (var arrowId in _selectedArrows)
+        {
+            var arrow = _viewModel.Arrows.FirstOrDefault(a => a.Id == arrowId);
+            if (arrow != null)
+                ArrowPath.Translate(arrow, dx, dy);
+        }
+        foreach (var shapeId in _selectedShapes)
+        {
+            var shape = _viewModel.Shapes.FirstOrDefault(s => s.Id == shapeId);
+            if (shape == null) continue;
+            shape.Start = new Point2D(shape.Start.X + dx, shape.Start.Y + dy);
+            shape.End = new Point2D(shape.End.X + dx, shape.End.Y + dy);
+        }
+        foreach (var tableId in _selectedTables)
+        {
+            // A node or splice table rides along when its owner was nudged above; otherwise its
+            // offset moves, or, for a standalone table, its position.
+            var owner = _viewModel.Nodes.FirstOrDefault(n => AutoTableId(n.Id) == tableId);
+            var ownerSplice = owner == null ? _viewModel.Splices.FirstOrDefault(s => AutoTableId(s.Id) == tableId) : null;
+            if (owner != null && !_selectedNodes.Contains(owner.Id))
+                owner.TableOffset = new Size2D(owner.TableOffset.Width + dx, owner.TableOffset.Height + dy);
+            else if (ownerSplice != null && !_selectedSplices.Contains(ownerSplice.Id))
+                ownerSplice.TableOffset = new Size2D(ownerSplice.TableOffset.Width + dx, ownerSplice.TableOffset.Height + dy);
+            else if (owner == null && ownerSplice == null && _viewModel.ConnectionTables.FirstOrDefault(t => t.Id == tableId) is { } table)
+                table.Position = new Point2D(table.Position.X + dx, table.Position.Y + dy);
+        }
+        // A selected node already carries its labels, so only labels of unselected nodes shift.
+        foreach (var id in _selectedDesignators.Except(_selectedNodes)) ShiftLabelOffset(id, LabelKind.Designator, dx, dy);
+        foreach (var id in _selectedPartNumbers.Except(_selectedNodes)) ShiftLabelOffset(id, LabelKind.PartNumber, dx, dy);
+        foreach (var id in _selectedManufacturers.Except(_selectedNodes)) ShiftLabelOffset(id, LabelKind.Manufacturer, dx, dy);
 
         _viewModel.HasUnsavedChanges = true;
         RefreshCanvas();
