@@ -398,9 +398,9 @@ namespace IxdeLor.Views;
             // Cancel or closing the window returns here with the note's text and style unchanged.
             if (dialog.ShowDialog() != true) return;
             var before = look.Clone();
-            NoteStyleAppearance.CopyTo(look, note);
             _viewModel.RecordSheetEdit("Edit Note", () =>
             {
+                NoteStyleAppearance.CopyTo(look, note);
                 // Saved text is trimmed of leading and trailing whitespace.
                 note.Text = textBox.Text.Trim();
                 if (!NoteStyleAppearance.Changed(before, note)) RefreshCanvas();
