@@ -305,6 +305,7 @@ namespace IxdeLor.Views
                 FontWeight = template.FontWeight,
                 IsVisible = true
             };
+            wire.Labels.Add(label);
 
             // The global visibility is captured before it is forced on, so undo can restore the
             // earlier setting and not just turn labels off.
