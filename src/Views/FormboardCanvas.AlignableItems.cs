@@ -156,13 +156,13 @@ public partial class FormboardCanvas
                 (dx, dy) => ShiftLabelOffset(capturedNodeId, capturedKind, dx, dy),
                 (dx, dy) => new UndoAction
                 {
-                    Type = UndoActionType.MoveNode,
+                    Type = UndoActionType.MoveLabel,
                     Description = "Move label",
                     Snapshot = new UndoSnapshot
                     {
                         ElementId = capturedNodeId,
-                        OldPosition = center,
-                        NewPosition = new Point2D(center.X + dx, center.Y + dy)
+                        SegmentKey = capturedKind.ToString().ToLowerInvariant(),
+                        NewPosition = new Point2D(dx, dy)
                     }
                 });
         }
