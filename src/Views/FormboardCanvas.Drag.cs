@@ -96,14 +96,15 @@ namespace IxdeLor.Views
 
                 // Labels with no stored offset start from the same defaults used here. Wire count
                 // uses (0, -10), diameter uses (0, 8), and segment or leg dimensions use (0, -20).
-                // Data that is not a label tag gives null.
+                // Data that is not a label tag gives null, as does a node label whose node is selected
+                // too: that node moves with the group and carries the label, so its offset stays.
                 _dragLabelInitialOffset = data switch
                 {
-                    NodeDesignatorTag t => t.Node.DesignatorOffset,
+                    NodeDesignatorTag t when !_selectedNodes.Contains(t.Node.Id) => t.Node.DesignatorOffset,
                     ExtraViewTag t => t.View.Offset,
                     LabelBadgeTag t => t.Label.BadgeOffset ?? new Size2D(0, 0),
-                    NodePartNumberTag t => t.Node.PartNumberOffset,
-                    NodeManufacturerTag t => t.Node.ManufacturerOffset,
+                    NodePartNumberTag t when !_selectedNodes.Contains(t.Node.Id) => t.Node.PartNumberOffset,
+                    NodeManufacturerTag t when !_selectedNodes.Contains(t.Node.Id) => t.Node.ManufacturerOffset,
                     SpliceDesignatorTag t => t.Splice.LabelOffset,
                     WireCountLabelTag t =>
                         _viewModel?.Data.WireCountLabelOffsets.TryGetValue(t.OffsetKey, out var countOffset) == true

@@ -28,8 +28,8 @@ public partial class FormboardCanvas
     {
         if (_viewModel is null) return;
 
-        // Tags resolve to their owning node's id and connection tables to the table's own id.
-        // Images and notes have no case here.
+        // Connection tables resolve to the table's own id. A dragged node label excludes no node,
+        // so its selected owner still moves with the group. Images and notes have no case here.
         var excludeNodeId = excludeData switch
         {
             FormboardNode n => (Guid?)n.Id,
@@ -40,10 +40,6 @@ public partial class FormboardCanvas
             ArrowAnnotation ar => (Guid?)ar.Id,
             ShapeAnnotation sh => (Guid?)sh.Id,
             ConnectionTable t => (Guid?)t.Id,
-            NodeDesignatorTag nd => (Guid?)nd.Node.Id,
-            NodePartNumberTag np => (Guid?)np.Node.Id,
-            NodeManufacturerTag nm => (Guid?)nm.Node.Id,
-            ExtraViewTag ev => (Guid?)ev.Node.Id,
             _ => (Guid?)null,
         };
         // These are kept per tag kind, so that dragging one tag skips only that kind of label in
