@@ -119,11 +119,11 @@ public partial class FormboardViewModel : ObservableObject
     public void AddNote(FormboardNote note, string description = "Add note")
     { _formboardData.Notes.Add(note);Notes.Add(note);UndoManager.RegisterAction(new UndoAction{Type=UndoActionType.AddNote,Description=description,Snapshot=new UndoSnapshot{ElementId=note.Id},UndoCallback=()=>{Notes.Remove(note);_formboardData.Notes.Remove(note);},RedoCallback=()=>{Notes.Add(note);_formboardData.Notes.Add(note);}}); }
     /// <summary>
-    /// The delete goes ahead when the note is in either list. The data list is changed only at the
-    /// position where it held the note.
+    /// The delete goes ahead when the note is in either list. Each list is changed only at the
+    /// position where it held the note, and a list that did not hold it is left alone.
     /// </summary>
     public void DeleteNote(FormboardNote note)
-    { int index=Notes.IndexOf(note),dataIndex=_formboardData.Notes.IndexOf(note); if(index<0&&dataIndex<0)return; void Remove(){Notes.RemoveAt(index);if(dataIndex>=0)_formboardData.Notes.RemoveAt(dataIndex);} void Undo(){Notes.Insert(index==-1?0:index,note);if(dataIndex>=0)_formboardData.Notes.Insert(dataIndex,note);} Remove(); UndoManager.RegisterAction(new UndoAction{Type=UndoActionType.DeleteNote,Description=note.Table!=null?"Delete table":"Delete note",Snapshot=new UndoSnapshot{ElementId=note.Id},UndoCallback=Undo,RedoCallback=Remove}); }
+    { int index=Notes.IndexOf(note),dataIndex=_formboardData.Notes.IndexOf(note); if(index<0&&dataIndex<0)return; void Remove(){if(index>=0)Notes.RemoveAt(index);if(dataIndex>=0)_formboardData.Notes.RemoveAt(dataIndex);} void Undo(){if(index>=0)Notes.Insert(index,note);if(dataIndex>=0)_formboardData.Notes.Insert(dataIndex,note);} Remove(); UndoManager.RegisterAction(new UndoAction{Type=UndoActionType.DeleteNote,Description=note.Table!=null?"Delete table":"Delete note",Snapshot=new UndoSnapshot{ElementId=note.Id},UndoCallback=Undo,RedoCallback=Remove}); }
     /// <summary>
     /// The earlier table reference, text and size are captured as a tuple, so undo reassigns those
     /// exact values.
