@@ -80,6 +80,8 @@ public partial class FormboardViewModel : ObservableObject
         var retired = new List<(FormboardSplice owner, SpliceConnection connection, int index)>();
         void Remove()
         {
+            // Each run, redo too, retires afresh, so undo puts back only what the last run took out.
+            retired.Clear();
             Wires.RemoveAt(wireIndex);
             _formboardData.Wires.RemoveAt(dataIndex);
             // The backward loop keeps the remaining indexes valid after RemoveAt.
